@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using TankTyrant.Sim.Stats;
+
+namespace TankTyrant.Meta
+{
+    /// <summary>
+    /// The base value of each stat that item properties and primaries scale
+    /// from.
+    /// </summary>
+    public static class BaseValues
+    {
+        /// <summary>
+        /// Stats absent from this table have a base of 0, so every property or primary scaled from
+        /// them contributes nothing.
+        /// </summary>
+        private static readonly Dictionary<StatId, int> Values = new Dictionary<StatId, int>
+        {
+            [StatId.Kaliber] = 8,
+            [StatId.Focus] = 8,
+            [StatId.Overdrive] = 8,
+            [StatId.Aegis] = 8,
+            [StatId.Firepower] = 12,
+            [StatId.Barrage] = 9,
+            [StatId.Aim] = 6,
+            [StatId.Mobility] = 6,
+            [StatId.Hp] = 10,
+            [StatId.Armor] = 6,
+            [StatId.Resistance] = 10,
+            [StatId.Cooldown] = 8,
+            [StatId.Ult] = 22,
+            [StatId.Crit] = 11,
+            [StatId.EcoCore] = 5,
+            [StatId.EcoKill] = 11,
+            [StatId.EcoWin] = 7,
+            [StatId.EcoObjective] = 7,
+        };
+
+        /// <summary>
+        /// Unknown stats resolve to 0 rather than throwing, which lets callers multiply without a
+        /// guard.
+        /// </summary>
+        public static int Of(StatId stat) => Values.TryGetValue(stat, out var value) ? value : 0;
+
+        /// <summary>
+        /// Which stat a primary property raises. Anything other than Kaliber,
+        /// Focus or Overdrive raises Aegis.
+        /// </summary>
+        public static StatId StatOf(PrimaryStat primary) => primary switch
+        {
+            PrimaryStat.Kaliber => StatId.Kaliber,
+            PrimaryStat.Focus => StatId.Focus,
+            PrimaryStat.Overdrive => StatId.Overdrive,
+            _ => StatId.Aegis,
+        };
+    }
+}
