@@ -49,18 +49,18 @@ namespace TankTyrant.Bots
 
 			// ~50/25/25 between the three bot shot kinds
 			int pick = rng.NextInt(100);
-			var shot = pick < 50 ? ShotKind.Shot1 : (pick < 75 ? ShotKind.Shot2 : ShotKind.Shot3);
+			var shot = pick < 50 ? ShotKind.Shot1 : (pick < 75 ? ShotKind.Shot2 : ShotKind.Special);
 			// A team-repair tank keeps its third shot for when the team needs healing, and favours it then.
-			if (me.Definition.Special.Effect == SpecialKind.TeamRepair)
+			if (me.Definition.Special.Effect == SpecialKind.HealingWave)
 			{
 				bool teamNeedsHeal = TeamNeedsHealing(match, me);
 				// Outside a heal emergency a team-repair tank never fires its third shot; in one,
 				// a further 60% roll forces it on top of the base 25%.
-				if (shot == ShotKind.Shot3 && !teamNeedsHeal) shot = ShotKind.Shot1;
-				else if (teamNeedsHeal && rng.NextInt(100) < 60) shot = ShotKind.Shot3;
+				if (shot == ShotKind.Special && !teamNeedsHeal) shot = ShotKind.Shot1;
+				else if (teamNeedsHeal && rng.NextInt(100) < 60) shot = ShotKind.Special;
 			}
 			// Mayhem: every bot fires its third shot.
-			if (match.IsMayhem) shot = ShotKind.Shot3;
+			if (match.IsMayhem) shot = ShotKind.Special;
 			// Test hook: this bot takes its kinds from ForceShots in order.
 			bool forced = tankIndex == ForceTank && ForceShots != null && ForceShots.Length > 0;
 			// ShotsFired modulo the array length cycles through ForceShots one kind per shot
@@ -69,17 +69,17 @@ namespace TankTyrant.Bots
 			var bestTarget = BestTargetByPriority(match, me, shot);
 			// A target in its dome is only fired at with the first shot (team-repair tanks excepted) …
 			if (bestTarget != null && match.InDome(bestTarget) && shot != ShotKind.Shot1 && !forced
-				&& me.Definition.Special.Effect != SpecialKind.TeamRepair)
+				&& me.Definition.Special.Effect != SpecialKind.HealingWave)
 				shot = ShotKind.Shot1;
 			// … and a target near a drop gets the second shot when its trait suits that.
 			else if (bestTarget != null && shot == ShotKind.Shot1 && !forced && NearDrop(match, bestTarget))
 			{
-				if (me.Definition.Shot2.Trait == ShotTrait.Knockback || me.Definition.Shot2.Trait == ShotTrait.Pull)
+				if (me.Definition.Shot2.Trait == ShotTrait.Quake)
 					shot = ShotKind.Shot2;
 			}
 			// Mayhem is applied a second time because the dome and near-drop rules above can
 			// overwrite the third shot.
-			if (match.IsMayhem) shot = ShotKind.Shot3;
+			if (match.IsMayhem) shot = ShotKind.Special;
 
 			// The plan is built with an item before any early return, so the no-target and move
 			// paths still use a repair. Only the dome pass clears it.
@@ -89,7 +89,7 @@ namespace TankTyrant.Bots
 
 			// With the target in its dome the bot passes (spending its skip if still unused),
 			// unless it is a team-repair tank firing its third shot.
-			if (match.InDome(bestTarget) && (shot != ShotKind.Shot3 || me.Definition.Special.Effect != SpecialKind.TeamRepair))
+			if (match.InDome(bestTarget) && (shot != ShotKind.Special || me.Definition.Special.Effect != SpecialKind.HealingWave))
 			{
 				plan.Pass = true;
 				plan.UseSkip = !me.UsedSkip;
@@ -256,8 +256,8 @@ namespace TankTyrant.Bots
 			// Never less than FriendSafeDistance (55) before the multi-shot and area scaling
 			// below.
 			var shotSafe = distance > FriendSafeDistance ? distance : FriendSafeDistance;
-			return def.Effect == SpecialKind.DamageThenRepair ? shotSafe * 3
-				: def.Count <= 1 && def.Trait != ShotTrait.AoE ? shotSafe : shotSafe * 2;
+			return def.Trait == ShotTrait.HealBlast ? shotSafe * 3
+				: def.Count <= 1 && def.Trait != ShotTrait.SmallCluster ? shotSafe : shotSafe * 2;
 		}
 
 		// where a plan's shot would land (and whether it would hit a live teammate)
@@ -607,13 +607,13 @@ namespace TankTyrant.Bots
 			return cost;
 		}
 
-		// damage output per delay, plus a flat bonus for railgun/mortar second shots and repair specials
+		// damage output per delay, plus a flat bonus for fast/split second shots and the healing wave
 		private static int Threat(TankState t)
 		{
 			var d = t.Definition;
 			// Damage per 1000 units of delay; Max(1, …) guards against a zero delay.
 			int output = d.Shot1.Damage * d.Shot1.Count * (1000 + t.Stats.DamageBonus) / 1000 * 1000 / System.Math.Max(1, d.BaseDelay);
-			if (d.Shot2.Trait == ShotTrait.Railgun || d.Shot2.Trait == ShotTrait.Mortar || d.Special.Effect == SpecialKind.TeamRepair || d.Special.Effect == SpecialKind.Repair) output += SupportThreat;
+			if (d.Shot2.Trait == ShotTrait.Fast || d.Shot2.Trait == ShotTrait.Split || d.Special.Effect == SpecialKind.HealingWave) output += SupportThreat;
 			return output;
 		}
 

@@ -46,30 +46,30 @@ namespace TankTyrant.Bots
         {
             // Runs at most once per turn: _abilityTurn is stamped before any ability check, so a
             // turn where neither ability fires is not looked at again.
-            if (match.Phase == MatchPhase.TankAction && match.ActiveTank >= 0 && _abilityTurn != match.TurnNumber
+            if ((match.Phase == MatchPhase.Flying || match.Phase == MatchPhase.Settling) && match.ActiveTank >= 0 && _abilityTurn != match.TurnNumber
                 && Controls(match.Tanks[match.ActiveTank]))
             {
                 _abilityTurn = match.TurnNumber;
                 var active = match.Tanks[match.ActiveTank];
-                // Armour first, below half health: for MaxHp 100, Hp 49 qualifies and Hp 50 does
+                // The dome first, below half health: for MaxHp 100, Hp 49 qualifies and Hp 50 does
                 // not.
-                if (!active.UsedAbilityThisTurn && !active.HasUsed(AbilityKind.Armour) && active.Hp * 2 < active.MaxHp)
+                if (!active.UsedAbilityThisTurn && !active.HasUsed(AbilityKind.Dome) && active.Hp * 2 < active.MaxHp)
                 {
-                    into.Add(MatchInput.Ability(match.Tick, active.Index, AbilityKind.Armour, 0, 0));
+                    into.Add(MatchInput.Ability(match.Tick, active.Index, AbilityKind.Dome, 0, 0));
                     // One input per tick; the rest of the turn waits for a later tick.
                     return;
                 }
-                // Emp below 80% health: for MaxHp 100, Hp 79 qualifies and Hp 80 does not.
-                if (!active.UsedAbilityThisTurn && !active.HasUsed(AbilityKind.Emp) && active.Hp * 10 < active.MaxHp * 8)
+                // Anti-air below 80% health: for MaxHp 100, Hp 79 qualifies and Hp 80 does not.
+                if (!active.UsedAbilityThisTurn && !active.HasUsed(AbilityKind.AntiAir) && active.Hp * 10 < active.MaxHp * 8)
                 {
-                    into.Add(MatchInput.Ability(match.Tick, active.Index, AbilityKind.Emp, 0, 0));
+                    into.Add(MatchInput.Ability(match.Tick, active.Index, AbilityKind.AntiAir, 0, 0));
                     return;
                 }
             }
 
             // Sends the plan's carried item once, during the action phase of the turn it was
             // planned for.
-            if (match.Phase == MatchPhase.TankAction && match.ActiveTank >= 0
+            if ((match.Phase == MatchPhase.Flying || match.Phase == MatchPhase.Settling) && match.ActiveTank >= 0
                 && _plannedTurn == match.TurnNumber && _plan.Item != null
                 && Controls(match.Tanks[match.ActiveTank]))
             {
@@ -170,7 +170,7 @@ namespace TankTyrant.Bots
                 // Re-pick the method now the tank is pointing the right way — but keep the
                 // human's pre-shot "thinking" pause.
                 int fireAfter = _plan.FireAfterTicks;
-                _plan = BotBrain.Decide(match, tank.Index, ref _rng, allowPass: false, allowTeleport: false);
+                _plan = BotBrain.Decide(match, tank.Index, ref _rng, allowMove: false, allowTeleport: false);
                 // At least 6 ticks, so the shot comes after the aim sent at elapsed 3.
                 _plan.FireAfterTicks = Math.Max(fireAfter, 6);
                 _needsTurn = false;
@@ -182,14 +182,14 @@ namespace TankTyrant.Bots
             if (elapsed == _plan.FireAfterTicks)
                 into.Add(_plan.Pass
                     ? _plan.UseSkip
-                        ? new MatchInput { Tick = t, Tank = tank.Index, Kind = InputKind.Skip, Value = 1 }
+                        ? new MatchInput { Tick = t, Tank = tank.Index, Kind = InputKind.Pass, Value = 1 }
                         : MatchInput.Pass(t, tank.Index)
                     : MatchInput.Fire(t, tank.Index, _plan.Power, _plan.Shot));
         }
 
         private void Replan(Match match, TankState tank, int tick, bool allowTeleport)
         {
-            _plan = BotBrain.Decide(match, tank.Index, ref _rng, allowPass: false, allowTeleport: allowTeleport);
+            _plan = BotBrain.Decide(match, tank.Index, ref _rng, allowMove: false, allowTeleport: allowTeleport);
             _turnStartTick = tick;
             // Keeps the shot from landing before the thinking pause ends, measured from the new
             // start tick.
@@ -238,7 +238,7 @@ namespace TankTyrant.Bots
         public void CollectInputs(Match match, List<MatchInput> into)
         {
             // Only runs in Mayhem, and stops once the match is over.
-            if (!match.IsMayhem || match.Phase == MatchPhase.Over) return;
+            if (!match.IsMayhem || match.Phase == MatchPhase.Finished) return;
 
             if (match.WaveNumber != _wave)
             {
@@ -273,7 +273,7 @@ namespace TankTyrant.Bots
             bool freeing = match.TurnTicksLeft <= LockMarginTicks;
 
             // Wire / skip / pass transitions the wave offered earlier go out as soon as they land.
-            if (match.Phase == MatchPhase.TankAction && seat.Fired && seat.Plan.Item != null)
+            if ((match.Phase == MatchPhase.Flying || match.Phase == MatchPhase.Settling) && seat.Fired && seat.Plan.Item != null)
             {
                 var item = seat.Plan.Item.Value;
                 item.Tick = t; item.Tank = tank.Index;
@@ -340,7 +340,7 @@ namespace TankTyrant.Bots
                 if (elapsed == 3)
                 {
                     int fireAfter = seat.Plan.FireAfterTicks;
-                    seat.Plan = BotBrain.Decide(match, tank.Index, ref _rng, allowPass: false, allowTeleport: false);
+                    seat.Plan = BotBrain.Decide(match, tank.Index, ref _rng, allowMove: false, allowTeleport: false);
                     seat.Plan.FireAfterTicks = Math.Max(fireAfter, 6);
                     seat.NeedsTurn = false;
                 }
@@ -370,14 +370,14 @@ namespace TankTyrant.Bots
             Facing = tank.Facing,
             AimDegrees = _rng.NextInt(tank.Definition.MinAngle, tank.Definition.MaxAngle + 1),
             Power = _rng.NextInt(45, 101),
-            Shot = ShotKind.Pin,
+            Shot = ShotKind.Special,
             FireAfterTicks = _rng.NextInt(20, 600),
         };
 
         private void Replan(Match match, TankState tank, Seat seat, int tick, bool allowTeleport)
         {
             var carried = seat.Plan.Item;   // a wire / skip decision survives the replan
-            seat.Plan = BotBrain.Decide(match, tank.Index, ref _rng, allowPass: false, allowTeleport: allowTeleport);
+            seat.Plan = BotBrain.Decide(match, tank.Index, ref _rng, allowMove: false, allowTeleport: allowTeleport);
             // After a drive or teleport the shot waits at most 30 ticks.
             seat.Plan.FireAfterTicks = Math.Min(seat.Plan.FireAfterTicks, LockMarginTicks);
             // Keeps the earlier item unless the new plan has one of its own.

@@ -18,21 +18,21 @@ namespace TankTyrant.Meta
             [StatId.Kaliber] = 8,
             [StatId.Focus] = 8,
             [StatId.Overdrive] = 8,
-            [StatId.Aegis] = 8,
+            [StatId.Tractie] = 8,
             [StatId.Firepower] = 12,
-            [StatId.Barrage] = 9,
-            [StatId.Aim] = 6,
+            [StatId.BlastRadius] = 9,
+            [StatId.Precision] = 6,
             [StatId.Mobility] = 6,
-            [StatId.Hp] = 10,
+            [StatId.Stamina] = 10,
             [StatId.Armor] = 6,
-            [StatId.Resistance] = 10,
-            [StatId.Cooldown] = 8,
-            [StatId.Ult] = 22,
-            [StatId.Crit] = 11,
-            [StatId.EcoCore] = 5,
-            [StatId.EcoKill] = 11,
-            [StatId.EcoWin] = 7,
-            [StatId.EcoObjective] = 7,
+            [StatId.WindResist] = 10,
+            [StatId.Haste] = 8,
+            [StatId.SpecialCharge] = 22,
+            [StatId.CritDamage] = 11,
+            [StatId.Stability] = 5,
+            [StatId.HealingPower] = 11,
+            [StatId.Shield] = 7,
+            [StatId.HealOverTime] = 7,
         };
 
         /// <summary>
@@ -43,14 +43,14 @@ namespace TankTyrant.Meta
 
         /// <summary>
         /// Which stat a primary property raises. Anything other than Kaliber,
-        /// Focus or Overdrive raises Aegis.
+        /// Focus or Overdrive raises Tractie.
         /// </summary>
         public static StatId StatOf(PrimaryStat primary) => primary switch
         {
             PrimaryStat.Kaliber => StatId.Kaliber,
             PrimaryStat.Focus => StatId.Focus,
             PrimaryStat.Overdrive => StatId.Overdrive,
-            _ => StatId.Aegis,
+            _ => StatId.Tractie,
         };
     }
 }

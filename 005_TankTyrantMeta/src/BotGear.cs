@@ -1,5 +1,4 @@
 using System;
-using TankTyrant.Sim.Loadout;
 using TankTyrant.Sim.Math;
 using TankTyrant.Sim.Stats;
 using TankTyrant.Sim.Tanks;
@@ -28,7 +27,7 @@ public static class BotGear
         {
             // Integer division truncates each stat's share toward zero.
             int share_ = budget[id] * share / 1000;
-            if (id == StatId.Damage || id == StatId.FireRate || id == StatId.ProjectileSpeed || id == StatId.Range)
+            if (id == StatId.Kaliber || id == StatId.Tractie || id == StatId.Focus || id == StatId.Overdrive)
             {
                 // All four offence stats are pooled unvaried and then put into the role's primary
                 // stat.
@@ -45,9 +44,9 @@ public static class BotGear
     /// <summary>The stat a role's whole offence budget goes into.</summary>
     public static StatId PrimaryOf(TankRole role) => role switch
     {
-        TankRole.Gunner => StatId.Damage,
-        TankRole.Rocketeer => StatId.ProjectileSpeed,
-        TankRole.Artillery => StatId.Range,
-        _ => StatId.FireRate,
+        TankRole.Tank => StatId.Kaliber,
+        TankRole.Precision => StatId.Focus,
+        TankRole.Zone => StatId.Overdrive,
+        _ => StatId.Tractie,
     };
 }

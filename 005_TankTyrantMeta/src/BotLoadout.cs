@@ -1,5 +1,4 @@
 using System;
-using TankTyrant.Sim.Loadout;
 
 namespace TankTyrant.Meta;
 

@@ -38,7 +38,7 @@ namespace TankTyrant.Meta
             if (!gem.Special) return KitPrice;
             // Non-special gems always cost KitPrice. Only PrismSpecial is priced above
             // SpecialtyPrice.
-            return gem.Stat == StatId.PrismSpecial ? 250_000 : SpecialtyPrice;
+            return gem.Stat == StatId.ReflectDome ? 250_000 : SpecialtyPrice;
         }
 
         /// <summary>
@@ -186,10 +186,10 @@ namespace TankTyrant.Meta
         /// <summary>Maps a class role to the primary stat its specialty enhances.</summary>
         public static PrimaryStat? PrimaryOfRole(TankRole role) => role switch
         {
-            TankRole.Kaliber => PrimaryStat.Kaliber,
-            TankRole.Focus => PrimaryStat.Focus,
-            TankRole.Overdrive => PrimaryStat.Overdrive,
-            TankRole.Tractie => PrimaryStat.Tractie,
+            TankRole.Tank => PrimaryStat.Kaliber,
+            TankRole.Precision => PrimaryStat.Focus,
+            TankRole.Zone => PrimaryStat.Overdrive,
+            TankRole.Ground => PrimaryStat.Tractie,
             _ => null,
         };
 

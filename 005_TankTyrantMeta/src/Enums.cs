@@ -137,9 +137,3 @@ public enum WardrobeSlot
     Shoes,
     Accessory,
 }
-
-public enum WatchKind
-{
-    StreamerLobby,
-    ClanBattle,
-}

@@ -18,46 +18,46 @@ public static class ItemCatalog
     /// </summary>
     private static readonly Dictionary<ItemSlot, (StatId Fixed, StatId[] Easy)> Slots = new()
     {
-        [ItemSlot.Barrel] = (StatId.BurnDamage, new[] { StatId.GassedDamage, StatId.CritDamage, StatId.BonusReflex, StatId.ProjectileDamage }),
-        [ItemSlot.Ammo] = (StatId.ProjectileDamage, new[] { StatId.BurnDamage, StatId.CritDamage, StatId.StockpileReflex }),
-        [ItemSlot.Targeting] = (StatId.GassedDamage, new[] { StatId.CritDamage, StatId.BonusReflex, StatId.BurnDamage }),
-        [ItemSlot.Turret] = (StatId.StockpileReflex, new[] { StatId.DrawReflex, StatId.BurnDamage, StatId.ProjectileDamage }),
-        [ItemSlot.ArmorPlating] = (StatId.MaxShield, new[] { StatId.MaxArmor, StatId.ArmorReflex, StatId.ShieldReflex }),
-        [ItemSlot.Hull] = (StatId.MaxArmor, new[] { StatId.MaxShield, StatId.ShieldReflex, StatId.ArmorReflex }),
-        [ItemSlot.Tracks] = (StatId.ScrambleReflex, new[] { StatId.ShieldReflex, StatId.DrawReflex }),
-        [ItemSlot.Engine] = (StatId.DrawReflex, new[] { StatId.ScrambleReflex, StatId.StockpileReflex }),
-        [ItemSlot.ShieldGenerator] = (StatId.ArmorReflex, new[] { StatId.MaxArmor, StatId.MaxShield, StatId.PenaltyReflex }),
-        [ItemSlot.Reactor] = (StatId.StockpileReflex, new[] { StatId.BurnDamage, StatId.DrawReflex, StatId.ProjectileDamage }),
-        [ItemSlot.Sensors] = (StatId.GassedDamage, new[] { StatId.BonusReflex, StatId.CritDamage, StatId.DrawReflex }),
-        [ItemSlot.SpecialModule] = (StatId.StockpileReflex, new[] { StatId.ProjectileDamage, StatId.BurnDamage, StatId.HealReflex }),
-        [ItemSlot.Helmet] = (StatId.GassedDamage, new[] { StatId.BonusReflex, StatId.CritDamage }),
-        [ItemSlot.Suit] = (StatId.MaxArmor, new[] { StatId.MaxShield, StatId.ShieldReflex }),
-        [ItemSlot.Gloves] = (StatId.DrawReflex, new[] { StatId.StockpileReflex, StatId.BurnDamage, StatId.CritDamage }),
-        [ItemSlot.Boots] = (StatId.ScrambleReflex, new[] { StatId.ShieldReflex, StatId.DrawReflex }),
-        [ItemSlot.Accessory] = (StatId.HealReflex, new[] { StatId.PenaltyReflex, StatId.DrawReflex, StatId.MaxArmor }),
-        [ItemSlot.Talisman] = (StatId.PenaltyReflex, new[] { StatId.HealReflex, StatId.BurnDamage, StatId.GassedDamage })
+        [ItemSlot.Barrel] = (StatId.Firepower, new[] { StatId.Precision, StatId.CritDamage, StatId.WindResist, StatId.BlastRadius }),
+        [ItemSlot.Ammo] = (StatId.BlastRadius, new[] { StatId.Firepower, StatId.CritDamage, StatId.SpecialCharge }),
+        [ItemSlot.Targeting] = (StatId.Precision, new[] { StatId.CritDamage, StatId.WindResist, StatId.Firepower }),
+        [ItemSlot.Turret] = (StatId.SpecialCharge, new[] { StatId.Haste, StatId.Firepower, StatId.BlastRadius }),
+        [ItemSlot.ArmorPlating] = (StatId.Armor, new[] { StatId.Stamina, StatId.Shield, StatId.Stability }),
+        [ItemSlot.Hull] = (StatId.Stamina, new[] { StatId.Armor, StatId.Stability, StatId.Shield }),
+        [ItemSlot.Tracks] = (StatId.Mobility, new[] { StatId.Stability, StatId.Haste }),
+        [ItemSlot.Engine] = (StatId.Haste, new[] { StatId.Mobility, StatId.SpecialCharge }),
+        [ItemSlot.ShieldGenerator] = (StatId.Shield, new[] { StatId.Stamina, StatId.Armor, StatId.HealOverTime }),
+        [ItemSlot.Reactor] = (StatId.SpecialCharge, new[] { StatId.Firepower, StatId.Haste, StatId.BlastRadius }),
+        [ItemSlot.Sensors] = (StatId.Precision, new[] { StatId.WindResist, StatId.CritDamage, StatId.Haste }),
+        [ItemSlot.SpecialModule] = (StatId.SpecialCharge, new[] { StatId.BlastRadius, StatId.Firepower, StatId.HealingPower }),
+        [ItemSlot.Helmet] = (StatId.Precision, new[] { StatId.WindResist, StatId.CritDamage }),
+        [ItemSlot.Suit] = (StatId.Stamina, new[] { StatId.Armor, StatId.Stability }),
+        [ItemSlot.Gloves] = (StatId.Haste, new[] { StatId.SpecialCharge, StatId.Firepower, StatId.CritDamage }),
+        [ItemSlot.Boots] = (StatId.Mobility, new[] { StatId.Stability, StatId.Haste }),
+        [ItemSlot.Accessory] = (StatId.HealingPower, new[] { StatId.HealOverTime, StatId.Haste, StatId.Stamina }),
+        [ItemSlot.Talisman] = (StatId.HealOverTime, new[] { StatId.HealingPower, StatId.Firepower, StatId.Precision })
     };
 
     /// <summary>Each stream's own stat types, added to its pieces after the slot's
     /// fixed stat.</summary>
     public static readonly Dictionary<Stream, StatId[]> StyleStats = new()
     {
-        // Sharpshooter: Gassed + Crit.
-        [Stream.Sharpshooter] = new[] { StatId.GassedDamage, StatId.CritDamage },
-        // Demolisher: Burn + Projectile.
-        [Stream.Demolisher] = new[] { StatId.BurnDamage, StatId.ProjectileDamage },
-        // Specialist: Stockpile + Draw.
-        [Stream.Specialist] = new[] { StatId.StockpileReflex, StatId.DrawReflex },
-        // Time Hunter: Draw + Scramble.
-        [Stream.TimeHunter] = new[] { StatId.DrawReflex, StatId.ScrambleReflex },
-        // Bulwark: Max Shield + Armor.
-        [Stream.Bulwark] = new[] { StatId.MaxShield, StatId.ArmorReflex },
-        // Chameleon: Burn + Max Armor.
-        [Stream.Chameleon] = new[] { StatId.BurnDamage, StatId.MaxArmor },
-        // Leech: Heal + Penalty.
-        [Stream.Leech] = new[] { StatId.HealReflex, StatId.PenaltyReflex },
-        // Nomad: Shield + Bonus.
-        [Stream.Nomad] = new[] { StatId.ShieldReflex, StatId.BonusReflex }
+        // Sharpshooter: Precision + Crit Damage.
+        [Stream.Sharpshooter] = new[] { StatId.Precision, StatId.CritDamage },
+        // Demolisher: Firepower + Blast Radius.
+        [Stream.Demolisher] = new[] { StatId.Firepower, StatId.BlastRadius },
+        // Specialist: Special Charge + Haste.
+        [Stream.Specialist] = new[] { StatId.SpecialCharge, StatId.Haste },
+        // Time Hunter: Haste + Mobility.
+        [Stream.TimeHunter] = new[] { StatId.Haste, StatId.Mobility },
+        // Bulwark: Armor + Shield.
+        [Stream.Bulwark] = new[] { StatId.Armor, StatId.Shield },
+        // Chameleon: Firepower + Stamina.
+        [Stream.Chameleon] = new[] { StatId.Firepower, StatId.Stamina },
+        // Leech: Healing Power + Heal Over Time.
+        [Stream.Leech] = new[] { StatId.HealingPower, StatId.HealOverTime },
+        // Nomad: Stability + Wind Resist.
+        [Stream.Nomad] = new[] { StatId.Stability, StatId.WindResist }
     };
 
     /// <summary>
@@ -66,9 +66,9 @@ public static class ItemCatalog
     /// </summary>
     private static readonly StatId[] RegularStats =
     {
-        StatId.BurnDamage, StatId.GassedDamage, StatId.CritDamage, StatId.ProjectileDamage, StatId.MaxArmor,
-        StatId.MaxShield, StatId.ArmorReflex, StatId.ShieldReflex, StatId.DrawReflex, StatId.ScrambleReflex,
-        StatId.StockpileReflex, StatId.HealReflex, StatId.PenaltyReflex, StatId.BonusReflex
+        StatId.Firepower, StatId.Precision, StatId.CritDamage, StatId.BlastRadius, StatId.Stamina,
+        StatId.Armor, StatId.Shield, StatId.Stability, StatId.Haste, StatId.Mobility,
+        StatId.SpecialCharge, StatId.HealingPower, StatId.HealOverTime, StatId.WindResist
     };
 
     public static readonly Stream[] Streams =
@@ -149,7 +149,7 @@ public static class ItemCatalog
     public static StatId[] EasyStats(ItemSlot slot, int tier)
     {
         var struct_ = Slots[slot];
-        // For example, a tier-4 Barrel gives BurnDamage, GassedDamage and CritDamage, while a
+        // For example, a tier-4 Barrel gives Firepower, Precision and CritDamage, while a
         // tier-3 Barrel gives only the first two.
         var count = tier >= 4 ? 3 : 2;
         var stats = new List<StatId> { struct_.Fixed };
@@ -185,12 +185,12 @@ public static class ItemCatalog
     {
         // One prismatic gem per regular stat, ordered by stat.
         var offensiveGems = new HashSet<StatId>
-            { StatId.BurnDamage, StatId.GassedDamage, StatId.CritDamage, StatId.ProjectileDamage };
+            { StatId.Firepower, StatId.Precision, StatId.CritDamage, StatId.BlastRadius };
         var defensiveGems = new HashSet<StatId>
-            { StatId.MaxArmor, StatId.MaxShield, StatId.ArmorReflex, StatId.ShieldReflex,
-              StatId.HealReflex, StatId.PenaltyReflex };
+            { StatId.Stamina, StatId.Armor, StatId.Shield, StatId.Stability,
+              StatId.HealingPower, StatId.HealOverTime };
         var utilityGems = new[]
-            { StatId.DrawReflex, StatId.ScrambleReflex, StatId.StockpileReflex, StatId.BonusReflex };
+            { StatId.Haste, StatId.Mobility, StatId.SpecialCharge, StatId.WindResist };
         var gemStats = new List<StatId>(offensiveGems);
         gemStats.AddRange(defensiveGems);
         gemStats.AddRange(utilityGems);
@@ -212,7 +212,7 @@ public static class ItemCatalog
         foreach (var (id, stat, value) in new[]
         {
             ("kit_antiair", StatId.AntiAir, 100),
-            ("kit_reflect", StatId.ReflectWeight, 100)
+            ("kit_reflect", StatId.ReflectDome, 100)
         })
         {
             // Special kits sit at the top level and carry a fixed Value, unlike the prismatic
@@ -291,8 +291,8 @@ public static class ItemCatalog
                 if (!properties.Contains(statId))
                     properties.Add(statId);
         // A piece holds the fixed stat, then the stream's stats with duplicates skipped, and from
-        // level Rare on one more property. For example, Barrel with Demolisher gives BurnDamage
-        // and ProjectileDamage, because BurnDamage is not added twice.
+        // level Rare on one more property. For example, Barrel with Demolisher gives Firepower
+        // and BlastRadius, because Firepower is not added twice.
         if (level >= ItemLevels.Rare)
         {
             // The rare property: an easy type not already on the piece, picked from the
@@ -502,11 +502,11 @@ public sealed class ItemDefinition
     public Sim.Match.UniqueEffect Unique => Level == ItemLevels.Max && Kind == ItemKind.Broad
         ? Slot switch
         {
-            ItemSlot.Engine => Sim.Match.UniqueEffect.RoundCadence,
-            ItemSlot.Hull => Sim.Match.UniqueEffect.RepairIdle,
-            ItemSlot.ArmorPlating => Sim.Match.UniqueEffect.ArmorManager,
-            ItemSlot.Reactor => Sim.Match.UniqueEffect.RebootEmpower,
-            ItemSlot.Barrel => Sim.Match.UniqueEffect.ChamberFlush,
+            ItemSlot.Engine => Sim.Match.UniqueEffect.ColdStart,
+            ItemSlot.Hull => Sim.Match.UniqueEffect.LastStand,
+            ItemSlot.ArmorPlating => Sim.Match.UniqueEffect.Untouchable,
+            ItemSlot.Reactor => Sim.Match.UniqueEffect.Overcharge,
+            ItemSlot.Barrel => Sim.Match.UniqueEffect.DoubleTap,
             _ => Sim.Match.UniqueEffect.None
         }
         : Sim.Match.UniqueEffect.None;

@@ -32,7 +32,7 @@ namespace TankTyrant.Meta
             var classPermille = tank != null ? ClassXp.BonusPermille(ClassXp.Of(p, tank.TankId)) : 0;
             if (classPermille > 0)
             {
-                result.Stats[StatId.ClassBonus] = classPermille;
+                result.Stats[StatId.ClassMastery] = classPermille;
                 // Example: gear score 500 with 100 per-mille class bonus gives 500*1100/1000 =
                 // 550, still capped at 1000.
                 result.GearScore = Clamp(result.GearScore * (EasyRoll + classPermille) / EasyRoll, 1, EasyRoll);
@@ -72,7 +72,7 @@ namespace TankTyrant.Meta
             var tankMultiplier = result.TankMultiplier = TankMultiplier(tank.Level);
 
             var tankDef = TankCatalog.Get(tank.TankId ?? "starter");
-            if (tankDef != null) result.Stats.Add(StatId.Hp, RankHp(tankDef.Hp, tank.Level));
+            if (tankDef != null) result.Stats.Add(StatId.Stamina, RankHp(tankDef.Hp, tank.Level));
             result.Stats.Add(StatId.Firepower, RankFirepower(tank.Level));
             var equipped = 0;
             var powerSum = 0;
@@ -91,19 +91,19 @@ namespace TankTyrant.Meta
                 equipped++;
             }
 
-            // Tokens from the main slot's tier: an absolute and a variable amount.
-            var (tokenStat, tokenVariable) = EasyAbilities(tiers != null && (int)ItemSlot.Main < tiers.Length ? tiers[(int)ItemSlot.Main] : 0);
+            // Tokens from the special module's tier: an absolute and a variable amount.
+            var (tokenStat, tokenVariable) = EasyAbilities(tiers != null && (int)ItemSlot.SpecialModule < tiers.Length ? tiers[(int)ItemSlot.SpecialModule] : 0);
             var tokenAbsolute = tokenStat;
             var (tokenFire, tokenBlood) = (tokenAbsolute, tokenVariable);
-            if (tokenFire > 0) result.Stats.Add(StatId.Fire, tokenFire);
-            if (tokenBlood > 0) result.Stats.Add(StatId.Blood, tokenBlood);
+            if (tokenFire > 0) result.Stats.Add(StatId.AntiAir, tokenFire);
+            if (tokenBlood > 0) result.Stats.Add(StatId.ReflectDome, tokenBlood);
 
             result.Equipped = equipped;
             result.ItemPower = equipped == 0 ? 0 : powerSum / equipped;
             result.GearScore = GearScoreOf(scoreSum, tank.Level);
             result.CreditRating = CreditRatingOf(scoreSum, tank.Level);
             // (1000+avg)*tankRank/1000 - 1000, only while at least one item is equipped.
-            result.Stats.Add(StatId.Result, equipped == 0 ? 0 : (EasyRoll + result.ItemPower) * tankMultiplier / EasyRoll - EasyRoll);
+            result.Stats.Add(StatId.GearPower, equipped == 0 ? 0 : (EasyRoll + result.ItemPower) * tankMultiplier / EasyRoll - EasyRoll);
             if (medals != null) result.Stats.AddAll(medals);
             return result;
         }
@@ -118,7 +118,7 @@ namespace TankTyrant.Meta
 
             var tankDef = TankCatalog.Get(tank.TankId ?? "starter");
             if (tankDef != null)
-                result.Stats.Add(StatId.Hp, RankHp(tankDef.Hp, tank.Level));
+                result.Stats.Add(StatId.Stamina, RankHp(tankDef.Hp, tank.Level));
             result.Stats.Add(StatId.Firepower, RankFirepower(tank.Level));
 
             var items = new List<(ItemInstance inst, ItemDefinition def)>();
@@ -218,7 +218,7 @@ namespace TankTyrant.Meta
             result.GearScore = GearScoreOf(scoreSum, tank.Level);
             result.CreditRating = CreditRatingOf(scoreSum, tank.Level);
             // (1000+avg+setBonus)*rank/1000 - 1000, only while at least one item is equipped.
-            result.Stats.Add(StatId.Result, items.Count == 0 ? 0 : (EasyRoll + result.ItemPower + result.SetBonus) * tankMultiplier / EasyRoll - EasyRoll);
+            result.Stats.Add(StatId.GearPower, items.Count == 0 ? 0 : (EasyRoll + result.ItemPower + result.SetBonus) * tankMultiplier / EasyRoll - EasyRoll);
             if (medals != null) result.Stats.AddAll(medals);
             return result;
         }

@@ -341,6 +341,13 @@ public static partial class Onboarding
         foreach (var s in Steps) if (!p.HintsSeen.Contains(s.Id)) p.HintsSeen.Add(s.Id);
     }
 
+    // Marks one helper as seen, so it is not suggested again.
+    public static void SeeHint(PlayerProfile p, string id)
+    {
+        p.HintsSeen ??= new List<string>();
+        if (id != null && !p.HintsSeen.Contains(id)) p.HintsSeen.Add(id);
+    }
+
     // "Run the tour again": forget which helpers were seen, but keep the chore marks.
     public static void ShowHintsAgain(PlayerProfile p)
     {

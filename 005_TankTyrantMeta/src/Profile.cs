@@ -103,6 +103,10 @@ public sealed class PlayerProfile
     public int InventorySlotsBought;
     /// <summary>Tank slots bought on top of the two a pilot starts with.</summary>
     public int TankSlotsBought;
+    /// <summary>Recon flags owned, how many the pilot takes into a match, and whether the ones
+    /// not owned are paid in Tyrium instead of credits (see <see cref="Meta.Flags"/>).</summary>
+    public int Flags, FlagsToUse;
+    public bool FlagsPayWithTyrium;
     public int SpendLimitCents;
     public bool BlackTyrant;
     public bool Founder;
@@ -200,7 +204,7 @@ public sealed class PlayerProfile
         {
             // The slot filter keeps the four items in different slots; if a level has no free
             // slot, that item is skipped and the pilot starts with fewer.
-            var options = ItemCatalog.Items.Where(i => i.Level == level && i.Kind == ItemKind.Ability && !used.Contains(i.Slot)).ToList();
+            var options = ItemCatalog.Items.Where(i => i.Level == level && i.Kind == ItemKind.Stream && !used.Contains(i.Slot)).ToList();
             if (options.Count == 0) continue;
             var def = options[rng.Next(options.Count)];
             used.Add(def.Slot);

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using TankTyrant.Sim.Items;
 using TankTyrant.Sim.Tanks;
-using TankTyrant.Sim.Waves;
 
 namespace TankTyrant.Meta
 {

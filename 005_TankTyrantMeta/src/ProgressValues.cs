@@ -348,9 +348,9 @@ public static class ProgressValues {
           item.Gems[s] = "";
         }
       }
-      // A Specialty of -1 means none. Only weapons may hold 0 to 3.
+      // A Specialty of -1 means none. Only stream items may hold 0 to 3.
       if (item.Specialty != -1) {
-        if (def.Kind != ModuleKind.Weapon ||
+        if (def.Kind != ItemKind.Stream ||
             item.Specialty < 0 || item.Specialty >= 4) {
           fixes.Add($"module {item.Uid}: Specialty {item.Specialty}");
           item.Specialty = -1;

@@ -14,8 +14,8 @@ namespace TankTyrant.Meta
     {
         /// <summary>Every unique effect there is; a stored set with any other bit is refused.</summary>
         public static readonly UniqueEffect AllUniqueEffects =
-            UniqueEffect.ModifierBoost | UniqueEffect.Damping |
-            UniqueEffect.HealItem | UniqueEffect.FirepowerGem | UniqueEffect.ArmorGem;
+            UniqueEffect.ColdStart | UniqueEffect.LastStand |
+            UniqueEffect.Untouchable | UniqueEffect.Overcharge | UniqueEffect.DoubleTap;
 
         /// <summary>The number of gear slots.</summary>
         public const int Slots = 18;
@@ -130,7 +130,7 @@ namespace TankTyrant.Meta
         {
             if (Tank(tankId) == null) return $"tank {tankId}";
             // Stored hit points may sit below zero by as much as the tank's starter cut.
-            const int hpSlot = (int)StatId.MaxHealthPoints;
+            const int hpSlot = (int)StatId.Stamina;
             // Only a value between minus the cut and -1 is lifted to zero; anything lower still
             // fails as negative.
             if (stats != null && hpSlot < stats.Length
@@ -151,19 +151,19 @@ namespace TankTyrant.Meta
             foreach (StatId stat in Enum.GetValues(typeof(StatId)))
             {
                 long gear = 0;
-                if (stat == StatId.AvailableStatPoints)
+                if (stat == StatId.GearPower)
                 {
                     // The points the top item level's full power and the best set bonus add at this rank.
                     foreach (var (bonus, _) in SetBonusOptions(maxTier))
                         gear = Math.Max(gear, ((1000L + ItemLevels.FullPower(maxTier) + bonus)
                             * rankMultiplier / 1000 - 1000));
                 }
-                else if (stat == StatId.FunTagMultiplier)
+                else if (stat == StatId.ClassMastery)
                 {
                     // A fixed allowance for this stat, with no gear or rank scaling.
                     gear = 150;
                 }
-                else if (stat == StatId.FirepowerPercentage || stat == StatId.ArmorPercentage)
+                else if (stat == StatId.AntiAir || stat == StatId.ReflectDome)
                 {
                     var gem = AbilityKit(stat);
                     // Percentage stats come from the special kit only, one per socket at the top
@@ -178,7 +178,7 @@ namespace TankTyrant.Meta
                         gear = Math.Max(gear, GearMax(stat, bonus, setPieces, maxTier, rankMultiplier));
                     gear += KitMax(stat, maxTier, rankMultiplier);
                 }
-                if (stat == StatId.MaxHealthPoints) gear += LoadoutCalculator.RankHp(tank.Hp, rank);
+                if (stat == StatId.Stamina) gear += LoadoutCalculator.RankHp(tank.Hp, rank);
                 if (stat == StatId.Firepower) gear += LoadoutCalculator.RankFirepower(rank);
                 gear += MedalMax(stat);
                 // Summed in long and cut to int.MaxValue so the stored int cannot wrap.
@@ -320,8 +320,8 @@ namespace TankTyrant.Meta
         }
 
         public static bool IsPrimary(StatId stat) =>
-            stat == StatId.DamagePoints || stat == StatId.ArmorPoints
-            || stat == StatId.AccuracyPoints || stat == StatId.ReloadSpeedPoints;
+            stat == StatId.Kaliber || stat == StatId.Tractie
+            || stat == StatId.Focus || stat == StatId.Overdrive;
 
         private static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
 

@@ -13,9 +13,9 @@ public static class Consumables
     public static int[] DefaultCharges(int teamHeals = 1)
         => new int[] { 2, teamHeals };
 
-    /// <summary>Base amount per kind: 44 for Heal, 22 for the other kind.</summary>
+    /// <summary>Base amount per kind: 44 for Repair, 22 for Team Repair.</summary>
     public static int BaseAmount(ConsumableKind kind)
-        => kind == ConsumableKind.Heal ? 44 : 22;
+        => kind == ConsumableKind.Repair ? 44 : 22;
 
     /// <summary>Ticks between activation and effect.</summary>
     public const int Delay = 80;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using TankTyrant.Sim.Ballistics;
-using TankTyrant.Sim.AI;
 using TankTyrant.Sim.Math;
 using TankTyrant.Sim.Stats;
 using TankTyrant.Sim.Tanks;

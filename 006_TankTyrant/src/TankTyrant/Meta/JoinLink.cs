@@ -4,8 +4,6 @@ using System.IO;
 
 namespace TankTyrant.Meta
 {
-    public enum JoinKind { Lobby, Invite }
-
     /// What a `tanktyrant://join/<code>` (or `tanktyrant://invite/<token>`)
     /// link asks for. `Url` is the canonical scheme form; `WebLink` is the
     /// website fallback (the landing page), never the scheme itself.
@@ -119,9 +117,10 @@ namespace TankTyrant.Meta
             if (string.IsNullOrWhiteSpace(clipboard) || clipboard.Length > 200) return null;
             string trimmed = clipboard.Trim();
             if (trimmed.IndexOf('\n') >= 0 || trimmed.IndexOf('\r') >= 0) return null;
-            // Text that mentions the scheme name always returns from this block and never reaches
-            // the bare-code check below.
-            if (trimmed.IndexOf(Scheme, System.StringComparison.OrdinalIgnoreCase) >= 0)
+            // Text that mentions the scheme name or the landing site always returns from this
+            // block and never reaches the bare-code check below.
+            if (trimmed.IndexOf(Scheme, System.StringComparison.OrdinalIgnoreCase) >= 0
+                || trimmed.IndexOf("lobbylink.example/", System.StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 JoinRequest? url = ParseUrl(trimmed);
                 if (url != null) return url;
@@ -152,7 +151,7 @@ namespace TankTyrant.Meta
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
             "TankTyrant", "pending-join.txt");
 
-        /// Drop a join for the launcher to fetch shortly. File format: the
+        /// Drop a join for the game to take at its start. File format: the
         /// URL, a newline, the UTC ticks.
         public static void WritePending(JoinRequest request, System.DateTime nowUtc, string path = null)
         {

@@ -2,12 +2,6 @@ using System.Text;
 
 namespace TankTyrant.Meta
 {
-    /// Lobby model: PvP has two teams; Mayhem and Mega are free-for-all with
-    /// teams fixed at 1.
-    public enum StreamerLobbyKind { Pvp, Mayhem, Mega }
-
-    public enum StreamPlatform { Twitch, YouTube, Kick }
-
     public static class StreamerLobby
     {
         /// Alphabet mirrored from the server: no 0/1 and no I/O/L, uppercase

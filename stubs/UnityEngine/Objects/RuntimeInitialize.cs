@@ -1,0 +1,24 @@
+// Stand-in for the engine: the start-up hook the game marks its boot methods with, and namespaces it names but does not use.
+using System;
+
+namespace UnityEngine
+{
+    public enum RuntimeInitializeLoadType
+    {
+        AfterSceneLoad,
+        BeforeSceneLoad,
+    }
+
+    /// <summary>EngineHost.Boot calls each static method so marked: BeforeSceneLoad ones first, then AfterSceneLoad.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
+    {
+        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
+
+        public RuntimeInitializeLoadType loadType { get; }
+    }
+}
+
+namespace UnityEngine.SceneManagement { }
+namespace UnityEngine.EventSystems { }
+namespace UnityEngine.InputSystem.UI { }
