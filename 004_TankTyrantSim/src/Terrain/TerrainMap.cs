@@ -140,7 +140,7 @@ namespace TankTyrant.Sim.Terrain
             return dirty;
         }
 
-        internal void Set(int x, int y, bool solid)
+        private void Set(int x, int y, bool solid)
         {
             long word = Word(x, y);
             ulong bit = 1UL << (y & 63);
