@@ -35,6 +35,7 @@ namespace UnityEngine
         /// <summary>Calls the game's [RuntimeInitializeOnLoadMethod] methods: BeforeSceneLoad ones first, then the rest.</summary>
         public static void Boot(Assembly game)
         {
+            Mouse.current.position.Set(new Vector2(_mouse.x, Screen.height - _mouse.y));
             var marked = game.GetTypes()
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
@@ -77,6 +78,12 @@ namespace UnityEngine
             Mouse.current.delta.Set(Vector2.zero);
         }
 
+        /// <summary>
+        /// A coroutine waits on a web request still in flight. Frames cost no real time here, so the
+        /// player gives frames their real length while this holds, as the engine's frames would take.
+        /// </summary>
+        public static bool AwaitingOperation => Coroutine.AnyAwaitingOperation();
+
         /// <summary>OnApplicationQuit to every behaviour, then every object is destroyed (OnDisable, OnDestroy) and the input is cleared.</summary>
         public static void Quit()
         {
@@ -91,10 +98,15 @@ namespace UnityEngine
         }
 
         /// <summary>The window gains or loses focus: OnApplicationFocus to every active behaviour.</summary>
-        public static void Focus(bool focused)
+        public static void Focus(bool focused) => SendAll(MonoBehaviour.Msg.OnApplicationFocus, focused);
+
+        /// <summary>The application is paused or resumed: OnApplicationPause to every active behaviour.</summary>
+        public static void Pause(bool paused) => SendAll(MonoBehaviour.Msg.OnApplicationPause, paused);
+
+        private static void SendAll(MonoBehaviour.Msg message, bool value)
         {
             foreach (var b in MonoBehaviour.All.ToArray())
-                if (b.isActiveAndEnabled) b.Send(MonoBehaviour.Msg.OnApplicationFocus, focused);
+                if (b.isActiveAndEnabled) b.Send(message, value);
         }
 
         // -------- input --------

@@ -1,6 +1,5 @@
 // Stand-in for the engine: an axis-aligned rectangle, y growing downwards in GUI space.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
@@ -22,19 +21,14 @@ namespace UnityEngine
         public float width { get => _width; set => _width = value; }
         public float height { get => _height; set => _height = value; }
 
-        /// <summary>Moving a min edge keeps the opposite edge where it is.</summary>
-        public float xMin { get => _x; set { float max = xMax; _x = value; _width = max - _x; } }
+        public float xMin => _x;
+        /// <summary>Moving the top edge keeps the bottom edge where it is.</summary>
         public float yMin { get => _y; set { float max = yMax; _y = value; _height = max - _y; } }
-        public float xMax { get => _x + _width; set => _width = value - _x; }
-        public float yMax { get => _y + _height; set => _height = value - _y; }
+        public float xMax => _x + _width;
+        public float yMax => _y + _height;
 
         public Vector2 position { get => new Vector2(_x, _y); set { _x = value.x; _y = value.y; } }
-        public Vector2 size { get => new Vector2(_width, _height); set { _width = value.x; _height = value.y; } }
-        public Vector2 center
-        {
-            get => new Vector2(_x + _width / 2f, _y + _height / 2f);
-            set { _x = value.x - _width / 2f; _y = value.y - _height / 2f; }
-        }
+        public Vector2 center => new Vector2(_x + _width / 2f, _y + _height / 2f);
 
         /// <summary>Min edges inside, max edges outside.</summary>
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
@@ -51,7 +45,5 @@ namespace UnityEngine
             && _width.Equals(other._width) && _height.Equals(other._height);
         public override bool Equals(object obj) => obj is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(_x, _y, _width, _height);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture,
-            "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", _x, _y, _width, _height);
     }
 }

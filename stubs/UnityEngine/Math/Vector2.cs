@@ -17,7 +17,6 @@ namespace UnityEngine
         public static Vector2 up => new Vector2(0f, 1f);
         public static Vector2 down => new Vector2(0f, -1f);
         public static Vector2 right => new Vector2(1f, 0f);
-        public static Vector2 left => new Vector2(-1f, 0f);
 
         public float sqrMagnitude => x * x + y * y;
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
@@ -78,6 +77,5 @@ namespace UnityEngine
         public bool Equals(Vector2Int other) => this == other;
         public override bool Equals(object obj) => obj is Vector2Int v && this == v;
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => "(" + x + ", " + y + ")";
     }
 }

@@ -69,6 +69,14 @@ namespace UnityEngine
 
         internal static void Clear() => Running.Clear();
 
+        /// <summary>Whether a routine waits on an AsyncOperation (a web request) that is not done yet.</summary>
+        internal static bool AnyAwaitingOperation()
+        {
+            foreach (var c in Running)
+                if (!c._done && c._waitFor is AsyncOperation op && !op.isDone) return true;
+            return false;
+        }
+
         private static bool Waiting(object y)
         {
             switch (y)

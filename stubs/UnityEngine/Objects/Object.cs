@@ -86,7 +86,8 @@ namespace UnityEngine
 
         public static implicit operator bool(Object exists) => IsAlive(exists);
 
-        public override bool Equals(object other) => other is Object o ? this == o : other == null && !IsAlive(this);
+        /// <summary>By reference, so lists and dictionaries of objects keep destroyed ones apart.</summary>
+        public override bool Equals(object other) => ReferenceEquals(this, other) || other == null && !IsAlive(this);
 
         public override int GetHashCode() => _id;
     }

@@ -19,6 +19,7 @@ namespace UnityEngine
     }
 }
 
-namespace UnityEngine.SceneManagement { }
-namespace UnityEngine.EventSystems { }
-namespace UnityEngine.InputSystem.UI { }
+// A namespace reaches the game's `using` lines only through a type in it, so each holds one that nothing uses.
+namespace UnityEngine.SceneManagement { internal static class NamespaceMarker { } }
+namespace UnityEngine.EventSystems { internal static class NamespaceMarker { } }
+namespace UnityEngine.InputSystem.UI { internal static class NamespaceMarker { } }

@@ -109,7 +109,7 @@ namespace UnityEngine
         private static float Degrees(double radians)
         {
             double d = radians * 180.0 / System.Math.PI % 360.0;
-            return (float)(d < 0 ? d + 360.0 : d);
+            return (float)((d + 360.0) % 360.0);
         }
 
         private static float Ratio(float a, float b) => b == 0f ? 0f : a / b;
