@@ -52,7 +52,7 @@ namespace TankTyrant.Presentation.Game {
                 _remindedTurn = match.TurnNumber;
                 if (match.Domes.Count > 0) {
                     GameAudio.PlayMatch("schild_loop", 0.20f);
-                } else if (match.Tanks.Exists(t => t.Alive && t.HasEffect(StatusKind.Decoy))) {
+                } else if (match.Tanks.Exists(t => t.Alive && t.HasEffect(StatusKind.AntiAir))) {
                     GameAudio.PlayMatch("radar_loop", 0.18f);
                 }
             }
@@ -76,7 +76,7 @@ namespace TankTyrant.Presentation.Game {
                 }
 
             foreach (var t in match.Tanks) {
-                bool decoyed = t.Alive && t.Effects.Exists(e => e.Kind == StatusKind.Decoy);
+                bool decoyed = t.Alive && t.Effects.Exists(e => e.Kind == StatusKind.AntiAir);
                 bool had = _turrets.TryGetValue(t.Index, out var view);
                 // A preview turret is never replaced or folded away by match state; only another
                 // PreviewTurrets call removes it.

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TankTyrant.Sim.Fixed;
 using UnityEngine;
 
 namespace TankTyrant.Presentation.Game

@@ -59,7 +59,7 @@ namespace TankTyrant.Presentation.Game
             Load();
             // The default ShotKind maps to Shot1, Two to Shot2, every other kind to Special.
             string slot = kind == default(Sim.Tanks.ShotKind) ? "Shot1"
-                : kind == Sim.Tanks.ShotKind.Two ? "Shot2" : "Special";
+                : kind == Sim.Tanks.ShotKind.Shot2 ? "Shot2" : "Special";
             Attack a;
             return _attacks.TryGetValue(ClassName(tankId) + "/" + slot, out a) ? a : null;
         }

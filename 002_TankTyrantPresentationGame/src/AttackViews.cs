@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TankTyrant.Presentation.Game;
 using TankTyrant.Sim.Ballistics;
-using TankTyrant.Sim.Fixed;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Tanks;
 using UnityEngine;

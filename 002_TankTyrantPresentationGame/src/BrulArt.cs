@@ -81,6 +81,8 @@ namespace TankTyrant.Presentation.Game
             public PetArt pet;
             /// <summary>True for an item placed as `maatje`.</summary>
             public bool IsPet => place == "maatje";
+            /// <summary>A piece is either a pet or a deck piece.</summary>
+            public bool IsDeck => !IsPet;
         }
         [System.Serializable]
         public sealed class DeckArt { public string file; public int w, h; public float[] pivot; }
@@ -201,6 +203,18 @@ namespace TankTyrant.Presentation.Game
 
         public static Div FindDiv(string id) => string.IsNullOrEmpty(id) ? null : Diversen.FirstOrDefault(d => d.id == id);
         public static string DivName(Div d) => GameText.Get("div." + d.id);
+
+        /// <summary>True for a deck piece, false for a pet (the shop's deck/pet split).</summary>
+        public static bool DivKind(string id) => FindDiv(id)?.IsDeck ?? true;
+
+        /// <summary>True for a country piece ("vlag/id" of category land, "sticker/id" of category vlag),
+        /// false for a fun one: the shop's countries/fun split.</summary>
+        public static bool DivisionKind(string key)
+        {
+            int cut = key.IndexOf('/');
+            string slot = key.Substring(0, cut), id = key.Substring(cut + 1);
+            return slot == "vlag" ? FindFlag(id)?.category == "land" : slot == "sticker" && FindSticker(id)?.category == "vlag";
+        }
 
         public static Swing CharmSwing => Data.charmSwing;
         public static Effects Fx => Data.effects;

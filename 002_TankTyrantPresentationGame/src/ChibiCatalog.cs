@@ -36,6 +36,8 @@ namespace TankTyrant.Presentation.Game
             /// </summary>
             public List<Part> sideParts;   // facing sideways; falls back to parts when absent
             public Box focus;     // what the icon frames, when set
+            /// <summary>The avatar the piece is drawn for (LookPacks.AvatarId); empty fits the plain avatar of every body.</summary>
+            public string blobEye = "";
         }
 
         /// <summary>A rectangle in the 800x1120 canvas.</summary>

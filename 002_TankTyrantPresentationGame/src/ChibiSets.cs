@@ -91,6 +91,14 @@ namespace TankTyrant.Presentation.Game
         /// <summary>De naam van de set.</summary>
         public static string Name(Set set) => GameText.Get("set." + set.id);
 
+        /// <summary>The set's pieces (slot/item keys) the player does not own yet.</summary>
+        public static List<string> Missing(PlayerProfile p, Set set) =>
+            set.items.Where(key =>
+            {
+                int cut = key.IndexOf('/');
+                return cut < 0 || !Cosmetics.Owns(p, key.Substring(0, cut), key.Substring(cut + 1));
+            }).ToList();
+
         /// <summary>Hoort dit stuk bij een credits-set?</summary>
         public static bool IsCreditsPiece(string key)
         {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BrulArt;
+using static TankTyrant.Presentation.Game.BrulArt;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -41,12 +41,12 @@ namespace TankTyrant.Presentation.Game
         // Pickup-item tint per kind; the first two follow the colour-blind palette when it is on.
         public static Color Tint(CrateKind kind) => kind switch
         {
-            CrateKind.Heal => GameSettings.ColorBlind == ColorVisionMode.Normal
+            CrateKind.Heal => GameSettings.ColorBlind == ColorVisionMode.Off
                 ? new Color32(63, 191, 90, 255)
                 : (Color32)Palette.Of(ColorRole.Good),
-            CrateKind.Double => GameSettings.ColorBlind == ColorVisionMode.Normal
+            CrateKind.DoubleDamage => GameSettings.ColorBlind == ColorVisionMode.Off
                 ? new Color32(232, 67, 79, 255)
-                : (Color32)Palette.Of(ColorRole.Hazard),
+                : (Color32)Palette.Of(ColorRole.Damage),
             CrateKind.Shield => new Color32(62, 123, 234, 255),
             CrateKind.Fuel => new Color32(242, 168, 29, 255),
             CrateKind.Teleport => new Color32(25, 184, 166, 255),

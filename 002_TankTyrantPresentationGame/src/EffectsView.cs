@@ -224,12 +224,12 @@ public sealed class EffectsView
         // A wave without its own frames falls through to the burst, then to the painted rings.
         if (wave && Has("heal_wave" + cb)) { Fx.Play("heal_wave" + cb, at, 80f, Color.white, 150); return; }
         if (Has("heal_burst" + cb)) { Fx.Play("heal_burst" + cb, at, radius * 2.1f, Color.white, 20); return; }
-        var g = Palette.Of(ColorRole.HealGreen);
+        var g = Palette.Of(ColorRole.Heal);
         Spawn(at, radius * 2f, 0.6f, new Color(g.r * 0.8f, g.g, g.b * 0.9f, 0.55f), 20);
         Spawn(at, radius * 1.1f, 0.4f, new Color(Mathf.Lerp(g.r, 1f, 0.75f), Mathf.Lerp(g.g, 1f, 0.75f), Mathf.Lerp(g.b, 1f, 0.75f), 0.8f), 21);
     }
     public void Heal(Vector3 at, int amount) =>
-        AddFloater(new Floater { World = at + new Vector3(0, 18), Text = "+" + amount, Color = Palette.Of(ColorRole.HealGreen), Age = 0f });
+        AddFloater(new Floater { World = at + new Vector3(0, 18), Text = "+" + amount, Color = Palette.Of(ColorRole.Heal), Age = 0f });
     public void Flash(Vector2 at, float size, Color color, float life)
     {
         // The pack's own flash frames when there are any.
@@ -334,7 +334,7 @@ public sealed class EffectsView
         // Bands: under 100 → 26, under 250 → 32, under 500 → 40, else 52.
         f.Size = f.Amount < 100 ? 26 : f.Amount < 250 ? 32 : f.Amount < 500 ? 40 : 52;
         // Colour-blind mode uses fewer, higher-contrast steps and no red ramp.
-        if (GameSettings.ColorBlind != ColorVisionMode.Off) { f.Color = mine ? Palette.Of(ColorRole.False) : f.Amount < 250 ? Color.white : (Color)new Color32(255, 225, 77, 255); return; }
+        if (GameSettings.ColorBlind != ColorVisionMode.Off) { f.Color = mine ? Palette.Of(ColorRole.Damage) : f.Amount < 250 ? Color.white : (Color)new Color32(255, 225, 77, 255); return; }
         // Your own tank hurt shows red; others show white→yellow→orange→red by magnitude.
         f.Color = mine ? new Color32(255, 74, 58, 255) : f.Amount < 100 ? (Color32)Color.white : f.Amount < 250 ? new Color32(255, 210, 63, 255) : f.Amount < 500 ? new Color32(255, 154, 46, 255) : new Color32(255, 74, 58, 255);
     }

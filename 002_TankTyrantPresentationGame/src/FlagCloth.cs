@@ -48,6 +48,20 @@ namespace TankTyrant.Presentation.Game
             if (!Shaded(shown, ClothBox, flag, phase, pole: false)) DrawSheet(shown, flag, phase);
         }
 
+        /// <summary>The cloth with its pole inside <paramref name="area"/>; <paramref name="itemColor"/>
+        /// lays the item's rarity glow behind it, as shop cells do for other items.</summary>
+        public static void Draw(Rect area, BrulArt.Flag flag, int phase = 0, Color? itemColor = null)
+        {
+            if (flag == null || UnityEngine.Event.current.type != UnityEngine.EventType.Repaint) return;
+            Rect shown = Fit(area, PoleBox);
+            if (itemColor is Color c) UiKit.Glow(shown, new Color(c.r, c.g, c.b, 0.5f));
+            if (Shaded(shown, PoleBox, flag, phase, pole: true)) return;
+            // The fallback sheet holds the cloth only, so it goes where the cloth sits in the pole box.
+            float sx = shown.width / PoleBox.width, sy = shown.height / PoleBox.height;
+            DrawSheet(new Rect(shown.x + (ClothBox.x - PoleBox.x) * sx, shown.y + (ClothBox.y - PoleBox.y) * sy,
+                               ClothBox.width * sx, ClothBox.height * sy), flag, phase);
+        }
+
         /// <summary>Het grootste formaat dat past, in dezelfde verhouding, gecentreerd in
         /// <paramref name="area"/>.</summary>
         static Rect Fit(Rect area, Rect box)

@@ -5,14 +5,9 @@ using System.Linq;
 using TankTyrant.Bots;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
-using TankTyrant.Meta.Catalog;
-using TankTyrant.Meta.Playlists;
 using TankTyrant.Meta.Steam;
-using TankTyrant.Presentation.Cosmetics;
 using TankTyrant.Presentation.Platform;
 using UnityEngine;
-using MatchSettings = TankTyrant.Meta.MatchSettings;
-using TankTyrant.Presentation.Bots;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -80,7 +75,7 @@ namespace TankTyrant.Presentation.Game
         private string StreakGift(int index, int tokenTier)
         {
             var (kind, qty) = LoginStreak.DayOf(index);
-            if (kind == LoginStreak.Kind.Tokens)
+            if (kind == LoginStreak.Kind.Token)
                 return LoginStreak.NextTier(index) && tokenTier == 0 ? GameText.Get("streak.token_next")
                      : qty > 1 ? GameText.Get("streak.tokens", qty)
                      : tokenTier > 0 ? GameText.Get("streak.token_tier", ItemLevels.Roman[tokenTier])
@@ -140,7 +135,7 @@ namespace TankTyrant.Presentation.Game
                 bool done = i < last, now = done && i == last - 1 && _profile.StreakDate == today;
                 NeonGui.Fill(c, done ? new Color(1f, 0.82f, 0.29f, now ? 0.95f : 0.55f) : new Color(1, 1, 1, 0.08f));
                 NeonGui.Frame(c, now ? Color.white : new Color(1, 1, 1, 0.2f));
-                var mark = LoginStreak.DayOf(i).kind == LoginStreak.Kind.Tokens ? "◈" : (i + 1).ToString();
+                var mark = LoginStreak.DayOf(i).kind == LoginStreak.Kind.Token ? "◈" : (i + 1).ToString();
                 UiKit.Text(c, mark, 13, TextAnchor.MiddleCenter,
                     done ? new Color(0.15f, 0.1f, 0.05f) : new Color(1, 1, 1, PresentsFade), 0, UiKit.Body);
                 HoverText.Request(c, GameText.Get("streak.day", i + 1) + ": " + StreakGift(i, 0));
@@ -253,7 +248,17 @@ namespace TankTyrant.Presentation.Game
                     // Linking is offered only for platforms the backend lists for this streamer.
                     GUI.enabled = was && onPlatform;
                     if (UiKit.Button(new Rect(lv, y, 160, ResItemH), GameText.Get("streamer.set.link"), UiKit.Kind.Primary, null, 14))
-                        StreamerAct(cb => GameServer.StreamerChannel(_profile, platform, cb));
+                        StreamerAct(cb => GameServer.StartLink(_profile, platform, (url, error) =>
+                        {
+                            // Only an https page is opened, and only then does the wait for the
+                            // new account start.
+                            if (url != null && url.StartsWith("https://"))
+                            {
+                                Application.OpenURL(url);
+                                _linkWaitUntil = Time.unscaledTime + LinkWaitSeconds;
+                            }
+                            cb(error);
+                        }));
                     // The state is restored before the next row so a disabled platform does not
                     // grey out the rest.
                     GUI.enabled = was;
@@ -270,7 +275,7 @@ namespace TankTyrant.Presentation.Game
                     if (!ch.approved)
                         HoverText.Request(new Rect(lv, y, 340, ResItemH), GameText.Get("streamer.set.waiting_tip"));
                     if (UiKit.Button(new Rect(lv + 350, y, 110, ResItemH), GameText.Get("streamer.set.unlink"), UiKit.Kind.Plate, null, 13))
-                        StreamerAct(cb => GameServer.StreamerUnlink(_profile, platform, cb));
+                        StreamerAct(cb => GameServer.Unlink(_profile, platform, cb));
                 }
                 y += lineH;
             }
@@ -297,7 +302,7 @@ namespace TankTyrant.Presentation.Game
                 {
                     TextFit.Label(new Rect(lv, y, 260, 30), h.name, NeonGui.Label);
                     if (UiKit.Button(new Rect(lv + 270, y, 110, 30), GameText.Get("streamer.set.remove"), UiKit.Kind.Plate, null, 13))
-                        StreamerAct(cb => GameServer.StreamerRemove(_profile, ch.platform, h.id, cb));
+                        StreamerAct(cb => GameServer.RemoveHelper(_profile, ch.platform, h.playerId, cb));
                     y += 36;
                 }
                 // The add row shows only while the channel has fewer than two helpers.
@@ -313,7 +318,7 @@ namespace TankTyrant.Presentation.Game
                         // The field is cleared before the request starts, so a failed add needs
                         // the id typed again.
                         _helperInput = "";
-                        StreamerAct(cb => GameServer.StreamerAdd(_profile, ch.platform, id, cb));
+                        StreamerAct(cb => GameServer.AddHelper(_profile, ch.platform, id, cb));
                     }
                     y += 40;
                 }
@@ -324,7 +329,7 @@ namespace TankTyrant.Presentation.Game
                 if (string.IsNullOrEmpty(ch.invite))
                 {
                     if (UiKit.Button(new Rect(lv, y, 200, 32), GameText.Get("streamer.set.invite_make"), UiKit.Kind.Primary, null, 13))
-                        StreamerAct(cb => GameServer.StreamerLink(_profile, ch.platform, cb));
+                        StreamerAct(cb => GameServer.MakeInvite(_profile, ch.platform, cb));
                 }
                 else
                 {
@@ -333,10 +338,10 @@ namespace TankTyrant.Presentation.Game
                     HoverText.Request(new Rect(lx, y, lv - lx - 10, 32), ch.invite);
                     StreamerCopyButton(new Rect(lv, y, 110, 32), InviteToken(ch.invite));
                     if (UiKit.Button(new Rect(lv + 120, y, 110, 32), GameText.Get("streamer.set.new"), UiKit.Kind.Plate, null, 13))
-                        StreamerAct(cb => GameServer.StreamerLink(_profile, ch.platform, cb, fresh: true));
+                        StreamerAct(cb => GameServer.MakeInvite(_profile, ch.platform, cb));
                     HoverText.Request(new Rect(lv + 120, y, 110, 32), GameText.Get("streamer.set.new_tip"));
                     if (UiKit.Button(new Rect(lv + 240, y, 110, 32), GameText.Get("streamer.set.delete"), UiKit.Kind.Plate, null, 13))
-                        StreamerAct(cb => GameServer.StreamerDelink(_profile, ch.platform, cb));
+                        StreamerAct(cb => GameServer.RemoveInvite(_profile, ch.platform, cb));
                 }
                 y += 48;
             }
@@ -359,7 +364,17 @@ namespace TankTyrant.Presentation.Game
         private static bool StreamChoice(Rect r, string text, bool chosen)
             => UiKit.Button(r, text,
                 chosen ? UiKit.Kind.Primary : UiKit.Kind.Plate,
-                null, 14, toggleOn: chosen);
+                null, 14, lit: chosen);
+
+        /// <summary>Copies an invite's code and says so in the streamer message line.</summary>
+        private void StreamerCopyButton(Rect r, string text)
+        {
+            if (UiKit.Button(r, GameText.Get("streamer.set.copy"), UiKit.Kind.Plate, null, 13))
+            {
+                GUIUtility.systemCopyBuffer = text;
+                _streamerMessage = GameText.Get("streamer.set.copied");
+            }
+        }
 
         /// <summary>The last path segment of an invite link: its bare code.</summary>
         private static string InviteToken(string invite)

@@ -4,12 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
-using TankTyrant.Meta.Commerce;
-using TankTyrant.Sim.Items;
 using TankTyrant.Sim.Match;
-using TankTyrant.Sim.Map;
-using TankTyrant.Sim.Pickups;
-using TankTyrant.Sim.Sim;
 using TankTyrant.Sim.Stats;
 using TankTyrant.Sim.Tanks;
 using UnityEngine;
@@ -171,18 +166,17 @@ namespace TankTyrant.Presentation.Game
             else StartHello();
             void StartHello()
             {
-                // Hello runs first and its profile is the one passed to the join.
-                GameServer.Hello(_profile, profile => GameServer.JoinStreamerLobby(profile, code, result =>
+                GameServer.JoinLobby(_profile, code, (info, error) =>
                 {
-                    if (result.Error != null) { JoinFailed(result.Error); return; }
-                    _lobby = result.Info;
+                    if (info == null) { JoinFailed(error); return; }
+                    _lobby = info;
                     _joinBusy = false;
                     _joinPopup = false;
-                    // The first poll is delayed 5 s, since result.Info already holds fresh state.
+                    // The first poll is delayed 5 s, since the join's answer already holds fresh state.
                     _lobbyPollAt = Time.unscaledTime + 5f;
-                    OnlineHub.StreamerLobby(code);
+                    OnlineHub.StreamerSlot(code, JsonUtility.ToJson(OnlineMatch.MySlot(_profile)));
                     _friendToasts.Enqueue(GameText.Get("streamer.joined"));
-                }));
+                });
             }
         }
 
@@ -321,7 +315,7 @@ namespace TankTyrant.Presentation.Game
             y += 50f;
             string state = !parsed.HasValue
                 ? string.IsNullOrWhiteSpace(_joinInput) ? "" : GameText.Get("streamer.code_invalid")
-                : parsed.Value.Kind == JoinKind.Code ? GameText.Get("streamer.code_ok", parsed.Value.Value) : GameText.Get("streamer.invite_ok");
+                : parsed.Value.Kind == JoinKind.Lobby ? GameText.Get("streamer.code_ok", parsed.Value.Value) : GameText.Get("streamer.invite_ok");
             TextFit.Label(new Rect(panel.x, y, panel.width, 22f), "<color=#9FE0FF>" + state + "</color>", NeonGui.Small);
             y += 28f;
             if (_joinMessage != null)
@@ -336,7 +330,7 @@ namespace TankTyrant.Presentation.Game
             JoinRequest ask = _clipboardAsk.Value;
             Rect window = new Rect(w / 2f - 260, h / 2f - 110, 520, 220);
             Rect panel = UiKit.Panel(window, GameText.Get("streamer.window"));
-            string what = ask.Kind == JoinKind.Code ? GameText.Get("streamer.clipboard_ask", ask.Value)
+            string what = ask.Kind == JoinKind.Lobby ? GameText.Get("streamer.clipboard_ask", ask.Value)
                                                     : GameText.Get("streamer.clipboard_ask_invite");
             UiKit.Text(new Rect(panel.x, panel.y + 10, panel.width, 40f), what, 22, TextAnchor.MiddleCenter, Color.white);
             TextFit.Label(new Rect(panel.x, panel.y + 52, panel.width, 22f),
@@ -506,8 +500,8 @@ namespace TankTyrant.Presentation.Game
                 StatBlock bonus = new StatBlock();
                 // MaxHp is a bonus on top of the starter tank's own hp, so the sum equals the
                 // variant's target hp.
-                bonus[StatId.MaxHp] = TankTyrant.Meta.TargetPractice.TargetHp(t.variant) - TankCatalog.Get("starter").Hp;
-                bonus[StatId.ArmorHead] = TankTyrant.Meta.TargetPractice.TargetArmor(t.variant);
+                bonus[StatId.Stamina] = TankTyrant.Meta.TargetPractice.TargetHp(t.variant) - TankCatalog.Get("starter").Hp;
+                bonus[StatId.Armor] = TankTyrant.Meta.TargetPractice.TargetArmor(t.variant);
                 settings.Players.Add(new PlayerSlot { Team = 1, TankId = "starter", IsDummy = true, Name = t.id.ToUpperInvariant(), Stats = bonus });
                 spawns.Add(t.x);
                 variants.Add(t.variant); // the map's training columns decide which dummy stands where

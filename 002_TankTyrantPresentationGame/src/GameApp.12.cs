@@ -79,7 +79,7 @@ namespace TankTyrant.Presentation.Game {
 
             // Wind changes are sent as match input instead of being set on the match directly.
             void SetWind(int value, int degrees) =>
-                _controller.RequestInput(new MatchInput { Kind = InputKind.TargetWind, Value = value, Value2 = degrees });
+                _controller.RequestInput(new MatchInput { Kind = InputKind.SetWind, Value = value, Value2 = degrees });
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace TankTyrant.Presentation.Game {
             Match m = c.CurrentMatch;
             if (m == null) return;
             TutorialStep st = BattleSteps[tut.Step];
-            bool mineNow = m.ActiveTank == c.LocalTankIndex && m.Phase == MatchPhase.MyTurn;
+            bool mineNow = m.ActiveTank == c.LocalTankIndex && m.Phase == MatchPhase.Aiming;
             // Steps that need the player's turn wait until the local tank is active in MyTurn.
             if (st.MyTurn && !mineNow) return;
             bool done = st.Wait switch {
@@ -218,13 +218,13 @@ namespace TankTyrant.Presentation.Game {
             if (!PadInput.UsingPad) return GameText.Get("tutorial." + key + ".text");
             switch (key) {
                 case "aim":   return GameText.Get("tutorial.aim.text_pad",
-                                  N(PadAction.AimLeft), N(PadAction.AimRight));
+                                  N(PadAction.AimUp), N(PadAction.AimDown));
                 case "fire":  return GameText.Get("tutorial.fire.text_pad", N(PadAction.Fire));
                 case "drive": return GameText.Get("tutorial.drive.text_pad");
                 case "shots": return GameText.Get("tutorial.shots.text_pad",
-                                  N(PadAction.Shot3), N(PadAction.Shot1));
+                                  N(PadAction.PrevShot), N(PadAction.NextShot));
                 case "heal":  return GameText.Get("tutorial.heal.text_pad",
-                                  N(PadAction.Repair), N(PadAction.Cloak));
+                                  N(PadAction.SelfHeal), N(PadAction.AbilityWheel));
                 default:      return GameText.Get("tutorial." + key + ".text");
             }
         }
@@ -284,14 +284,14 @@ namespace TankTyrant.Presentation.Game {
             if (step.Wait == Wait.Next) {
                 // The pad press is read only on Repaint so one press advances one step instead of
                 // once per GUI event.
-                bool padNext = Event.current.type == EventType.Repaint && PadInput.Pressed(PadAction.Next);
+                bool padNext = Event.current.type == EventType.Repaint && PadInput.Pressed(PadAction.EmoteWheel);
                 if (UiKit.Button(next,
                         GameText.Get(_tutorial.Step == BattleSteps.Length - 1 ? "tutorial.finish" : "tutorial.next"),
                         UiKit.Kind.Primary) || padNext)
                     NextTutorialStep();
             }
             if (step.Wait == Wait.Next && PadInput.UsingPad) {
-                PadButton pb = PadInput.Layout.Get(PadAction.Next);
+                PadButton pb = PadInput.Layout.Get(PadAction.EmoteWheel);
                 PadGlyph.Draw(new Rect(next.x - PadGlyph.Width(pb, 26) - 8, next.y + 4, PadGlyph.Width(pb, 26), 26), pb);
             }
             GUI.color = old;

@@ -390,5 +390,10 @@ public sealed partial class GameApp : MonoBehaviour {
         // kind (1 for PvP, 0 otherwise).
         ApplyClosedPenalty(_profile.MatchUnderway);
     }
+
+    /// <summary>Gives the current phase's event set (idempotent) and saves when it changed anything.</summary>
+    void GrantBetaSet() {
+        if (BetaSets.Grant(_profile)) ProfileStore.Save(_profile);
+    }
 }
 }

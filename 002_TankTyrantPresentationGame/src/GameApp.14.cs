@@ -61,19 +61,19 @@ namespace TankTyrant.Presentation.Game
             }
             if (_binding.HasValue)
             {
-                Key key = KeyBindings.PressedNow();
-                if (key == Key.Escape)
+                UnityEngine.InputSystem.Key key = KeyBindings.PressedNow();
+                if (key == UnityEngine.InputSystem.Key.Escape)
                 {
                     _binding = null;
                     return;
                 }
-                if (key == Key.Backspace || key == Key.Delete)
+                if (key == UnityEngine.InputSystem.Key.Backspace || key == UnityEngine.InputSystem.Key.Delete)
                 {
-                    KeyBindings.Set(_binding.Value.Item1, _binding.Value.Item2, Key.None);   // clears the binding
+                    KeyBindings.Set(_binding.Value.Item1, _binding.Value.Item2, UnityEngine.InputSystem.Key.None);   // clears the binding
                     _binding = null;
                     return;
                 }
-                if (key != Key.None && !KeyBindings.Reserved(key))
+                if (key != UnityEngine.InputSystem.Key.None && !KeyBindings.Reserved(key))
                 {
                     KeyBindings.Set(_binding.Value.Item1, _binding.Value.Item2, key);
                     _binding = null;

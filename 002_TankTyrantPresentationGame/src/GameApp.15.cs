@@ -46,30 +46,30 @@ namespace TankTyrant.Presentation.Game
                     case "hook_set_rare":
                     case "hook_set_more":
                         bool rare = ticket == "hook_set_rare";
-                        var setsL = ChibiSets.Sets.Where(s => s.slot == "hook").ToList();
+                        var setsL = ChibiSets.Sets.Where(s => s.unlock == "hook").ToList();
                         // In the "more" case the preferred set is the first hook set whose first
                         // member is legendary; the rare case starts with no preference and goes
                         // straight to a random set with members still missing.
                         var legend = rare ? null : setsL.FirstOrDefault(s => ChibiSets.Sets.First(set =>
-                            ChibiCatalog.ByKey(set.members[0].key)?.rarity == "legendarisch") == s);
+                            ChibiCatalog.ByKey(set.items[0])?.rarity == "legendarisch") == s);
                         // A preferred set that is already complete falls back to a random
                         // incomplete hook set; with none left, locked stays empty and nothing is
                         // found.
-                        if (legend == null || Sets.Missing(_profile, legend).Count == 0)
+                        if (legend == null || ChibiSets.Missing(_profile, legend).Count == 0)
                         {
-                            var left = setsL.Where(s => Sets.Missing(_profile, s).Count > 0).ToList();
+                            var left = setsL.Where(s => ChibiSets.Missing(_profile, s).Count > 0).ToList();
                             legend = left.Count > 0 ? left[rng.Next(left.Count)] : null;
                         }
                         if (legend != null)
                         {
                             _profile.HookSet = legend.id;
-                            locked = Sets.Missing(_profile, legend);
+                            locked = ChibiSets.Missing(_profile, legend);
                         }
                         break;
                     case "hook_first":
                         var first = locked2.Select(l => l.c)
                             .Where(c => ChibiCatalog.ByKey(c)?.rarity != "legendarisch").ToList();
-                        var firstScale = BrulArt.Locked(_profile).Select(l => l.art)
+                        var firstScale = BrulArt.Locked(_profile).Select(l => l.key)
                             .Where(a => a != "exotic_max").ToList();
                         // Non-legendary new chibis come first; only when there are none does it
                         // fall back to deco art, which can grant two finds at once.
@@ -96,7 +96,7 @@ namespace TankTyrant.Presentation.Game
                         locked = fx2;
                         break;
                     case "hook_deco":
-                        locked = BrulArt.Locked(_profile).Select(l => l.art)
+                        locked = BrulArt.Locked(_profile).Select(l => l.key)
                             .Where(a => a != "exotic_max").ToList();
                         break;
                     default:
@@ -119,7 +119,7 @@ namespace TankTyrant.Presentation.Game
                     _profile.OwnedCosmetics.Add(pick);
                     return pick;
                 }
-                var cand2 = locked3.Concat(BrulArt.Locked(_profile).Select(l => l.art)).Distinct().ToList();
+                var cand2 = locked3.Concat(BrulArt.Locked(_profile).Select(l => l.key)).Distinct().ToList();
                 string first = null;
                 // Each pick is removed before the next one, so the two finds always differ; with
                 // one candidate only one is given.
@@ -197,7 +197,7 @@ namespace TankTyrant.Presentation.Game
             bool pvp = online != null && online.mode == "pvp";
             bool vsFriends = teams && OnlineMatch.HasHumanOpponent(online, me.Team);
             bool ranked = pvp && _lastQueueRanked;
-            RankMode mode = ranked ? RankMode.Ranked : pvp ? RankMode.Casual : RankMode.Arcade;
+            RankMode mode = ranked ? RankMode.Ranked : pvp ? RankMode.PvP : RankMode.PvE;
             _noobGrown = 0;
             bool drew = match.WinnerTeam == -2;
             var clans = pvp ? OnlineHub.CurrentClans : null;
@@ -367,7 +367,7 @@ namespace TankTyrant.Presentation.Game
             // The medal is checked only when a backdrop dropped this match, and is granted once,
             // when every map's backdrop is owned.
             if (record.BackdropFound != "" && Medals.FeatCount(_profile, "globetrotter") == 0
-                && MapKit.All.All(e => Backdrops.Owns(_profile, e.mapId, e.battle)))
+                && MapKit.All.All(e => Backdrops.Owns(_profile, e.id)))
             {
                 Medals.AddFeat(_profile, "globetrotter");
                 _lastRewards?.NewMedals?.Add("globetrotter");
@@ -419,7 +419,7 @@ namespace TankTyrant.Presentation.Game
                 || matchOrdinal == 50)
                 GameServer.Step(_profile, "match" + _profile.MatchesPlayed + "_finished");  // Funnel: the early matches.
             GameServer.ContributeToClan(_profile, record.Outcome > 0, me.DamageDealt, me.HealingDone,
-                record.Rewards?.Credits ?? 0, _controller != null ? _controller.Kills.Count(k => k.killer == me.Index) : 0,
+                record.Rewards?.Credits ?? 0, _controller != null ? _controller.Kills.Count(k => k.of == me.Index) : 0,
                 record.DailyDone?.Count ?? 0,
                 record.Outcome > 0 && !pvp && difficulty == 2, _controller?.Feats.Count ?? 0,
                 _matchTicket);
@@ -504,7 +504,7 @@ namespace TankTyrant.Presentation.Game
             _controller = null;
             _lastWasOnline = online != null;
             bool pvp = online != null && online.mode == "pvp";
-            RankMode mode = pvp && _lastQueueRanked ? RankMode.Ranked : pvp ? RankMode.Casual : RankMode.Arcade;
+            RankMode mode = pvp && _lastQueueRanked ? RankMode.Ranked : pvp ? RankMode.PvP : RankMode.PvE;
             // The rank is read before the desert penalty so the result screen can show any drop.
             int before = RankedRanks.RankOf(_profile, mode);
             int loss = RankedRanks.Desert(_profile, mode);
@@ -546,12 +546,12 @@ namespace TankTyrant.Presentation.Game
         }
 
         /// <summary>
-        /// The waiting-result notice stays hidden while playing, on the result, loading or
+        /// The waiting-result notice stays hidden while playing, on the result, splash or
         /// character screens, and in the main menu.
         /// </summary>
         private bool ResultReadyShown => _resultReady != null
             && _screen != Screen.Playing && _screen != Screen.Result
-            && _screen != Screen.Loading && _screen != Screen.CreateCharacter
+            && _screen != Screen.Splash && _screen != Screen.CreateCharacter
             && _screen != Screen.MainMenu;
 
         private static Rect ResultReadyBox(float w, float h)
@@ -562,5 +562,22 @@ namespace TankTyrant.Presentation.Game
 
         private static Rect ResultCloseButton(Rect box)
             => new Rect(box.xMax - 58f, box.y + 9f, 44f, 40f);
+
+        /// <summary>
+        /// After the settle (with the server in charge, after its cloud sync): the class XP the
+        /// match's ticket earned, shown as the result screen's band.
+        /// </summary>
+        private void PostDebrief()
+        {
+            GameServer.AwardClassXp(_profile, _matchTicket, (classId, gained, total) =>
+            {
+                // No gain leaves the profile as it is and shows no band.
+                if (gained <= 0) return;
+                _classXpClass = classId;
+                _classXpGained = gained;
+                _classXpAt = Time.unscaledTime;
+                ProfileStore.Save(_profile);
+            });
+        }
     }
 }

@@ -126,7 +126,7 @@ namespace TankTyrant.Presentation.Game
                 // Matrix, Width and Height are used.
                 _ = NeonGui.Scale;
                 GUI.matrix = NeonGui.Matrix;
-                using (UiNav.Layer()) DrawSettingsPanel(NeonGui.Width, NeonGui.Height, inBattle: true);
+                using (UiNav.Layer()) DrawSettingsPanel(NeonGui.Width, NeonGui.Height, inMatch: true);
                 HoverText.DrawPending(NeonGui.Width, NeonGui.Height);
                 return;
             }
@@ -496,7 +496,7 @@ namespace TankTyrant.Presentation.Game
 
             if (UiKit.Button(Slide(arm.Primary, 0), GameText.Get("menu.play"), UiKit.Kind.Primary))
                 SetScreen(Screen.Hub);
-            MenuFx.ButtonShine(arm.Primary, Mathf.Max(0f, shown - MenuFadeIn), captureStart: 4.5f);
+            MenuFx.ButtonShine(arm.Primary, Mathf.Max(0f, shown - MenuFadeIn), every: 4.5f);
 
             // buttons without a plate line up at the top right
             float x = w - 16f;
@@ -597,7 +597,7 @@ namespace TankTyrant.Presentation.Game
 
         private static bool BigButton(Rect r, string text, int size) => UiKit.Button(r, text, UiKit.Kind.Primary, null, size);
 
-        private void DrawSettings(float w, float h) { DrawSettingsPanel(w, h, inBattle: false); HoverText.DrawPending(w, h); }
+        private void DrawSettings(float w, float h) { DrawSettingsPanel(w, h, inMatch: false); HoverText.DrawPending(w, h); }
 
         /// <summary>The backdrop row in settings: Sunset first, then every backdrop the pilot owns.
         /// The arrows cycle through them and the choice is saved at once.</summary>

@@ -10,6 +10,14 @@ namespace TankTyrant.Presentation.Game {
 public sealed partial class GameApp : MonoBehaviour {
 	#region Settings
 
+	/// <summary>Height a section heading takes, and the line it is written on.</summary>
+	const float HeadingClearance = 30f;
+	/// <summary>A settings row: its 32-pixel controls and the gap below them (rows step by 48).</summary>
+	const float DisplayRow = 32f;
+	const float SettingsRowGap = 16f;
+	/// <summary>Headings keep the small style's own size, since Section writes it into that shared style.</summary>
+	const int HeadingSize = 14;
+
 	sealed class Cx {
 		public float Y;
 		/// <summary>The label column, where each control's own label starts.</summary>
@@ -20,7 +28,7 @@ public sealed partial class GameApp : MonoBehaviour {
 			// top of the page with Y still under HeadingClearance.
 			if (Y > HeadingClearance) Y += DisplayRow + SettingsRowGap - 24;
 			NeonGui.Small.fontSize = HeadingSize;
-			TextFit.Label(new Rect(LabelX, Y, 1000, 24), $"<color={Palette.Hex(Palette.Hilite)}>{GameText.Get(key)}</color>");
+			TextFit.Label(new Rect(LabelX, Y, 1000, 24), $"<color=#{ColorUtility.ToHtmlStringRGB(UiKit.Highlight)}>{GameText.Get(key)}</color>");
 			Y += HeadingClearance;
 		}
 	}
@@ -249,7 +257,7 @@ public sealed partial class GameApp : MonoBehaviour {
 						bool cap = _binding.HasValue && _binding.Value.Item1 == action && _binding.Value.Item2 == s;
 						string text = cap ? GameText.Get("controls.press_key") : KeyBindings.Name(KeyBindings.Get(action, s));
 						// Clicking the capturing slot again cancels the capture.
-						if (UiKit.Button(kr, text, cap ? UiKit.Kind.Active : UiKit.Kind.Plate, null, 15)) _binding = cap ? null : (action, s);
+						if (UiKit.Button(kr, text, cap ? UiKit.Kind.Primary : UiKit.Kind.Plate, null, 15)) _binding = cap ? null : (action, s);
 					}
 					y += 38;
 				}
@@ -381,10 +389,10 @@ public sealed partial class GameApp : MonoBehaviour {
 							// The confirmation is cleared before the server answers, so a second
 							// click cannot send another delete.
 							GameServer.DeleteAccount(_profile, err => {
-								// Wherever the player happens to be when the server answers - not a bare
-								// return that strands them on the install page behind the panel.
-								if (err != null) { _pageStatus = GameText.Get("settings.reset_no"); Navigate(_title ? "title" : "garage"); return; }
-								ClearMainProfile(); Navigate("install");
+								// A refusal says so and goes back where settings was opened from, not a
+								// bare return that leaves the player behind the panel.
+								if (err != null) { _friendToasts.Enqueue(GameText.Get("settings.reset_no")); SetScreen(_settingsReturn); return; }
+								ClearMainProfile();
 							});
 						}
 						if (NavGui.Button(new Rect(x + 436, cx.Y, 90, 32), GameText.Get("garage.no"), NeonGui.Button)) _confirmReset = false;
@@ -450,6 +458,15 @@ public sealed partial class GameApp : MonoBehaviour {
 			if (inMatch) { _inGameSettings = false; _confirmDesert = false; }
 			else SetScreen(_settingsReturn);
 		}
+	}
+
+	/// <summary>After the account is deleted: a fresh profile, fresh screens around it, and the
+	/// pilot card to start again.</summary>
+	void ClearMainProfile() {
+		_profile = ProfileStore.Reset();
+		_meta = new MetaScreens(_profile) { Navigate = Navigate, StartTutorial = StartBattleTutorial, StartTour = StartTour,
+			ShowJoinStreamer = () => GameServer.StreamersEnabled && GameServer.Registered(_profile) };
+		SetScreen(Screen.CreateCharacter);
 	}
 
 	#endregion

@@ -1,16 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TankTyrant.Core;
-using TankTyrant.Sim.Ai;
-using TankTyrant.Sim.Carrier;
-using TankTyrant.Sim.Command;
-using TankTyrant.Sim.Combat;
-using TankTyrant.Sim.Entity;
-using TankTyrant.Sim.Events;
-using TankTyrant.Sim.Maps;
-using TankTyrant.Sim.Mining;
-using TankTyrant.Sim.Modes;
 using TankTyrant.Sim.Stats;
 using TankTyrant.Sim.Tanks;
 using TankTyrant.Bots;
@@ -165,7 +155,7 @@ namespace TankTyrant.Presentation.Game
                 // Index 3 is the stream card only when the stream lobby is offered; otherwise it
                 // is Target Practice. Whichever card sits at index 3 gets the green style.
                 bool newest = i == 3; // new content
-                if (UiKit.Button(cr, "", newest ? UiKit.Kind.Green : sel ? UiKit.Kind.Gold : UiKit.Kind.Plate, null, 20, sel) && _mode != i)
+                if (UiKit.Button(cr, "", sel ? UiKit.Kind.Primary : UiKit.Kind.Plate, newest ? UiKit.Green : (Color?)null, 20, sel) && _mode != i)
                 { _mode = i; _onlineError = null; GameAudio.Play("klik", 0.5f); }
                 GUI.enabled = prev;
                 if (!open) HoverText.Request(cr, OnboardingUi.LockedText(_profile, "pvp"));
@@ -296,7 +286,7 @@ namespace TankTyrant.Presentation.Game
             {
                 string lvl = "<color=" + (battleTank.Level <= 1 ? "#C8C8C8" : StatFormat.LevelColor(battleTank.Level)) + ">" + GameText.Get("garage.level", battleTank.Level) + "</color>";
                 // GearPowerPercent is divided by 10 for display, so a stored 125 shows as +12.5%.
-                TextFit.Label(new R(pop.x + 200, y, 540, 22), lvl + " · " + $"HP {TankCatalog.Get(battleTank.TankId).Hp + battleLoadout.Stats[StatId.MaxHealth]:N0} · {GameText.Get("stat.GearPower")} +{battleLoadout.Stats[StatId.GearPowerPercent] / 10f:0.#}%", NeonGui.Small);
+                TextFit.Label(new R(pop.x + 200, y, 540, 22), lvl + " · " + $"HP {TankCatalog.Get(battleTank.TankId).Hp + battleLoadout.Stats[StatId.Stamina]:N0} · {GameText.Get("stat.GearPower")} +{battleLoadout.Stats[StatId.GearPower] / 10f:0.#}%", NeonGui.Small);
             }
             UiMarks.Mark("battle.start", start);
             bool rest = GUI.enabled;
@@ -402,5 +392,17 @@ namespace TankTyrant.Presentation.Game
         /// overflows.
         /// </summary>
         int Fit(DailyMission m, float width) => NeonGui.Small.CalcHeight(new GUIContent(MissionText(m)), width) > 30f ? 2 : 1;
+
+        /// <summary>
+        /// A daily mission's line: the Arcade wording where it has a text, the plural key when the
+        /// target is not 1 and the table has one, and a tick once done.
+        /// </summary>
+        string MissionText(DailyMission m)
+        {
+            string key = "daily." + m.Kind;
+            if (_profile.NoobMode && GameText.Get(key + ".noob") != key + ".noob") key += ".noob";
+            if (m.Target != 1 && GameText.Get(key + ".many") != key + ".many") key += ".many";
+            return (m.Done ? "✓ " : "") + GameText.Get(key, m.Target.ToString("N0"));
+        }
     }
 }

@@ -4,11 +4,7 @@ using System.Linq;
 using TankTyrant.Bots;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
-using TankTyrant.Presentation.Gameplay;
-using TankTyrant.Presentation.Meta;
 using TankTyrant.Sim;
-using TankTyrant.Sim.Battle;
-using TankTyrant.Sim.Configs;
 using TankTyrant.Sim.Tanks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -47,7 +43,7 @@ namespace TankTyrant.Presentation.Game
         int _closedMode = -1;
         float _closedOnlineSince = -1f;
         string _findText = "";
-        List<GameServer.ChatMessage> _chatLines = new List<GameServer.ChatMessage>();
+        List<GameServer.ChatMessage> _chatLines = new List<GameServer.ChatMessage>(); // account chat, and party chat when not direct
         string _chatInput = "";
         OnlineMatch.Setup _partySetup = new OnlineMatch.Setup();
         float _copiedAt = -10f;
@@ -193,7 +189,7 @@ namespace TankTyrant.Presentation.Game
                 // it.
                 MatchReportView.ReportFlag = ReportFlag;
                 MatchReportView.Draw(new Rect(w / 2f - width / 2f, 120f, width, h - 120f - 96f), record, _profile, ResultTime,
-                    donateButton: DonateButton);                MatchReportView.ReportFlag = null;
+                    tyriumAction: DonateButton);                MatchReportView.ReportFlag = null;
             }
             UiMarks.Mark("result.report", new Rect(w / 2f - width / 2f, 120f, width, h - 120f - 96f));
             float side = Mathf.Min(320f, w / 2f - 230f);
@@ -231,6 +227,12 @@ namespace TankTyrant.Presentation.Game
                 var widths = buttons.Select(id => id == "again" ? 260f : 220f).ToList();
                 float total = widths.Sum() + (buttons.Count - 1) * 16f;
                 float bx = w / 2f - total / 2f;
+                // A button's place in the row: the widths before it plus a 16-pixel gap each.
+                Rect NextButton(string id)
+                {
+                    int i = buttons.IndexOf(id);
+                    return new Rect(bx + widths.Take(i).Sum() + i * 16f, h - 82f, widths[i], 56f);
+                }
                 if (buttons.Contains("replays") && NavGui.Button(NextButton("replays"), GameText.Get("replay.button", _matchReplays.Count), NeonGui.Button))
                 {
                     _replaysPopup = true;
@@ -473,7 +475,7 @@ namespace TankTyrant.Presentation.Game
                     // server's own text.
                     _donateError = error == null ? null : GameText.Get("clan.error." + (error == "offline" ? "offline" : "error"));
                     ProfileStore.Save(_profile);
-                }, explicitClick: true);
+                }, fromWin: true);
             }
             GUI.enabled = !FindsShown;
             if (_donateError != null)
@@ -544,7 +546,7 @@ namespace TankTyrant.Presentation.Game
             var selected = list[_historyIndex];
             // Passing 999 as the time skips the reveal animation, so past reports appear complete
             // at once.
-            MatchReportView.Draw(new Rect(412f, 76f, w - 428f, h - 92f), selected, _profile, 999f, readOnly: true);
+            MatchReportView.Draw(new Rect(412f, 76f, w - 428f, h - 92f), selected, _profile, 999f);
             if (UiKit.Button(replayButton, "▶  " + GameText.Get("replay.window"), UiKit.Kind.Plate, null, 16))
             {
                 _replaysPopup = true; // this match's recordings

@@ -65,6 +65,90 @@ namespace TankTyrant.Presentation.Game
 
         static string Bad(string text) => "<color=" + Palette.Bad("#FF8A6A") + ">" + text + "</color>";
 
+        /// <summary>
+        /// The linked-devices rows (labels at lx, controls at x): a pairing code to type on another
+        /// device, a code from another device to join its pilot (confirmed first, since this
+        /// device's progress gives way), and the other devices with a way to sign them out.
+        /// Returns the y below the last row. Not offered during a match or without cloud progress.
+        /// </summary>
+        float DrawDevicesSettings(float lx, float x, float y, bool inMatch)
+        {
+            if (inMatch || !GameServer.CloudProgressOn || !GameServer.Registered(_profile)) return y;
+            // The device list is asked for at most every 30 s, one request at a time.
+            if (!_devicesBusy && Time.unscaledTime - _devicesAskedAt > 30f)
+            {
+                _devicesBusy = true;
+                _devicesAskedAt = Time.unscaledTime;
+                GameServer.LinkedDevices(_profile, Devices);
+            }
+            bool was = GUI.enabled;
+            TextFit.Label(new Rect(lx, y, 220, ResItemH), GameText.Get("settings.devices_code"), NeonGui.Label);
+            if (_linkShown != null && Time.unscaledTime < _linkUntil)
+            {
+                UiKit.Text(new Rect(x, y, 200, ResItemH), _linkShown, 24, TextAnchor.MiddleLeft, UiKit.Gold, 0f, UiKit.Body);
+                TextFit.Label(new Rect(x + 210, y, 260, ResItemH), "<color=#A8AEC2>" + GameText.Get("settings.devices_code_left",
+                    Mathf.CeilToInt((_linkUntil - Time.unscaledTime) / 60f)) + "</color>", NeonGui.Small);
+            }
+            else
+            {
+                GUI.enabled = was && !_linkBusy;
+                if (UiKit.Button(new Rect(x, y, 220, ResItemH), GameText.Get("settings.devices_make_code"), UiKit.Kind.Plate, null, 14))
+                {
+                    _linkBusy = true;
+                    _linkMessage = null;
+                    GameServer.LinkCode(_profile, MagicCode);
+                }
+                GUI.enabled = was;
+            }
+            y += 44;
+            TextFit.Label(new Rect(lx, y, 220, ResItemH), GameText.Get("settings.devices_enter"), NeonGui.Label);
+            _linkTyped = NavGui.TextField(new Rect(x, y, 160, ResItemH), _linkTyped ?? "", 9);
+            string typed = (_linkTyped ?? "").Replace("-", "").Trim();
+            GUI.enabled = was && !_linkBusy && !_linkConfirm && typed.Length >= 8;
+            if (UiKit.Button(new Rect(x + 170, y, 140, ResItemH), GameText.Get("settings.devices_link"), UiKit.Kind.Plate, null, 14))
+                _linkConfirm = true;
+            GUI.enabled = was;
+            y += 44;
+            if (_linkConfirm)
+            {
+                TextFit.Label(new Rect(x, y, 520, 56), "<color=#FFB347>" + GameText.Get("settings.devices_link_sure") + "</color>",
+                    new GUIStyle(NeonGui.Label) { wordWrap = true, fontSize = 15, richText = true });
+                y += 60;
+                GUI.enabled = was && !_linkBusy;
+                if (UiKit.Button(new Rect(x, y, 160, ResItemH), GameText.Get("garage.yes_plain"), UiKit.Kind.Danger, null, 14))
+                {
+                    _linkBusy = true;
+                    GameServer.LinkRedeem(_profile, typed, Upgraded);
+                }
+                GUI.enabled = was;
+                if (UiKit.Button(new Rect(x + 170, y, 160, ResItemH), GameText.Get("garage.no"), UiKit.Kind.Plate, null, 14))
+                    _linkConfirm = false;
+                y += 44;
+            }
+            if (_linkMessage != null)
+            {
+                TextFit.Label(new Rect(x, y, 520, 22), _linkMessage, NeonGui.Small);
+                y += 26;
+            }
+            TextFit.Label(new Rect(lx, y, 220, ResItemH), GameText.Get("settings.devices_others"), NeonGui.Label);
+            UiKit.Text(new Rect(x, y, 60, ResItemH), _devicesCount < 0 ? "…" : _devicesCount.ToString(), 20,
+                TextAnchor.MiddleLeft, UiKit.Gold, 0f, UiKit.Body);
+            GUI.enabled = was && !_linkBusy && _devicesCount > 0;
+            if (UiKit.Button(new Rect(x + 70, y, 240, ResItemH), GameText.Get("settings.devices_sign_out"), UiKit.Kind.Plate, null, 14))
+            {
+                _linkBusy = true;
+                GameServer.SignOutOtherDevices(_profile, SignedOut);
+            }
+            GUI.enabled = was;
+            y += 44;
+            if (_devicesMessage != null)
+            {
+                TextFit.Label(new Rect(x, y, 520, 22), _devicesMessage, NeonGui.Small);
+                y += 26;
+            }
+            return y;
+        }
+
         void OpenFeedback()
         {
             SetScreen(Screen.Hub);

@@ -13,6 +13,13 @@ namespace TankTyrant.Presentation.Game
 {
     public sealed partial class GameApp : MonoBehaviour
     {
+        private enum Screen
+        {
+            Splash, CreateCharacter, MainMenu, Settings, Hub, Battle, Garage, Shop, Medals, Ranks, Planner, History, Clan, Playing, Result, Guide, Leaderboard
+        }
+
+        private enum Wait { Next, Aim, Fire, Landed, Drive, OtherShot, Item }
+
         private static readonly string[] Makers = { "Prinomex" };
 
         /// <summary>
@@ -228,13 +235,13 @@ namespace TankTyrant.Presentation.Game
                 {
                     // Only shots from the local tank count, so other tanks firing never advance
                     // the lesson.
-                    if (e.Kind == MatchEventKind.ShotLaunched && e.Tank == c.LocalTankIndex)
+                    if (e.Kind == MatchEventKind.Fired && e.Tank == c.LocalTankIndex)
                     {
                         Fired = true;
                         // LocalShot is read when the launch event fires, so it reflects the shot
-                        // picked at that moment. Any shot other than Main counts as the other
+                        // picked at that moment. Any shot other than Shot1 counts as the other
                         // shot.
-                        if (c.LocalShot != ShotKind.Main) OtherShotFired = true;
+                        if (c.LocalShot != ShotKind.Shot1) OtherShotFired = true;
                     }
                     // A new turn only counts as passed after the local tank has fired. Turns that
                     // start before that are ignored.
@@ -477,32 +484,6 @@ namespace TankTyrant.Presentation.Game
             }
         }
 
-        private static float TileWidth(string label, string value, ref fm a)
-        {
-            // The +20 matches the 10-pixel padding on each side that DrawTile leaves around the
-            // label and value. The tile is as wide as the wider of the two texts; the value is
-            // measured at size 22, the size it is drawn at.
-            return Mathf.Max(TextFit.Width(label, a.labelStyle),
-                             UiKit.TextStyle(22, TextAnchor.MiddleLeft).CalcSize(new GUIContent(value)).x) + 20;
-        }
-
-        private static Rect TileRect(int i, ref fm a)
-        {
-            // A tile's x is the sum of the widths before it plus an 8-pixel gap per earlier tile.
-            // With widths 100 and 120, tile 2 starts at area.x + 220 + 16. tileWs must hold at
-            // least i + 1 entries.
-            return new Rect(a.area.x + a.tileWs.Take(i).Sum() + i * 8, a.area.y, a.tileWs[i], a.area.height);
-        }
-
-        private static void DrawTile(Rect r, string label, string value, Color color, ref fm a)
-        {
-            UiKit.Card(r);
-            // The label sits in the top 22 pixels and the value below it at y + 22. Both are inset
-            // 10 pixels, as TileWidth allows for.
-            TextFit.OneLine(new Rect(r.x + 10, r.y + 2, r.width - 20, 22), label, a.labelStyle);
-            UiKit.Text(new Rect(r.x + 10, r.y + 22, r.width - 20, 26), value, 22, TextAnchor.MiddleLeft, color);
-        }
-
         internal static string RoleText(TankDefinition d)
         {
             return GameText.Get("tank.role." + d.Role);
@@ -518,14 +499,6 @@ namespace TankTyrant.Presentation.Game
             // A key belongs to a set if it equals a set item exactly or starts with that item
             // followed by "@". The comparison is ordinal, so culture never changes the match.
             return set.items.Any(item => key == item || key.StartsWith(item + "@", StringComparison.Ordinal));
-        }
-
-        private static string PluralKey(string k, ref ih a)
-        {
-            // The ".many" key is only used if the text table has it. A missing entry comes back as
-            // the key itself, which this comparison detects. A target of exactly 1 keeps the plain
-            // key, so 0 and 2 both use the plural.
-            return a.m.Target != 1 && GameText.Get(k + ".many") != k + ".many" ? k + ".many" : k;
         }
 
         private sealed class ResultScope

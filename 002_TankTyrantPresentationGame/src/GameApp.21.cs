@@ -10,12 +10,39 @@ namespace TankTyrant.Presentation.Game
 {
     public sealed partial class GameApp : MonoBehaviour
     {
-        private enum Screen
+        private static float TileWidth(string label, string value, ref fm a)
         {
-            Splash, CreateCharacter, MainMenu, Settings, Hub, Battle, Garage, Shop, Medals, Ranks, Planner, History, Clan, Playing, Result, Guide, Leaderboard
+            // The +20 matches the 10-pixel padding on each side that DrawTile leaves around the
+            // label and value. The tile is as wide as the wider of the two texts; the value is
+            // measured at size 22, the size it is drawn at.
+            return Mathf.Max(TextFit.Width(label, a.labelStyle),
+                             UiKit.TextStyle(22, TextAnchor.MiddleLeft).CalcSize(new GUIContent(value)).x) + 20;
         }
 
-        private enum Wait { Next, Aim, Fire, Landed, Drive, OtherShot, Item }
+        private static Rect TileRect(int i, ref fm a)
+        {
+            // A tile's x is the sum of the widths before it plus an 8-pixel gap per earlier tile.
+            // With widths 100 and 120, tile 2 starts at area.x + 220 + 16. tileWs must hold at
+            // least i + 1 entries.
+            return new Rect(a.area.x + a.tileWs.Take(i).Sum() + i * 8, a.area.y, a.tileWs[i], a.area.height);
+        }
+
+        private static void DrawTile(Rect r, string label, string value, Color color, ref fm a)
+        {
+            UiKit.Card(r);
+            // The label sits in the top 22 pixels and the value below it at y + 22. Both are inset
+            // 10 pixels, as TileWidth allows for.
+            TextFit.OneLine(new Rect(r.x + 10, r.y + 2, r.width - 20, 22), label, a.labelStyle);
+            UiKit.Text(new Rect(r.x + 10, r.y + 22, r.width - 20, 26), value, 22, TextAnchor.MiddleLeft, color);
+        }
+
+        private static string PluralKey(string k, ref ih a)
+        {
+            // The ".many" key is only used if the text table has it. A missing entry comes back as
+            // the key itself, which this comparison detects. A target of exactly 1 keeps the plain
+            // key, so 0 and 2 both use the plural.
+            return a.m.Target != 1 && GameText.Get(k + ".many") != k + ".many" ? k + ".many" : k;
+        }
 
         private sealed partial class hd
         {

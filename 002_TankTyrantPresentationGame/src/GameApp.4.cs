@@ -4,12 +4,7 @@ using System.Linq;
 using TankTyrant.Bots;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
-using TankTyrant.Presentation.Assets;
-using TankTyrant.Presentation.Effects;
 using TankTyrant.Presentation.Platform;
-using TankTyrant.Presentation.Rendering;
-using TankTyrant.Presentation.UI;
-using TankTyrant.Sim.Effects;
 using UnityEngine;
 
 namespace TankTyrant.Presentation.Game
@@ -241,7 +236,7 @@ namespace TankTyrant.Presentation.Game
             }
 
             float buttons = h - 90f;
-            if (UiKit.Button(new Rect(w / 2f - 110f, buttons + 8f, 220f, 40f), GameText.Get("mayhem.full_ranking"), UiKit.Kind.Plate, fontSize: 16))
+            if (UiKit.Button(new Rect(w / 2f - 110f, buttons + 8f, 220f, 40f), GameText.Get("mayhem.full_ranking"), UiKit.Kind.Plate, size: 16))
                 _mayhemRankingOpen = true;
             if (BigButton(new Rect(w / 2f - 130f - 300f, buttons, 300f, 56f),
                 GameText.Get(_mayhemOnline ? "mayhem.sign_up_next" : "result.again"), 24))
@@ -276,7 +271,7 @@ namespace TankTyrant.Presentation.Game
             Rect panel = UiKit.Panel(
                 box,
                 GameText.Get("mayhem.result_title", _mayhemResult.Count));
-            if (UiKit.Button(new Rect(box.xMax - 50f, box.y + 8f, 38f, 32f), "×", UiKit.Kind.Plate, fontSize: 18))
+            if (UiKit.Button(new Rect(box.xMax - 50f, box.y + 8f, 38f, 32f), "×", UiKit.Kind.Plate, size: 18))
             {
                 _mayhemRankingOpen = false;
                 // Returning right after the close button skips the scroll view, so EndScrollView
@@ -331,10 +326,10 @@ namespace TankTyrant.Presentation.Game
                 GameText.Get("mayhem.conflict_text", string.Format("{0}:{1:00}", left / 60, left % 60)),
                 new GUIStyle(NeonGui.Label) { wordWrap = true, fontSize = 17, alignment = TextAnchor.MiddleCenter });
             if (UiKit.Button(new Rect(box.x + 30f, box.yMax - 70f, 250f, 48f), GameText.Get("mayhem.conflict_wait"),
-                UiKit.Kind.Plate, fontSize: 18) || Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape)
+                UiKit.Kind.Plate, size: 18) || Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape)
                 _mayhemAsk = null;
             if (UiKit.Button(new Rect(box.xMax - 280f, box.yMax - 70f, 250f, 48f), GameText.Get("mayhem.conflict_play"),
-                UiKit.Kind.Primary, fontSize: 18))
+                UiKit.Kind.Primary, size: 18))
             {
                 // The pending action is cleared before the signup is dropped, so a start that
                 // fails cannot leave the question open.
@@ -374,7 +369,7 @@ namespace TankTyrant.Presentation.Game
             ulong seed = (ulong)(shots ? 20261023 : DateTime.UtcNow.Ticks);
             var botRng = new System.Random((int)seed);
             OwnedTank localTank = _profile.Current;
-            LoadoutCalculator.Result stats = LoadoutCalculator.Compute(_profile, localTank, Medals.CombatBonus(_profile));
+            LoadoutCalculator.Result stats = LoadoutCalculator.Compute(_profile, localTank, Medals.CombatBonus(_profile, false));
             PilotInfo localPilot = PilotInfo.Of(_profile);
             // Bot gear is tied to the player's gear score, with a floor of 1.
             int friendGear = Mathf.Max(1, localPilot.GearScore * 1000 / 1000);
@@ -391,7 +386,7 @@ namespace TankTyrant.Presentation.Game
                 pilots.Add(face);
                 slots.Add(new TankTyrant.Sim.Match.PlayerSlot
                 {
-                    TankId = id, IsBot = true, BotSkill = Skills[(int)BotDifficulty.Normal],
+                    TankId = id, IsBot = true, BotSkill = Skills[1], // the middle of the three difficulties
                     Stats = BotGear.For(stats.Stats, 1000, TankTyrant.Sim.Tanks.TankCatalog.Get(id).Role,
                         face.GearScore, friendGear, (int)seed + i * 104729),
                 });

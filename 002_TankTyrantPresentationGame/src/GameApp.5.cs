@@ -20,7 +20,7 @@ namespace TankTyrant.Presentation.Game
             var m = _controller.CurrentMatch;
             int me = _controller.LocalTankIndex;
             if (me < 0 || me >= m.Tanks.Count || !m.Tanks[me].Alive
-                || m.Phase != MatchPhase.Battle) return false;
+                || m.Phase != MatchPhase.Aiming) return false;
             bool mine = m.IsTurnOf(me);
             return step switch
             {
@@ -55,7 +55,7 @@ namespace TankTyrant.Presentation.Game
             // Counts only the local player's own turns, and each TurnNumber once. This function
             // runs every GUI event, so without the _miniTurnSeen check one turn would be counted
             // many times.
-            if (me >= 0 && m.Phase == MatchPhase.Battle && m.IsTurnOf(me)
+            if (me >= 0 && m.Phase == MatchPhase.Aiming && m.IsTurnOf(me)
                 && m.TurnNumber != _miniTurnSeen)
             { _miniTurnSeen = m.TurnNumber; _miniTurns++; }
 
@@ -105,7 +105,7 @@ namespace TankTyrant.Presentation.Game
             else TextFit.Label(new Rect(card.x + 18f, card.y + 40f, card.width - 36f, h), text, ts);
             bool last = _miniStep >= MiniSteps.Length - 1;
             if (UiKit.Button(new Rect(card.xMax - 174f, card.yMax - 50f, 156f, 40f),
-                GameText.Get("mini.done"), UiKit.Kind.Primary, fontSize: 20))
+                GameText.Get("mini.done"), UiKit.Kind.Primary, size: 20))
             {
                 GameAudio.Play("klik", 0.6f);
                 if (last) MiniTipsFinished();
@@ -277,7 +277,7 @@ namespace TankTyrant.Presentation.Game
                 if (capped)
                 {
                     if (UiKit.Button(upgradeR, GameText.Get("web.level_cap", 16),
-                            UiKit.Kind.Primary, fontSize: 16)) OpenWebAsk();
+                            UiKit.Kind.Primary, size: 16)) OpenWebAsk();
                     HoverText.Request(upgradeR, GameText.Get("web.level_cap_tip"));
                 }
                 else if (upgrade < 0)
@@ -289,7 +289,7 @@ namespace TankTyrant.Presentation.Game
                     NeonGui.Frame(new Rect(upgradeR.x - 4f, upgradeR.y - 4f, upgradeR.width + 8f, upgradeR.height + 8f),
                         new Color(1f, 0.85f, 0.3f, pulse), 3f);
                     if (UiKit.Button(upgradeR, GameText.Get("noob.free_upgrade", _profile.NoobFreeUps),
-                        UiKit.Kind.Primary, fontSize: 17) && ProgressOps.Run(_profile,
+                        UiKit.Kind.Primary, size: 17) && ProgressOps.Run(_profile,
                         ProgressOp.Of("noob_upgrade")))
                     {
                         if (!_profile.Visited.Contains("noob_upgraded"))
@@ -308,7 +308,7 @@ namespace TankTyrant.Presentation.Game
                     // AskNoobUpgrade only opens the confirm dialog and returns false. The paid
                     // upgrade happens in DrawNoobUpgradeAsk.
                     if (UiKit.Button(upgradeR, GameText.Get("noob.upgrade",
-                            KidAmount.Cr(upgrade, asCredits: true)), UiKit.Kind.Primary, fontSize: 17)
+                            KidAmount.Cr(upgrade, asCredits: true)), UiKit.Kind.Primary, size: 17)
                         && AskNoobUpgrade())
                     {
                         if (!_profile.Visited.Contains("noob_upgraded"))
@@ -336,7 +336,7 @@ namespace TankTyrant.Presentation.Game
                     bool wasEnabled = GUI.enabled;
                     GUI.enabled = wasEnabled && canPay;
                     if (UiKit.Button(classNow, GameText.Get("noob.choose_class",
-                        KidAmount.Cr(classPrice, asCredits: true)), canPay ? UiKit.Kind.Primary : UiKit.Kind.Plate, fontSize: 18))
+                        KidAmount.Cr(classPrice, asCredits: true)), canPay ? UiKit.Kind.Primary : UiKit.Kind.Plate, size: 18))
                         _noobClassPicker = true;
                     GUI.enabled = wasEnabled;
                     HoverText.Request(classNow, GameText.Get(canPay ? "noob.choose_class_tip" : "noob.choose_class_later",
@@ -351,7 +351,7 @@ namespace TankTyrant.Presentation.Game
                 bool wasEnabled = GUI.enabled;
                 GUI.enabled = wasEnabled && canSwitch;
                 if (UiKit.Button(classNow, GameText.Get("noob.switch_class",
-                    KidAmount.Cr(switchPrice, asCredits: true)), UiKit.Kind.Plate, fontSize: 18))
+                    KidAmount.Cr(switchPrice, asCredits: true)), UiKit.Kind.Plate, size: 18))
                     _noobClassPicker = true;
                 GUI.enabled = wasEnabled;
                 HoverText.Request(classNow, GameText.Get(canSwitch ? "noob.switch_class_tip" : "noob.choose_class_later",
@@ -382,7 +382,7 @@ namespace TankTyrant.Presentation.Game
                 if (NavGui.Button(rankNow, GUIContent.none, GUIStyle.none))
                     Navigate("ranks");
                 HoverText.Request(new Rect(rankNow.x, rankNow.y, rankNow.width,
-                    rankNow.height / 3f), RankBadge.ModeName(RankMode.Arena) + "\n"
+                    rankNow.height / 3f), RankBadge.ModeName(RankMode.PvE) + "\n"
                     + GameText.Get("noob.ranked_only"));
                 UiMarks.Mark("hub.rank", rankNow);
             }
@@ -474,7 +474,7 @@ namespace TankTyrant.Presentation.Game
             bool wasEnabled = GUI.enabled;
             GUI.enabled = wasEnabled && canUpgrade;
             bool clicked = UiKit.Button(upgradeR, upgradeText,
-                canUpgrade ? UiKit.Kind.Primary : UiKit.Kind.Plate, fontSize: 18);
+                canUpgrade ? UiKit.Kind.Primary : UiKit.Kind.Plate, size: 18);
             GUI.enabled = wasEnabled;
             HoverText.Request(upgradeR, GameText.Get(canUpgrade ? "noob.upgrade_tip"
                 : "noob.upgrade_short", (price - _profile.Credits).ToString("N0")));
@@ -532,7 +532,7 @@ namespace TankTyrant.Presentation.Game
                 GameText.Get("noob.upgrade_ask_title"), 26, TextAnchor.MiddleCenter,
                 UiKit.Gold, PresentsIn);
             if (UiKit.Button(new Rect(card.xMax - 50f, card.y + 12f, 38f, 34f), "×",
-                UiKit.Kind.Plate, fontSize: 18)) { _noobUpgradeAsk = false; return; }
+                UiKit.Kind.Plate, size: 18)) { _noobUpgradeAsk = false; return; }
             UiKit.Label(new Rect(card.x + NameInset, card.y + 62f, card.width - 60f, 60f),
                 GameText.Get("noob.upgrade_ask", Economy.NoobLevel(_profile) + 1,
                     KidAmount.Cr(price, asCredits: true)),
@@ -540,7 +540,7 @@ namespace TankTyrant.Presentation.Game
                 { wordWrap = true, fontSize = 17, alignment = TextAnchor.MiddleCenter });
             // Escape closes the dialog just like the "no" button.
             if (UiKit.Button(new Rect(card.x + NameInset, card.yMax - 70f, 210f, 48f),
-                GameText.Get("noob.upgrade_no"), UiKit.Kind.Plate, fontSize: 18)
+                GameText.Get("noob.upgrade_no"), UiKit.Kind.Plate, size: 18)
                 || (Event.current.type == EventType.KeyDown
                     && Event.current.keyCode == KeyCode.Escape)) { _noobUpgradeAsk = false; }
             // The dialog closes before the upgrade runs, so it closes even if the upgrade fails.

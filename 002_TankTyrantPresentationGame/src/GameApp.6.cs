@@ -90,7 +90,7 @@ namespace TankTyrant.Presentation.Game
                 foreach (OwnedTank owned in tanks)
                 {
                     string ln = text(TankCatalog.Get(owned.TankId));
-                    int fit = TextFit.Size(ln, width, size, min, styleAt);
+                    int fit = TextFit.Shrink(ln, width, size, min, styleAt);
                     // Even the minimum size overflows this tile (half-pixel tolerance), so 0 tells
                     // the caller to switch to a smaller layout.
                     if (TextFit.Width(ln, styleAt(fit)) > width + 0.5f) return 0;

@@ -5,7 +5,6 @@ using System.Linq;
 using UnityEngine;
 using TankTyrant.Meta;
 using TankTyrant.Pad;
-using TankTyrant.Presentation.Cinematic;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -346,7 +345,7 @@ namespace TankTyrant.Presentation.Game
             else { _onlineError = GameText.Get("queue.party_too_big", 5); }
         }
         private bool QueueShown => OnlineHub.Queue != null && _screen != Screen.Playing
-            && _screen != Screen.None && _screen != Screen.CreateCharacter
+            && _screen != Screen.Splash && _screen != Screen.CreateCharacter
             && _screen != Screen.MainMenu;
 
         // The searching-for-a-match window, geometry shared by draw and hit

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using OnlineMatch = TankTyrant.Presentation.Game.GameServer.Match;
 using TankTyrant.Bots;
 using TankTyrant.Meta;
 using TankTyrant.Sim.Match;
@@ -318,7 +317,7 @@ public sealed partial class GameApp : MonoBehaviour
             var match = _controller.CurrentMatch;
             // The recorded inputs up to the current tick, used later to replay the round back to
             // the same state.
-            s.match = ReplayFile.Proof(_controller.Settings, _controller.Recorded, match.Tick);
+            s.match = ReplayFile.Proof(_controller.Settings, _controller.Recorded, match.Tick, _controller.LocalTankIndex);
             s.tick = match.Tick;
             // Empty string means no ticket. ContinueSuspended reads empty as null.
             s.ticketJson = _tgTicket != null ? JsonUtility.ToJson(_tgTicket) : "";
@@ -527,7 +526,7 @@ public sealed partial class GameApp : MonoBehaviour
         }
         // Mode 1 is ranked as Team, and any other non-negative mode as Solo. The toast negates
         // change so the loss shows as a positive number.
-        int change = RankedRanks.Desert(_profile, mode == 1 ? RankMode.Team : RankMode.Solo);
+        int change = RankedRanks.Desert(_profile, mode == 1 ? RankMode.PvP : RankMode.PvE);
         if (_profile.MatchesPlayed < 3)
             GameServer.Step(_profile, $"match{_profile.MatchesPlayed + 1}_closed");
         ProfileStore.Save(_profile);

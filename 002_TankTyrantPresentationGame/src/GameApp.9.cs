@@ -13,44 +13,6 @@ namespace TankTyrant.Presentation.Game
     /// </summary>
     public sealed partial class GameApp : MonoBehaviour
     {
-        // Noob layout with room: big buttons in the middle, tiles in a row,
-        // and the friends list spanning the whole main column
-        bool _noobBigLayout;
-
-        string _onlineError;
-        GameServer.FriendList _friends;
-        float _friendsFetchAt;
-        int _friendsTab; // 0 friends · 1 requests · 2 add
-        List<GameServer.FoundPlayer> _found;
-        string _socialMessage;
-        GameServer.Friend _chatWith; // friend when direct (Steam or account), else null
-        Vector2 _chatScroll;
-        Vector2 _friendsScroll;
-        int _chatSeen = -1;     // what's already shown — backlog or a fresh message?
-        string _confirmRemove;
-
-        const float NameInset = 30;
-
-        string _foundQuery;
-        const float EmblemEvery = .55f;
-        const float TitleFade = .8f;
-
-        PlayerProfile _profile;
-
-        MetaScreens _meta;
-        const float ResItemH = 32;
-
-        bool _battlePopup;    // "to battle" sheet
-        string _findText;
-        List<GameServer.ChatMessage> _chatLines; // account chat, and party chat when not direct
-        string _chatInput;
-
-        bool InStreamerLobby { get { return _partySetup != null && _partySetup.mode == "streamer"; } }
-
-        // ---- PARTY ----
-        OnlineMatch.Setup _partySetup;
-        float _partyMayhemAskedAt;
-
         /// <summary>Everyone in a party — rooms and the in-game scoreboard.</summary>
         float DrawPartyMayhem(Rect inner, float y)
         {

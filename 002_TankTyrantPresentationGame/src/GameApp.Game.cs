@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TankTyrant.Meta;
 using UnityEngine;
-using static GuideScreen;
+using static TankTyrant.Presentation.Game.GuideScreen;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -335,6 +335,13 @@ namespace TankTyrant.Presentation.Game
                 rows.Add((GameText.Get("rewards.tour_label"), GameText.Get("rewards.tour_tyrium", string.Format("<color=#C9A2FF>◆ {0}</color>", 100))));
             return rows;
         }
+
+        /// <summary>
+        /// A reward row's height: its text wrapped in the 392-pixel text column plus 16 of padding,
+        /// never below 50.
+        /// </summary>
+        static float RewardRowHeight(string text, GUIStyle style)
+            => Mathf.Max(50f, style.CalcHeight(new GUIContent(text), 392) + 16);
 
         void DrawRewards(float w, float h)
         {

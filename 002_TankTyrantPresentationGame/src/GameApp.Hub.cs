@@ -43,10 +43,10 @@ public sealed partial class GameApp
         var outer = new Rect(area.x + 8, area.y + 58, area.width - 16, area.height - 66);
         var fixedRows = new(string Glyph, string Key)[]
         {
-            (PadGlyph.Label(PadButton.Menu), "controls.settings"),
+            (PadGlyph.Label(PadButton.Start), "controls.settings"),
             (GameText.Get("controls.pad_left_stick"), "controls.pad_drive"),
             (GameText.Get("controls.pad_right_stick"), "controls.pad_aim"),
-            (PadGlyph.Label(PadButton.Back), "controls.pad_cancel"),
+            (PadGlyph.Label(PadButton.East), "controls.pad_cancel"),
         };
         // Each row takes 38 px, plus 10 px of padding.
         var content = new Rect(0, 0, outer.width - 20, (PadLayout.All.Length + fixedRows.Length) * 38 + 10);
@@ -101,10 +101,10 @@ public sealed partial class GameApp
     {
         // This flag is true for every mode except Windowed, and it then targets the display's
         // resolution. Only a Windowed player is matched by the window size.
-        var windowed = Screen.fullScreenMode != FullScreenMode.Windowed;
+        var windowed = UnityEngine.Screen.fullScreenMode != FullScreenMode.Windowed;
         var target = windowed
-            ? new Vector2Int(Screen.currentResolution.width, Screen.currentResolution.height)
-            : new Vector2Int(Screen.width, Screen.height);
+            ? new Vector2Int(UnityEngine.Screen.currentResolution.width, UnityEngine.Screen.currentResolution.height)
+            : new Vector2Int(UnityEngine.Screen.width, UnityEngine.Screen.height);
         var choices = ResolutionChoices();
         if (choices.Count == 0) return target;
         // Picks the choice with the smallest sum of width and height differences. For a 1366×768

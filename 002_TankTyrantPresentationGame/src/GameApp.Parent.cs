@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using TankTyrant.Audio;
 using TankTyrant.Meta;
 using TankTyrant.Pad;
 using TankTyrant.Sim;

@@ -3,7 +3,6 @@ using System.Linq;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
 using UnityEngine;
-using GameServer = TankTyrant.Bots.GameServer;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -55,9 +54,9 @@ namespace TankTyrant.Presentation.Game
                         ? GameText.Get("streamer.set.open", platform)
                         : GameText.Get("streamer.set.open_helper", platform, ch.displayName);
                     var button = new Rect(cx, y, 280, 42);
-                    if (UiKit.Button(button, "      " + label, UiKit.Kind.Streamer, size: 16, focusable: true))
+                    if (UiKit.Button(button, "      " + label, UiKit.Kind.Streamer, size: 16))
                         StreamerAct(done => GameServer.OpenLobby(
-                            _profile, ch.platform, _hostCode.Trim(), ch.displayName, _hostAccount.Trim(), false, done));
+                            _profile, ch.channel, 8, _lobbyHostPlays, false, done));
                     DrawPlatformLogo(new Rect(button.x + 12, button.y + 9, 24, 24), ch.platform);
                     if (attached.Contains(ch))
                     {
@@ -69,7 +68,7 @@ namespace TankTyrant.Presentation.Game
                         {
                             if (UiKit.Button(new Rect(field, y + 5, 200, 32),
                                     GameText.Get("streamer.set.invite_make"), UiKit.Kind.Plate, size: 13))
-                                StreamerAct(done => GameServer.CreateInvite(_profile, channel.platform, done));
+                                StreamerAct(done => GameServer.MakeInvite(_profile, channel.platform, done));
                         }
                         else
                         {
@@ -169,7 +168,7 @@ namespace TankTyrant.Presentation.Game
                     if (StreamChoice(megaButton,
                             GameText.Get("streamer.kind_mega"), isMega) && !isMega)
                     {
-                        StreamerAct(done => GameServer.EvolveMega(_profile, code, !isMega, done));
+                        StreamerAct(done => GameServer.SetLobbyKind(_profile, code, "mega", done));
                     }
                     HoverText.Request(megaButton, GameText.Get("streamer.mega.tip"));
                 }
@@ -183,8 +182,7 @@ namespace TankTyrant.Presentation.Game
                     {
                         if (UiKit.Button(new Rect(cx, y, 220, 38), "▶ "
                                          + GameText.Get("streamer.watch"),
-                                         UiKit.Kind.Streamer, size: 15,
-                                         focusable: true))
+                                         UiKit.Kind.Streamer, size: 15))
                             OnlineHub.WatchLobby(lobby.code);
                         y += 46f;
                     }
@@ -195,13 +193,49 @@ namespace TankTyrant.Presentation.Game
                     : DrawLobbyPlayers(lobby, lx, cx, y, contentW, wrap);
                 if (UiKit.Button(new Rect(cx, y, 160, 34), GameText.Get("streamer.set.close"),
                     UiKit.Kind.Danger, size: 14))
-                    StreamerAct(done => GameServer.UpdateStreamer(
-                        _profile, code, lobby.name, "closed", done));
+                    StreamerAct(done => GameServer.CloseLobby(_profile, code, done));
                 y += 44f;
             }
             y += 10f;
             return y;
+
+            // A grey hint line under the lobby heading.
+            void Step(string key)
+            {
+                TextFit.Label(new Rect(lx, y, contentW - lx - 10, 22), "<color=#AAB>" + GameText.Get(key) + "</color>", wrap);
+                y += 26;
+            }
         }
+
+        /// <summary>An invite or lobby code in an inset box, hidden behind dots until the eye toggle shows it.</summary>
+        private void ShowCode(Rect r, string text, int size)
+        {
+            Rect toggle = new Rect(r.xMax + 4, r.y + (r.height - ResItemH) / 2, 36, ResItemH);
+            UiKit.Inset(r);
+            Rect textRect = new Rect(r.x + 6, r.y, r.width - 12, r.height);
+            // A shown code longer than 8 characters at a size below 20 is cut to its last 6.
+            string value = _showJoinCode
+                ? text.Length > 8 && size < 20 ? "…" + text.Substring(text.Length - 6) : text
+                : "••••••";
+            UiKit.Text(textRect, value, size, TextAnchor.MiddleCenter, UiKit.Gold, 0, UiKit.Body);
+            if (_showJoinCode) HoverText.Request(r, text);
+            if (UiKit.Button(toggle, _showJoinCode ? "◉" : "◎", UiKit.Kind.Plate, null, 20))
+                _showJoinCode = !_showJoinCode;
+            HoverText.Request(toggle, GameText.Get(_showJoinCode ? "streamer.set.code_hide" : "streamer.set.code_show"));
+        }
+
+        /// <summary>Copies a code and says so in the streamer message line.</summary>
+        private void CopyButton(Rect r, string text, string label)
+        {
+            if (UiKit.Button(r, GameText.Get(label), UiKit.Kind.Plate, null, 13))
+            {
+                GUIUtility.systemCopyBuffer = text;
+                _streamerMessage = GameText.Get("streamer.set.copied");
+            }
+        }
+
+        /// <summary>A format click takes typing focus from the pick-by-name box.</summary>
+        private static void StreamFocus() => GUIUtility.keyboardControl = 0;
 
         private float DrawMegaLobby(GameServer.StreamerLobbyInfo lobby,
                                     float lx, float cx, float y, float contentW,
@@ -387,8 +421,12 @@ namespace TankTyrant.Presentation.Game
                         // The name box is cleared before the request so a second click cannot pick
                         // the same player again.
                         _pickName = "";
-                        StreamerAct(done => GameServer.ManageLobby(
-                            _profile, code, "pick", id, team, true, done));
+                        StreamerAct(done => GameServer.Pick(_profile, code, id, team, e =>
+                        {
+                            // The list is fetched again on the next frame rather than at the next poll.
+                            _lobbyPlayersAt = -10f;
+                            done(e);
+                        }));
                     }
                     else
                         _streamerMessage = GameText.Get(
@@ -454,6 +492,48 @@ namespace TankTyrant.Presentation.Game
             y += 48;
             return y;
         }
+
+        /// <summary>
+        /// One lobby row: the name (bold with a "you" tag for the host), the A/B team buttons, a
+        /// back-to-queue button for seated players and a remove button for everyone but the host.
+        /// </summary>
+        private float DrawLobbyPlayer(float lx, float cx, float y, GameServer.QueuedPlayer p, string me)
+        {
+            var lobby = GameServer.Streamer?.lobby;
+            if (lobby == null) return y + ResItemH;
+            var code = lobby.code;
+            int a = _lobbyPlayers.Count(q => q.team == 0);
+            int b = _lobbyPlayers.Count(q => q.team == 1);
+            var label = p.playerId == me ? "<b>" + p.name + "</b> (" + GameText.Get("streamer.set.you") + ")" : p.name;
+            TextFit.Label(new Rect(cx, y, 230f, 28f), label, NeonGui.Label);
+            float bx = cx + 236f;
+            var id = p.playerId;
+            for (int t = 0; t < 2; t++)
+            {
+                int team = t;
+                // A full team greys out only for players not already on it.
+                bool taken = (team == 0 ? a : b) >= lobby.teamSize && p.team != team;
+                bool was = GUI.enabled;
+                GUI.enabled = was && !taken && p.team != team && !_streamerBusy;
+                if (UiKit.Button(new Rect(bx, y, 40f, 28f), team == 0 ? "A" : "B",
+                                 p.team == team ? UiKit.Kind.Primary : UiKit.Kind.Plate, size: 13))
+                    StreamerAct(done => GameServer.Pick(_profile, code, id, team, e => { _lobbyPlayersAt = -10f; done(e); }));
+                GUI.enabled = was;
+                bx += 44f;
+            }
+            if (p.team >= 0 && p.playerId != me
+                && UiKit.Button(new Rect(bx, y, 76f, 28f), GameText.Get("streamer.set.to_queue"), UiKit.Kind.Plate, size: 12))
+                StreamerAct(done => GameServer.Pick(_profile, code, id, -1, e => { _lobbyPlayersAt = -10f; done(e); }));
+            // The remove button keeps its column whether or not the queue button was drawn.
+            if (p.playerId != me
+                && UiKit.Button(new Rect(bx + 80f, y, 76f, 28f), GameText.Get("streamer.set.remove"), UiKit.Kind.Plate, size: 12))
+                StreamerAct(done => GameServer.KickFromLobby(_profile, code, id, false, e => { _lobbyPlayersAt = -10f; done(e); }));
+            return y + ResItemH;
+        }
+
+        /// <summary>A typed name matches a player whose name starts with it, ignoring case.</summary>
+        private static bool Named(string name, string wanted)
+            => name != null && !string.IsNullOrEmpty(wanted) && name.StartsWith(wanted, StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// The join popup counts as open only on the hub screen with streamer features on.

@@ -117,7 +117,7 @@ namespace TankTyrant.Presentation.Game {
         Vector2 _replaysScroll;
         MatchController _replayController;
         Screen _replayBack;
-        List<(string, ReplayFile)> _savedReplays;
+        List<(string path, ReplayFile file)> _savedReplays;
         string _sharedCode;
         string _sharedTitle;
         string _reportReplay;
@@ -137,13 +137,13 @@ namespace TankTyrant.Presentation.Game {
         GameServer.FriendList _friends;
         float _friendsFetchAt;
         bool _friendsHooked;
-        int _friendsTab;
+        int _friendsTab; // 0 friends · 1 requests · 2 add
         List<GameServer.FoundPlayer> _found;
         string _socialMessage;
-        GameServer.Friend _chatWith;
+        GameServer.Friend _chatWith; // friend when direct (Steam or account), else null
         Vector2 _chatScroll;
         Vector2 _friendsScroll;
-        int _chatSeen;
+        int _chatSeen = -1;     // what's already shown — backlog or a fresh message?
         string _confirmRemove;
         string _partySetupSent;
         float _setupResendAt;
@@ -292,7 +292,7 @@ namespace TankTyrant.Presentation.Game {
         Vector2 _createScroll;
         bool _phoneSocial;
         Vector2 _hubPhoneScroll;
-        bool _battlePopup;
+        bool _battlePopup;    // "to battle" sheet
         bool _lastWasOnline;
         bool _lastMatchesOpen;
         const int StreamMode = 3;
@@ -329,7 +329,7 @@ namespace TankTyrant.Presentation.Game {
             // the hub instead. The final word belongs to AutoContinue.Allowed, which also weighs
             // the setting, the tutorial, the first match, input and the streak.
             _autoEligible = online && TankTyrant.Meta.AutoContinue.Allowed(GameSettings.AutoContinue,
-                _tutorial != null, firstMatch, isTour: false, isAnniversary: false, hadInput, _autoStreak);
+                _tutorial != null, firstMatch, deserted: false, mayhem: false, hadInput, _autoStreak);
         }
 
         /// <summary>
@@ -557,7 +557,7 @@ namespace TankTyrant.Presentation.Game {
                     what = GameText.Get("result.upgrade_rank", _profile.Current.Level + 1,
                         GameText.Get("tank.name." + _profile.Current.TankId));
                     break;
-                case TankTyrant.Meta.AutoContinue.Kind.Level:
+                case TankTyrant.Meta.AutoContinue.Kind.ArcadeLevel:
                     what = GameText.Get("result.upgrade_level", TankTyrant.Meta.Economy.NoobLevel(_profile) + 1);
                     break;
                 default:
@@ -584,7 +584,7 @@ namespace TankTyrant.Presentation.Game {
             }
 
             // Sending the player to the garage needs no hold; spending does.
-            var toGarage = u.Kind == TankTyrant.Meta.AutoContinue.Kind.Garage;
+            var toGarage = u.Kind == TankTyrant.Meta.AutoContinue.Kind.GamerTier;
             var label = GameText.Get("result.upgrade_button");
             // Only spending goes through a hold-to-confirm. The garage jump is a plain click.
             var clicked = toGarage

@@ -5,10 +5,8 @@ using System.IO.Compression;
 using System.Linq;
 using UnityEngine;
 using TankTyrant.Meta;
-using TankTyrant.Sim.Input;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Tanks;
-using TankTyrant.Sim.Weapons;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -115,7 +113,7 @@ namespace TankTyrant.Presentation.Game
             // The current device pulses between alpha 0.5 and 1.0 on unscaled time, so it keeps
             // moving when the game is paused.
             var now = UiKit.Blue; now.a = 0.75f + 0.25f * Mathf.Sin(Time.unscaledTime * 2f);
-            var from = new Rect(r.x, r.y + 6f, 38f, 28f), to = new Rect(r.xMax - 38f, r.y + 6f, 38f, 28f);
+            Rect from = new Rect(r.x, r.y + 6f, 38f, 28f), to = new Rect(r.xMax - 38f, r.y + 6f, 38f, 28f);
             GUI.DrawTexture(from, NeonGui.White, ScaleMode.StretchToFill, true, 0f, old, 2f, 5f);
             GUI.DrawTexture(to, NeonGui.White, ScaleMode.StretchToFill, true, 0f, now, 0f, 5f);
             for (var i = 0; i < 3; i++)

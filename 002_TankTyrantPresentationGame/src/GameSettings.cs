@@ -187,7 +187,7 @@ namespace TankTyrant.Presentation.Game
         }
 
         // Colour-blind option
-        public static ColorVisionMode ColorBlind => ColorVisionMode.Normal;
+        public static ColorVisionMode ColorBlind => ColorVisionMode.Off;
 
         // Developer copy: a saved server URL is used
         public static bool DeveloperCopy

@@ -135,7 +135,7 @@ namespace TankTyrant.Presentation.Game
             // Built once and cached statically, so every screen instance shares the same helper
             // object.
             if (_helper != null) return _helper;
-            _helper = AvatarLook.Default(AvatarBody.Bear);
+            _helper = AvatarLook.Default(AvatarBody.Female);
             // a fixed outfit, item by item; whatever the catalog lacks is skipped
             foreach (var (slot, id) in new[]
             {
@@ -276,14 +276,14 @@ namespace TankTyrant.Presentation.Game
             string msg;
             switch (reply.Kind)
             {
-                case AskQueue.Kind.Ok: msg = Markdown(reply.Text); break;
+                case AskQueue.Kind.Answer: msg = Markdown(reply.Text); break;
                 case AskQueue.Kind.Refused:
                     // The current local time is passed in so the refusal text can say when asking
                     // is possible again.
-                    var refusal = AskQueue.RefusalText(reply.Text, reply.RetryAfter, System.DateTime.Now);
+                    (string Id, string Text) refusal = AskQueue.RefusalText(reply.Text, reply.RetryAfter, System.DateTime.Now);
                     msg = refusal.Text == null ? GameText.Get(refusal.Id) : GameText.Get(refusal.Id, refusal.Text);
                     break;
-                case AskQueue.Kind.Busy: msg = GameText.Get("ask.busy_later"); break;
+                case AskQueue.Kind.GaveUp: msg = GameText.Get("ask.busy_later"); break;
                 // Any other kind adds nothing to the chat and leaves _answered unchanged.
                 default: return;
             }
@@ -387,7 +387,6 @@ namespace TankTyrant.Presentation.Game
             var body = new GUIStyle(NeonGui.Small) { fontSize = 15, wordWrap = true };
             foreach (TankTyrant.Sim.Stats.StatId id in Enum.GetValues(typeof(TankTyrant.Sim.Stats.StatId)).Cast<TankTyrant.Sim.Stats.StatId>())
             {
-                if (id == TankTyrant.Sim.Stats.StatId.None) continue;
                 string desc = HoverText.Describe(id);
                 float h = Mathf.Max(24f, body.CalcHeight(new GUIContent(desc), width - 230f - 12f));
                 NeonGui.Fill(new Rect(0, y - 2f, width, h + 4f), new Color(1f, 1f, 1f, 0.03f));

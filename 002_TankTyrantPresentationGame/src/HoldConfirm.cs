@@ -96,7 +96,7 @@ namespace TankTyrant.Presentation.Game
             // The mouse starts a hold on the press itself. Pad and Enter are polled states, so
             // they start only on Layout or Repaint passes.
             if (e.type == EventType.MouseDown && e.button == 0 && r.Contains(e.mousePosition)) start = Source.Mouse;
-            else if (input && UiNav.Visible && UiNav.Focused(r, null) && PadInput.Pressed(PadButton.A))
+            else if (input && UiNav.Visible && UiNav.Focused(r, null) && PadInput.Pressed(PadButton.South))
                 start = Source.Pad;
             else if (input && EnterPressed && UiNav.Hover(r)) start = Source.Key;
             if (start != null)
@@ -118,8 +118,8 @@ namespace TankTyrant.Presentation.Game
                 bool became = false;
                 // Releasing still updates the timer so it can reset. Progress and confirmation
                 // only advance during Layout and Repaint.
-                if (!counts) Timer.Update(false, now, ref became);
-                else if (input) confirmed = Timer.Update(true, now, ref became);
+                if (!counts) Timer.Update(false, now, out became);
+                else if (input) confirmed = Timer.Update(true, now, out became);
                 else became = false;
                 if (became) ShowHint(screen, hint, 1.8f);
                 else if (Timer.Now == HoldTimer.State.Holding && DoneCount < HintHolds)
@@ -172,7 +172,7 @@ namespace TankTyrant.Presentation.Game
         {
             switch (_source)
             {
-                case Source.Pad: return PadInput.Held(PadButton.A) && UiNav.Focused(r, null);
+                case Source.Pad: return PadInput.Held(PadButton.South) && UiNav.Focused(r, null);
                 case Source.Key:
                     var kb = Keyboard.current;
                     return kb != null && (kb.enterKey.isPressed || kb.numpadEnterKey.isPressed) && UiNav.Hover(r);

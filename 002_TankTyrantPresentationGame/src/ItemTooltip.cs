@@ -179,7 +179,7 @@ namespace TankTyrant.Presentation.Game
             long kitWeight = baseLoadout?.KitWeight ?? 0;
 
             var primary = d.PrimaryWith(_instance);
-            if (primary != PrimaryStat.None)
+            if (primary != PrimaryStat.Universal)
             {
                 AddLine($"+{LoadoutCalculator.PrimaryPoints(d, setBonus, mult)} {T("stat." + primary)}",
                     null, 14, 0f);
@@ -264,12 +264,12 @@ namespace TankTyrant.Presentation.Game
         static void AddComparison(List<Line> lines, ItemDefinition item, ItemInstance? current,
             int setBonus, int mult, long kitWeight)
         {
-            var after = new Dictionary<StatId, int>(), before = new Dictionary<StatId, int>();
+            Dictionary<StatId, int> after = new Dictionary<StatId, int>(), before = new Dictionary<StatId, int>();
             void tally(Dictionary<StatId, int> into, ItemDefinition? def, ItemInstance? copy)
             {
                 if (def is null) return;
                 var p = def.PrimaryWith(copy);
-                if (p != PrimaryStat.None)
+                if (p != PrimaryStat.Universal)
                     Plus(into, BaseValues.StatOf(p), LoadoutCalculator.PrimaryPoints(def, setBonus, mult));
                 if (copy is not null)
                     foreach (var (stat, value) in LoadoutCalculator.ItemValues(copy, setBonus, mult, kitWeight))

@@ -497,7 +497,7 @@ namespace TankTyrant.Presentation.Game
         {
             switch (Phase)
             {
-                case Maintenance.Phase.Open:
+                case Maintenance.Phase.Closing:
                     return shortForm ? GameText.Get("maint.banner_short", LocalTime, Left) : GameText.Get("maint.banner_closing", LocalTime, Left);
                 case Maintenance.Phase.Underway: return GameText.Get("maint.banner_underway");
                 default:
@@ -533,7 +533,7 @@ namespace TankTyrant.Presentation.Game
             var rect = new Rect(x, y, width, 18f);
 
             // Steady amber while the window is still ahead, a pulse from then on.
-            var tint = Phase != Maintenance.Phase.Soon
+            var tint = Phase != Maintenance.Phase.Announced
                 ? Color.Lerp(Amber, Alarm, 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 3f))
                 : Amber;
             // The background and pip are drawn only on Repaint, but the label and tooltip run on
@@ -568,7 +568,7 @@ namespace TankTyrant.Presentation.Game
                             0, new Color(0.08f, 0.06f, 0.12f, 0.8f), 0, rect.height / 2f);
             var pip = Color.Lerp(Amber, Alarm, 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 3f));
             var gem = GUI.color;
-            GUI.color = phase == Maintenance.Phase.Soon ? Amber : pip;
+            GUI.color = phase == Maintenance.Phase.Announced ? Amber : pip;
             GUI.DrawTexture(new Rect(rect.x + 10f, rect.center.y - 4f, 8f, 8f),
                             SpriteFactory.Circle.texture, ScaleMode.StretchToFill, true);
             GUI.color = gem;

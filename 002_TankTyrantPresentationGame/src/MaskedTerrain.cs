@@ -113,7 +113,7 @@ namespace TankTyrant.Presentation.Game
 
             // CopyTexture is GPU-to-GPU and the pieces are nothing but pixels - try it here so
             // Update never re-uploads the whole mask.
-            _copyPieces = (SystemInfo.copyTextureSupport & CopyTextureSupport.Basic) != 0;
+            _copyPieces = (SystemInfo.copyTextureSupport & UnityEngine.Rendering.CopyTextureSupport.Basic) != 0;
 
             _material = new Material(Shader) { name = "Terrain (masked)" };
             _material.SetColor("_ScorchColor", scorch);

@@ -1,26 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TankTyrant.Core;
-using TankTyrant.Content;
 using TankTyrant.Meta;
 using TankTyrant.Sim;
 using TankTyrant.Sim.Match;
-using TankTyrant.Sim.Random;
 using TankTyrant.Sim.Terrain;
-using TankTyrant.Sim.Weapons;
 using TankTyrant.Localization;
 using TankTyrant.Bots;
-using TankTyrant.Feedback;
-using TankTyrant.FX;
-using TankTyrant.Meta.Data;
-using TT.Pad;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using BotChatter = TankTyrant.Meta.BotChatter;
-using Net = TankTyrant.Meta.Net;
-using OnlineHub = TankTyrant.Meta.OnlineHub;
-using Participant = TankTyrant.Meta.Participant;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -37,13 +25,13 @@ namespace TankTyrant.Presentation.Game
             UiKit.Text(new Rect(bar.x + LabelBarH, bar.y + 26f, 130f, 18f), label, 12, TextAnchor.MiddleLeft, UiKit.Muted, ImpactHold, UiKit.Body);
             // The three camera modes, named and one tap apart.
             float bx = bar.x + 150f;
-            if (UiKit.Button(new Rect(bx, bar.y + 9f, 130f, 34f), GameText.Get("spectate.follow_action"), _specMode == 0 ? UiKit.Kind.Primary : UiKit.Kind.Tab, null, 13))
+            if (UiKit.Button(new Rect(bx, bar.y + 9f, 130f, 34f), GameText.Get("spectate.follow_action"), _specMode == 0 ? UiKit.Kind.Primary : UiKit.Kind.Secondary, null, 13))
             {
                 _specMode = 0;
                 _freeLook = false;
             }
             float fx = bx + 136f;
-            if (UiKit.Button(new Rect(fx, bar.y + 9f, LabelMinTop, 34f), GameText.Get("spectate.free_camera"), _specMode == 1 ? UiKit.Kind.Primary : UiKit.Kind.Tab, null, 13))
+            if (UiKit.Button(new Rect(fx, bar.y + 9f, LabelMinTop, 34f), GameText.Get("spectate.free_camera"), _specMode == 1 ? UiKit.Kind.Primary : UiKit.Kind.Secondary, null, 13))
                 _specMode = 1;
             HoverText.Request(new Rect(fx, bar.y + 9f, LabelMinTop, 34f), GameText.Get("spectate.free_camera_tip"));
             float cx = fx + 126f;
@@ -71,7 +59,7 @@ namespace TankTyrant.Presentation.Game
                 Step(-1);
             string who = _specMode == 2 && _specTank >= 0
                 ? TankName(_match.Tanks[_specTank]) : GameText.Get("spectate.follow_player");
-            if (UiKit.Button(new Rect(cx + 38f, bar.y + 9f, 150f, 34f), who, _specMode == 2 ? UiKit.Kind.Primary : UiKit.Kind.Tab, null, 13))
+            if (UiKit.Button(new Rect(cx + 38f, bar.y + 9f, 150f, 34f), who, _specMode == 2 ? UiKit.Kind.Primary : UiKit.Kind.Secondary, null, 13))
                 Step(0);
             if (UiKit.Button(new Rect(cx + 192f, bar.y + 9f, 34f, 34f), "▶", UiKit.Kind.Plate, null, 13))
                 Step(1);
@@ -265,7 +253,7 @@ namespace TankTyrant.Presentation.Game
                 // Same marker as in the world, so the map reads the same.
                 // Blind-safe colours inside.
                 Color markerColor = GameSettings.ColorBlind != Meta.ColorVisionMode.Off
-                    ? Palette.Side(false, isAlly) : isAlly ? Palette.Team(myTeam) : Palette.Of(Meta.ColorRole.Danger);
+                    ? Palette.Side(false, isAlly) : isAlly ? Palette.Team(myTeam) : Palette.Of(Meta.ColorRole.Enemy);
                 SideMarker.Draw(p, mine ? 13f : 10f, SideMarker.Of(mine, isAlly), markerColor, mine);
                 // It's that tank's turn — the marker pulses, so you can SEE whose it is
                 // even watching another player.
@@ -316,7 +304,7 @@ namespace TankTyrant.Presentation.Game
             // _chatterTurn equal to the current turn number is what makes this run at most once
             // per turn.
             if (_chatter == null || Replay || Attract || Mayhem
-                || _match.Phase != MatchPhase.Playing || _match.ActiveTank < 0
+                || _match.Phase != MatchPhase.Aiming || _match.ActiveTank < 0
                 || _chatterTurn == _match.TurnNumber)
                 return;
             // _chatterTurn starts below zero, so the Start lines for every bot come only once,
@@ -573,7 +561,7 @@ namespace TankTyrant.Presentation.Game
             if (_net != null) OnlineHub.SendEmote(emote);
         }
 
-        private bool CanSkip => _localTank >= 0 && _match.Phase == MatchPhase.Playing
+        private bool CanSkip => _localTank >= 0 && _match.Phase == MatchPhase.Aiming
             && _match.IsTurnOf(_localTank) && !_match.Tanks[_localTank].UsedSkip
             && (_net == null || _net.HumanPlays(_localTank, _match.Tick));
 

@@ -2,11 +2,7 @@ using System;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
 using TankTyrant.Pad;
-using TankTyrant.Progression;
-using TankTyrant.Sim.Combat;
-using TankTyrant.Sim.Content;
 using TankTyrant.Sim.Match;
-using TankTyrant.Sim.Util;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
@@ -166,7 +162,7 @@ namespace TankTyrant.Presentation.Game
 
         void TurnChime()
         {
-            if (Attract || Replay || _localTank < 0 || _match.Phase != MatchPhase.Playing) return;
+            if (Attract || Replay || _localTank < 0 || _match.Phase != MatchPhase.Aiming) return;
             // Remembering the turn number makes the chime play once per turn even though this runs
             // every frame.
             if (!_match.IsTurnOf(_localTank) || _chimeTurn == _match.TurnNumber) return;
@@ -181,7 +177,7 @@ namespace TankTyrant.Presentation.Game
         void DrawNewPlayerHint(float w, float h)
         {
             if (LocalMatchesPlayed >= 3 || !_match.IsTurnOf(_localTank)
-                || _match.Phase != MatchPhase.Playing || Attract) return;
+                || _match.Phase != MatchPhase.Aiming || Attract) return;
             // Uses the scaled panel height so the hint stays just above the panel on touch layouts
             // too.
             float top = h - BottomPanelHeight * BottomPanelScale - 34f;
@@ -335,10 +331,10 @@ namespace TankTyrant.Presentation.Game
             // The padding spaces leave room for the bubble icon on the left with touch, or the
             // chevron on the right otherwise.
             string label = touch ? "     " + GameText.Get("hud.emotes") : GameText.Get("hud.emotes") + "     ";
-            if (UiKit.Button(r, label, UiKit.Kind.Plate, fontSize: fs, selected: _emoteMenuOpen))
+            if (UiKit.Button(r, label, UiKit.Kind.Plate, size: fs, lit: _emoteMenuOpen))
                 _emoteMenuOpen = !_emoteMenuOpen;
             if (!touch) UiIcons.Draw(new Rect(r.xMax - 30f, r.center.y - 10.5f, 16f, 16f),
-                _emoteMenuOpen ? UiIcons.Icon.ChevronDown : UiIcons.Icon.ChevronRight, Color.white);
+                _emoteMenuOpen ? UiIcons.Icon.CaretDown : UiIcons.Icon.CaretUp, Color.white);
             if (touch && Event.current.type == EventType.Repaint)
             {   // chat bubble icon
                 float ix = r.x + 12f, iy = r.center.y - 7f;
@@ -361,7 +357,7 @@ namespace TankTyrant.Presentation.Game
                         ? new Rect(r.x, r.yMax + 6f + i * (ih + 4f), iw, ih)
                         : new Rect(r.x, r.y - (EmoteKeys.Length - i) * (ih + 4f), iw, ih);
                     string keyLabel = (PadInput.UsingPad || touch) ? "" : KeyBindings.Name(KeyBindings.Get(KeyBindings.Action.Emote1 + i)) + "  ";
-                    if (UiKit.Button(ir, keyLabel + GameText.Get(EmoteKeys[i]), UiKit.Kind.Plate, fontSize: touch ? 16 : 14))
+                    if (UiKit.Button(ir, keyLabel + GameText.Get(EmoteKeys[i]), UiKit.Kind.Plate, size: touch ? 16 : 14))
                     {
                         SendEmote(i);
                         _emoteMenuOpen = false;
@@ -375,7 +371,7 @@ namespace TankTyrant.Presentation.Game
             _emoteMenuArea = menu;
             if (PadInput.UsingPad)
             {
-                var pb = PadInput.Layout.Get(TankTyrant.Pad.PadAction.Emote);
+                var pb = PadInput.Layout.Get(TankTyrant.Pad.PadAction.EmoteWheel);
                 PadGlyph.Draw(new Rect(r.x, r.y - 26f, PadGlyph.Width(pb, 22f), 22f), pb);
             }
             if (_localTank >= 0 && SignOf(_localTank) != null)
@@ -387,7 +383,7 @@ namespace TankTyrant.Presentation.Game
                 // The sign button is disabled while a wait is pending; GUI.enabled is reset right
                 // after so later controls stay active.
                 GUI.enabled = wait == 0;
-                if (UiKit.Button(sr, sign, UiKit.Kind.Primary, fontSize: touch ? 16 : 14))
+                if (UiKit.Button(sr, sign, UiKit.Kind.Primary, size: touch ? 16 : 14))
                     SendSign();
                 GUI.enabled = true;
                 HoverText.Request(sr, GameText.Get("hud.sign_tip"));

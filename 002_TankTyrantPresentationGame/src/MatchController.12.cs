@@ -4,7 +4,6 @@ using System.Linq;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
 using TankTyrant.Pad;
-using TankTyrant.Persistence;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Tanks;
 using UnityEngine;
@@ -106,11 +105,11 @@ namespace TankTyrant.Presentation.Game
             SpecialKind special = tank.Definition.Special.Effect;
             string[] icons = {
                 "icon_s1_" + IconClass(tank.Definition.Id), "icon_s2_" + IconClass(tank.Definition.Id),
-                special == SpecialKind.BigShell ? "icon_sp_bigshell" : "icon_sp_" + special.ToString().ToLowerInvariant(),
+                special == SpecialKind.None ? "icon_sp_bigshell" : "icon_sp_" + special.ToString().ToLowerInvariant(),
                 "repair", "teamrepair", "teleport", "dome", "aa" };
             string[] tips =
             {
-                ShotTip(tank, ShotKind.Small), ShotTip(tank, ShotKind.Large), ShotTip(tank, ShotKind.Special),
+                ShotTip(tank, ShotKind.Shot1), ShotTip(tank, ShotKind.Shot2), ShotTip(tank, ShotKind.Special),
                 GameText.Get("hud.item.repair"), GameText.Get("hud.item.team"),
                 GameText.Get("ability.teleport.tip"), GameText.Get("ability.dome.tip"), GameText.Get("ability.antiair.tip"),
             };
@@ -184,12 +183,12 @@ namespace TankTyrant.Presentation.Game
 
         /// <summary>What using this shot actually costs: its own delay plus the non-Small penalty.</summary>
         private static int ShotDelay(TankState tank, ShotKind kind)
-            => tank.Definition.BaseDelay + (kind == ShotKind.Small ? 0 : tank.Definition.GetShot(kind).ExtraDelay);
+            => tank.Definition.BaseDelay + (kind == ShotKind.Shot1 ? 0 : tank.Definition.GetShot(kind).ExtraDelay);
 
         /// <summary>Clock count for a shot: its rank among the tank's distinct shot delays, starting at 1.</summary>
         private static int Clocks(TankState tank, ShotKind kind)
         {
-            var kinds = new[] { ShotKind.Small, ShotKind.Large, ShotKind.Special }.Select(s => ShotDelay(tank, s))
+            var kinds = new[] { ShotKind.Shot1, ShotKind.Shot2, ShotKind.Special }.Select(s => ShotDelay(tank, s))
                 .Distinct().OrderBy(c => c).ToList();
             // Ranking is over distinct delays, so shots with equal cost get the same number of
             // clocks.
@@ -242,11 +241,11 @@ namespace TankTyrant.Presentation.Game
             ShotDefinition shot = tank.Definition.GetShot(kind);
             // Localized special names are stripped of trailing '!' and spaces and of a leading
             // '¡', so the name reads as a plain title.
-            string flavour = kind == ShotKind.Special && shot.Effect != SpecialKind.BigShell
+            string flavour = kind == ShotKind.Special && shot.Effect != SpecialKind.None
                 ? GameText.Get($"special.{shot.Effect.ToString().ToLowerInvariant()}").TrimEnd('!', ' ').TrimStart('¡')
-                : GameText.Get(kind switch { ShotKind.Large => "hud.shot2", ShotKind.Special => "hud.special", _ => "hud.shot1" });
+                : GameText.Get(kind switch { ShotKind.Shot2 => "hud.shot2", ShotKind.Special => "hud.special", _ => "hud.shot1" });
             var head = flavour;
-            return $"<b>{head}</b>\n{GameText.Get(kind switch { ShotKind.Large => "tip.short.shot2", ShotKind.Special => "tip.short.special", _ => "tip.short.shot1" })}";
+            return $"<b>{head}</b>\n{GameText.Get(kind switch { ShotKind.Shot2 => "tip.short.shot2", ShotKind.Special => "tip.short.special", _ => "tip.short.shot1" })}";
         }
 
         /// <summary>One action button, one tooltip: the shot's number and name first, then its numbers and the cost stated once.</summary>
@@ -254,10 +253,10 @@ namespace TankTyrant.Presentation.Game
         {
             TankDefinition def = tank.Definition;
             ShotDefinition shot = def.GetShot(kind);
-            string round = kind == ShotKind.Small ? "1" : kind == ShotKind.Large ? "2" : "3";
-            string flavour = kind == ShotKind.Special && shot.Effect != SpecialKind.BigShell
+            string round = kind == ShotKind.Shot1 ? "1" : kind == ShotKind.Shot2 ? "2" : "3";
+            string flavour = kind == ShotKind.Special && shot.Effect != SpecialKind.None
                 ? GameText.Get("hud.special") + ": " + GameText.Get($"special.{shot.Effect.ToString().ToLowerInvariant()}").TrimEnd('!', ' ').TrimStart('¡')
-                : GameText.Get(kind switch { ShotKind.Large => "hud.shot2", ShotKind.Special => "hud.special", _ => "hud.shot1" });
+                : GameText.Get(kind switch { ShotKind.Shot2 => "hud.shot2", ShotKind.Special => "hud.special", _ => "hud.shot1" });
             var head = $"<b>{round} · {flavour}</b>\n";
             // The healing wave's per-target amounts are its number block (damage/radius/count are zero for it).
             if (shot.Effect == SpecialKind.HealingWave && kind == ShotKind.Special) head += GameText.Get("special.desc.healingwave");
@@ -265,14 +264,14 @@ namespace TankTyrant.Presentation.Game
             {
             // The "many" text is used only when the shot fires more than one projectile.
             head += GameText.Get(shot.Count > 1 ? "tip.shot_numbers_many" : "tip.shot_numbers", shot.Damage, shot.Radius, shot.Count);
-            if (kind == ShotKind.Special && shot.Effect != SpecialKind.BigShell) head += "\n" + GameText.Get("special.desc." + shot.Effect.ToString().ToLowerInvariant());
+            if (kind == ShotKind.Special && shot.Effect != SpecialKind.None) head += "\n" + GameText.Get("special.desc." + shot.Effect.ToString().ToLowerInvariant());
             if (shot.Trait != ShotTrait.None) head += "\n" + GameText.Get("tip.trait." + shot.Trait.ToString().ToLowerInvariant());
             if (shot.Zone is { } zone) head += "\n" + GameText.Get("tip.shot_zone", zone.Amount, zone.Turns);
-            if (kind == ShotKind.Small) head += "\n" + GameText.Get("tip.shot1_fast");
+            if (kind == ShotKind.Shot1) head += "\n" + GameText.Get("tip.shot1_fast");
             }
             // Small never pays ExtraDelay, matching ShotDelay, so both the tooltip and the clock
             // row state the same cost.
-            int delay = kind == ShotKind.Small ? 0 : shot.ExtraDelay;
+            int delay = kind == ShotKind.Shot1 ? 0 : shot.ExtraDelay;
             // With an extra delay the text shows the total turn delay and the extra part. Without
             // one it shows only the base delay.
             head += "\n<color=#AAB>" + (delay > 0 ? GameText.Get("tip.shot_delay", def.BaseDelay + delay, delay) : GameText.Get("tip.shot_delay_plain", def.BaseDelay)) + "</color>";
@@ -288,7 +287,7 @@ namespace TankTyrant.Presentation.Game
             // The popup sits 74 px above the badge and 120 px to its left, so the 260 px card
             // spans roughly across it.
             var pos = new Rect(rect.x - 120f, rect.y - 74, 260, 68);
-            UiKit.Card(pos, borderColor: Palette.Gold);
+            UiKit.Card(pos, edge: Palette.Gold);
             TextFit.Label(new Rect(pos.x + 8, pos.y + 4, pos.width - 16, 20), $"<b>{GameText.Get($"medal.{id}.name")}</b> · <color={MetaScreens.TierHex(tier)}>{GameText.Get($"medal.tier.{tier}")}</color>", NeonGui.Label);
             TextFit.Label(new Rect(pos.x + 8, pos.y + 24, pos.width - 16, 18), GameText.Get($"medal.{id}.desc"), new GUIStyle(NeonGui.Small) { fontSize = 11 });
             // The bonus line is left out when no medal definition is found for the id. The name

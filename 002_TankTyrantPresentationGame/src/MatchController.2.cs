@@ -156,7 +156,7 @@ namespace TankTyrant.Presentation.Game
             MegaEvent(e);
             switch (e.Kind)
             {
-                case MatchEventKind.TankKilled:
+                case MatchEventKind.TankDied:
                     TankState dead = _match.Tanks[e.Tank];
                     _killFeed.Add((_time, e.Tank, dead.KilledBy, (DeathCause)e.Amount));
                     // The feed keeps at most 30 entries and drops the oldest first. Only the
@@ -167,7 +167,7 @@ namespace TankTyrant.Presentation.Game
                     }
 
                     break;
-                case MatchEventKind.ZoneShrank:
+                case MatchEventKind.ZonePushed:
                     // A shrinking zone clears the followed shell, so the camera does not keep
                     // tracking a shell that was being followed before the shrink.
                     _followShell = -1;
@@ -255,13 +255,13 @@ namespace TankTyrant.Presentation.Game
             // What the wave is doing: aiming, shells in the air, or waiting for the next wave.
             string state;
             IReadOnlyList<int> wave = _match.Wave;
-            if (_match.Phase == MatchPhase.Planning)
+            if (_match.Phase == MatchPhase.Aiming)
             {
                 // Dead wave members count as aimed, because they will never lock a shot.
                 int aimed = wave.Count(i => _match.HasLocked(i) || !_match.Tanks[i].Alive);
                 state = GameText.Get("mayhem.aiming", aimed, wave.Count);
             }
-            else if (_match.Phase == MatchPhase.Flight)
+            else if (_match.Phase == MatchPhase.Flying)
             {
                 state = GameText.Get("mayhem.in_air", _match.Projectiles.Count);
             }
@@ -298,7 +298,7 @@ namespace TankTyrant.Presentation.Game
                 }
             }
             // Your wave is up: say so, unless you are the one planning right now.
-            bool plansNow = Mega && _match.Phase == MatchPhase.Planning && _match.IsTurnOf(_localTank);
+            bool plansNow = Mega && _match.Phase == MatchPhase.Aiming && _match.IsTurnOf(_localTank);
             if (_localTank >= 0 && _match.Tanks[_localTank].Alive && _match.InWave(_localTank) && !plansNow)
             {
                 Rect lobby = new Rect(w / 2f - 260f, Mega ? 148f : h * 0.3f, MayhemMinimapWidth, MinZoom);
@@ -352,11 +352,11 @@ namespace TankTyrant.Presentation.Game
 
             // Seconds left to plan, or of the heal window between rounds.
             int healLeft = _match.HealWindowTicksLeft;
-            if (_match.Phase == MatchPhase.Planning || healLeft > 0)
+            if (_match.Phase == MatchPhase.Aiming || healLeft > 0)
             {
                 // The same counter shows the planning time left, or the heal window between
                 // rounds. Seconds round up, so "1" shows until the very last tick.
-                int seconds = Mathf.CeilToInt((_match.Phase == MatchPhase.Planning ? _match.TurnTicksLeft : healLeft) / 60f);
+                int seconds = Mathf.CeilToInt((_match.Phase == MatchPhase.Aiming ? _match.TurnTicksLeft : healLeft) / 60f);
                 UiKit.Text(new Rect(bar.xMax + 8f, bar.y, LabelSlide, 56f), seconds.ToString(), 36,
                     TextAnchor.MiddleLeft, seconds <= 5 ? UiKit.Red : Color.white, 2.5f);
             }
@@ -437,8 +437,8 @@ namespace TankTyrant.Presentation.Game
                     : cause == DeathCause.Ceiling && tank == _localTank
                         ? "<color=#FFD24A>" + GameText.Get("mega.ceiling_out_you") + "</color>"
                         : GameText.Get(cause == DeathCause.Drowned ? "mayhem.drowned"
-                            : cause == DeathCause.Ceiling ? "mega.ceiling_out" : cause == DeathCause.LostZone ? "mayhem.left"
-                            : cause == DeathCause.Fell ? "mayhem.fell" : "mayhem.out", killed);
+                            : cause == DeathCause.Ceiling ? "mega.ceiling_out" : cause == DeathCause.Left ? "mayhem.left"
+                            : cause == DeathCause.FellOffMap ? "mayhem.fell" : "mayhem.out", killed);
 
                 Rect r = new Rect(w - 24f - 380f, y, 380f, 24f);
                 // On mega fields the feed stops before it reaches the bottom edge.
@@ -527,7 +527,7 @@ namespace TankTyrant.Presentation.Game
                 _placedAt = _time;
             }
 
-            if (_time - _placedAt > 6f && _match.Phase != MatchPhase.Won)
+            if (_time - _placedAt > 6f && _match.Phase != MatchPhase.Finished)
             {
                 return;
             }
@@ -540,7 +540,7 @@ namespace TankTyrant.Presentation.Game
         /// <summary>Once your tank is down: watch the survivors one by one, or roam freely.</summary>
         void DrawSpectate(float w, float h)
         {
-            if (_localTank < 0 || _match.Tanks[_localTank].Alive || _match.Phase == MatchPhase.Won)
+            if (_localTank < 0 || _match.Tanks[_localTank].Alive || _match.Phase == MatchPhase.Finished)
             {
                 return;
             }
@@ -757,7 +757,7 @@ namespace TankTyrant.Presentation.Game
             // A tank with no maximum HP shows an empty bar, which avoids dividing by zero.
             float fraction = tank.MaxHp > 0 ? Mathf.Clamp01(tank.Hp / (float)tank.MaxHp) : 0f;
             NeonGui.Fill(new Rect(bar.x, bar.y, bar.width * fraction, bar.height), MayhemColor(tank.Index));
-            if (_match.Phase == MatchPhase.Planning && _match.IsTurnOf(tank.Index))
+            if (_match.Phase == MatchPhase.Aiming && _match.IsTurnOf(tank.Index))
             {
                 NeonGui.Fill(new Rect(bar.x - 1f, bar.y - 3f, bar.width + 2f, 1.5f), Palette.Gold);
             }

@@ -5,7 +5,6 @@ using System.Text;
 using TankTyrant.Bots;
 using TankTyrant.Localization;
 using TankTyrant.Pad;
-using TankTyrant.Presentation.Meta;
 using TankTyrant.Sim;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Tanks;
@@ -371,13 +370,13 @@ namespace TankTyrant.Presentation.Game
         {
             switch (e.Kind)
             {
-                case MatchEventKind.CeilingHit:
+                case MatchEventKind.ShellVanished:
                     if (!_effects.Quiet)
                     {
                         _effects.Flash(FixConvert.ToVector2(e.Point), 9f, new Color(0.82f, 0.74f, 1f), 0.45f);
                     }
                     break;
-                case MatchEventKind.CeilingStarted:
+                case MatchEventKind.CeilingMoving:
                     if (!_effects.Quiet)
                     {
                         _ceilingNoticeAt = _time;
@@ -422,7 +421,7 @@ namespace TankTyrant.Presentation.Game
             _localAim = Mathf.Clamp(_localAim + step, definition.MinAngle, definition.MaxAngle);
         }
 
-        private bool PadLooking => PadInput.Held(PadAction.Look) || _padLookSticky;
+        private bool PadLooking => PadInput.Held(PadAction.LookAround) || _padLookSticky;
 
         /// Shot cycling and the two radial wheels. True while a wheel is open, so the rest of the pad input waits.
         private bool ReadPadActions(bool myTurn)
@@ -447,11 +446,11 @@ namespace TankTyrant.Presentation.Game
             }
             if (_wheel == PadWheel.None && !_charging)
             {
-                if (PadInput.Pressed(PadAction.Abilities))
+                if (PadInput.Pressed(PadAction.AbilityWheel))
                 {
                     OpenWheel(PadWheel.Abilities);
                 }
-                else if (PadInput.Pressed(PadAction.Emotes) && !PadTutorialNext)
+                else if (PadInput.Pressed(PadAction.EmoteWheel) && !PadTutorialNext)
                 {
                     OpenWheel(PadWheel.Emotes);
                 }
@@ -472,12 +471,12 @@ namespace TankTyrant.Presentation.Game
             {
                 _wheelPick = pick;
             }
-            PadAction opener = _wheel == PadWheel.Abilities ? PadAction.Abilities : PadAction.Emotes;
+            PadAction opener = _wheel == PadWheel.Abilities ? PadAction.AbilityWheel : PadAction.EmoteWheel;
             if (PadInput.BackPressed)
             {
                 _wheel = PadWheel.None;
             }
-            else if (PadInput.Pressed(PadAction.Confirm) || PadInput.Released(opener))
+            else if (PadInput.Pressed(PadAction.Fire) || PadInput.Released(opener))
             {
                 if (_wheelPick >= 0)
                 {
@@ -509,7 +508,7 @@ namespace TankTyrant.Presentation.Game
             switch (pick)
             {
                 case 0:
-                    SelectItem(ConsumableKind.TeamSwap);
+                    SelectItem(ConsumableKind.TeamRepair);
                     break;
                 case 1:
                     ChooseAbility(AbilityKind.Teleport);
@@ -539,7 +538,7 @@ namespace TankTyrant.Presentation.Game
             switch (pick)
             {
                 case 0:
-                    return myMove && !tank.UsedItemThisTurn && tank.Charges[(int)ConsumableKind.TeamSwap] > 0;
+                    return myMove && !tank.UsedItemThisTurn && tank.Charges[(int)ConsumableKind.TeamRepair] > 0;
                 case 1:
                     return CanUseAbility(AbilityKind.Teleport);
                 case 2:
@@ -584,7 +583,7 @@ namespace TankTyrant.Presentation.Game
                 _padTeleport = _padTeleport.Value + stick * speed * dt;
                 LookAt(_padTeleport.Value);
             }
-            if (PadInput.Pressed(PadAction.Confirm))
+            if (PadInput.Pressed(PadAction.Fire))
             {
                 var spot = new Vector2Int(Mathf.RoundToInt(_padTeleport.Value.x), Mathf.RoundToInt(_padTeleport.Value.y));
                 // The pick is only sent when the rounded spot is accepted by TeleportSpot.
@@ -633,18 +632,18 @@ namespace TankTyrant.Presentation.Game
             {
                 _zoom = Mathf.Min(MaxZoom, _zoom / 0.87f);
             }
-            if (PadInput.Pressed(PadAction.Recenter))
+            if (PadInput.Pressed(PadAction.CenterCamera))
             {
                 _freeLook = false;
                 _padLookSticky = false;
             }
-            if (PadInput.Pressed(PadAction.Look))
+            if (PadInput.Pressed(PadAction.LookAround))
             {
                 _padLookDownAt = Time.unscaledTime;
             }
             // A press released within 0.25 s toggles sticky look. Turning sticky look off also
             // ends free look, so the camera recentres.
-            if (PadInput.Released(PadAction.Look) && Time.unscaledTime - _padLookDownAt < 0.25f)
+            if (PadInput.Released(PadAction.LookAround) && Time.unscaledTime - _padLookDownAt < 0.25f)
             {
                 _padLookSticky = !_padLookSticky;
                 if (!_padLookSticky)
@@ -689,7 +688,7 @@ namespace TankTyrant.Presentation.Game
                         PadInput.Rumble(0.35f, 0.25f, 0.2f);
                     }
                     break;
-                case MatchEventKind.Destroyed:
+                case MatchEventKind.TankDied:
                     if (e.Tank == _localTank)
                     {
                         PadInput.Rumble(1f, 0.8f, 0.5f);
@@ -792,8 +791,8 @@ namespace TankTyrant.Presentation.Game
         private static string PadControlsHint()
         {
             return GameText.Get("hud.controls_hint_pad",
-                PadInput.Name(PadAction.Confirm), PadInput.Name(PadAction.PrevShot), PadInput.Name(PadAction.NextShot),
-                PadInput.Name(PadAction.Move), PadInput.Name(PadAction.Abilities), PadInput.Name(PadAction.Emotes));
+                PadInput.Name(PadAction.Fire), PadInput.Name(PadAction.PrevShot), PadInput.Name(PadAction.NextShot),
+                PadInput.Name(PadButton.DpadLeft), PadInput.Name(PadAction.AbilityWheel), PadInput.Name(PadAction.EmoteWheel));
         }
 
         internal void PlayAsPilot()

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
 using TankTyrant.Pad;
-using TankTyrant.Sim.Ai;
 using TankTyrant.Sim.Ballistics;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Terrain;
@@ -257,7 +256,7 @@ namespace TankTyrant.Presentation.Game
                 _localAim = _match.Tanks[_localTank].AimDegrees;
                 _lastAim = -1;
                 _shotAim = -1;
-                _shot = ShotKind.Direct;
+                _shot = ShotKind.Shot1;
                 _charging = false;
                 _power = 0f;
                 _fireRequested = -1;
@@ -357,7 +356,7 @@ namespace TankTyrant.Presentation.Game
                     {
                         _inputs.Add(new MatchInput
                         {
-                            Tick = tick, Tank = _localTank, Kind = InputKind.Skip, Value = 1
+                            Tick = tick, Tank = _localTank, Kind = InputKind.Pass, Value = 1
                         });
                         _skipRequested = false;
                         _sentMove = 0;
@@ -375,7 +374,7 @@ namespace TankTyrant.Presentation.Game
                 }
                 // After the shot the active player may still move, use items and abilities,
                 // or pass the turn.
-                if (!_autoplay && counted && (_match.Phase == MatchPhase.Firing ||
+                if (!_autoplay && counted && (_match.Phase == MatchPhase.Flying ||
                     _match.Phase == MatchPhase.Settling) && _match.IsTurnOf(_localTank))
                 {
                     PilotAfterShot(tick);
@@ -567,26 +566,26 @@ namespace TankTyrant.Presentation.Game
             // size or delay.
             switch ((ClassFxKind)e.Amount)
             {
-                case ClassFxKind.BuildUp:
+                case ClassFxKind.Earthquake:
                     _classFx.Play("quake_aardschok", at, 2f * e.Value, 9);
                     break;
-                case ClassFxKind.BurstFree:
+                case ClassFxKind.Paralyzed:
                     _classFx.Play("volt_paralyze_hit", tankSpot, 1.6f * s, MegaNoLabels);
                     _classFx.Play(e.Value <= 80 ? "volt_delay_80" : "volt_delay_120",
                         tankSpot + new Vector2(0f, s * 1.4f), 1.8f * s, 170);
                     break;
-                case ClassFxKind.BurstPoison:
+                case ClassFxKind.PoisonTick:
                     _classFx.Play("venom_poison_tick", tankSpot, 1.4f * s, MegaNoLabels);
                     break;
-                case ClassFxKind.ShieldUp:
+                case ClassFxKind.ShieldShot:
                     // An orb that starts at the blast point and then follows the shielded tank.
                     _shieldShotTanks.Add(subject);
                     _classFx.Orb(at, () => TankSpot(subject), 1.7f * s);
                     break;
-                case ClassFxKind.Guard:
+                case ClassFxKind.TopGuard:
                     _classFx.Play("bastion_top_guard", tankSpot + new Vector2(0f, s * 0.5f), 1.4f * s, MegaNoLabels);
                     break;
-                case ClassFxKind.Crater:
+                case ClassFxKind.BurrowCrater:
                     // Bigger when more ground moved.
                     _classFx.Play("burrow_crater_burst", at, 2f * e.Value, 9);
                     break;
@@ -596,10 +595,10 @@ namespace TankTyrant.Presentation.Game
                 case ClassFxKind.ImpactCrater:
                     _classFx.Play("burrow_impact_crater", at, 2.4f * e.Value, 9);
                     break;
-                case ClassFxKind.SelfHeal:
+                case ClassFxKind.MedicSelfHeal:
                     _classFx.Play("medic_self_heal", tankSpot,  1.6f * s, MegaNoLabels);
                     break;
-                case ClassFxKind.ArtilleryBonus:
+                case ClassFxKind.BowlBonus:
                     _classFx.Play("barrage_crater_bonus", at, s, MegaNoLabels);
                     break;
             }
@@ -648,7 +647,7 @@ namespace TankTyrant.Presentation.Game
                 if (!ts.Alive)
                     continue;
                 int index = ts.Index;
-                if (ts.Effects.Exists(e => e.Kind == StatusKind.Paralysis))
+                if (ts.Effects.Exists(e => e.Kind == StatusKind.Paralyzed))
                     _classFx.Loop($"par{index}", "volt_paralyzed_loop",
                         () => TankSpot(index), 1.4f * s, 1f, MegaNoLabels);
                 int poi = ts.Effects.FindIndex(e => e.Kind == StatusKind.Poison);
@@ -660,7 +659,7 @@ namespace TankTyrant.Presentation.Game
                 {
                     // Once the shield is gone the tank is dropped from the set, so its loop isn't
                     // rebuilt.
-                    if (ts.ShieldHp > 0 && ts.Effects.Exists(e => e.Kind == StatusKind.Shield))
+                    if (ts.ShieldHp > 0 && ts.Effects.Exists(e => e.Kind == StatusKind.Dome))
                         _classFx.Loop($"shs{index}", "bastion_shield_loop",
                             () => TankSpot(index) == null ? null : (Vector2?)_tankViews[index].HullCenter,
                             ShellScale * s * _tankViews[index].RankScale, 1f, MegaNoLabels);

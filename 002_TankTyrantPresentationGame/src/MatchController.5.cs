@@ -73,7 +73,7 @@ namespace TankTyrant.Presentation.Game
                             if (!Attract)
                             {
                                 bool heal = e.Amount == (int)ShotKind.Special
-                                            && shooter.Definition.Special.Effect == SpecialKind.Healing;
+                                            && shooter.Definition.Special.Effect == SpecialKind.HealingWave;
                                 // In Mayhem, shot sounds are capped at one per 0.3 s at a lower
                                 // volume, so a salvo plays one shot sound and not a wall of them.
                                 if (!Mayhem) GameAudio.PlayAt(heal ? "heal" : "schot", view.Position, heal ? 0.9f : 1f);
@@ -88,7 +88,7 @@ namespace TankTyrant.Presentation.Game
                             }
                         }
                         break;
-                    case MatchEventKind.Exploded:
+                    case MatchEventKind.Explosion:
                         // Kept for any Damaged events later in this tick.
                         _blast = FixConvert.ToVector2(e.Point);
                         // A negative amount marks a healing blast; its size is -Amount.
@@ -163,7 +163,7 @@ namespace TankTyrant.Presentation.Game
                         if (!Mayhem)
                             _cameraTarget = new Vector3(FixConvert.ToVector2(e.Point).x, FixConvert.ToVector2(e.Point).y, 0);
                         break;
-                    case MatchEventKind.TurnSkipped:
+                    case MatchEventKind.Skipped:
                         if (e.Tank >= 0 && e.Tank < _tankViews.Count)
                             _effects.Banner(_tankViews[e.Tank].Position, GameText.Get("hud.turn_skipped"),
                                 BadgeKind.Skip, Color.white, "pill_skip", "skip", false);
@@ -174,10 +174,10 @@ namespace TankTyrant.Presentation.Game
                         _effects.Explosion(FixConvert.ToVector2(e.Point), 30);
                         Impact(0.08f, 0.94f);
                         break;
-                    case MatchEventKind.SpecialActivated:
+                    case MatchEventKind.ClassFx:
                         ClassEffect(e);
                         break;
-                    case MatchEventKind.TerrainCollapsed:
+                    case MatchEventKind.Collapse:
                         if (!_effects.Quiet)
                         {
                             // Amount and Value carry the collapse's reach; halving them gives the
@@ -212,7 +212,7 @@ namespace TankTyrant.Presentation.Game
                             GameAudio.PlayAt("inslag_tank", _tankViews[e.Tank].Position, 0.85f);
                         }
                         break;
-                    case MatchEventKind.StatusApplied:
+                    case MatchEventKind.UniqueEffectTriggered:
                         {
                             // a unique effect gets its own plate and icon;
                             // anything else shows the shield plate
@@ -223,7 +223,7 @@ namespace TankTyrant.Presentation.Game
                                 BadgeKind.Plate, Color.white, plate, icon, false);
                         }
                         break;
-                    case MatchEventKind.StatusExpired:
+                    case MatchEventKind.SpecialEffect:
                     {
                         // Amount 102 gets its own quake and sound, and skips all the special
                         // handling below.
@@ -239,12 +239,12 @@ namespace TankTyrant.Presentation.Game
                         string speakKey = "special." + special.ToString().ToLowerInvariant();
                         // A cluster's banner sits at the burst point, not over the tank.
                         bool nearEnd = special == SpecialKind.Cluster;
-                        if (special == SpecialKind.Lightning && e.Tank >= 0 && e.Tank < _tankViews.Count)
+                        if (special == SpecialKind.ChainLightning && e.Tank >= 0 && e.Tank < _tankViews.Count)
                         {
                             _effects.Lightning(FixConvert.ToVector2(e.Point), _tankViews[e.Tank].Position + new Vector3(0, 12, 0));
                             if (!Attract) GameAudio.PlayAt("inslag_tank", _tankViews[e.Tank].Position, 0.6f);
                         }
-                        else if (special == SpecialKind.Healing || special == SpecialKind.Shield)
+                        else if (special == SpecialKind.HealingWave || special == SpecialKind.ShieldDome)
                         {
                             // The same special within half a second gets one stamp
                             if (_time - _lastSpecialBanner.Item2 > 0.5f || _lastSpecialBanner.Item1 != special)
@@ -255,11 +255,11 @@ namespace TankTyrant.Presentation.Game
                                 int over = _match.ActiveTank >= 0 && _match.ActiveTank < _tankViews.Count
                                     ? _match.ActiveTank : e.Tank;
                                 if (over >= 0 && over < _tankViews.Count)
-                                    Stamp(special == SpecialKind.Healing ? "heal_stamp" : "shield_stamp",
+                                    Stamp(special == SpecialKind.HealingWave ? "heal_stamp" : "shield_stamp",
                                         Above(over), 1.35f);
                             }
                         }
-                        else if (special == SpecialKind.Aim)
+                        else if (special == SpecialKind.KeenEye)
                         {
                             Stamp("aim_stamp",
                                 e.Tank >= 0 && e.Tank < _tankViews.Count
@@ -278,7 +278,7 @@ namespace TankTyrant.Presentation.Game
                                 Stamp("cluster_stamp",
                                     FixConvert.ToVector2(e.Point) + new Vector2(0, 25), 1.35f);
                             }
-                            else if (special == SpecialKind.Power)
+                            else if (special == SpecialKind.Overpower)
                             {
                                 // The stamp rides over the tank that fired
                                 Stamp("power_stamp",
@@ -293,11 +293,11 @@ namespace TankTyrant.Presentation.Game
                             _effects.ClusterBurst(FixConvert.ToVector2(e.Point));
                             if (!Attract) GameAudio.PlayAt("knetter", FixConvert.ToVector2(e.Point));
                         }
-                        if (special == SpecialKind.Healing && e.Tank >= 0 && e.Tank < _tankViews.Count)
+                        if (special == SpecialKind.HealingWave && e.Tank >= 0 && e.Tank < _tankViews.Count)
                             _effects.HealBurst(_tankViews[e.Tank].Position + new Vector3(0, 12, 0), MinZoom, true);
                         break;
                     }
-                    case MatchEventKind.AbilityActivated:
+                    case MatchEventKind.AbilityUsed:
                     {
                         // No range check here either, so the event's tank index must be valid.
                         Vector3 pos = _tankViews[e.Tank].Position;
@@ -313,41 +313,34 @@ namespace TankTyrant.Presentation.Game
                         }
                         break;
                     }
-                    case MatchEventKind.TankTeleported:
-                        _abilities.Teleport(FixConvert.ToVector2(e.Point),
-                            FixConvert.ToVector2(_match.Tanks[e.Tank].Center));
-                        // Only the local tank's teleport makes a sound.
-                        if (!Attract && e.Tank == _localTank) GameAudio.PlayAt("teleport",
-                            FixConvert.ToVector2(_match.Tanks[e.Tank].Center));
-                        break;
-                    case MatchEventKind.ShellBlocked:
+                    case MatchEventKind.DomeBlocked:
                         _abilities.DomeHit(FixConvert.ToVector2(e.Point));
                         _effects.Note(_tankViews[e.Tank].Position, GameText.Get("hud.blocked"),
                             new Color(0.55f, 0.9f, 1f));
                         break;
-                    case MatchEventKind.CounterShellLaunched:
+                    case MatchEventKind.AntiAirLaunch:
                         // The sign of Amount gives the direction and its size minus one gives the
                         // value passed on, so -3 becomes 2 with false.
                         _abilities.Launch(FixConvert.ToVector2(e.Point), Mathf.Abs(e.Amount) - 1,
                             e.Amount > 0, _match, e.Tank);
                         if (!Attract) GameAudio.PlayAt("aa_launch", FixConvert.ToVector2(e.Point), 0.8f);
                         break;
-                    case MatchEventKind.ShellIntercepted:
+                    case MatchEventKind.Intercepted:
                         _effects.Airburst(FixConvert.ToVector2(e.Point), 2.6f);
                         _effects.Note(FixConvert.ToVector2(e.Point), GameText.Get("hud.intercepted"),
                             new Color(1f, 0.82f, 0.2f));
                         if (!Attract) GameAudio.PlayAt("intercept", FixConvert.ToVector2(e.Point));
                         break;
-                    case MatchEventKind.Healed:
-                        // Amount 1 gets a burst and a sound; Amount 0 gets the sound only.
+                    case MatchEventKind.ItemUsed:
+                        // Amount is the item: 1 (team repair) gets a burst and a sound; 0 (repair) the sound only.
                         if (e.Amount == 1) _effects.HealBurst(FixConvert.ToVector2(e.Point), MinZoom, false);
                         if (!Attract && (e.Amount == 1 || e.Amount == 0))
                             GameAudio.PlayAt("heal", FixConvert.ToVector2(e.Point), FlightZoomExtra);
                         break;
-                    case MatchEventKind.TankHealed:
+                    case MatchEventKind.Healed:
                         _effects.Heal(_tankViews[e.Tank].Position, e.Amount);
                         break;
-                    case MatchEventKind.CrateClaimed:
+                    case MatchEventKind.CratePicked:
                     {
                         // Amount packs three fields: a value of 32 or more marks a sniper claim,
                         // 16–31 after mod 32 marks a Mystery draw, and the rest mod 16 is the
@@ -370,17 +363,11 @@ namespace TankTyrant.Presentation.Game
                         if (!Attract) GameAudio.PlayAt("charm_rinkel", FixConvert.ToVector2(e.Point), 0.8f);
                         break;
                     }
-                    case MatchEventKind.WindBlew:
-                        if (!Attract) GameAudio.PlayAt("wind", FixConvert.ToVector2(e.Point), 0.4f);
-                        break;
-                    case MatchEventKind.ShellBounced:
-                        _effects.Flash(FixConvert.ToVector2(e.Point), 16, new Color(1f, 0.8f, 0.4f, 0.9f), 0.3f);
-                        break;
-                    case MatchEventKind.ImpactInWater:
+                    case MatchEventKind.ShellInWater:
                         if (Liquid(out bool waterK))
                             _effects.Splash(new Vector2(FixConvert.ToVector2(e.Point).x, WaterSurface), e.Amount, waterK);
                         break;
-                    case MatchEventKind.ImpactInLava:
+                    case MatchEventKind.ShellInPool:
                         // a bloom of heat from the impact
                         _backdrop?.LavaSplash(FixConvert.ToVector2(e.Point));
                         _effects.Flash(FixConvert.ToVector2(e.Point), 10, new Color(1f, 0.55f, 0.15f, 0.8f), 0.25f);
@@ -391,10 +378,10 @@ namespace TankTyrant.Presentation.Game
                             _juice?.TurnStarted(_tankViews[e.Tank].Position, e.Tank == _localTank,
                                 Palette.Team(_match.Tanks[e.Tank].Team));
                         break;
-                    case MatchEventKind.PhaseChanged:
+                    case MatchEventKind.PlayerRespawned:
                         RebuildTankView(e.Tank);
                         break;
-                    case MatchEventKind.TankDestroyed:
+                    case MatchEventKind.TankDied:
                         // A quiet match lets the tank go at once
                         if (_effects.Quiet && e.Tank >= 0 && e.Tank < _tankViews.Count)
                         {
@@ -463,7 +450,7 @@ namespace TankTyrant.Presentation.Game
                 for (int s = 1; s <= 720; s++)
                 {
                     bool landing = BallisticsSolver.Step(ref shell, accel, _match.Terrain, _match.HitCircles,
-                        _match.WaterLevelPixel).Kind != ShotHitKind.Nothing;
+                        _match.WaterLevelPixel).Kind != ImpactKind.None;
                     if (!landing && s % 5 != 0) continue;
                     if (used >= _practiceDots.Count)
                         _practiceDots.Add(SpriteFactory.Create("PracticeDot", _world, SpriteFactory.Circle, Color.white, 41));
@@ -544,7 +531,7 @@ namespace TankTyrant.Presentation.Game
             // The arc shows only on the local tank's live, playable turn, and only while it is
             // grounded.
             bool playable = !Attract && _localTank >= 0 && !_autoplay
-                            && _match.Phase == MatchPhase.Playing && _match.IsTurnOf(_localTank);
+                            && _match.Phase == MatchPhase.Aiming && _match.IsTurnOf(_localTank);
             TankState me = playable ? _match.Tanks[_localTank] : null;
             if (me == null || !me.Alive || !me.Grounded) { _aimArc.Hide(); return; }
             TankView view = _tankViews[_localTank];

@@ -183,7 +183,7 @@ namespace TankTyrant.Presentation.Game
                 // Hawk's guide runs on to the first impact.
                 if (me.Definition.Id == "hawk") guideTicks = UnityEngine.Mathf.Max(guideTicks, HawkGuideTicks(me));
                 // A Seeker special gets the full-length guide, drawn sparser and in gold.
-                bool settle = _shot == ShotKind.Special && me.Definition.Special.Effect == SpecialKind.Seeker;
+                bool settle = _shot == ShotKind.Special && me.Definition.Special.Effect == SpecialKind.KeenEye;
                 // 720 matches the full trace length, so the seeker guide runs until it hits.
                 if (settle) guideTicks = 720;
                 int power = _charging ? UnityEngine.Mathf.RoundToInt(_power) : _lastPower >= 0 ? _lastPower : 50;
@@ -277,7 +277,7 @@ namespace TankTyrant.Presentation.Game
             }
 
             // Not yet airborne after the fire message: keep recording until the shell shows up.
-            if (!_recordingSeen && _match.Phase == MatchPhase.Resolving) {
+            if (!_recordingSeen && _match.Phase == MatchPhase.Flying) {
                 return;
             }
 

@@ -87,7 +87,7 @@ namespace TankTyrant.Presentation.Game
                     case 0: _effects.Critical(at, GameText.Get("special.chainlightning")); break;
                     case 1:
                         _effects.Critical(at, GameText.Get("special.corrode"));
-                        _effects.Banner(at, GameText.Get("unique." + UniqueEffect.Chainlightning), BadgeKind.Plate, Color.white, "plate_red", "red");
+                        _effects.Banner(at, GameText.Get("unique." + UniqueEffect.Overcharge), BadgeKind.Plate, Color.white, "plate_red", "red");
                         break;
                     case 2: _effects.Banner(at, GameText.Get("hud.turn_skipped"), BadgeKind.Skip, Color.white, "pill_skip", "skip"); break;
                     default: _effects.Note(at, GameText.Get("hud.intercepted"), new Color(1f, 0.82f, 0.2f)); break;
@@ -172,7 +172,7 @@ namespace TankTyrant.Presentation.Game
         internal int ShotsLastShotPoints { get { return _lastShots.TryGetValue(_localTank, out var shot) ? shot.Path.Count : -1; } }
         internal void ShotsDome() { _abilities.Preview(FixConvert.ToVector2(_match.Tanks[_localTank].Position), _match.Tanks[_localTank].Facing, false); }
 
-        bool AfterMyShot => (_match.Phase == MatchPhase.Flight || _match.Phase == MatchPhase.Resolve) && _match.IsTurnOf(_localTank);
+        bool AfterMyShot => (_match.Phase == MatchPhase.Flying || _match.Phase == MatchPhase.Settling) && _match.IsTurnOf(_localTank);
 
         bool CanStillHeal
         {
@@ -190,13 +190,13 @@ namespace TankTyrant.Presentation.Game
             var t = _match.Tanks[_localTank];
             // Only one item per turn, and a kind with no charges is ignored.
             if (t.UsedItemThisTurn || t.Charges[(int)kind] <= 0) return;
-            _itemRequest = kind == ConsumableKind.Partyheal ? MatchInput.TeamRepair(0, _localTank) : MatchInput.Repair(0, _localTank);
+            _itemRequest = kind == ConsumableKind.TeamRepair ? MatchInput.TeamRepair(0, _localTank) : MatchInput.Repair(0, _localTank);
         }
 
         void ReadItemControls(Keyboard kb, Mouse mouse)
         {
-            if (KeyBindings.Pressed(KeyBindings.Action.SelfHeal) || PadReady && PadInput.Pressed(TankTyrant.Pad.PadAction.UseItem)) SelectItem(ConsumableKind.Heal);
-            if (KeyBindings.Pressed(KeyBindings.Action.PartyHeal)) SelectItem(ConsumableKind.Partyheal);
+            if (KeyBindings.Pressed(KeyBindings.Action.SelfHeal) || PadReady && PadInput.Pressed(TankTyrant.Pad.PadAction.SelfHeal)) SelectItem(ConsumableKind.Repair);
+            if (KeyBindings.Pressed(KeyBindings.Action.PartyHeal)) SelectItem(ConsumableKind.TeamRepair);
         }
 
         /// <summary>

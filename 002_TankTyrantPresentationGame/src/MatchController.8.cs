@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TankTyrant.Meta;
-using TankTyrant.Net;
 using TankTyrant.Localization;
 using TankTyrant.Sim;
-using TankTyrant.Sim.Abilities;
 using TankTyrant.Sim.Ballistics;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Terrain;
@@ -224,7 +222,7 @@ public sealed partial class MatchController : MonoBehaviour
     {
         // The between-match screen turns the transition into a skip: hold the key to
         // fast-forward every replay and interlude until the crowns go.
-        if (_skipToEnd && InBackground && _match != null && _match.Phase != MatchPhase.Ended)
+        if (_skipToEnd && InBackground && _match != null && _match.Phase != MatchPhase.Finished)
         {
             GUI.matrix = NeonGui.Matrix;
             float W = NeonGui.Width, H = NeonGui.Height;
@@ -281,7 +279,7 @@ public sealed partial class MatchController : MonoBehaviour
                 float markX = pauseRect.x + 16f, markY = pauseRect.center.y - 7f;
                 if (PausedByKey)   // a triangle: "go", a bar pair would read as already paused
                 {
-                    UiKit.Text(new Rect(markX - 2f, markY - 3f, 16f, 20f), "▶", 14, TextAnchor.MiddleCenter, Color.white, Neon: -1f);
+                    UiKit.Text(new Rect(markX - 2f, markY - 3f, 16f, 20f), "▶", 14, TextAnchor.MiddleCenter, Color.white, edge: -1f);
                 }
                 else
                 {
@@ -357,13 +355,13 @@ public sealed partial class MatchController : MonoBehaviour
             if (_match.SuddenDeathBonusPercent > 0)
             {
                 UiKit.Text(new Rect(0, 132, w, 24), GameText.Get("hud.sudden_damage", _match.SuddenDeathBonusPercent), 17,
-                    TextAnchor.MiddleCenter, new Color(1f, 0.6f, 0.4f), Neon: 1.5f);
+                    TextAnchor.MiddleCenter, new Color(1f, 0.6f, 0.4f), edge: 1.5f);
             }
         }
         // The waiting notice shows only after 1.5 s of waiting, so a short network delay does not
         // flash it.
         if (_net != null && _waitingSince >= 0f && Time.unscaledTime - _waitingSince > 1.5f &&
-            _match.Phase != MatchPhase.Ended)
+            _match.Phase != MatchPhase.Finished)
         {
             string who = _net.ClockAt(_match);
             int whoTank = _net.TankOf(who);
@@ -401,7 +399,7 @@ public sealed partial class MatchController : MonoBehaviour
             if (GameApp.Arcade && _time < _windChangedUntil)
             {
                 UiKit.Text(new Rect(0, 172, w, 34), GameText.Get("hud.wind_changed"), 24,
-                    TextAnchor.MiddleCenter, new Color(0.6f, 0.88f, 1f), Neon: 1.5f);
+                    TextAnchor.MiddleCenter, new Color(0.6f, 0.88f, 1f), edge: 1.5f);
             }
         }
     }
@@ -489,7 +487,7 @@ public sealed partial class MatchController : MonoBehaviour
             {
                 _crateViews[crate.Id] = sr = SpriteFactory.Create("Crate", _world, null, Color.white, 30);
             }
-            var sheet = DropArt.Sheet(crate.Kind, crate.Landed ? DropArt.Anim.Idle : DropArt.Anim.Falling);
+            var sheet = DropArt.Sheet(crate.Kind, crate.Landed ? DropArt.Anim.Landed : DropArt.Anim.Fall);
             if (sheet != null)
             {
                 sr.sprite = sheet[(frame + crate.Id) % 8];

@@ -33,11 +33,11 @@ namespace TankTyrant.Presentation.Game
             // are laid out.
             var tiles = new List<(StatId id, int value, bool max)>();
             P(StatId.GearPower, stats.GearPower, 0);
-            P(StatId.DamageBonus, stats.DamageBonus, 0);
-            P(StatId.CritChance, stats.CritChance, 600);
+            P(StatId.Firepower, stats.DamageBonus, 0);
+            P(StatId.Precision, stats.CritChance, 600);
             // The shown value is offset by 1400, so a raw multiplier of 1800 shows as 400 and
             // counts as capped.
-            P(StatId.CritMultiplier, stats.CritMultiplier - 1400, 400);
+            P(StatId.CritDamage, stats.CritMultiplier - 1400, 400);
             P(StatId.BlastRadius, stats.BlastRadius, 500);
             P(StatId.Armor, stats.Armor, 500);
             P(StatId.Stability, stats.Stability, 750);
@@ -47,7 +47,7 @@ namespace TankTyrant.Presentation.Game
             P(StatId.HealOverTime, stats.HealOverTime, 600);
             // Shown inverted: a raw wind factor of 400 displays as 600 and hits the cap, so lower
             // raw values read as better.
-            P(StatId.WindFactor, 1000 - stats.WindFactor, 600);
+            P(StatId.WindResist, 1000 - stats.WindFactor, 600);
             var info = PilotOf(_inspected);
             // One extra cell beyond the stat tiles holds move range, hence the +2 before halving:
             // 12 tiles give 14 / 2 = 7 rows.
@@ -168,16 +168,16 @@ namespace TankTyrant.Presentation.Game
                     TouchControls.On ? new Rect(box.xMax - 50f, box.y + 6f, 42f, 38f) : new Rect(box.xMax - 40f, box.y + 10f, 30f, 28f),
                     "×",
                     UiKit.Kind.Plate,
-                    fontSize: TouchControls.On ? 22 : 16))
+                    size: TouchControls.On ? 22 : 16))
             {
                 _inspected = -1;
                 _statsBox = Rect.zero;
             }
             // Counts the status icons to show so the row can be right-aligned at 27 px per icon;
             // the shield icon counts only for tanks in the shield-shot set that still have shield.
-            var statuses = (tank.Effects.Exists(ef => ef.Kind == StatusKind.Bleed) ? 1 : 0) +
+            var statuses = (tank.Effects.Exists(ef => ef.Kind == StatusKind.Poison) ? 1 : 0) +
                            (tank.Effects.Exists(ef => ef.Kind == StatusKind.Burn) ? 1 : 0) +
-                           (tank.Effects.Exists(ef => ef.Kind == StatusKind.Incapacitated) ? 1 : 0) +
+                           (tank.Effects.Exists(ef => ef.Kind == StatusKind.Paralyzed) ? 1 : 0) +
                            (_shieldShotTanks.Contains(tank.Index) && tank.ShieldHp > 0 ? 1 : 0);
             if (statuses > 0)
             {
@@ -238,7 +238,7 @@ namespace TankTyrant.Presentation.Game
             // The inspect button is greyed out when no pilot info is known, since the gear popup
             // needs it.
             GUI.enabled = info != null;
-            if (UiKit.Button(new Rect(box.x + 12f, box.yMax - 46f, box.width - 24f, 36f), GameText.Get("hud.inspect"), UiKit.Kind.Primary, fontSize: 16))
+            if (UiKit.Button(new Rect(box.x + 12f, box.yMax - 46f, box.width - 24f, 36f), GameText.Get("hud.inspect"), UiKit.Kind.Primary, size: 16))
             {
                 _showGear = true;
             }
@@ -281,12 +281,12 @@ namespace TankTyrant.Presentation.Game
                 {
                     // The section number offsets the pulse phase so each effect line animates out
                     // of step.
-                    shown.Add(ColorEffects.Label(fx.Name, ColorEffects.Pulse(pilot.GearScore + section), "62f2ff-ff7ad9-ffd23f"));
+                    shown.Add(ColorEffects.Label(fx.name, ColorEffects.Pulse(pilot.GearScore + section), "62f2ff-ff7ad9-ffd23f"));
                 }
             }
             Fx(2, ShotFxArt.Kill(pilot.Kill));
             Fx(3, ShotFxArt.Projectile(pilot.Projectile));
-            Fx(4, ShotFxArt.Signs.FirstOrDefault(f => pilot.Signs.Contains(f.Id)));
+            Fx(4, ShotFxArt.Signs.FirstOrDefault(f => f.id == pilot.Sign));
             var shownH = shown.Count * 20;
             if (pilot.Look != null)
             {
@@ -321,7 +321,7 @@ namespace TankTyrant.Presentation.Game
                     TextFit.Label(new Rect(r.x + 8f, r.y + 22f, r.width - 16f, 24f), StatFormat.ItemName(item), new GUIStyle(NeonGui.Label) { fontSize = 14, clipping = TextClipping.Clip });
                     if (UiNav.Hover(r))
                     {
-                        ItemTooltip.Request(item);
+                        ItemTooltip.Request(item, null, null, null);
                     }
                 }
             }
@@ -424,7 +424,7 @@ namespace TankTyrant.Presentation.Game
             var left = (w - (cellW * alive.Count)) / 2f;
             UiMarks.Mark("battle.turnbar", new Rect(left, 6f, cellW * alive.Count, 52f));
             var twoMarks = _localTank >= 0 &&
-                           GameSettings.ColorBlind != ColorBlindMode.None;
+                           GameSettings.ColorBlind != ColorVisionMode.Off;
             var fren = GameApp.Arcade ? 54f : twoMarks ? 30f : 18f;
             var nameBox = cellW - 6f - fren - 4f;
             var nameSize = GameApp.Arcade ? 12 : 13;
@@ -445,12 +445,12 @@ namespace TankTyrant.Presentation.Game
                 UiKit.Draw(r, active ? "small_primary" : "small");
                 TeamRim.OverSmall(r, TeamRim.Of(tank.Team), active ? 1f : 0.9f);
                 var twoMark = _localTank >= 0 &&
-                              GameSettings.ColorBlind != ColorBlindMode.None;
+                              GameSettings.ColorBlind != ColorVisionMode.Off;
                 if (twoMark)
                 {
                     var me = tank.Index == _localTank;
                     var own = tank.Team == _match.Tanks[_localTank].Team;
-                    SideMarker.Draw(new Vector2(r.xMax - 11f, r.y + 13f), 10f, SideMarker.Of(me, own), me ? Palette.Of(ColorRole.Player) : Palette.Team(tank.Team));
+                    SideMarker.Draw(new Vector2(r.xMax - 11f, r.y + 13f), 10f, SideMarker.Of(me, own), me ? Palette.Of(ColorRole.You) : Palette.Team(tank.Team));
                 }
 
                 if (GameApp.Arcade)
@@ -460,7 +460,7 @@ namespace TankTyrant.Presentation.Game
                     ChibiPainter.DrawZoomed(new Rect(face.x + 2f, face.y + 1f, face.width - 4f, face.height - 4f), LookOf(tank.Index), ChibiPainter.Face);
                     var box = new Rect(r.x + 50f, r.y + 14f, r.width - 54f, 20f);
                     var arcadeName = TankName(tank);
-                    if (TextFit.Ellipsis(ref arcadeName, nameBox, nameStyle))
+                    if (TextFit.Ellipsis(ref arcadeName, new Rect(0f, 0f, nameBox, 20f), nameStyle))
                     {
                         HoverText.Request(r, TankName(tank));
                     }
@@ -485,7 +485,7 @@ namespace TankTyrant.Presentation.Game
                 {
                     var box = new Rect(r.x + 12f, r.y + 3f, r.width - (twoMark ? 30f : 18f), 22f);
                     var classicName = TankName(tank);
-                    if (TextFit.Ellipsis(ref classicName, nameBox, nameStyle))
+                    if (TextFit.Ellipsis(ref classicName, new Rect(0f, 0f, nameBox, 22f), nameStyle))
                     {
                         HoverText.Request(r, TankName(tank));
                     }

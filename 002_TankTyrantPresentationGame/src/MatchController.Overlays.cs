@@ -30,7 +30,7 @@ namespace TankTyrant.Presentation.Game
             _edgeBottom = arrowBottom;
             var screenCenter = new Vector2(w / 2f, (arrowTop + arrowBottom) / 2f);
             var team = _match.Tanks[_localTank].Team;
-            var colorBlind = GameSettings.ColorBlind != ColorVisionMode.Standard;
+            var colorBlind = GameSettings.ColorBlind != ColorVisionMode.Off;
             var nameStyle = UiKit.TextStyle(13, TextAnchor.MiddleLeft, UiKit.Body);
             _edgeLabels.Clear();
             foreach (var tank in _match.Tanks)
@@ -375,7 +375,7 @@ namespace TankTyrant.Presentation.Game
         private void DrawAfterShotCountdown(float w, float h)
         {
             if (Attract || Mayhem || _localTank < 0 || !_match.IsTurnOf(_localTank) ||
-                _match.Phase == MatchPhase.AwaitSettle)
+                _match.Phase == MatchPhase.Flying)
             {
                 return;
             }
@@ -424,7 +424,7 @@ namespace TankTyrant.Presentation.Game
             {
                 return;
             }
-            var flashColor = GameSettings.ColorBlind == ColorVisionMode.Standard
+            var flashColor = GameSettings.ColorBlind == ColorVisionMode.Off
                 ? new Color(1f, 0.15f, 0.1f) : Palette.Of(ColorRole.Enemy);
             var color = new Color(flashColor.r, flashColor.g, flashColor.b, intensity);
             var border = Mathf.Min(w, h) * 0.06f;
@@ -488,7 +488,7 @@ namespace TankTyrant.Presentation.Game
             var side = parts.Side;
             var mine = _localTank >= 0 && tank.Team == _match.Tanks[_localTank].Team;
             var marker = SideMarker.Of(tank.Index == _localTank, mine);
-            var markerColor = tank.Index == _localTank ? Palette.Of(ColorRole.Self) : color;
+            var markerColor = tank.Index == _localTank ? Palette.Of(ColorRole.You) : color;
             var name = parts.Name; var rankBadge = parts.Rank;
             var score = parts.Score; var bar = parts.Bar;
             var nameText = parts.Text;
@@ -509,7 +509,7 @@ namespace TankTyrant.Presentation.Game
                     var cyan = Palette.Of(ColorRole.Shield);
                     NeonGui.Fill(fill, new Color(cyan.r, cyan.g, cyan.b, 0.55f));
                 }
-                var cyanHex = GameSettings.ColorBlind == ColorVisionMode.Standard ? "#8FDFFF" : Palette.HexOf(ColorRole.Shield);
+                var cyanHex = GameSettings.ColorBlind == ColorVisionMode.Off ? "#8FDFFF" : Palette.HexOf(ColorRole.Shield);
                 UiKit.Text(bar2,
                     shield > 0 ? string.Format("{0:N0} <color={1}>+{2:N0}</color>", tank.Hp, cyanHex, shield) : tank.Hp.ToString("N0"),
                     10, TextAnchor.MiddleCenter, Color.white, 0f, UiKit.Body);

@@ -4,7 +4,6 @@ using TankTyrant.Bots;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
 using TankTyrant.Pad;
-using TankTyrant.Presentation.Pad;
 using TankTyrant.Sim;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Tanks;
@@ -269,7 +268,7 @@ namespace TankTyrant.Presentation.Game
             foreach (var effect in tank.Effects)
             {
                 burn |= effect.Kind == StatusKind.Burn;
-                freeze |= effect.Kind == StatusKind.Freeze;
+                freeze |= effect.Kind == StatusKind.Paralyzed;
                 poison |= effect.Kind == StatusKind.Poison;
             }
             int count = (burn ? 1 : 0) + (freeze ? 1 : 0) + (poison ? 1 : 0);
@@ -778,7 +777,7 @@ namespace TankTyrant.Presentation.Game
         {
             // An empty rect means no banner. Callers test width > 0 so that no spot is charged for
             // it.
-            if (_localTank < 0 || _match.Phase != MatchPhase.Turn
+            if (_localTank < 0 || _match.Phase != MatchPhase.Aiming
                 || !_match.IsTurnOf(_localTank)) return Rect.zero;
             float w = UiKit.TextStyle(34, TextAnchor.MiddleCenter)
                 .CalcSize(new GUIContent(GameText.Get("hud.your_turn"))).x + 24f;

@@ -97,7 +97,7 @@ namespace TankTyrant.Presentation.Game
                 var specRect = new Rect(specX, lineY + (lineH - 22f) / 2f, 22, 22);
                 PrimaryStat primary = def.PrimaryWith(item);
                 Color orange = SpecialtyOrange;
-                if (primary != PrimaryStat.None)
+                if (primary != PrimaryStat.Universal)
                 {
                     UiKit.Round(specRect, new Color(orange.r, orange.g, orange.b, 0.85f));
                     // The badge shows only the first character of the localized stat name. This
@@ -209,7 +209,7 @@ namespace TankTyrant.Presentation.Game
             TextFit.Label(new Rect(box.x + 20, box.y + 14, box.width - 40, 26), "<b>" + StatFormat.ItemName(def) + "</b>",
                 new GUIStyle(NeonGui.Label) { fontSize = 17 });
             var kits = _profile.GemInventory.Select(id => ItemCatalog.Gem(id))
-                .Where(g => g != null && (!g.Special || def.Slot == ItemSlot.Core))
+                .Where(g => g != null && (!g.Special || def.Slot == ItemSlot.SpecialModule))
                 .Distinct().OrderByDescending(g => g.Special).ThenBy(g => g.Stat).Take(16).ToList();
             if (kits.Count == 0)
                 TextFit.Label(new Rect(box.x + 20, box.y + 60, box.width - 40, 60), T("garage.no_kits"),

@@ -328,19 +328,19 @@ namespace TankTyrant.Presentation.Game
             }
         }
 
-        /// <summary>The stat's colour: STR warm, INT blue, anything else white.</summary>
+        /// <summary>The kit's colour: the anti-air kit warm, the reflect-dome kit blue, anything else white.</summary>
         internal static Color KitColor(GemDefinition gem)
         {
             if (gem == null)
             {
                 return Color.white;
             }
-            if (gem.Stat == StatId.Intelligence)
+            if (gem.Stat == StatId.ReflectDome)
             {
-                // Intelligence is blue and strength warm; other stats and a null kit are white.
+                // Reflect dome is blue and anti-air warm; other stats and a null kit are white.
                 return new Color(0.45f, 0.85f, 1f);
             }
-            if (gem.Stat == StatId.Strength)
+            if (gem.Stat == StatId.AntiAir)
             {
                 return new Color(1f, 0.8f, 0.2f);
             }
@@ -532,7 +532,7 @@ namespace TankTyrant.Presentation.Game
                 // by biggest upgrade gain, then by cheapest.
                 var query = from i in ItemCatalog.Items
                             where (_shopSlot < 0 || (int)i.Slot == _shopSlot) && (_shopTier == 0 || i.Level == _shopTier) && (_shopStyle < 0 || i.Stream == style) && (!setsLocked || i.Kind != ItemKind.SetPiece)
-                            orderby !myPrimary.HasValue || i.Primary == myPrimary.Value || i.Primary == PrimaryStat.Utility descending, UpgradeGain(i) descending, Economy.CreditPrice(i)
+                            orderby !myPrimary.HasValue || i.Primary == myPrimary.Value || i.Primary == PrimaryStat.Universal descending, UpgradeGain(i) descending, Economy.CreditPrice(i)
                             select i;
                 _cache = query.ToList<ItemDefinition>();
             }
@@ -599,7 +599,7 @@ namespace TankTyrant.Presentation.Game
             PrimaryStat p = item.PrimaryWith(instance);
             // Utility has no specialty and yields an empty string, so callers can append it
             // unconditionally.
-            return (p == PrimaryStat.Utility) ? "" : ("<color=#FFB347>" + GameText.Get("tip.specialty", new object[]
+            return (p == PrimaryStat.Universal) ? "" : ("<color=#FFB347>" + GameText.Get("tip.specialty", new object[]
             {
             GameText.Get("stat." + p.ToString(), Array.Empty<object>())
             }) + "</color>");

@@ -55,7 +55,7 @@ public sealed partial class MetaScreens
         }
         // The big HP figure adds only durability; the hub key tile also adds shields, so the two
         // screens can show different HP.
-        int hp = tn.Hp + result.Stats[StatId.Durability];
+        int hp = tn.Hp + result.Stats[StatId.Stamina];
         var twoColumn = new GUIStyle(NeonGui.Label) { fontSize = 16, clipping = TextClipping.Clip, wordWrap = false, richText = true };
         // Gear power is stored in tenths of a percent, so 125 shows as +12.5%. The 18 is the slot
         // count shown against the equipped count.
@@ -92,7 +92,7 @@ public sealed partial class MetaScreens
         (string Name, string Value, Color Color)[] tiles =
         {
             // the label shows whether shields are counted into the number
-            (gear.Stats[StatId.Shields] > 0 ? GameText.Get("hub.hp_shield") : "HP", (tn.Hp + gear.Stats[StatId.Durability] + gear.Stats[StatId.Shields]).ToString("N0"), Color.white),
+            (gear.Stats[StatId.Shield] > 0 ? GameText.Get("hub.hp_shield") : "HP", (tn.Hp + gear.Stats[StatId.Stamina] + gear.Stats[StatId.Shield]).ToString("N0"), Color.white),
             (GameText.Get("hub.gear_score"), gear.GearScore.ToString(), UiKit.Gold),
             (GameText.Get("stat.GearPower"), $"+{gear.Stats[StatId.GearPower] / 10f:0.#}%", UiKit.Green)
         };
@@ -148,17 +148,17 @@ public sealed partial class MetaScreens
     {
         int total = ChibiSets.Credits(p);
         // The shown credits number is the casual-mode standing bonus, not the raw credits total.
-        int standing = MatchRewards.StandingBonusTotal(p, RankMode.Casual, total);
+        int standing = MatchRewards.StandingBonusTotal(p, RankMode.PvP, total);
         TextFit.Label(r, $"<color=#FFD24A>{GameText.Get("stat.Credits", standing / 10f)}</color>", style);
         // The breakdown is built only while the mouse is over the line, avoiding the per-frame
         // string work otherwise.
         if (!r.Contains(Event.current.mousePosition)) return;
         var sb = new System.Text.StringBuilder(GameText.Get("bonus.title"));
-        foreach (var (line, v) in MatchRewards.StandingBonuses(p, RankMode.Casual, total))
+        foreach (var (line, v) in MatchRewards.StandingBonuses(p, RankMode.PvP, total))
             if (v != 0) sb.Append('\n').Append(GameText.Get(line, (v / 10f).ToString("0.#")));
         // Welcome repeats the figure computed above; ranked is listed only when it differs from
         // it.
-        int welcome = MatchRewards.StandingBonusTotal(p, RankMode.Casual, total), ranked = MatchRewards.StandingBonusTotal(p, RankMode.Ranked, total);
+        int welcome = MatchRewards.StandingBonusTotal(p, RankMode.PvP, total), ranked = MatchRewards.StandingBonusTotal(p, RankMode.Ranked, total);
         sb.Append('\n').Append(GameText.Get("bonus.total", (welcome / 10f).ToString("0.#")));
         if (ranked != welcome) sb.Append('\n').Append(GameText.Get("bonus.total_ranked", (ranked / 10f).ToString("0.#")));
         sb.Append('\n').Append(GameText.Get("bonus.per_match"));

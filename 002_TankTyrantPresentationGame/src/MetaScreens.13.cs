@@ -186,11 +186,11 @@ namespace TankTyrant.Presentation.Game
                     // Copies the loop values into locals so the buy callback uses this card's
                     // item, not the loop variable.
                     var setRect = new Rect(card2.x + 8, card2.yMax - 40, card2.width - 16, 32); var price = c.price; var id = c.id; var ico = BrulArt.Texture(c.icon);
-                    BuyButtons(setRect, price, c.rarity, () => false, () => Mine.Buy(
-                        kind == 0 ? BrulArt.FlagSlot
-                        : kind == 1 ? BrulArt.StickerSlot
+                    BuyButtons(setRect, price, c.rarity, () => false, () => Cosmetics.BuyDecorationWithTyrium(_profile,
+                        kind == 0 ? "vlag"
+                        : kind == 1 ? "sticker"
                         : clan ? "clan-" + (BrulArt.DivKind(id) ? "deck" : "pet")
-                        : BrulArt.DivSlot, id, price), c.name, r =>
+                        : "div", id, price), c.name, r =>
                     { if (ico != null) GUI.DrawTexture(new Rect(r.x, r.y + 2, 28, 28), ico, ScaleMode.ScaleToFit, true); }, () => AutoAim(id));
                 }
             }
@@ -347,13 +347,56 @@ namespace TankTyrant.Presentation.Game
                 {
                     // Copies the values into locals for the buy callback. For kind 4 the replay
                     // cost is higher, and higher still for the streamer pack.
-                    var id = f.id; int price = f.price; int kind = _fxKind; var ico2 = BrulArt.Texture(f.icon);
-                    BuyButtons(btn, price, f.rarity, () => false, () => Mine.Buy(ShotFxArt.Slot(kind), id, price), ShotFxArt.Name(f), r =>
+                    var id = f.id; int kind = _fxKind; var ico2 = BrulArt.Texture(f.icon);
+                    long premium = kind != 4 ? 400L : id == "streamer-pack" ? 2500L : 1000L;
+                    BuyButtons(btn, f.price, f.rarity, () => false, () => Cosmetics.BuyPremium(_profile, ShotFxArt.Slot(kind), id, premium), ShotFxArt.Name(f), r =>
                     { if (ico2 != null) GUI.DrawTexture(new Rect(r.x, r.y + 2, 28, 28), ico2, ScaleMode.ScaleToFit, true); },
-                    replayCost: kind != 4 ? 400L : id == "streamer-pack" ? 2500L : 1000L);
+                    null, premiumTyrium: premium);
                 }
             }
             GUI.EndScrollView();
+        }
+
+        /// <summary>The effect of a kind (0 trail, 1 impact, 2 kill, 3 projectile, 4 sign) on the current tank.</summary>
+        string EffectId(int kind)
+        {
+            var tank = _profile.Current;
+            return kind == 0 ? tank.Trail : kind == 1 ? tank.Impact : kind == 2 ? tank.Kill : kind == 3 ? tank.Projectile : tank.Sign;
+        }
+
+        /// <summary>Wears an effect of a kind on the current tank; null takes it off.</summary>
+        void SetEffect(int kind, string id)
+        {
+            var tank = _profile.Current;
+            id ??= "";
+            if (kind == 0) tank.Trail = id;
+            else if (kind == 1) tank.Impact = id;
+            else if (kind == 2) tank.Kill = id;
+            else if (kind == 3) tank.Projectile = id;
+            else tank.Sign = id;
+            Changed();
+        }
+
+        /// <summary>Places a piece on the aimed mount; it leaves any other mount it hung on, so it never shows twice.</summary>
+        void UseInSlot(string[] slots, string id)
+        {
+            for (int i = 0; i < slots.Length; i++)
+                if (slots[i] == id) slots[i] = null;
+            slots[Mathf.Clamp(_lookTarget, 0, slots.Length - 1)] = id;
+            Changed();
+        }
+
+        /// <summary>After a buy, the new piece goes straight onto the mount being aimed at.</summary>
+        void AutoAim(string id)
+        {
+            var tank = _profile.Current;
+            if (_lookKind == 0 || _lookKind == 1) UseInSlot(_lookKind == 0 ? tank.Flags : tank.Stickers, id);
+            else
+            {
+                if (_lookKind == 2) tank.Deck = id;
+                else tank.Pet = id;
+                Changed();
+            }
         }
 
         private float LookKinds(float sx, float sy, float half, int kind)

@@ -4,7 +4,6 @@ using System.Text;
 using TankTyrant.Localization;
 using TankTyrant.Meta;
 using UnityEngine;
-using static TankTyrant.Localization.Loc;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -221,7 +220,7 @@ namespace TankTyrant.Presentation.Game
             // and the rest are null.
             TankShowcase.Draw(new Rect(chibiR.xMax, r.y, r.xMax - chibiR.xMax, r.height), look, Palette.Player,
                 Time.unscaledTime, flag != null ? new string[] { flag, null, null } : null, sticker != null ? new string[] { sticker, null } : null,
-                deck, pet, null, paintStars: true);
+                deck, pet, null);
         }
 
         /// <summary>A set's hover tip: its progress, each piece marked worn, owned or missing, and the bonus.</summary>
@@ -416,7 +415,7 @@ namespace TankTyrant.Presentation.Game
             if (!Cosmetics.RankPiecePrices.TryGetValue(type, out (string rarity, int kit) price)) return;
             // Until the player picks one, the preview uses colour mode 0 and the player's standard
             // rank, at least 1.
-            var preview = _rankPreview.TryGetValue(type, out var prev) ? prev : (0, Mathf.Max(1, RankedRanks.RankOf(_profile, RankMode.Standard)));
+            var preview = _rankPreview.TryGetValue(type, out var prev) ? prev : (0, Mathf.Max(1, RankedRanks.RankOf(_profile, RankMode.PvE)));
             var key = RankSets.PreviewKey(type, preview.Item1, preview.Item2);
             var owned = Cosmetics.OwnsRankPiece(_profile, type);
             UiKit.Card(r, owned);

@@ -72,6 +72,12 @@ public sealed partial class MetaScreens
         var list = new List<(ItemSlot, bool, bool)>();
         foreach (ItemSlot slot in Enum.GetValues(typeof(ItemSlot)))
         {
+            // A piece of this set made for this slot.
+            bool IsModuleMember(ItemInstance instance)
+            {
+                var def = instance == null ? null : ItemCatalog.Item(instance.DefinitionId);
+                return def != null && def.Set == set.Id && def.Slot == slot;
+            }
             // With no current tank nothing counts as worn, and the owned flag then rests on the
             // inventory alone.
             var worn = tank != null && IsModuleMember(_profile.Find(tank.Equipped[(int)slot]));
@@ -99,7 +105,7 @@ public sealed partial class MetaScreens
         var selected = item.Id == _shopSelected;
         // A selected card drops the level-colour tint and uses the selected look.
         UiKit.Card(r, selected, selected ? null : new Color(lvl.r, lvl.g, lvl.b, 0.75f));
-        if (item.Kind == ItemKind.Module)
+        if (item.Kind == ItemKind.SetPiece)
         {
             var ribbon = new Rect(r.xMax - 46f, r.y + 4f, 42f, 18f);
             NeonGui.Fill(ribbon, Palette.GoodColor(new Color(0.48f, 1f, 0.55f)));
@@ -110,10 +116,10 @@ public sealed partial class MetaScreens
         ItemIcon.Draw(icon, item);
         if (UiNav.Hover(icon))
         {
-            ItemTooltip.Request(item, cardStat: null, _profile, _profile.Current);
+            ItemTooltip.Request(item, null, _profile, _profile.Current);
             // This is gated on Repaint so the onboarding visit is reported once per frame rather
             // than once for every IMGUI event pass.
-            if (item.Kind == ItemKind.Module && Event.current.type == EventType.Repaint)
+            if (item.Kind == ItemKind.SetPiece && Event.current.type == EventType.Repaint)
             {
                 OnboardingUi.Visit(_profile, "sets");
                 OnboardingUi.Report(_profile, "view_set");
@@ -126,23 +132,23 @@ public sealed partial class MetaScreens
 
         // Module cards give up 48px of name width so the name does not run under the set ribbon at
         // the top right.
-        var tx = r.width - 72f - (item.Kind == ItemKind.Module ? 48 : 0);
+        var tx = r.width - 72f - (item.Kind == ItemKind.SetPiece ? 48 : 0);
         TextFit.Label(new Rect(r.x + 68f, r.y + 4f, tx, 20f),
             StatFormat.ItemName(item), new GUIStyle(NeonGui.Label) { fontSize = 13, clipping = TextClipping.Clip });
-        var specialty = SpecialtyText(item);
+        var specialty = SpecialtyText(item, null);
         TextFit.Label(new Rect(r.x + 68f, r.y + 22f, r.width - 72f, 16f), specialty,
             new GUIStyle(NeonGui.Small) { fontSize = 11 });
         TextFit.Label(new Rect(r.x + 68f, r.y + 38f, r.width - 72f, 16f),
-            ItemLevelText(item: item), new GUIStyle(NeonGui.Small) { fontSize = 11, clipping = TextClipping.Clip });
+            ItemLevelText(null, item), new GUIStyle(NeonGui.Small) { fontSize = 11, clipping = TextClipping.Clip });
 
         // Under the level, each stat's preview roll (the middle of its range),
         // one line apiece — two for a set piece, three otherwise.
-        var preview = LoadoutCalculator.PreviewValues(item, worn: 0, tankBonus);
+        var preview = LoadoutCalculator.PreviewValues(item, 0, tankBonus);
         // A set piece shows one stat line fewer, leaving room for the set board drawn at y+90.
         var statLines = item.Set == null ? 3 : 2;
         for (var k = 0; k < preview.Count && k < statLines; k++)
         {
-            var pv = preview[k];
+            (StatId Stat, int Min, int Max) pv = preview[k];
             TextFit.Label(new Rect(r.x + 68f, r.y + SlotStep + k * 15, r.width - 72f, 15f),
                 "<color=" + Palette.Good("#3CFF5A") + ">" + T("stat." + pv.Stat) + " " + StatFormat.Value(pv.Stat, (pv.Min + pv.Max) / 2) + "</color>",
                 new GUIStyle(NeonGui.Small) { fontSize = 10, clipping = TextClipping.Clip });
@@ -230,7 +236,7 @@ public sealed partial class MetaScreens
         {
             var gem = special[i];
             var row = new Rect(shop.x + i * (specialW + 8f), shop.y, specialW, 92f);
-            var energyGem = gem.Stat == StatId.EnergyRecharge;
+            var energyGem = gem.Stat == StatId.AntiAir;
             UiKit.Card(row, false, energyGem ? new Color(1f, 0.78f, 0.10f, 0.9f) : new Color(0.45f, 0.85f, 1f, 0.9f));
             HoverText.Request(row, HoverText.Describe(gem.Stat) + "\n" + T("kit.special_hint." + gem.Stat));
             var owned = _profile.GemInventory.Count(id => id == gem.Id);

@@ -303,7 +303,7 @@ namespace TankTyrant.Presentation.Game {
             TextFit.Label(new Rect(20, 64, w - 40, 40), T("ranks.intro"),
                 new GUIStyle(NeonGui.Small) { wordWrap = true, alignment = TextAnchor.UpperLeft });
             // Four columns: the three ranked modes, then the clan battle rank.
-            var modes = new[] { RankMode.Ones, RankMode.Twos, RankMode.Combined };
+            var modes = new[] { RankMode.PvE, RankMode.PvP, RankMode.Ranked };
             var shown = RankedRanks.ShownMode(_profile);
             int colGap = 14;
             // Four equal columns with three gaps: the three modes plus the clan column.
@@ -319,7 +319,7 @@ namespace TankTyrant.Presentation.Game {
                 bool played = RankedRanks.Played(_profile, mode);
                 var prev = GUI.color;
                 if (!played) GUI.color = new Color(1, 1, 1, 0.5f);
-                RankBadge.Draw(new Rect(card.x, card.y, 96, 96), rank, mode, mine: played);
+                RankBadge.Draw(new Rect(card.x, card.y, 96, 96), rank, mode, own: played);
                 UiKit.Text(new Rect(card.x + 106, card.y + 4, card.width - 106, 32),
                     T(RankedRanks.NameKey(rank)), 26, TextAnchor.MiddleLeft,
                     mode == shown ? UiKit.Gold : Color.white);
@@ -354,11 +354,11 @@ namespace TankTyrant.Presentation.Game {
                                            : new Color(1, 1, 1, rk % 2 == 0 ? 0.03f : 0.06f));
                     if (mine) NeonGui.Frame(row, UiKit.Highlight, 1);
                     GUI.color = rk <= rank ? Color.white : new Color(1, 1, 1, 0.45f);
-                    RankBadge.Draw(new Rect(row.x + 4, row.y + 2, row.height - 4, row.height - 4), rk, mode, mine: mine && played);
+                    RankBadge.Draw(new Rect(row.x + 4, row.y + 2, row.height - 4, row.height - 4), rk, mode, own: mine && played);
                     DrawRankRowText(row, T(RankedRanks.NameKey(rk)), mine,
                         RankedRanks.Thresholds[rk - 1].ToString("N0"),
                         RankedRanks.CreditBonusBp(rk, mode),
-                        mode == RankMode.Combined ? RankedRanks.TyriumBonusBp(rk, mode) : -1);
+                        mode == RankMode.Ranked ? RankedRanks.TyriumBonusBp(rk, mode) : -1);
                     GUI.color = prev;
                 }
             }
@@ -414,7 +414,7 @@ namespace TankTyrant.Presentation.Game {
             int pts = GameServer.ClanBattle?.points ?? 1000;
             var prev = GUI.color;
             if (!inClan) GUI.color = new Color(1, 1, 1, 0.5f);
-            RankBadge.DrawClan(new Rect(card.x, card.y, 96, 96), Mathf.Max(1, rank), mine: inClan);
+            RankBadge.DrawClan(new Rect(card.x, card.y, 96, 96), Mathf.Max(1, rank), own: inClan);
             if (inClan) {
                 UiKit.Text(new Rect(card.x + 106, card.y + 4, card.width - 106, 32),
                     T("clan.rank." + rank), 26, TextAnchor.MiddleLeft, Color.white);
@@ -443,7 +443,7 @@ namespace TankTyrant.Presentation.Game {
                 if (mine) NeonGui.Frame(row, UiKit.Highlight, 1);
                 GUI.color = c <= rank ? Color.white : new Color(1, 1, 1, 0.45f);
                 RankBadge.DrawClan(new Rect(row.x + 4, row.y + 2, row.height - 4, row.height - 4),
-                                   c, mine: mine);
+                                   c, own: mine);
                 DrawRankRowText(row, T("clan.rank." + c), mine,
                     ClanRanks.Thresholds[c - 1] == 0 ? 1000.ToString("N0") : ClanRanks.Thresholds[c - 1].ToString("N0"),
                     ClanRanks.Bonus(c), ClanRanks.Bonus(c));

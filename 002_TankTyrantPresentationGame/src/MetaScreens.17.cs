@@ -135,10 +135,10 @@ namespace TankTyrant.Presentation.Game
             var now = _profile.Current != null ? LoadoutCalculator.Compute(_profile.Current, _profile.Find) : null;
             // HP shown is the tank's base HP plus the Barrier stat from the loadout, for both the
             // dream tank and the current one.
-            int hp = TankCatalog.Get(_dream.TankId).Hp + dreamStats.Stats[StatId.Barrier];
+            int hp = TankCatalog.Get(_dream.TankId).Hp + dreamStats.Stats[StatId.Stamina];
             // With no current loadout the comparison is against zero, so every delta shows the
             // full dream value as a gain.
-            int hpNow = now != null ? TankCatalog.Get(_profile.Current.TankId).Hp + now.Stats[StatId.Barrier] : 0;
+            int hpNow = now != null ? TankCatalog.Get(_profile.Current.TankId).Hp + now.Stats[StatId.Stamina] : 0;
             float ty = content.y;
             float tileW = (content.width - 10) / 2;
             // HP before Gear power — nobody deals well if they die immediately.
@@ -184,7 +184,7 @@ namespace TankTyrant.Presentation.Game
                 Row(T("planner.specialty_cost", cost.SpecialtyCredits.ToString("N0"), cost.SpecialtyCredits / 100000L));
             // Token counts are indexed by level 1 to 8; levels needing none are left out, and the
             // row is hidden when no tokens are needed.
-            string token = string.Join("  ", Enumerable.Range(1, 8).Where(l => cost.TokensMissing[l] > 0).Select(l => ItemLevels.Roman[l] + " ×" + cost.TokensMissing[l]));
+            string token = string.Join("  ", Enumerable.Range(1, 8).Where(l => cost.Tokens[l] > 0).Select(l => ItemLevels.Roman[l] + " ×" + cost.Tokens[l]));
             if (token.Length > 0) Row("<size=12>" + T("planner.or_tokens", token) + "</size>");
             Row("<b>" + T("planner.total", cost.TotalCredits.ToString("N0")) + "</b>");
             // Positive means the player is short; zero or negative shows the enough message.
@@ -254,7 +254,7 @@ namespace TankTyrant.Presentation.Game
                 if (UiNav.Hover(row)) ItemTooltip.Request(item, null, _profile, _profile.Current);
                 bool owned = _profile.Inventory.Exists(x => x.DefinitionId == item.Id);
                 NeonGui.Fill(row, current ? new Color(1f, 0.69f, 0.36f, 0.2f) : new Color(1f, 1f, 1f, i % 2 == 0 ? 0.03f : 0.06f));
-                string primary = item.Primary == PrimaryStat.Barrier ? "" : " · " + T("stat." + item.Primary);
+                string primary = item.Primary == PrimaryStat.Universal ? "" : " · " + T("stat." + item.Primary);
                 ItemIcon.DrawSlot(new Rect(row.x + 4, row.y + 3, 36, 36), item.Slot, false, item.Level);
                 var cell = row;
                 row = new Rect(row.x + 40, row.y, row.width - 40, row.height);

@@ -6,7 +6,6 @@ using TankTyrant.Sim;
 using TankTyrant.Sim.Stats;
 using TankTyrant.Sim.Tanks;
 using UnityEngine;
-using static TankTyrant.Localization.GameText;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -107,8 +106,8 @@ namespace TankTyrant.Presentation.Game
             // -- the three board ladders, with the progress UNDER the badge (1.9) -----
             (RankMode mode, int vCap, int matches, string key)[] boards =
             {
-                (RankMode.Pve, c.pve, c.pveMatches, "board.mode.pve"),
-                (RankMode.Pvp, c.pvp, c.pvpMatches, "board.mode.pvp"),
+                (RankMode.PvE, c.pve, c.pveMatches, "board.mode.pve"),
+                (RankMode.PvP, c.pvp, c.pvpMatches, "board.mode.pvp"),
                 (RankMode.Ranked, c.ranked, c.rankedMatches, "board.mode.ranked")
             };
             // Each ladder column is a third of the content width, less an 8-pixel gap on its
@@ -120,7 +119,7 @@ namespace TankTyrant.Presentation.Game
                 Rect col = new Rect(x0 + i * colW, y, colW - 8, 74);
                 UiKit.Inset(col);                                    // the recess now shows the modes apart
                 int tier = RankedRanks.RankOf(v);
-                RankBadge.Draw(new Rect(col.x + 8, col.y + 10, SlotStep, SlotStep), tier, mode, animate: false);
+                RankBadge.Draw(new Rect(col.x + 8, col.y + 10, SlotStep, SlotStep), tier, mode, still: true);
 
                 TextFit.Label(new Rect(col.x + 70, col.y + 6, col.width - 74, 20), "<color=#AAB>" + T(modeKey) + "</color>", NeonGui.Small);
                 // With no matches played in a mode the rank name is replaced by a dash and the

@@ -83,7 +83,7 @@ namespace TankTyrant.Presentation.Game
                     "Fx/ClassV2/classfx",
                     "Fx/Juice/juicefx",
                     "Fx/World/worldfx",
-                    GraphicsQuality.AtLeast(GraphicsQuality.Default) ? "Fx/Specials/specialsfx" : "Fx/Specials/specialsfx_laag",
+                    GraphicsQuality.AtLeast(GraphicsQuality.Medium) ? "Fx/Specials/specialsfx" : "Fx/Specials/specialsfx_laag",
                 };
             }
         }
@@ -350,9 +350,9 @@ namespace TankTyrant.Presentation.Game
             p.Sprite.transform.position = new UnityEngine.Vector3(at.x, at.y, 0f);
             // StretchX lengthens a bolt WITHOUT touching its thickness.
             p.Sprite.transform.localScale = new UnityEngine.Vector3(scale * p.StretchX, scale, 1f);
-            // The glow child is only created at the Best quality and when the shader loaded; below
-            // Best an existing child keeps its last frame.
-            if (p.Clip.Glow != null && GraphicsQuality.AtLeast(GraphicsQuality.Best) && Additive != null)
+            // The glow child is only created at Ultra quality and when the shader loaded; below
+            // Ultra an existing child keeps its last frame.
+            if (p.Clip.Glow != null && GraphicsQuality.AtLeast(GraphicsQuality.Ultra) && Additive != null)
             {
                 // Created once, as a child of the body's renderer.
                 if (p.Glow == null)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TankTyrant.Bots;
 using TankTyrant.Meta;
 using UnityEngine;
-using static ClientStrings;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -399,7 +398,7 @@ namespace TankTyrant.Presentation.Game
             var cols = Columns(list.width);
             var headY = list.y;
             void Head(int i, string key, TextAnchor a = TextAnchor.MiddleLeft) =>
-                CellText(new Rect(cols[i].x, headY, cols[i].w, 24), key, 15, a, Palette.Legend);
+                CellText(new Rect(cols[i].x, headY, cols[i].w, 24), key, 15, a, Palette.Muted);
             Head(0, "board.col_place"); Head(2, "board.col_pilot");
             Head(3, "board.col_rank"); Head(4, "board.col_points", TextAnchor.MiddleRight); Head(5, "board.col_matches", TextAnchor.MiddleRight);
             var first2 = new Rect(list.x, headY + 26, list.width, list.height - 26);
@@ -463,7 +462,7 @@ namespace TankTyrant.Presentation.Game
             var pointsX = 180 + nameW;
             var headY = list.y;
             void Head(float x, float w, string key, TextAnchor a = TextAnchor.MiddleLeft) =>
-                CellText(new Rect(x, headY, w, 24), key, 15, a, Palette.Legend);
+                CellText(new Rect(x, headY, w, 24), key, 15, a, Palette.Muted);
             Head(10, 70, "board.col_place"); Head(180, nameW, "board.col_clan");
             Head(pointsX, 120, "board.col_points", TextAnchor.MiddleRight);
             Head(pointsX + 125, 100, "board.col_members", TextAnchor.MiddleRight);
@@ -518,6 +517,37 @@ namespace TankTyrant.Presentation.Game
                     _clanBoard.friends == 0 ? "board.no_friends" : "board.friends_no_clans", _clanBoard.friends == 0);
             else if (rows.Count == 0)
                 TextFit.Label(first, "<color=#A8AEC2>" + T("board.empty") + "</color>", NeonGui.Centered(NeonGui.Small));
+        }
+
+        /// <summary>A header cell of a board: the text of a key, in the cell's own alignment.</summary>
+        void CellText(Rect r, string key, int size, TextAnchor anchor, Color color) =>
+            UiKit.Text(r, T(key), size, anchor, color, 0f, UiKit.Body);
+
+        /// <summary>
+        /// One pilot on the board, cell by cell under the header's ladder: place, class, name, rank and
+        /// points in the board's mode, matches. The own row is tinted and framed, like the clan board's;
+        /// another pilot's row opens that pilot's card.
+        /// </summary>
+        void BoardRow(Rect r, GameServer.BoardRow row, (float x, float w)[] cols, bool mine)
+        {
+            NeonGui.Fill(r, mine ? new Color(1f, 0.69f, 0.36f, 0.18f) : new Color(1, 1, 1, row.place % 2 == 0 ? 0.04f : 0.07f));
+            if (mine) NeonGui.Frame(r, UiKit.Highlight);
+            Rect Cell(int i) => new Rect(r.x + cols[i].x, r.y, cols[i].w, r.height);
+            UiKit.Text(Cell(0), "#" + row.place.ToString("N0"), row.place <= 3 ? 20 : 16, TextAnchor.MiddleLeft, Color.white);
+            if (!string.IsNullOrEmpty(row.cls))
+                ClassLogo.Draw(new Rect(Cell(1).x, r.y + 2, r.height - 4, r.height - 4), row.cls);
+            UiKit.Text(Cell(2), row.name, 17, TextAnchor.MiddleLeft, mine ? UiKit.Gold : Color.white);
+            // The tabs follow BoardModes: pve, pvp, ranked.
+            var mode = _boardMode == 0 ? RankMode.PvE : _boardMode == 1 ? RankMode.PvP : RankMode.Ranked;
+            int points = mode == RankMode.PvE ? row.pve : mode == RankMode.PvP ? row.pvp : row.ranked;
+            int rank = RankedRanks.RankOf(points);
+            var rankCell = Cell(3);
+            RankBadge.Draw(new Rect(rankCell.x, r.y + 2, r.height - 4, r.height - 4), rank, mode, mine);
+            UiKit.Text(new Rect(rankCell.x + r.height, r.y, rankCell.width - r.height, r.height),
+                T(RankedRanks.NameKey(rank)), 15, TextAnchor.MiddleLeft, Color.white, 0f, UiKit.Body);
+            UiKit.Text(Cell(4), points.ToString("N0"), 16, TextAnchor.MiddleRight, Color.white, 0f, UiKit.Body);
+            UiKit.Text(Cell(5), row.matches.ToString("N0"), 16, TextAnchor.MiddleRight, Color.white, 0f, UiKit.Body);
+            if (!mine && NavGui.Button(r, GUIContent.none, GUIStyle.none)) OpenPlayerCard(row.playerId, row.name);
         }
 
         // One ruled ladder for the header and the rows: cells, not spaces.

@@ -36,7 +36,7 @@ namespace TankTyrant.Presentation.Game
             // The shown mode and rank are only the starting point; once the player picks a swatch
             // or moves the slider, the choice is stored under "__noob" and reused on later frames
             // until it is overwritten.
-            var p = _rankPreview.TryGetValue("__noob", out var pv) ? pv : ((int)mode, value);
+            var p = _rankPreview.TryGetValue("__noob", out var pv) ? pv : (mode: (int)mode, value);
             var look = TankTyrant.Meta.AvatarLook.Default(profile.Avatar.Body);
             // Start from the body's default look and copy over only the free slots the player
             // already wears. The preview then shows the player's own free pieces with the set on
@@ -120,7 +120,7 @@ namespace TankTyrant.Presentation.Game
                 // the pieces not yet owned are summed, so owning some pieces lowers the price.
                 long price = _noobTyriumTab
                     ? TankTyrant.Meta.Cosmetics.RankSetTyriumFor(profile)
-                    : missing.Sum(t => TankTyrant.Meta.Cosmetics.CreditPrice(TankTyrant.Meta.Cosmetics.RankPiecePrices[t].price));
+                    : missing.Sum(t => TankTyrant.Meta.Cosmetics.CreditPrice(TankTyrant.Meta.Cosmetics.RankPiecePrices[t].Price));
                 if (NoobBuyButton(buyRect, price, _noobTyriumTab, size: 18))
                     BuyRankSet(items);
             }
@@ -308,7 +308,7 @@ namespace TankTyrant.Presentation.Game
                     .Where(it => !slot.StartsWith("body")
                                  && it.blobEye == TankTyrant.Meta.LookPacks.AvatarId(_profile.Avatar.Body, false)
                                  && (!owned || NoobOwns(new LookEntry { Slot = slot, Id = it.id, Color = it.defaultColor })))
-                    .Select(it => new LookEntry { Slot = slot, Id = it.id, Name = it.Name,
+                    .Select(it => new LookEntry { Slot = slot, Id = it.id, Name = ChibiName(it),
                         Rarity = it.rarity, Price = it.price, Item = it, Color = it.defaultColor })
                     .OrderBy(e => e.Price).ToList();
             }
@@ -497,7 +497,7 @@ namespace TankTyrant.Presentation.Game
 
         /// <summary>Buys the entry with credits or Tyrium.  Fx are always paid in
         /// Tyrium.</summary>
-        bool NoobBuy(LookEntry e, bool tyrium)
+        bool NoobBuy(LookEntry e, bool tyrium = true)
         {
             if (e.Fx != null)
             {
@@ -535,7 +535,7 @@ namespace TankTyrant.Presentation.Game
 
         /// <summary>Whether this entry is the one held for preview in its slot.</summary>
         bool NoobHeld(LookEntry e) => e.Item != null
-            ? _held.TryGetValue(e.Slot, out var hv) && hv.key == e.Id
+            ? _held.TryGetValue(e.Slot, out var hv) && hv.id == e.Id
             : _noobHeldDeco.TryGetValue(HoldKind(e), out var hk) && hk == e.Id;
     }
 }

@@ -18,6 +18,14 @@ namespace TankTyrant.Presentation.Game
         string _clanRename = "";
         float _boardFetchedAt = -100f;
         readonly Dictionary<ItemSlot, Stream> _gamerStyles = new Dictionary<ItemSlot, Stream>();
+
+        /// <summary>Settings asked for the casual-to-gamer switch: the garage is to ask a style per
+        /// slot, starting from none chosen.</summary>
+        public void OpenToGamer()
+        {
+            _toGamer = true;
+            _gamerStyles.Clear();
+        }
         readonly Dictionary<string, string> _noobHeldDeco = new Dictionary<string, string>();
         string _noobSearch = "";
         readonly Dictionary<string, int> _noobColor = new Dictionary<string, int>();
@@ -30,7 +38,7 @@ namespace TankTyrant.Presentation.Game
         int _shopStyle = -1;
         string _avatarSlot = "haar";
         readonly Dictionary<string, (string id, int color)> _held = new Dictionary<string, (string id, int color)>();
-        readonly List<(string, string)> _setHeld = new List<(string, string)>();
+        readonly List<(string slot, string id)> _setHeld = new List<(string slot, string id)>();
         readonly Dictionary<string, int> _avatarPick = new Dictionary<string, int>();
         int _tryOnColor = -1;
         int _tryOnColorNext = -1;
@@ -39,7 +47,7 @@ namespace TankTyrant.Presentation.Game
         int _fxKind = 4;
         string _heartText = "supporter.thanks";
         float _heartAt = -1f;
-        readonly Dictionary<string, (int, int)> _rankPreview = new Dictionary<string, (int, int)>();
+        readonly Dictionary<string, (int mode, int value)> _rankPreview = new Dictionary<string, (int mode, int value)>();
         int _kitShareFrame = -1;
         int _kitShare = 1000;
         float _tyriumNoteAt = -10f;
@@ -111,7 +119,7 @@ namespace TankTyrant.Presentation.Game
             if (!searching)
                 UiKit.Text(new Rect(barRect.x + 38f, barRect.y, barRect.width - 70f, barRect.height),
                     T("noob.search_hint", Array.Empty<object>()), 14, TextAnchor.MiddleLeft, new Color(1f, 1f, 1f, 0.30f), 0f, UiKit.Body);
-            else if (UiKit.Button(new Rect(barRect.xMax - 32f, barRect.y + 3f, 28f, 26f), "×", font: 13)) _noobSearch = "";
+            else if (UiKit.Button(new Rect(barRect.xMax - 32f, barRect.y + 3f, 28f, 26f), "×", size: 13)) _noobSearch = "";
             var legendEnd = RarityLegend(new Rect(barRect.xMax + 16f, barRect.y, area.xMax - barRect.xMax - 16f, barRect.height));
             if (_noobShopMessage != null)
                 UiKit.Text(new Rect(barRect.xMax + 16f, barRect.y, legendEnd - barRect.xMax - 28f, barRect.height), _noobShopMessage, 14, TextAnchor.MiddleLeft, UiKit.Gold, 0f, UiKit.Body);
@@ -226,7 +234,7 @@ namespace TankTyrant.Presentation.Game
                 {
                     float w = Mathf.Min(art.width, 200);
                     GUI.BeginGroup(new Rect(art.center.x - w / 2f, art.y, w, 136f));
-                    ChibiPainter.Icon(new Rect(0, 0, w, 136), entry.Item, entry.Color, nameFits: true);
+                    ChibiPainter.Icon(new Rect(0, 0, w, 136), entry.Item, entry.Color);
                     GUI.EndGroup();
                 }
                 // The click area covers the name and the art. It stops before the bottom buttons
@@ -242,7 +250,7 @@ namespace TankTyrant.Presentation.Game
                 UiKit.Text(new Rect(cell.x + 60f, cell.y + 7f, cell.width - 70f, 20f),
                     T("chibi.rarity." + (entry.Rarity ?? "gewoon")).ToUpperInvariant(),
                     12, TextAnchor.MiddleRight, Palette.Hex(ChibiCatalog.RarityTextHex(entry.Rarity ?? "gewoon")), 0f, UiKit.Heading);
-                NoobLookButtons(new Rect(cell.x + 12f, cell.yMax - 52f, cell.width - 24f, 40f), entry, 16, preview: true);
+                NoobLookButtons(new Rect(cell.x + 12f, cell.yMax - 52f, cell.width - 24f, 40f), entry, 16, oneLine: true);
             }
             GUI.EndScrollView();
             GUI.enabled = enabled;
@@ -256,10 +264,10 @@ namespace TankTyrant.Presentation.Game
             var p = new Rect(area.center.x - 420, area.center.y - 250, 840, 500);
             UiKit.Draw(p, "panel");
             var rc = ColorOf(ChibiCatalog.RarityHex(e.Rarity));
-            UiKit.Edge(p, new Color(rc.r, rc.g, rc.b, 0.8f), glow: true); // gekleurde buitenrand
+            UiKit.Edge(p, new Color(rc.r, rc.g, rc.b, 0.8f), thick: true); // gekleurde buitenrand
             // Escape closes the popup only when no video preview is open. That way one Escape
             // press does not close both at once.
-            if (UiKit.Button(new Rect(p.xMax - 50f, p.y + 12f, 38f, 34f), "×", font: 18)
+            if (UiKit.Button(new Rect(p.xMax - 50f, p.y + 12f, 38f, 34f), "×", size: 18)
                 || (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape
                     && !VideoPreview.Open))
             { _noobPopup = null; return; }
@@ -269,7 +277,7 @@ namespace TankTyrant.Presentation.Game
                 DrawFx(new Rect(art.x + 30, art.y + 30, art.width - 60, art.height - 60), e.Fx);
             else if (e.Item != null)
             {
-                ChibiPainter.Draw(new Rect(art.x + 60, art.y + 10, art.width - 120, art.height - 20), NoobLook(e, false), nameFits: true);
+                ChibiPainter.Draw(new Rect(art.x + 60, art.y + 10, art.width - 120, art.height - 20), NoobLook(e, false));
             }
             else
                 NoobTank(new Rect(art.x + 8, art.y + 8, art.width - 16, art.height - 16), e);
@@ -283,7 +291,7 @@ namespace TankTyrant.Presentation.Game
                 TextFit.Label(new Rect(rx, p.y + 172, rw, 90), ShotFxArt.Description(e.Fx),
                     new GUIStyle(NeonGui.Small) { wordWrap = true, fontSize = 13 });
                 string[] clips = ShotFxArt.VideoNames(e.Fx);
-                if (clips.Any(VideoPreview.Has) && UiKit.Button(new Rect(rx, p.y + 268, 180f, 36f), T("look.watch"), font: 15))
+                if (clips.Any(VideoPreview.Has) && UiKit.Button(new Rect(rx, p.y + 268, 180f, 36f), T("look.watch"), size: 15))
                     VideoPreview.Play(clips);
             }
             else

@@ -21,7 +21,7 @@ namespace TankTyrant.Presentation.Game
             HandleNavMenu(w);
             var gearR = GearRect(w);
             UiMarks.Mark("nav.gear", gearR);
-            if (UiKit.Button(gearR, "", UiKit.Kind.Plate, selected: _navMenu))
+            if (UiKit.Button(gearR, "", UiKit.Kind.Plate, lit: _navMenu))
                 _navMenu = !_navMenu;
             var gear = Resources.Load<Texture2D>("UI/Kit/icon_gear");
             if (gear != null && Event.current.type == EventType.Repaint)
@@ -176,7 +176,7 @@ namespace TankTyrant.Presentation.Game
                        + "   ·   <color=#FFFFFF>" + N(GameServer.QueueCount) + "</color> " + GameText.Get("nav.stat_queue");
             // Centred on the screen, but nudged to the left whenever it would run into the
             // chips on the right.
-            var style = UiKit.TextStyle(size: 11, anchor: TextAnchor.MiddleCenter, color: UiKit.Body);
+            var style = UiKit.TextStyle(size: 11, anchor: TextAnchor.MiddleCenter, font: UiKit.Body);
             style.richText = true;
             float w = style.CalcSize(new GUIContent(txt)).x;
             var box = new Rect(line.center.x - w / 2 - 24, line.y, w + 40, line.height);
@@ -329,8 +329,8 @@ namespace TankTyrant.Presentation.Game
             float w = Mathf.Ceil(Mathf.Max(Mathf.Max(valW0, lblW0), 34f) * 1.06f) + (icon != null ? 44 : 18) + (showPlus ? 36 : 12);
             var r = new Rect(right - w, 8, w, NavHeight - 16);
             // Hover styling appears only on clickable chips. A chip without onClick has no button.
-            bool hover = UiNav.Hover(r) && onClick != null;
-            UiKit.Draw(r, hover ? "pill_hover" : "pill");
+            bool hovered = UiNav.Hover(r) && onClick != null;
+            UiKit.Draw(r, hovered ? "pill_hover" : "pill");
             float textX = r.x + 14;
             if (icon != null)
             {
@@ -338,12 +338,12 @@ namespace TankTyrant.Presentation.Game
                 if (Event.current.type == EventType.Repaint)
                     GUI.DrawTexture(span, icon, ScaleMode.ScaleToFit, true);
                 // A glint crosses each currency icon now and then; the credits coin flings sparks.
-                if (iconName == "tyrium") BadgeFx.CurrencyTwinkle(span, interval: 2.2f, duration: 0.62f, peak: 1f, seed: 0.3f,
-                    core: new Color(0.85f, 0.7f, 1f));
-                else if (iconName == "credits") BadgeFx.CurrencyTwinkle(span, interval: 4.6f, duration: 0.54f, peak: 0.9f, seed: 1.7f,
-                    core: new Color(1f, 0.85f, 0.4f), sparks: BadgeFx.CoinSparks);
-                else if (iconName == "tokens") BadgeFx.CurrencyTwinkle(span, interval: 5.3f, duration: 0.48f, peak: 0.8f, seed: 3.4f,
-                    core: new Color(0.6f, 0.85f, 1f));
+                if (iconName == "tyrium") BadgeFx.CurrencyTwinkle(span, 2.2f, 0.62f, 1f, 0.3f,
+                    new Color(0.85f, 0.7f, 1f));
+                else if (iconName == "credits") BadgeFx.CurrencyTwinkle(span, 4.6f, 0.54f, 0.9f, 1.7f,
+                    new Color(1f, 0.85f, 0.4f), spots: BadgeFx.CoinSparks);
+                else if (iconName == "tokens") BadgeFx.CurrencyTwinkle(span, 5.3f, 0.48f, 0.8f, 3.4f,
+                    new Color(0.6f, 0.85f, 1f));
                 textX = r.x + 44;
             }
             UiKit.Text(new Rect(textX, r.y + 4, r.width, 13), label.ToUpperInvariant(), 11, TextAnchor.MiddleLeft, UiKit.Soft, 0, UiKit.Body);
@@ -356,7 +356,7 @@ namespace TankTyrant.Presentation.Game
                     var prev = GUI.color;
                     GUI.color = UiKit.Outline;
                     GUI.DrawTexture(new Rect(btn.x - 1.5f, btn.y - 1.5f, btn.width + 3, btn.height + 3), SpriteFactory.Circle.texture, ScaleMode.StretchToFill, true);
-                    GUI.color = hover ? Color.Lerp(color, Color.white, 0.3f) : color;
+                    GUI.color = hovered ? Color.Lerp(color, Color.white, 0.3f) : color;
                     GUI.DrawTexture(btn, SpriteFactory.Circle.texture, ScaleMode.StretchToFill, true);
                     GUI.color = prev;
                 }
@@ -409,7 +409,7 @@ namespace TankTyrant.Presentation.Game
 
             // An open garage window takes the input first; the panels below get none of it.
             bool modal = _confirmUpgrade.HasValue || _confirmSell != 0 || _kitPick != 0 || _upgradePick != 0
-                || _specialtyChoice != 0 || _destroyKit.HasValue || _slotAsk != null;
+                || _specialtyChoice != 0 || _destroyKit.HasValue || _slotAsk != null || _toGamer;
             // While a window is open, every non-Repaint, non-Layout event goes to the windows
             // first, and mouse, key and scroll events are then consumed. The panels drawn
             // afterwards therefore never see those clicks, and Repaint and Layout still reach
@@ -476,6 +476,7 @@ namespace TankTyrant.Presentation.Game
             DrawUpgradeWarning(w, h);
             DrawSellConfirm(w, h);
             DrawSlotAsk(w, h);
+            DrawToGamer(w, h);
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using TankTyrant.Meta;
 using TankTyrant.Sim;
-using static TankTyrant.Localization.Text;
 
 namespace TankTyrant.Presentation.Game
 {
@@ -26,6 +25,46 @@ namespace TankTyrant.Presentation.Game
                 }
                 return style;
             }
+        }
+
+        /// <summary>
+        /// The casual-to-gamer switch that settings opens: a style for every slot whose casual tier
+        /// is above the gear the tank wears, then the switch, which builds that gear and leaves the
+        /// casual track.
+        /// </summary>
+        void DrawToGamer(float w, float h)
+        {
+            if (!_toGamer) return;
+            var tank = _profile.Current;
+            var needs = Economy.GamerNeeds(_profile, tank);
+            NeonGui.Fill(new Rect(0, 0, w, h), new Color(0.03f, 0.02f, 0.05f, 0.70f));
+            var r = new Rect(w / 2 - 430f, 70f, 860f, h - 140f);
+            var inner = UiKit.Panel(r, T("settings.style_switch", T("create.gamer")));
+            if (UiKit.Button(new Rect(r.xMax - 50f, r.y + 12f, 38f, 34f), "×", UiKit.Kind.Plate, null, 18, false)
+                || Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape)
+            { _toGamer = false; return; }
+            float rowH = Mathf.Min(32f, (inner.height - 60f) / Mathf.Max(1, needs.Count));
+            float y = inner.y;
+            foreach (var (slot, tier) in needs)
+            {
+                TextFit.OneLine(new Rect(inner.x, y, 180, rowH - 4), T("slot." + slot) + "  " + ItemLevels.Roman[tier], NeonGui.Small);
+                // Only the styles the catalogue holds an item of this tier for are offered.
+                var styles = ItemCatalog.Streams.Where(s => ItemCatalog.Item(ItemCatalog.StreamItemId(slot, s, tier)) != null).ToList();
+                float bw = styles.Count == 0 ? 0 : Mathf.Min(150f, (inner.width - 190) / styles.Count);
+                for (int i = 0; i < styles.Count; i++)
+                    if (NeonGui.Choice(new Rect(inner.x + 190 + i * bw, y, bw - 4, rowH - 4), T("stream." + styles[i]),
+                            _gamerStyles.TryGetValue(slot, out var chosen) && chosen == styles[i]))
+                        _gamerStyles[slot] = styles[i];
+                y += rowH;
+            }
+            GUI.enabled = needs.All(n => _gamerStyles.ContainsKey(n.Slot));
+            if (UiKit.Button(new Rect(inner.xMax - 240, inner.yMax - 46, 240, 42), T("garage.confirm"), UiKit.Kind.Primary, null, 16)
+                && ProgressOps.Run(_profile, ProgressOps.ToGamerOp(_profile.Tanks.IndexOf(tank), _gamerStyles)))
+            {
+                _toGamer = false;
+                Changed();
+            }
+            GUI.enabled = true;
         }
 
         void DrawSlotAsk(float w, float h)
@@ -348,6 +387,14 @@ namespace TankTyrant.Presentation.Game
                 y += 44;
             }
             return y;
+        }
+
+        /// <summary>Steps a look picker onto an item, keeping the worn tint; null takes the part off.</summary>
+        void Step(ChibiCatalog.Item item, string slot)
+        {
+            if (item == null) _profile.Avatar.Remove(slot);
+            else _profile.Avatar.Set(slot, item.id);
+            Changed();
         }
 
         /// <summary>Score with optional "enhanced to" horizon: levels, kits

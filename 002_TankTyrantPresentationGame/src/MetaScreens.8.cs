@@ -563,5 +563,33 @@ namespace TankTyrant.Presentation.Game
                                    bottom.y, bottom.width * .42f - 6, bottom.height);
             DrawTreeBar(barArea, tank);
         }
+
+        /// <summary>
+        /// The "I already have a pilot" view of the pilot card: the pairing code from another device
+        /// is typed here, and this device then signs in as that pilot and takes its cloud copy.
+        /// </summary>
+        void DrawLinkPilot(float w, float h)
+        {
+            var box = new Rect(w / 2f - 300f, Mathf.Max(110f, h / 2f - 150f), 600f, 300f);
+            var inner = UiKit.Panel(box, T("link.have_pilot_button"), null);
+            TextFit.Label(new Rect(inner.x, inner.y, inner.width, 60), T("link.pilot_hint"),
+                new GUIStyle(NeonGui.Label) { wordWrap = true, fontSize = 16, richText = true });
+            float y = inner.y + 72;
+            _linkCode = NavGui.TextField(new Rect(inner.x, y, 200, 34), _linkCode ?? "", 9);
+            // The code is shown as "1234-5678" on the other device; the dash is optional here.
+            string code = (_linkCode ?? "").Replace("-", "").Trim();
+            GUI.enabled = !_linkAsking && code.Length >= 8;
+            if (UiKit.Button(new Rect(inner.x + 210, y, 160, 34), T("link.join"), UiKit.Kind.Primary, null, 15))
+            {
+                _linkAsking = true;
+                _linkMessage = null;
+                GameServer.LinkRedeem(_profile, code, ss);
+            }
+            GUI.enabled = true;
+            if (_linkMessage != null)
+                TextFit.Label(new Rect(inner.x, y + 40, inner.width, 24), _linkMessage, NeonGui.Small);
+            if (UiKit.Button(new Rect(inner.x, box.yMax - 58, 160, 38), T("menu.back"), UiKit.Kind.Plate, null, 15))
+                _linkOpen = false;
+        }
     }
 }

@@ -52,10 +52,83 @@ namespace TankTyrant.Presentation.Game
             }
         }
 
+        /// <summary>
+        /// The classes tab: each class's card with its emblem at its milestone, its class level,
+        /// the band to the next level and the purchase bonus the level gives; the class text on
+        /// hover.
+        /// </summary>
+        private void DrawClasses(Rect area)
+        {
+            Panel(area, T("garage.tab_classes"));
+            var classes = TankCatalog.Tanks.Where(t => ClassXp.Earns(t.Id)).ToList();
+            int cols = Mathf.Max(1, (int)((area.width - 16) / 300f));
+            float cw = (area.width - 16 - 10 * (cols - 1)) / cols;
+            for (int i = 0; i < classes.Count; i++)
+            {
+                var def = classes[i];
+                int xp = ClassXp.Of(_profile, def.Id);
+                var card = new Rect(area.x + 8 + i % cols * (cw + 10), area.y + 40 + i / cols * 96f, cw, 88f);
+                UiKit.Card(card, def.Id == _profile.Current.TankId);
+                ClassLogo.DrawRimmed(new Rect(card.x + 8, card.y + 8, 72, 72), def.Id, ClassXp.Milestone(xp));
+                TextFit.OneLine(new Rect(card.x + 88, card.y + 6, cw - 96, 24), "<b>" + TankName(def) + "</b>", NeonGui.Label);
+                TextFit.OneLine(new Rect(card.x + 88, card.y + 30, cw - 96, 20),
+                    T("result.class_level", TankName(def), ClassXp.Shown(xp)), NeonGui.Small);
+                var (level, progress) = ClassXp.LevelOf(xp);
+                UiKit.Bar(new Rect(card.x + 88, card.y + 56, cw - 96, 7f), level >= ClassXp.MaxLevel ? 1f : progress / 1000f, UiKit.Gold);
+                TextFit.OneLine(new Rect(card.x + 88, card.y + 64, cw - 96, 20), "<color=#A8AEC2>"
+                    + T("garage.class_bonus", (ClassXp.BonusPermille(xp) / 10f).ToString("0.#")) + "</color>", NeonGui.Small);
+                HoverText.Request(card, ClassInfo(def));
+            }
+        }
+
+        /// <summary>
+        /// The casual garage: every slot at its casual tier with the stats that tier gives, and one
+        /// tier up for credits or for tokens of the next tier; the loadout's stats below the slots.
+        /// </summary>
+        private void DrawEasySlots(Rect area, OwnedTank tank, LoadoutCalculator.Result calc)
+        {
+            Panel(area, T("garage.slots"));
+            var slots = (ItemSlot[])Enum.GetValues(typeof(ItemSlot));
+            int perCol = (slots.Length + 1) / 2;
+            var stats = ((StatId[])Enum.GetValues(typeof(StatId))).Where(s => s != StatId.Stamina).ToList();
+            float statsH = (stats.Count + 2) / 3 * StatRowH;
+            float colW = (area.width - 24) / 2f;
+            float rowH = Mathf.Min(SlotStep, (area.height - 40 - 12 - statsH) / perCol);
+            for (int i = 0; i < slots.Length; i++)
+            {
+                var slot = slots[i];
+                var r = new Rect(area.x + 8 + i / perCol * (colW + 8), area.y + 40 + i % perCol * rowH, colW, rowH - SlotGap);
+                UiKit.Card(r);
+                int tier = _profile.EasyTiers != null && (int)slot < _profile.EasyTiers.Length ? _profile.EasyTiers[(int)slot] : 0;
+                string gives = tier > 0 ? string.Join(" · ", ItemCatalog.EasyStats(slot, tier).Select(s => T("stat." + s))) : "—";
+                float textW = r.width - 196;
+                TextFit.OneLine(new Rect(r.x + 8, r.y + 2, textW, r.height / 2), "<b>" + T("slot." + slot) + "</b>  "
+                    + (tier > 0 ? ItemLevels.Roman[tier] : "—"), NeonGui.Small);
+                TextFit.OneLine(new Rect(r.x + 8, r.y + r.height / 2, textW, r.height / 2 - 2), "<color=#A8AEC2>" + gives + "</color>", NeonGui.Small);
+                int next = Economy.EasyNextTier(_profile, slot);
+                if (next < 0) continue;
+                long price = Economy.CreditPrice(next);
+                var credits = new Rect(r.xMax - 184, r.y + (r.height - 28) / 2, 100, 28);
+                GUI.enabled = _profile.Credits >= price;
+                if (UiKit.Button(credits, "▲ " + ShortNumber(price) + " Cr", UiKit.Kind.Plate, null, 12)
+                    && ProgressOps.Run(_profile, ProgressOps.EasyUpgradeOp(slot, false))) Changed();
+                // Going to tier n takes n tokens of tier n.
+                GUI.enabled = _profile.Tokens[next] >= next;
+                if (UiKit.Button(new Rect(credits.xMax + 4, credits.y, 76, 28), $"{ItemLevels.Roman[next]} ×{next}", UiKit.Kind.Plate, null, 12)
+                    && ProgressOps.Run(_profile, ProgressOps.EasyUpgradeOp(slot, true))) Changed();
+                GUI.enabled = true;
+            }
+            float y = area.y + 40 + perCol * rowH + 8;
+            float statW = (area.width - 16) / 3f;
+            for (int i = 0; i < stats.Count; i++)
+                TextFit.OneLine(new Rect(area.x + 8 + i % 3 * statW, y + i / 3 * StatRowH, statW - 6, StatRowH),
+                    $"<color={Palette.Good("#3CFF5A")}>{StatFormat.Line(stats[i], calc.Stats[stats[i]])}</color>", NeonGui.Small);
+        }
+
         /// <summary>What clicking a class-tree cell offers for this tank. A recruit: another
         /// class's rank 2 → the class choice. Current class, next rank → the tank rank up.
         /// Another class rank the same level → a class switch. Everything else → nothing.</summary>
-        private (string action, long price) TreeAction(OwnedTank tank, string id, int rank)
+        private (string Kind, long Price) TreeAction(OwnedTank tank, string id, int rank)
         {
             if (Economy.IsRecruit(tank))
             {
@@ -146,7 +219,7 @@ namespace TankTyrant.Presentation.Game
         {
             Panel(area, T("garage.slots"));
             // HP is left out of the stat grid.
-            var stats = ((StatId[])Enum.GetValues(typeof(StatId))).Where(s => s != StatId.HP).ToList();
+            var stats = ((StatId[])Enum.GetValues(typeof(StatId))).Where(s => s != StatId.Stamina).ToList();
             // Four stat columns, three when the widest measured line cannot fit four across.
             float innerW = area.width - 16 - 16 - 14;
             var measure = new GUIStyle(NeonGui.Small) { fontSize = PageSize, richText = true };
@@ -216,7 +289,7 @@ namespace TankTyrant.Presentation.Game
                 {
                     var emptyStyle = new GUIStyle(row) { fontSize = 14 };
                     float textW = r.xMax - 10 - textX;
-                    emptyStyle.fontSize = TextFit.Size(T("slot." + slot), textW, 14, 11,
+                    emptyStyle.fontSize = TextFit.Shrink(T("slot." + slot), textW, 14, 11,
                         s => new GUIStyle(emptyStyle) { fontSize = s });
                     TextFit.Label(new Rect(textX, r.y, textW, r.height), T("slot." + slot), emptyStyle);
                     if (UiNav.Hover(r)) HoverText.Request(r, T("garage.empty_to_shop"));
@@ -299,6 +372,8 @@ namespace TankTyrant.Presentation.Game
             else
                 _statsScroll = Vector2.zero;
             float colSlot = (inner.width - 14) / cols;
+            // Stat cell i: row by row under the tank line, cols cells a row.
+            Rect StatRect(int i) => new Rect(inner.x + i % cols * colSlot, inner.y + (1 + i / cols) * StatRowH, colSlot, StatRowH);
             var statStyle = new GUIStyle(row) { fontSize = PageSize, clipping = TextClipping.Overflow, wordWrap = false };
             // TankMultiplier is in permille above 1000. For example, 1075 shows as 7.5. SetBonus
             // is tenths of a percent.

@@ -183,7 +183,7 @@ public sealed partial class MetaScreens
     void DrawRankSetRow(Rect row, float infoW, int perRow, float cell, float cellGap, float pieceH, float previewW)
     {
         (int mode, int rank) preview = _rankPreview.TryGetValue("__set", out var p)
-            ? p : (0, Mathf.Max(1, RankedRanks.RankOf(_profile, RankMode.Grandmaster)));
+            ? p : (0, Mathf.Max(1, RankedRanks.RankOf(_profile, RankMode.Ranked)));
 
         Color[] frame = { new(0.93f, 0.94f, 0.96f), new(0.25f, 0.50f, 0.95f), new(0.85f, 0.15f, 0.15f) };
         UiKit.Card(row, false, RankSetRed);
@@ -434,9 +434,25 @@ public sealed partial class MetaScreens
                 GUI.enabled = true;
             }
             else BuyButtons(new Rect(at.x + 8, at.yMax - 40, at.width - 16, 32), paint.Price, paint.Rarity,
-                () => _profile.BuyDecoration("paint", paint.Id, paint.Price), () => BuyDecoration("paint", paint.Id, paint.Price),
+                () => Cosmetics.BuyDecoration(_profile, "paint", paint.Id, paint.Price),
+                () => Cosmetics.BuyDecorationWithTyrium(_profile, "paint", paint.Id, paint.Price),
                 paint.Name, pic => DrawSwatch(pic, paint), () => Wear(paint.Id));
         }
         GUI.EndScrollView();
+    }
+
+    /// <summary>Puts a paint on the chosen target (0 hull, 1 barrel); an empty id is the team paint.</summary>
+    void Wear(string id)
+    {
+        var tank = _profile.Current;
+        if (_lookTarget == 0) tank.HullPaint = id;
+        else tank.BarrelPaint = id;
+        Changed();
+    }
+
+    /// <summary>The paint's swatch as the picture of the purchase screen.</summary>
+    static void DrawSwatch(Rect pic, PaintArt.Paint paint)
+    {
+        if (Event.current.type == EventType.Repaint) GUI.DrawTexture(pic, PaintArt.Swatch(paint.Id), ScaleMode.StretchToFill, false);
     }
 }

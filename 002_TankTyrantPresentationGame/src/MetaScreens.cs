@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using static GameServer;
+using static TankTyrant.Presentation.Game.GameServer;
 using TankTyrant.Meta;
 using TankTyrant.Pad;
 using UnityEngine;
@@ -59,9 +59,9 @@ namespace TankTyrant.Presentation.Game
         private const float SlotHeadGap = 8f;
         private const float GroupGap = 18f;
         private bool _treeTab;
-        private (long id, int serial)? _destroyKit;
+        private (long Uid, int Slot)? _destroyKit;
         private const float StatRowH = 19f;
-        private (string id, int serial)? _treeCell = null;
+        private (string id, int rank)? _treeCell = null;
         private string _slotAsk;
         private long _kitPick = -1, _upgradePick = -1, _specialtyItem = -1, _specialtyChoice = -1;
         private int _gemSocket = -1;
@@ -76,9 +76,6 @@ namespace TankTyrant.Presentation.Game
         private float _buyPollAt;
         private string _buyMessage;
         private static Texture2D _crystal;
-
-        private string _cardName, _cardId, _cardError;
-        private PlayerCard _card;
 
         private const string SetsSlot = "__sets";
         private bool _wardrobe, _onlySets, _wishlistView;
@@ -162,8 +159,8 @@ namespace TankTyrant.Presentation.Game
                 // The tank stage takes at most 220, or 45% of the height left below the title.
                 float stageH = Mathf.Min(220, (r.yMax - y) * 0.45f);
                 TankShowcase.Draw(new Rect(r.x + 6, y, r.width - 12, stageH), _profile.Avatar,
-                    Palette.Player, Time.unscaledTime, avatarSet: new[] { id, null, null },
-                    chassisSet: new[] { id, null });
+                    Palette.Player, Time.unscaledTime, flagIds: new[] { id, null, null },
+                    stickerIds: new[] { id, null });
                 y += stageH + 8;
                 // Flag width is the smaller of 55% of the usable width and 160.
                 float flagW = Mathf.Min((r.width - 36) * 0.55f, 160);
@@ -194,6 +191,20 @@ namespace TankTyrant.Presentation.Game
             }
         }
 
+        /// <summary>Screenshot scene hook: the flag panel showing a given design, as a leader sees it.</summary>
+        internal void ShotsFlagPanel(Rect r, string design)
+        {
+            _profile.ClanFlag = design;
+            DrawClanFlagPanel(r, true);
+        }
+
+        /// <summary>Screenshot scene hook: the designer opened on a given design.</summary>
+        internal void ShotsFlagDesigner(Rect r, string design)
+        {
+            _flagEdit ??= (ClanFlagDesign.Decode(design) ?? ClanFlagDesign.Default).Clone();
+            DrawClanFlagDesigner(r);
+        }
+
         // In-game flag designer: tank and flag preview, pattern and emblem grids,
         // color slots, palette and HSV sliders.
         private ClanFlagDesign _flagEdit;
@@ -211,8 +222,8 @@ namespace TankTyrant.Presentation.Game
                 r.height - 24);
             float stageH = Mathf.Min(dock.height * 0.55f, 300);
             TankShowcase.Draw(new Rect(dock.x, dock.y, dock.width, stageH), _profile.Avatar,
-                Palette.Player, Time.unscaledTime, avatarSet: new[] { id, null, null },
-                chassisSet: new[] { id, null });
+                Palette.Player, Time.unscaledTime, flagIds: new[] { id, null, null },
+                stickerIds: new[] { id, null });
             float flagW = Mathf.Min(dock.width * 0.55f, 220);
             float flagH = flagW * 88f / 120f;
             FlagCloth.Draw(new Rect(dock.x, dock.y + stageH + 10, flagW, flagH), BrulArt.FindFlag(id));
@@ -359,7 +370,7 @@ namespace TankTyrant.Presentation.Game
         private List<Clan> _clanResults;
         private List<Friend> _clanFriends;
         private (string who, string what)? _clanConfirm;  // inline: kick | lead
-        private List<JoinRequest> _joinRequests;
+        private List<GameServer.JoinRequest> _joinRequests;
         private bool _confirmLeave;
         private string _clanMessage;
         private bool _clanLoaded;
@@ -383,7 +394,7 @@ namespace TankTyrant.Presentation.Game
         {
             GameServer.FetchJoinRequests(_profile, (list, e) =>
             {
-                _joinRequests = list ?? new List<JoinRequest>();
+                _joinRequests = list ?? new List<GameServer.JoinRequest>();
                 Done(e);
             });
         }
@@ -449,7 +460,7 @@ namespace TankTyrant.Presentation.Game
 
         private void DrawClanRequests(Rect r)
         {
-            var list = _joinRequests ?? new List<JoinRequest>();
+            var list = _joinRequests ?? new List<GameServer.JoinRequest>();
             // Same rule here: null means the requests have not loaded yet, and the empty text
             // shows only after an empty reply.
             if (_joinRequests != null && list.Count == 0)

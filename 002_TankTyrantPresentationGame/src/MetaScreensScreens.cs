@@ -108,7 +108,7 @@ namespace TankTyrant.Presentation.Game
             float badgeTop = Rows(allMedals.Count) * 296 + 4;
             UiKit.Text(new Rect(20, badgeTop, w - 60, 36),
                 T("medals.hidden_title") + "  ·  " + secrets.Count + "/" + hiddenCount,
-                22, TextAnchor.MiddleLeft, UiKit.Gold, shadow: 1.5f);
+                22, TextAnchor.MiddleLeft, UiKit.Gold, edge: 1.5f);
             badgeTop += 52;
             // With no hidden medal unlocked, a single line fills the row that contentH keeps for
             // this section.
@@ -140,6 +140,16 @@ namespace TankTyrant.Presentation.Game
         private int _medalColumns;
         private float _medalCardW;
 
+        /// <summary>Grid rows for a number of cards.</summary>
+        private int Rows(int count) => (count + _medalColumns - 1) / _medalColumns;
+
+        /// <summary>Card i of a grid starting at top: 20 px in, 14 px gaps, rows 296 apart, cards 282 tall.</summary>
+        private Rect MedalCell(int i, float top)
+            => new Rect(20 + i % _medalColumns * (_medalCardW + 14), top + i / _medalColumns * 296, _medalCardW, 282);
+
+        /// <summary>A hidden medal shows in the grid once it is earned.</summary>
+        private bool IsHiddenUnlocked(MedalDefinition m) => m.Hidden && Medals.Tier(_profile, m) > 0;
+
         private void MedalCard(Rect r, MedalDefinition medal, ref MedalDefinition hovered)
         {
             int tier = Medals.Tier(_profile, medal);
@@ -160,7 +170,7 @@ namespace TankTyrant.Presentation.Game
                 Rect ap = new Rect(r.x + 7, r.y + 6, aw, 17);
                 UiKit.Draw(ap, "pill_on");
                 UiKit.Text(new Rect(ap.x, ap.y - 1, ap.width, ap.height),
-                    aLabel, 10, TextAnchor.MiddleCenter, Color.white, shadow: 0.8f);
+                    aLabel, 10, TextAnchor.MiddleCenter, Color.white, edge: 0.8f);
             }
 
             // Progress ring around the badge; full ring = the max tier.
@@ -256,7 +266,7 @@ namespace TankTyrant.Presentation.Game
             {
             }
             UiKit.Text(new Rect(r.x + 8, r.y + 186, r.width - 16, 20), bonus, bonusSize,
-                TextAnchor.MiddleCenter, earned ? UiKit.Gold : UiKit.Soft, shadow: 0f, style: UiKit.Body);
+                TextAnchor.MiddleCenter, earned ? UiKit.Gold : UiKit.Soft, edge: 0f, font: UiKit.Body);
 
             // Progress line; short numbers when the full ones don't fit.
             if (!medal.Hidden && tier < 5)
@@ -271,7 +281,7 @@ namespace TankTyrant.Presentation.Game
             }
             UiKit.Text(new Rect(r.x + 8, r.y + 205, r.width - 16, 18), line, 12,
                 TextAnchor.MiddleCenter,
-                new Color(1, 1, 1, 0.62f), shadow: 0f, style: UiKit.Body);
+                new Color(1, 1, 1, 0.62f), edge: 0f, font: UiKit.Body);
 
             // Earned medals can be worn; an active one can always be taken off.
             if (!earned && !active) return;

@@ -54,7 +54,7 @@ namespace TankTyrant.Presentation.Game
             }
             if (_held.Count > 0 && UiKit.Button(
                     new Rect(side.x + 10f, y + slots.Length * rowH + 4f, side.width - 20f, rowH),
-                    T("shop.held_clear", _held.Count), UiKit.Kind.Plate, null, fontSize: 12))
+                    T("shop.held_clear", _held.Count), UiKit.Kind.Plate, null, size: 12))
             { _held.Clear(); _setHeld.Clear(); _setHeldId = null; }
             TextFit.Label(new Rect(side.x + 10f, side.yMax - 56f, side.width - 20f, SlotRowH), T("shop.avatar_hint"),
                 new GUIStyle(NeonGui.Small) { wordWrap = true, fontSize = 11 });
@@ -283,6 +283,28 @@ namespace TankTyrant.Presentation.Game
                     }
                 GameAudio.Play("klik", 0.5f);
             }
+        }
+
+        // Screenshot hooks for store shots of the avatar tab.
+        internal AvatarLook ShotsAvatar => _profile.Avatar;
+
+        internal int ShotsAvatarCategories => AvatarCategories.Count();
+
+        internal string ShotsAvatarSlot(int category) => AvatarCategories.ElementAtOrDefault(category);
+
+        /// <summary>Opens the avatar tab on a category scrolled down by a number of card rows; popup
+        /// opens the Arcade outfit window over it. Returns the category shown.</summary>
+        internal int ShotsAvatarTab(int category, float rows, bool popup)
+        {
+            CloseWindows();
+            category = Mathf.Clamp(category, 0, Mathf.Max(0, ShotsAvatarCategories - 1));
+            _avatarSlot = ShotsAvatarSlot(category) ?? _avatarSlot;
+            _wardrobe = false;
+            _wishlistView = false;
+            // Cards stand 226 apart, as the avatar grid lays them out.
+            _avatarScroll = new Vector2(0f, rows * 226f);
+            ShotsOutfit(popup);
+            return category;
         }
     }
 }

@@ -72,12 +72,12 @@ namespace TankTyrant.Presentation.Game
                 case PadButton.East:       return p.buttonEast;
                 case PadButton.West:       return p.buttonWest;
                 case PadButton.North:      return p.buttonNorth;
-                case PadButton.L1:         return p.leftShoulder;
-                case PadButton.R1:         return p.rightShoulder;
-                case PadButton.L2:         return p.leftTrigger;
-                case PadButton.R2:         return p.rightTrigger;
-                case PadButton.L3:         return p.leftStickButton;
-                case PadButton.R3:         return p.rightStickButton;
+                case PadButton.LeftShoulder:         return p.leftShoulder;
+                case PadButton.RightShoulder:         return p.rightShoulder;
+                case PadButton.LeftTrigger:         return p.leftTrigger;
+                case PadButton.RightTrigger:         return p.rightTrigger;
+                case PadButton.LeftStick:         return p.leftStickButton;
+                case PadButton.RightStick:         return p.rightStickButton;
                 case PadButton.Start:      return p.startButton;
                 case PadButton.Select:     return p.selectButton;
                 case PadButton.DpadUp:     return p.dpad.up;

@@ -71,7 +71,7 @@ namespace TankTyrant.Presentation.Game
         /// The comic bubbles' frame colour by which side is speaking — you, your side, the other side.
         /// </summary>
         public static Color Side(bool you, bool ally) =>
-            Of(you ? ColorRole.Mine : ally ? ColorRole.Ally : ColorRole.Enemy);
+            Of(you ? ColorRole.You : ally ? ColorRole.Ally : ColorRole.Enemy);
 
         public static Color Hex(string hex)
         {

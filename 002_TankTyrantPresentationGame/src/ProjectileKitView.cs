@@ -157,7 +157,7 @@ public sealed class ProjectileKitView
 
     private static void Fit(SpriteRenderer sr, string file, Vector2 pivot, float width)
     {
-        var sprite = DalvarixArt.Sprite(file, pivot);
+        var sprite = BrulArt.Sprite(file, pivot);
         sr.sprite = sprite;
         // When the art is missing, the renderer keeps its old scale but gets a null sprite.
         if (sprite != null) sr.transform.localScale = Vector3.one * width / Mathf.Max(0.001f, sprite.bounds.size.x);
@@ -255,7 +255,7 @@ public sealed class ProjectileKitView
                 length -= Mathf.Min(d, length);
                 RibbonPoints.Add(a); last = a;
             }
-            var tex = DalvarixArt.Texture(streakArt);
+            var tex = BrulArt.Texture(streakArt);
             s.Ribbon.enabled = tex != null && RibbonPoints.Count >= 2;
             if (s.Ribbon.enabled)
             {
@@ -278,7 +278,7 @@ public sealed class ProjectileKitView
             // when none is that old.
             for (var i = 0; i < s.Path.Count && _time - s.Path[i].Time > kit.streakTime; i++) tail = s.Path[i].At;
             var len = (at - tail).magnitude;
-            var sprite = DalvarixArt.Sprite(streakArt, new Vector2(1f, 0.5f));
+            var sprite = BrulArt.Sprite(streakArt, new Vector2(1f, 0.5f));
             // Streaks shorter than 0.5 stay hidden, so a slow or just-fired shell shows no stub.
             s.Streak.enabled = sprite != null && len > 0.5f;
             if (s.Streak.enabled)
@@ -364,7 +364,7 @@ public sealed class ProjectileKitView
         var paths = frames ?? (!string.IsNullOrEmpty(one) ? new List<string> { one } : null);
         if (paths == null || paths.Count == 0) return null;
         var pivot2 = pivot ?? Centre;
-        var art0 = DalvarixArt.Sprite(paths[0], pivot2);
+        var art0 = BrulArt.Sprite(paths[0], pivot2);
         if (art0 == null) return null;
         // Pooled renderers are reused before new ones are made, so their sprite and sort order are
         // always reassigned below.
@@ -412,7 +412,7 @@ public sealed class ProjectileKitView
             {
                 var f = (int)(p.Age * p.Fps);
                 // One-shot animations hold their last frame; the others loop.
-                var art = DalvarixArt.Sprite(p.Frames[p.Once ? Mathf.Min(p.Frames.Count - 1, f) : f % p.Frames.Count], p.Pivot);
+                var art = BrulArt.Sprite(p.Frames[p.Once ? Mathf.Min(p.Frames.Count - 1, f) : f % p.Frames.Count], p.Pivot);
                 if (art != null) p.Sprite.sprite = art;
             }
             if (p.Size1 != p.Size0) tr.localScale = Vector3.one * Mathf.Lerp(p.Size0, p.Size1, t);

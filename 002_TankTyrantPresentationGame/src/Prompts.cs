@@ -24,15 +24,15 @@ namespace TankTyrant.Presentation.Game
                 case KeyBindings.Action.AntiAir:
                 // Every power action shares one pad button; which one fires depends on the tank in
                 // use, not the layout.
-                case KeyBindings.Action.Skip:         return l.Get(PadAction.Power);
+                case KeyBindings.Action.Skip:         return l.Get(PadAction.AbilityWheel);
                 case KeyBindings.Action.Emote1:
                 case KeyBindings.Action.Emote2:
                 case KeyBindings.Action.Emote3:
                 case KeyBindings.Action.Emote4:
-                case KeyBindings.Action.Emote5:       return l.Get(PadAction.Emote);
+                case KeyBindings.Action.Emote5:       return l.Get(PadAction.EmoteWheel);
                 case KeyBindings.Action.Pause:        return PadButton.Start;
-                case KeyBindings.Action.CenterCamera: return l.Get(PadAction.CenterCam);
-                case KeyBindings.Action.LookAround:   return l.Get(PadAction.LookPulse);
+                case KeyBindings.Action.CenterCamera: return l.Get(PadAction.CenterCamera);
+                case KeyBindings.Action.LookAround:   return l.Get(PadAction.LookAround);
                 case KeyBindings.Action.ZoomIn:       return l.Get(PadAction.ZoomIn);
                 case KeyBindings.Action.ZoomOut:      return l.Get(PadAction.ZoomOut);
                 default:                              return PadButton.None;

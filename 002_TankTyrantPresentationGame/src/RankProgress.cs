@@ -186,15 +186,15 @@ namespace TankTyrant.Presentation.Game
             float k = Mathf.Clamp01(since / 1.6f);
             var (digits, word) = Words(value, k);
             UiKit.Text(new Rect(area.x, area.y, area.width, 110f), digits, 110,
-                       TextAnchor.MiddleLeft, UiKit.Gold, spacing: 4);
+                       TextAnchor.MiddleLeft, UiKit.Gold);
             UiKit.Text(new Rect(area.x, area.y + 104f, area.width, 60f), word, 54, TextAnchor.MiddleLeft,
-                       UiKit.Gold, spacing: 3);
+                       UiKit.Gold);
             if (k >= 1f)
             {
                 // het exacte getal zodra de telling klaar is
                 UiKit.Text(new Rect(area.x, area.y + 166f, area.width, 26f),
                            value.ToString("N0", CultureInfo.InvariantCulture), 14, TextAnchor.MiddleLeft,
-                           UiKit.Muted, spacing: 1, font: UiKit.Body);
+                           UiKit.Muted, font: UiKit.Body);
             }
             // The line and tagline fade in from 1.7 s to 2.1 s, after the count has finished.
             float a = Mathf.Clamp01((since - 1.7f) / .4f);
@@ -202,9 +202,9 @@ namespace TankTyrant.Presentation.Game
             var saved = GUI.color;
             GUI.color = new Color(1, 1, 1, a);
             UiKit.Text(new Rect(area.x, area.y + 204f, area.width, 50f), line, 38,
-                       TextAnchor.MiddleLeft, Color.white, spacing: 2);
+                       TextAnchor.MiddleLeft, Color.white);
             UiKit.Text(new Rect(area.x, area.y + 256f, area.width, 40f), tagline, 26,
-                       TextAnchor.MiddleLeft, UiKit.Muted, spacing: 1.5f, font: UiKit.Body);
+                       TextAnchor.MiddleLeft, UiKit.Muted, font: UiKit.Body);
             GUI.color = saved;
         }
 

@@ -6,10 +6,8 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using TankTyrant.Meta;
-using TankTyrant.Sim.Input;
 using TankTyrant.Sim.Match;
 using TankTyrant.Sim.Tanks;
-using TankTyrant.Sim.Weapons;
 
 namespace TankTyrant.Presentation.Game
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using TankTyrant.Sim.Match;
+using TankTyrant.Sim.Math;
 using UnityEngine;
 
 namespace TankTyrant.Presentation.Game
@@ -102,7 +103,7 @@ namespace TankTyrant.Presentation.Game
                         };
                     }
                     break;
-                case MatchEventKind.DamageTaken:
+                case MatchEventKind.Damaged:
                     // Anyone on the shooter's team counts as self-damage, teammates included.
                     if (_shot != null && e.Tank >= 0 && !IsEnemy(match, e.Tank))
                         _shot.SelfDamage += e.Amount;  // your own shell caught you
@@ -117,7 +118,7 @@ namespace TankTyrant.Presentation.Game
                         if (Mathf.Abs(dx) >= LongShotUnits) _shot.Far = true;
                     }
                     break;
-                case MatchEventKind.Exploded:
+                case MatchEventKind.Explosion:
                     // Amount is used as the blast radius; a zero-radius blast cannot make a near
                     // miss.
                     if (_shot != null && e.Amount > 0)
@@ -135,7 +136,7 @@ namespace TankTyrant.Presentation.Game
                         }
                     }
                     break;
-                case MatchEventKind.TankKilled:
+                case MatchEventKind.TankDied:
                     if (_shot != null && e.Tank >= 0 && IsEnemy(match, e.Tank))
                     {
                         _shot.Kills++;
@@ -181,10 +182,7 @@ namespace TankTyrant.Presentation.Game
                     }
                     break;
                 case MatchEventKind.TurnStarted:
-                case MatchEventKind.ArtilleryStruck:
-                case MatchEventKind.BlockTransform:
-                    // These events end the shot, so blasts after a turn change or strike never
-                    // join it.
+                    // A new turn ends the shot, so blasts after a turn change never join it.
                     Finish(time);
                     break;
             }

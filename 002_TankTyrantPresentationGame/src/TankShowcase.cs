@@ -98,14 +98,14 @@ namespace TankTyrant.Presentation.Game
             BrulArt.Part hullBase = side.Get("tint_romp_base");
             // HatchSplit can return null for a missing part or file. In that case the front hull
             // and its detail are both skipped, so the detail never shows without its base.
-            string hullRaw = BrulArt.HatchSplit(hullBase?.file, headed: true);
+            string hullRaw = BrulArt.HatchSplit(hullBase?.file, back: true);
             if (hullRaw != null)
             {
                 Sheet(hullRaw, Px(hullBase.center.x, hullBase.center.y), hullBase.w, hullBase.h,
                     PaintArt.Tint(hullPaint) ?? team, 0,
                     tex: PaintArt.Texture(hullRaw, hullPaint));
                 BrulArt.Part d = side.Get("tint_romp_detail");
-                string detailRaw = BrulArt.HatchSplit(d?.file, headed: true);
+                string detailRaw = BrulArt.HatchSplit(d?.file, back: true);
                 if (detailRaw != null)
                     Sheet(detailRaw, Px(d.center.x, d.center.y), d.w, d.h, Color.white);
             }
@@ -223,12 +223,12 @@ namespace TankTyrant.Presentation.Game
             // 4. Body — the rear half of the hatch split, drawn over the tracks.
             BrulArt.Part bodyBase = side.Get("tint_romp_base");
             if (bodyBase != null)
-                Sheet(BrulArt.HatchSplit(bodyBase.file, headed: false), Px(bodyBase.center.x, bodyBase.center.y),
+                Sheet(BrulArt.HatchSplit(bodyBase.file, back: false), Px(bodyBase.center.x, bodyBase.center.y),
                     bodyBase.w, bodyBase.h, PaintArt.Tint(hullPaint) ?? team,
-                    tex: PaintArt.Texture(BrulArt.HatchSplit(bodyBase.file, headed: false), hullPaint));
+                    tex: PaintArt.Texture(BrulArt.HatchSplit(bodyBase.file, back: false), hullPaint));
             BrulArt.Part bodyDetail = side.Get("tint_romp_detail");
             if (bodyDetail != null)
-                Sheet(BrulArt.HatchSplit(bodyDetail.file, headed: false), Px(bodyDetail.center.x, bodyDetail.center.y),
+                Sheet(BrulArt.HatchSplit(bodyDetail.file, back: false), Px(bodyDetail.center.x, bodyDetail.center.y),
                     bodyDetail.w, bodyDetail.h, Color.white);
 
             // Body stickers, one per sticker spot, each turned to its spot's angle through GUI.matrix.

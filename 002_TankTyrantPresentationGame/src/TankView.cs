@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TankTyrant.Meta;
-using TankTyrant.Presentation.Social;
 using TankTyrant.Sim;
 using TankTyrant.Sim.Match;
 using UnityEngine;
@@ -719,7 +718,7 @@ namespace TankTyrant.Presentation.Game
                 // at 1.33 s. Its sound plays once, on the first frame.
                 int frame = (int)((t - 0.33f) * 30f);
                 _boom.enabled = frame >= 0 && frame < 30;
-                if (frame >= 0 && !_boomHeard) { _boomHeard = true; Audio.GameAudio.PlayAt("explosie", _ground, 1f); }
+                if (frame >= 0 && !_boomHeard) { _boomHeard = true; GameAudio.PlayAt("explosie", _ground, 1f); }
                 if (_boom.enabled) _boom.sprite = BrulArt.Sprite($"effecten/grond/ground_explosion_{frame:00}.png", new Vector2(0.5f, 0.104f));
             }
             foreach (var r in _remains) r.enabled = blown;
@@ -1031,7 +1030,7 @@ namespace TankTyrant.Presentation.Game
 
             // The dome needs both shield HP and an active shield effect. Either alone shows no
             // dome.
-            bool domed = tank.Alive && tank.ShieldHp > 0 && tank.Effects.Exists(e => e.Kind == StatusKind.Shield);
+            bool domed = tank.Alive && tank.ShieldHp > 0 && tank.Effects.Exists(e => e.Kind == StatusKind.Dome);
             AnimateDome(tank, domed, time);
 
             if (_right != null)
@@ -1137,7 +1136,7 @@ namespace TankTyrant.Presentation.Game
                 _charmAngle = Mathf.Clamp(_charmAngle + _charmSpeed * dt, -swing.maxAngle, swing.maxAngle);
                 // The jingle needs a swing faster than 4 rad/s and at least 0.6 s since the last
                 // one.
-                if (Mathf.Abs(_charmSpeed) > 4f && time - _lastJingle > 0.6f) { _lastJingle = time; Audio.GameAudio.PlayMatch("charm_rinkel", 0.5f); }
+                if (Mathf.Abs(_charmSpeed) > 4f && time - _lastJingle > 0.6f) { _lastJingle = time; GameAudio.PlayMatch("charm_rinkel", 0.5f); }
                 rig.Charm.localRotation = Quaternion.Euler(0f, 0f, _charmAngle * Mathf.Rad2Deg);
             }
         }
@@ -1463,7 +1462,7 @@ namespace TankTyrant.Presentation.Game
                         {
                             _wreckLandAt = time;
                             if (!WreckQuiet)
-                                Audio.GameAudio.PlayAt("inslag_tank", new Vector2(_wreckX, _wreckY), 0.35f);
+                                GameAudio.PlayAt("inslag_tank", new Vector2(_wreckX, _wreckY), 0.35f);
                         }
                         _wreckVy = 0f;
                     }

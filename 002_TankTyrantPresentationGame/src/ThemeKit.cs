@@ -125,8 +125,8 @@ namespace TankTyrant.Presentation.Game
 
             k.Rock = Resources.Load<Texture2D>(path + "material_rock");
             k.Strips = Resources.Load<Texture2D>(path + "material_strips");
-            var full = GraphicsQuality.AtLeast(GraphicsQuality.Standard);
-            // Below Standard quality the half-size atlas is loaded. AtlasScale records this so
+            var full = GraphicsQuality.AtLeast(GraphicsQuality.Medium);
+            // Below Medium quality the half-size atlas is loaded. AtlasScale records this so
             // sprite rects and pixels-per-unit can be scaled to match it.
             k.Atlas = Resources.Load<Texture2D>(path + (full ? "props" : "props_low"));
             k.AtlasScale = full ? 1 : 0.5f;

@@ -128,7 +128,7 @@ namespace TankTyrant.Presentation.Game
             _map = map;
             _root = root;
             _kit = kit;
-            _animate = GraphicsQuality.AtLeast(GraphicsQuality.Standard);
+            _animate = GraphicsQuality.AtLeast(GraphicsQuality.Medium);
             _fall = GraphicsQuality.AtLeast(GraphicsQuality.High);
             var shader = _fall ? Resources.Load<Shader>("Shaders/SpriteLit") : null;
             _material = new Material(shader != null ? shader : Shader.Find("Sprites/Default"))

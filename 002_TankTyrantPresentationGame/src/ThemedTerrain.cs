@@ -188,7 +188,7 @@ namespace TankTyrant.Presentation.Game
             go.transform.SetParent(_root, false);
             var mesh = new Mesh { name = "Terrain quad" };
             // The quad reaches two sim pixels past its chunk on every side
-            var min = new Vector3((x0 - 2) / 2f, (y0 - 2) / 2f), max = new Vector3((x1 + 2) / 2f, (y1 + 2) / 2f);
+            Vector3 min = new Vector3((x0 - 2) / 2f, (y0 - 2) / 2f), max = new Vector3((x1 + 2) / 2f, (y1 + 2) / 2f);
             mesh.vertices = new[] { min, new Vector3(max.x, min.y), max, new Vector3(min.x, max.y) };
             mesh.colors = new[] { Color.white, Color.white, Color.white, Color.white };
             mesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };

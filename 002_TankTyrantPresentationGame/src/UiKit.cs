@@ -75,9 +75,9 @@ namespace TankTyrant.Presentation.Game
         private static Texture2D _upArrow;
         private static bool _skinned;
 
-        public static Color Green => GameSettings.ColorBlind != ColorVisionMode.Off ? Palette.Of(ColorRole.BarContinue) : OwnGreen;
+        public static Color Green => GameSettings.ColorBlind != ColorVisionMode.Off ? Palette.Of(ColorRole.Good) : OwnGreen;
 
-        public static Color Red => GameSettings.ColorBlind != ColorVisionMode.Off ? Palette.Of(ColorRole.BarForfeit) : OwnRed;
+        public static Color Red => GameSettings.ColorBlind != ColorVisionMode.Off ? Palette.Of(ColorRole.Bad) : OwnRed;
 
         /// <summary>Titles, button labels, badges.</summary>
         public static Font Heading => _heading
@@ -413,6 +413,10 @@ namespace TankTyrant.Presentation.Game
             Color? color = null, float edge = -1f, Font font = null)
             => TextCore(r, text, size, anchor, color, edge, font, false);
 
+        /// <summary>A gold section heading across a sheet, from its text key; 28 px tall.</summary>
+        public static void SectionHead(float y, float x, float width, string key)
+            => Text(new Rect(x, y, width, 28f), GameText.Get(key), 19, TextAnchor.MiddleLeft, Gold);
+
         private static void TextCore(Rect r, string text, int size, TextAnchor anchor, Color? color,
             float edge, Font font, bool button)
         {
@@ -713,7 +717,7 @@ namespace TankTyrant.Presentation.Game
             }
 
             // Navigation can also activate the button, checked after mouse handling on every call.
-            if (UiNav.Item(r, text, tab ? UiNav.Kind.Tab : UiNav.Kind.Menu, primary, tab && toggled)) { GameAudio.Play("klik", 0.6f); return true; }
+            if (UiNav.Item(r, text, tab ? UiNav.Kind.Tab : UiNav.Kind.Button, primary, tab && toggled)) { GameAudio.Play("klik", 0.6f); return true; }
             return false;
         }
 

@@ -133,9 +133,9 @@ namespace TankTyrant.Presentation.Game
 
             SetFocus(Entries[indices[index]]);
 
-            if (PadInput.Pressed(PadButton.A)) Click(Entries[indices[index]]);
+            if (PadInput.Pressed(PadButton.South)) Click(Entries[indices[index]]);
 
-            var shoulder = PadInput.Pressed(PadButton.RB) ? 1 : PadInput.Pressed(PadButton.LB) ? -1 : 0;
+            var shoulder = PadInput.Pressed(PadButton.RightShoulder) ? 1 : PadInput.Pressed(PadButton.LeftShoulder) ? -1 : 0;
             if (shoulder != 0)
             {
                 var tabs = new List<NavRect>();

@@ -28,7 +28,7 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
-    public static class AudioListener
+    public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
     }

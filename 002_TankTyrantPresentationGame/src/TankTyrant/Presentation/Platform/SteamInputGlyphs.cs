@@ -115,22 +115,22 @@ namespace TankTyrant.Presentation.Platform
             {
                 switch (b)
                 {
-                    case PadButton.A:      return EXboxOrigin.k_EXboxOrigin_A;
-                    case PadButton.B:      return EXboxOrigin.k_EXboxOrigin_B;
-                    case PadButton.X:      return EXboxOrigin.k_EXboxOrigin_X;
-                    case PadButton.Y:      return EXboxOrigin.k_EXboxOrigin_Y;
-                    case PadButton.LB:     return EXboxOrigin.k_EXboxOrigin_LeftBumper;
-                    case PadButton.RB:     return EXboxOrigin.k_EXboxOrigin_RightBumper;
-                    case PadButton.LT:     return EXboxOrigin.k_EXboxOrigin_LeftTrigger_Pull;
-                    case PadButton.RT:     return EXboxOrigin.k_EXboxOrigin_RightTrigger_Pull;
-                    case PadButton.LSClick: return EXboxOrigin.k_EXboxOrigin_LeftStick_Click;
-                    case PadButton.RSClick: return EXboxOrigin.k_EXboxOrigin_RightStick_Click;
+                    case PadButton.South:      return EXboxOrigin.k_EXboxOrigin_A;
+                    case PadButton.East:      return EXboxOrigin.k_EXboxOrigin_B;
+                    case PadButton.West:      return EXboxOrigin.k_EXboxOrigin_X;
+                    case PadButton.North:      return EXboxOrigin.k_EXboxOrigin_Y;
+                    case PadButton.LeftShoulder:     return EXboxOrigin.k_EXboxOrigin_LeftBumper;
+                    case PadButton.RightShoulder:     return EXboxOrigin.k_EXboxOrigin_RightBumper;
+                    case PadButton.LeftTrigger:     return EXboxOrigin.k_EXboxOrigin_LeftTrigger_Pull;
+                    case PadButton.RightTrigger:     return EXboxOrigin.k_EXboxOrigin_RightTrigger_Pull;
+                    case PadButton.LeftStick: return EXboxOrigin.k_EXboxOrigin_LeftStick_Click;
+                    case PadButton.RightStick: return EXboxOrigin.k_EXboxOrigin_RightStick_Click;
                     case PadButton.Start:  return EXboxOrigin.k_EXboxOrigin_Menu;
                     case PadButton.Select: return EXboxOrigin.k_EXboxOrigin_View;
-                    case PadButton.Up:     return EXboxOrigin.k_EXboxOrigin_DPad_North;
-                    case PadButton.Down:   return EXboxOrigin.k_EXboxOrigin_DPad_South;
-                    case PadButton.Left:   return EXboxOrigin.k_EXboxOrigin_DPad_West;
-                    case PadButton.Right:  return EXboxOrigin.k_EXboxOrigin_DPad_East;
+                    case PadButton.DpadUp:     return EXboxOrigin.k_EXboxOrigin_DPad_North;
+                    case PadButton.DpadDown:   return EXboxOrigin.k_EXboxOrigin_DPad_South;
+                    case PadButton.DpadLeft:   return EXboxOrigin.k_EXboxOrigin_DPad_West;
+                    case PadButton.DpadRight:  return EXboxOrigin.k_EXboxOrigin_DPad_East;
                     // A button with no Xbox equivalent gets no picture, and its letter is shown
                     // instead.
                     default:               return null;

@@ -185,7 +185,7 @@ namespace TankTyrant.Presentation.Updates {
             // 16 px margin from the right and bottom, plus 28 px for the version line beneath it.
             var box = new Rect(w - 360 - 16, h - 104 - 16 - 28, 360, 104); // above the version line the title screen shows
             UiKit.Draw(box, "panel");
-            UiKit.Text(new Rect(box.x + 16, box.y + 10, 328, 26), GameText.Get("game.update_available", _availableVersion.Split('+')[0]), 16, TextAnchor.MiddleLeft, UiKit.Gold, 0f, body: UiKit.Body);
+            UiKit.Text(new Rect(box.x + 16, box.y + 10, 328, 26), GameText.Get("game.update_available", _availableVersion.Split('+')[0]), 16, TextAnchor.MiddleLeft, UiKit.Gold, 0f, font: UiKit.Body);
             float buttonW = (328 - 10) / 2;
             if (_macProgress >= 0)
             {
@@ -193,7 +193,7 @@ namespace TankTyrant.Presentation.Updates {
                 var bar = new Rect(box.x + 16, box.yMax - 46, 328, 22);
                 NeonGui.Fill(bar, new Color(0, 0, 0, 0.4f));
                 NeonGui.Fill(new Rect(bar.x, bar.y, bar.width * Mathf.Clamp01(_macProgress), bar.height), UiKit.Gold);
-                UiKit.Text(bar, _macError ?? GameText.Get("game.update_downloading", Mathf.RoundToInt(_macProgress * 100)), 13, TextAnchor.MiddleCenter, Color.white, 1f, body: UiKit.Body);
+                UiKit.Text(bar, _macError ?? GameText.Get("game.update_downloading", Mathf.RoundToInt(_macProgress * 100)), 13, TextAnchor.MiddleCenter, Color.white, 1f, font: UiKit.Body);
             }
             else
             {
