@@ -34,11 +34,8 @@ namespace TankTyrant.Presentation.Game
             UiNav.Active = _screen != Screen.Playing || _inGameSettings || (_controller != null && _controller.CanLeave);
             UiNav.Suspended = _padBinding.HasValue;
             if (HandleReplayKeys()) return;
-            if (VideoPreview.Open)
-            {
-                if (Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame) VideoPreview.Stop();
-                return;
-            }
+            // The preview closes on Escape in its own Draw, which uses the key so the window under it stays open.
+            if (VideoPreview.Open) return;
             bool anyPress = (Keyboard.current != null && Keyboard.current.anyKey.wasPressedThisFrame)
                 || (Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame)
                 || PadInput.Pressed(PadButton.South) || PadInput.MenuPressed;

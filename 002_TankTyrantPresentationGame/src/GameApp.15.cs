@@ -529,6 +529,9 @@ namespace TankTyrant.Presentation.Game
                 CosmeticFound = "",     // No cosmetic from a desert.
             };
             MatchHistory.Add(_profile, record);
+            // Settled here: a quit right after the desert must not find the match still underway
+            // at the next start and count it again.
+            _profile.MatchUnderway = -1;
             ProfileStore.Save(_profile);
             GameServer.ReportStats(_profile);
             _lastRewards = record.Rewards;

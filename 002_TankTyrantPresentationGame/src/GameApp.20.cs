@@ -283,7 +283,7 @@ namespace TankTyrant.Presentation.Game
         private static readonly (string key, string url)[] Links =
         {
             ("menu.discord", "https://discord.gg/example-invite"),
-            ("menu.website", "https://tanktyrant.example"),
+            ("menu.website", WebsiteUrl),
         };
 
         private static readonly string[] TpClasses = { "starter", "bulwark", "hammer", "viper", "hawk", "rattle", "tempest", "mole", "anchor" };

@@ -477,7 +477,7 @@ namespace TankTyrant.Presentation.Game
         public sealed class Board { public int total; public BoardYou you; public List<BoardRow> rows = new List<BoardRow>(); public int friends = -1; }
 
         [Serializable]
-        sealed class StatsBody { public int pvE, pvP, ranked, matches, wins, pveMatches, pvpMatches, rankedMatches, style; }
+        sealed class StatsBody { public int pve, pvp, ranked, matches, wins, pveMatches, pvpMatches, rankedMatches, style; }
 
         [Serializable]
         sealed class StepBody { public string step, platform, version; }

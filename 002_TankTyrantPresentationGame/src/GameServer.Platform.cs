@@ -127,7 +127,7 @@ namespace TankTyrant.Presentation.Game
             }
             var body = new StatsBody
             {
-                pvE = p.PvERankPoints, pvP = p.PvPRankPoints, ranked = p.RankPoints,
+                pve = p.PvERankPoints, pvp = p.PvPRankPoints, ranked = p.RankPoints,
                 matches = p.MatchesPlayed, wins = Math.Min(p.MatchesWon, p.MatchesPlayed),
                 pveMatches = p.PvEMatches, pvpMatches = p.PvPMatches, rankedMatches = p.RankedMatches,
                 style = p.NoobMode ? 2 : p.EasyMode ? 1 : 0,

@@ -122,6 +122,13 @@ namespace TankTyrant.Presentation.Game
             }
             if (Topics[_topic] == "stats")
                 ty = DrawStats(ty, innerW);
+            // The basics end with the two guided starts that MetaScreens hands over.
+            if (Topics[_topic] == "basics")
+            {
+                if (UiKit.Button(new Rect(0, ty, 240f, 40f), GameText.Get("tutorial.title"), UiKit.Kind.Primary)) StartTutorial?.Invoke();
+                if (UiKit.Button(new Rect(252f, ty, 240f, 40f), GameText.Get("tour.title"))) StartTour?.Invoke();
+                ty += 54f;
+            }
             // The content is never made shorter than the panel, so short guides don't get a scroll
             // range.
             _contentHeight = Mathf.Max(inner.height, ty + 10f);

@@ -224,7 +224,7 @@ namespace TankTyrant.Presentation.Game
             NeonGui.Fill(r, new Color(0.05f, 0.05f, 0.13f, 0.99f));
             NeonGui.Frame(r, UiKit.Highlight, 2f);
             TextFit.Label(new Rect(r.x + 16, r.y + 8, r.width - 200, 28), "<b>" + T("planner.pick", T("slot." + slot)) + "</b>", NeonGui.Label);
-            if (NavGui.Button(new Rect(r.xMax - 130, r.y + 8, 114, 30), T("menu.back"), SmallButton)) _pickSlot = -1;
+            if (NavGui.Button(new Rect(r.xMax - 130, r.y + 8, 114, 30), T("menu.back"), SmallButton)) { _pickSlot = -1; return; }
             float y = r.y + 44f;
             for (int level = 1; level <= 8; level++)
                 if (NeonGui.Choice(new Rect(r.x + 16 + (level - 1) * 66, y, 62, 28), "<color=" + StatFormat.LevelColor(level) + ">" + ItemLevels.Roman[level] + "</color>", _pickLevel == level)) { _pickLevel = level; _pickScroll = Vector2.zero; }
@@ -261,9 +261,9 @@ namespace TankTyrant.Presentation.Game
                 TextFit.Label(new Rect(row.x + 8, row.y + 2, row.width - 220, 20), StatFormat.ItemName(item) + "<size=12><color=#AAB>" + primary + "</color></size>", NeonGui.Label);
                 TextFit.Label(new Rect(row.x + 8, row.y + 22, row.width - 220, 18), string.Join(", ", item.Properties.Select(p => T("stat." + p))), new GUIStyle(NeonGui.Small) { fontSize = 11, clipping = TextClipping.Clip });
                 TextFit.Label(new Rect(row.xMax - 210, row.y, 200, row.height), owned ? "<color=" + Palette.Good("#7CFF8C") + ">✔ " + T("planner.owned") + "</color>" : ShortNumber(Economy.CreditPrice(item)) + " Cr · " + Economy.TokenPrice(item) + " tok", new GUIStyle(NeonGui.Small) { alignment = TextAnchor.MiddleRight });
-                // Selecting an item closes the picker; the loop still finishes this frame with
-                // _pickSlot at -1.
-                if (NavGui.Button(cell, GUIContent.none, GUIStyle.none)) { _dream.Items[_pickSlot] = item.Id; _pickSlot = -1; }
+                // Selecting an item closes the picker; the loop stops there, since _pickSlot is
+                // now -1 and must not be used as an index.
+                if (NavGui.Button(cell, GUIContent.none, GUIStyle.none)) { _dream.Items[_pickSlot] = item.Id; _pickSlot = -1; break; }
             }
             GUI.EndScrollView();
         }

@@ -305,16 +305,18 @@ namespace TankTyrant.Presentation.Game
 
             // Activation is answered on Layout as well as Repaint, so whichever pass reaches the
             // matching control first consumes it; it is cleared so it fires only once.
+            bool activated = false;
             if ((e.type == EventType.Repaint || e.type == EventType.Layout) && _activate && _layer == _targetLayer)
                 if (ToScreen(r).Near(_target, 2f) && Plain(label) == _targetLabel)
                 {
                     _activate = false;
-                    return true;
+                    activated = true;
                 }
 
             // Only Repaint registers, since Layout and input events run the same draw code and
-            // would add duplicates.
-            if (e.type != EventType.Repaint) return false;
+            // would add duplicates. A control activated on Repaint still registers, so it keeps
+            // the focus (a hold-to-confirm started by the same press goes on).
+            if (e.type != EventType.Repaint) return activated;
 
             // The first registering control of a new frame clears the list, so entries always
             // describe a single frame.
@@ -342,7 +344,7 @@ namespace TankTyrant.Presentation.Game
                 }
             }
 
-            return false;
+            return activated;
         }
 
         public static bool Focused(Rect r, string label = null) =>

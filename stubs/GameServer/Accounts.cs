@@ -106,7 +106,7 @@ static class Accounts
                 playerId = p.Id, name = p.Name, clanName = p.Clan?.Name ?? "", clanTag = p.Clan?.Tag ?? "",
                 status = p.Hidden || !s.Relay.IsOnline(p) ? "offline" : s.Relay.InMatch(p) ? "match" : "online",
                 lastPlayed = State.Iso(p.LastSeen), pilotNumber = p.PilotNumber,
-                pve = p.Stat("pvE"), pvp = p.Stat("pvP"), ranked = p.Stat("ranked"), matches = p.Stat("matches"), wins = p.Stat("wins"),
+                pve = p.Stat("pve"), pvp = p.Stat("pvp"), ranked = p.Stat("ranked"), matches = p.Stat("matches"), wins = p.Stat("wins"),
                 pveMatches = p.Stat("pveMatches"), pvpMatches = p.Stat("pvpMatches"), rankedMatches = p.Stat("rankedMatches"),
                 style = p.Stats.ContainsKey("style") ? p.Stat("style") : -1,
                 classes = p.ClassXp.Select(x => new { id = x.Key, xp = x.Value }),

@@ -15,8 +15,8 @@ static class Play
 
     public static void Map(WebApplication app, State s)
     {
-        // --- the wallet: it holds what the device brought and what the server itself gave, and
-        // never reports purchases, so no paid pack is ever offered or credited.
+        // --- the wallet: it holds what the device brought, and never reports purchases, so no
+        // paid pack is ever offered or credited.
         app.On(s, "GET", "/api/wallet", c => !HasWallet(c) ? Api.No("wallet_none", 404)
             : Api.Ok(new { exists = c.Me.Wallet != null, units = c.Me.Wallet ?? 0, purchases = false }));
         app.On(s, "POST", "/api/wallet/import", c =>
@@ -38,26 +38,12 @@ static class Play
             s.Spend(c.Me, units, c.Body.S("reason") ?? "spend");
             return Api.Ok(new { units = c.Me.Wallet });
         });
-        // Won Tyrium is kept once per ticket this server issued for the pilot's match.
-        app.On(s, "POST", "/api/wallet/earn", c =>
-        {
-            long units = c.Body.L("units");
-            var t = s.TicketOf(c.Me, c.Body.S("ticket"));
-            if (c.Me.Wallet == null) return Api.No("wallet_none", 404);
-            if (units <= 0 || t == null || t.Earned || t.Donated || string.IsNullOrEmpty(c.Body.S("proof")))
-                return Results.Json(new { error = "earn_refused", units = c.Me.Wallet }, Api.Json, statusCode: 403);
-            t.Earned = true;
-            s.Earn(c.Me, units, c.Body.S("reason") ?? "won");
-            return Api.Ok(new { units = c.Me.Wallet });
-        });
-        app.On(s, "POST", "/api/wallet/welcome", c =>
-        {
-            if (c.Me.Wallet == null) return Api.No("wallet_none", 404);
-            if (c.Me.Welcomed) return Results.Json(new { error = "already", units = c.Me.Wallet }, Api.Json, statusCode: 409);
-            c.Me.Welcomed = true;
-            s.Earn(c.Me, Onboarding.TourGiftTyrium * Tyrium.UnitsPerTyrium, "welcome");
-            return Api.Ok(new { units = c.Me.Wallet });
-        });
+        // Won Tyrium and the tour gift are not credited: the wallet never rises above what the
+        // device imported, so an earn is refused with the balance the client then adopts, and the
+        // gift is answered as not granted.
+        app.On(s, "POST", "/api/wallet/earn", c => c.Me.Wallet == null ? Api.No("wallet_none", 404)
+            : Results.Json(new { error = "earn_refused", units = c.Me.Wallet }, Api.Json, statusCode: 403));
+        app.On(s, "POST", "/api/wallet/welcome", c => Api.No(c.Me.Wallet == null ? "wallet_none" : "gift_off", 503));
         // An undo gives back only what a recorded shop spend took.
         app.On(s, "POST", "/api/wallet/undo", c =>
         {
@@ -114,7 +100,7 @@ static class Play
         {
             string data = c.Body.S("data");
             if (string.IsNullOrEmpty(data)) return Api.No("replay_bad");
-            string code = s.Code(6, k => s.Replays.ContainsKey(k));
+            string code = s.Code(8, k => s.Replays.ContainsKey(k));   // the client reads 8-character codes
             s.Replays[code] = (data, c.Body.S("title") ?? "");
             return Api.Ok(new { code });
         });

@@ -453,7 +453,7 @@ sealed class Relay
         var roster = entries.SelectMany(q => q.Group.Select(g => new
         {
             playerId = g.Player.Id, name = g.Player.Name, team = q.Team, slot = g.Slot, incognito = g.Player.Incognito, almost = false,
-            rating = g.Player.Stat(first.Ranked ? "ranked" : "pvP"), skill = 0,
+            rating = g.Player.Stat(first.Ranked ? "ranked" : "pvp"), skill = 0,
         })).ToList();
         var clans = first.ClanBattle ? entries.Select(q => (object)new
         {
@@ -576,7 +576,7 @@ sealed class Relay
         var roster = picked.Select(e => new
         {
             playerId = e.Player.Id, name = e.Player.Name, team = e.Team, slot = e.Slot, incognito = e.Player.Incognito, almost = false,
-            rating = e.Player.Stat("pvP"), skill = 0,
+            rating = e.Player.Stat("pvp"), skill = 0,
         });
         var host = picked.Find(e => e.Player == p)?.Player ?? picked[0].Player;
         Push(p, new

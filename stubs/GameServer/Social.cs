@@ -204,7 +204,7 @@ static class Social
             if (c.Body.B("fromWin"))
             {
                 var t = s.TicketOf(c.Me, c.Body.S("ticket"));
-                if (t == null || t.Donated || t.Earned || string.IsNullOrEmpty(c.Body.S("proof"))) return Api.No("clan_ticket", 403);
+                if (t == null || t.Donated || string.IsNullOrEmpty(c.Body.S("proof"))) return Api.No("clan_ticket", 403);
                 t.Donated = true;
             }
             else
@@ -251,14 +251,14 @@ static class Social
         // --- leaderboards ---------------------------------------------------------------------
         app.On(s, "GET", "/api/leaderboard", c =>
         {
-            string key = c.Query("mode") switch { "pvp" => "pvP", "ranked" => "ranked", _ => "pvE" };
-            string played = key == "pvP" ? "pvpMatches" : key == "ranked" ? "rankedMatches" : "pveMatches";
+            string key = c.Query("mode") is "pvp" or "ranked" ? c.Query("mode") : "pve";
+            string played = key == "pvp" ? "pvpMatches" : key == "ranked" ? "rankedMatches" : "pveMatches";
             bool friends = c.Query("friends") == "true";
             var rows = s.Players.Where(p => p.Stat(played) > 0 && (!friends || p == c.Me || c.Me.Friends.Contains(p)))
                 .OrderByDescending(p => p.Stat(key)).ThenBy(p => p.PilotNumber).ToList();
             object Row(Player p) => new
             {
-                playerId = p.Id, name = p.Name, pve = p.Stat("pvE"), pvp = p.Stat("pvP"), ranked = p.Stat("ranked"),
+                playerId = p.Id, name = p.Name, pve = p.Stat("pve"), pvp = p.Stat("pvp"), ranked = p.Stat("ranked"),
                 matches = p.Stat("matches"), wins = p.Stat("wins"), score = p.Stat(key), place = rows.IndexOf(p) + 1,
                 almostReal = false, cls = "", style = p.Stats.ContainsKey("style") ? p.Stat("style") : -1,
             };

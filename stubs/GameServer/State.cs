@@ -44,7 +44,6 @@ sealed class Player
     public string ProgressData, ProgressDevice;
     /// <summary>Null until the first sync imports this device's balance.</summary>
     public long? Wallet;
-    public bool Welcomed;
     public readonly List<(long Units, string Reason, DateTime At)> History = new();
     public readonly TargetPractice.State Training = new();
     public readonly AskAllowance Asks = new();
@@ -72,7 +71,7 @@ sealed class Ticket
     public bool Online;
     public DateTime Opened;
     public DateTime? Ended;
-    public bool Xp, Earned, Contributed, Donated;
+    public bool Xp, Contributed, Donated;
 }
 
 sealed class ChatLine

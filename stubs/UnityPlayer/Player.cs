@@ -49,11 +49,14 @@ namespace UnityPlayer
 
         public IReadOnlyList<DrawnText> Screen => ImguiHost.LastRepaint;
 
-        /// <summary>Runs frames for that many seconds of virtual time, stopping if the game quits.</summary>
-        public void Wait(float seconds)
+        /// <summary>
+        /// Runs frames for that many seconds of virtual time, stopping if the game quits or, with a text,
+        /// once the text is on the screen (a turn or a result whose moment the match's seed decides).
+        /// </summary>
+        public void Wait(float seconds, string until = null)
         {
             int frames = Mathf.RoundToInt(seconds / FrameSeconds);
-            for (int i = 0; i < frames && !Ended; i++) Frame();
+            for (int i = 0; i < frames && !Ended && (until == null || Find(until) == null); i++) Frame();
         }
 
         public void Frame()
@@ -66,6 +69,23 @@ namespace UnityPlayer
             else if (EngineHost.AwaitingOperation) Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
         }
 
+        /// <summary>
+        /// Runs frames of their real length until the text is on the screen, and fails after that many
+        /// seconds: what comes from another player or the server's clocks arrives in real time.
+        /// </summary>
+        public void Until(string text, float seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (long frames = 1; Find(text) == null; frames++)
+            {
+                if (Ended) return;
+                if (clock.Elapsed.TotalSeconds > seconds) throw new ScriptException("until: no text \"" + text + "\" on the screen after " + seconds + " s");
+                Frame();
+                var ahead = TimeSpan.FromSeconds(frames * FrameSeconds) - clock.Elapsed;
+                if (ahead > TimeSpan.Zero) Thread.Sleep(ahead);
+            }
+        }
+
         /// <summary>OnApplicationQuit and the objects' OnDestroy, then PlayerPrefs are written, as the engine does on quit.</summary>
         public void Quit()
         {
@@ -76,8 +96,8 @@ namespace UnityPlayer
         }
 
         /// <summary>
-        /// One script line: wait S | click TEXT | clickat X Y | type TEXT | key NAME | hold NAME S |
-        /// pad NAME | stick X Y S | screen | expect TEXT | quit. Blank lines and lines starting with # are skipped.
+        /// One script line: wait S [TEXT] | until TEXT S | click TEXT | clickat X Y | wheel X Y LINES | type TEXT | key NAME | hold NAME S |
+        /// pad NAME [down|up] | stick X Y S [right] | screen | expect TEXT | quit. Blank lines and lines starting with # are skipped.
         /// </summary>
         public void Run(string line)
         {
@@ -89,12 +109,22 @@ namespace UnityPlayer
             string[] a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             switch (command)
             {
-                case "wait": Wait(Number(a, 0)); break;
+                case "wait": Wait(Number(a, 0), a.Length > 1 ? rest.Substring(rest.IndexOf(' ') + 1).Trim() : null); break;
+                case "until":
+                    int cut = rest.LastIndexOf(' ');
+                    if (cut < 0) throw new ScriptException("until: TEXT S");
+                    Until(rest.Substring(0, cut), Number(new[] { rest.Substring(cut + 1) }, 0));
+                    break;
                 case "click":
                     var target = Find(rest) ?? throw new ScriptException("click: no text \"" + rest + "\" on the screen");
                     ClickAt(target.Rect.center.x, target.Rect.center.y);
                     break;
                 case "clickat": ClickAt(Number(a, 0), Number(a, 1)); break;
+                case "wheel":
+                    EngineHost.MoveMouse(Number(a, 0), Number(a, 1));
+                    EngineHost.Wheel(Number(a, 2));
+                    Frame();
+                    break;
                 case "type":
                     EngineHost.Type(rest);
                     Frame();
@@ -113,15 +143,15 @@ namespace UnityPlayer
                     Frame();
                     break;
                 case "pad":
-                    EngineHost.PadButton(rest, true);
-                    Frame();
-                    EngineHost.PadButton(rest, false);
-                    Frame();
+                    // "pad NAME down" / "pad NAME up" keep a button held across other commands.
+                    if (a.Length < 2 || a[1] != "up") { EngineHost.PadButton(a[0], true); Frame(); }
+                    if (a.Length < 2 || a[1] != "down") { EngineHost.PadButton(a[0], false); Frame(); }
                     break;
                 case "stick":
-                    EngineHost.Stick(Number(a, 0), Number(a, 1));
+                    bool right = a.Length > 3 && a[3] == "right";
+                    EngineHost.Stick(Number(a, 0), Number(a, 1), right);
                     Wait(Number(a, 2));
-                    EngineHost.Stick(0f, 0f);
+                    EngineHost.Stick(0f, 0f, right);
                     Frame();
                     break;
                 case "screen": PrintScreen(); break;

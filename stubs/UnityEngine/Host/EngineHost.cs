@@ -149,6 +149,9 @@ namespace UnityEngine
             if (code != KeyCode.None) Post(new Event { type = down ? EventType.KeyDown : EventType.KeyUp, keyCode = code });
         }
 
+        /// <summary>Turns the mouse wheel where the mouse is, by that many lines (positive scrolls down).</summary>
+        public static void Wheel(float lines) => Post(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, lines) });
+
         /// <summary>Types text into the focused field: one KeyDown with its character per character.</summary>
         public static void Type(string text)
         {
@@ -162,11 +165,12 @@ namespace UnityEngine
             PendingInput.Add(() => control.Set(down));
         }
 
-        /// <summary>Holds the gamepad's left stick at (x, y), each -1..1 with +y up; (0, 0) lets it go.</summary>
-        public static void Stick(float x, float y)
+        /// <summary>Holds the gamepad's left (or right) stick at (x, y), each -1..1 with +y up; (0, 0) lets it go.</summary>
+        public static void Stick(float x, float y, bool right = false)
         {
             var pad = Pad();
-            PendingInput.Add(() => pad.leftStick.Set(new Vector2(x, y)));
+            var stick = right ? pad.rightStick : pad.leftStick;
+            PendingInput.Add(() => stick.Set(new Vector2(x, y)));
         }
 
         public static Key ParseKey(string name)

@@ -12,7 +12,9 @@ namespace TankTyrant.Localization
         public const string LanguageKey = "language";
 
         public static string DefaultPath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TankTyrant", "settings.txt");
+            // DoNotVerify: a config folder that does not exist yet gives its path, not "" (the current folder).
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
+            "TankTyrant", "settings.txt");
 
         private readonly string _path;
         /// <summary>

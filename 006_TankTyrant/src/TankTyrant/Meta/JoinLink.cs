@@ -148,7 +148,8 @@ namespace TankTyrant.Meta
         }
 
         public static string DefaultPendingPath => Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData,
+                System.Environment.SpecialFolderOption.DoNotVerify),
             "TankTyrant", "pending-join.txt");
 
         /// Drop a join for the game to take at its start. File format: the

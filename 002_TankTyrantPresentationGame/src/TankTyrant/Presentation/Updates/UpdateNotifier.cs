@@ -81,10 +81,13 @@ namespace TankTyrant.Presentation.Updates {
             StartCoroutine(CheckLoop());
         }
 
-        /// <summary>The feed Mac and Linux builds update themselves from.</summary>
+        /// <summary>The feed Mac and Linux builds update themselves from: launcher.json's feedUrl beside the
+        /// build when it names one (the setting that points a build at another feed), else the fixed feed.</summary>
         static string SelfUpdateFeed()
         {
-            return MacFeed;
+            var configFile = Path.Combine(Path.GetDirectoryName(UnityEngine.Application.dataPath), "launcher.json");
+            string feed = File.Exists(configFile) ? JsonUtility.FromJson<LauncherConfig>(File.ReadAllText(configFile))?.feedUrl?.TrimEnd('/') : null;
+            return string.IsNullOrEmpty(feed) ? MacFeed : feed;
         }
 
         /// <summary>What the Options panel shows next to the version: latest, update found, or that the check failed. Null until the first answer lands.</summary>
