@@ -247,6 +247,7 @@ sealed class Relay
     void Handle(Conn conn, JsonObject o)
     {
         var p = conn.Player;
+        if (o.S("t") != "ping") System.Console.Error.WriteLine("RELAYDBG " + DateTime.UtcNow.ToString("HH:mm:ss.fff") + " " + p.Name + " " + o.ToJsonString());
         switch (o.S("t"))
         {
             case "ping": Push(p, new { t = "pong" }); break;
@@ -799,6 +800,7 @@ sealed class Relay
         var inputs = m.Pending.ToArray();
         for (int k = 0; k + Fields <= inputs.Length; k += Fields) inputs[k] = Math.Max(inputs[k], m.Released + 1);
         m.Pending.Clear();
+        System.Console.Error.WriteLine("RELAYDBG release " + m.Released + "->" + target + " inputs " + inputs.Length);
         m.Released = target;
         Relayed(m, new JsonObject { ["t"] = "match.input", ["from"] = LockstepServer, ["upTo"] = target, ["inputs"] = new JsonArray(inputs.Select(i => (JsonNode)i).ToArray()) }, null, true);
     }

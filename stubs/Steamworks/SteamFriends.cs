@@ -1,4 +1,5 @@
 // Stand-in for Steam: the user's persona, rich presence and achievements, kept in memory for the run.
+using System;
 using System.Collections.Generic;
 
 namespace Steamworks
@@ -9,12 +10,14 @@ namespace Steamworks
 
         public static string GetPersonaName() => SteamAPI.Running ? SteamAPI.PersonaName : "";
 
-        /// <summary>A null or empty value withdraws the key.</summary>
+        /// <summary>A null or empty value withdraws the key. No friends list shows it here, so each change is
+        /// written to the log.</summary>
         public static bool SetRichPresence(string pchKey, string pchValue)
         {
             if (!SteamAPI.Running || string.IsNullOrEmpty(pchKey)) return false;
             if (string.IsNullOrEmpty(pchValue)) _richPresence.Remove(pchKey);
             else _richPresence[pchKey] = pchValue;
+            Console.Error.WriteLine("[Steam] rich presence " + pchKey + "=" + pchValue);
             return true;
         }
 
@@ -33,10 +36,11 @@ namespace Steamworks
             return SteamAPI.Running && !string.IsNullOrEmpty(pchName);
         }
 
+        /// <summary>No overlay pops up here, so a newly unlocked achievement is written to the log.</summary>
         public static bool SetAchievement(string pchName)
         {
             if (!SteamAPI.Running || string.IsNullOrEmpty(pchName)) return false;
-            _achieved.Add(pchName);
+            if (_achieved.Add(pchName)) Console.Error.WriteLine("[Steam] achievement " + pchName);
             return true;
         }
 

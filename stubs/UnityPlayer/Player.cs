@@ -70,19 +70,17 @@ namespace UnityPlayer
         }
 
         /// <summary>
-        /// Runs frames of their real length until the text is on the screen, and fails after that many
-        /// seconds: what comes from another player or the server's clocks arrives in real time.
+        /// Runs frames until one of the texts ("A|B") is on the screen, and fails after that many seconds
+        /// of real time: what comes from another player or the server arrives in real time.
         /// </summary>
-        public void Until(string text, float seconds)
+        public void Until(string texts, float seconds)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            for (long frames = 1; Find(text) == null; frames++)
+            var any = texts.Split('|');
+            while (!Ended && !Array.Exists(any, t => Find(t) != null))
             {
-                if (Ended) return;
-                if (clock.Elapsed.TotalSeconds > seconds) throw new ScriptException("until: no text \"" + text + "\" on the screen after " + seconds + " s");
+                if (clock.Elapsed.TotalSeconds > seconds) throw new ScriptException("until: no text \"" + texts + "\" on the screen after " + seconds + " s");
                 Frame();
-                var ahead = TimeSpan.FromSeconds(frames * FrameSeconds) - clock.Elapsed;
-                if (ahead > TimeSpan.Zero) Thread.Sleep(ahead);
             }
         }
 
@@ -97,7 +95,7 @@ namespace UnityPlayer
 
         /// <summary>
         /// One script line: wait S [TEXT] | until TEXT S | click TEXT | clickat X Y | wheel X Y LINES | type TEXT | key NAME | hold NAME S |
-        /// pad NAME [down|up] | stick X Y S [right] | screen | expect TEXT | quit. Blank lines and lines starting with # are skipped.
+        /// pad NAME [down|up] | stick X Y S [right] | pause [up] | screen | expect TEXT | quit. Blank lines and lines starting with # are skipped.
         /// </summary>
         public void Run(string line)
         {
@@ -152,6 +150,11 @@ namespace UnityPlayer
                     EngineHost.Stick(Number(a, 0), Number(a, 1), right);
                     Wait(Number(a, 2));
                     EngineHost.Stick(0f, 0f, right);
+                    Frame();
+                    break;
+                case "pause":
+                    // "pause" sends the app to the background (a phone's home button); "pause up" brings it back.
+                    EngineHost.Pause(a.Length < 1 || a[0] != "up");
                     Frame();
                     break;
                 case "screen": PrintScreen(); break;

@@ -1,11 +1,12 @@
 // Stand-in for the engine's player: the command line.
 using System;
 using System.IO;
+using UnityEngine;
 
 namespace UnityPlayer
 {
     /// <summary>
-    /// dotnet run --project stubs/UnityPlayer -- [--data DIR] [--server URL] [SCRIPT] [GAME ARGS…]
+    /// dotnet run --project stubs/UnityPlayer -- [--data DIR] [--server URL] [--mobile] [SCRIPT] [GAME ARGS…]
     /// The script is a file of commands (Player.Run), or standard input when the first other argument
     /// is no file. The game reads its own arguments from the process's command line.
     /// </summary>
@@ -15,10 +16,13 @@ namespace UnityPlayer
         {
             string data = "playerdata", server = null;
             int i = 0;
-            for (; i + 1 < args.Length && (args[i] == "--data" || args[i] == "--server"); i += 2)
+            for (; i < args.Length; i++)
             {
-                if (args[i] == "--data") data = args[i + 1];
-                else server = args[i + 1];
+                // --mobile: a phone's player (Application.isMobilePlatform), as the game's mobile rules need.
+                if (args[i] == "--mobile") Application.SetMobile();
+                else if (i + 1 < args.Length && args[i] == "--data") data = args[++i];
+                else if (i + 1 < args.Length && args[i] == "--server") server = args[++i];
+                else break;
             }
             var script = i < args.Length && File.Exists(args[i]) ? File.OpenText(args[i]) : Console.In;
 

@@ -51,8 +51,10 @@ namespace TankTyrant.Tests
                 psi.ArgumentList.Add("--server");
                 psi.ArgumentList.Add(server);
             }
+            // The player's own switches (--mobile) go before the script, the game's arguments after it.
+            foreach (string a in gameArgs) if (a.StartsWith("--")) psi.ArgumentList.Add(a);
             psi.ArgumentList.Add(scriptFile);
-            foreach (string a in gameArgs) psi.ArgumentList.Add(a);
+            foreach (string a in gameArgs) if (!a.StartsWith("--")) psi.ArgumentList.Add(a);
             psi.Environment["HOME"] = Path.Combine(data, "home");
             psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(data, "config");
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(data, "share");
@@ -76,7 +78,7 @@ namespace TankTyrant.Tests
 
         public ServerRun() : this(Array.Empty<string>()) { }
 
-        public ServerRun(params string[] settings)
+        internal ServerRun(params string[] settings)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -50,9 +50,10 @@ namespace UnityEngine
 
         private static string _persistentDataPath;
 
-        /// <summary>The desktop player of the machine this runs on.</summary>
+        /// <summary>The desktop player of the machine this runs on, or a phone's (Android) once the host says so.</summary>
         public static RuntimePlatform platform =>
-            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
+            isMobilePlatform ? RuntimePlatform.Android
+            : RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
             : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer
             : RuntimePlatform.LinuxPlayer;
 
@@ -77,7 +78,7 @@ namespace UnityEngine
         public static bool isBatchMode => false;
         public static bool isEditor => false;
         public static bool isFocused => true;
-        public static bool isMobilePlatform => false;
+        public static bool isMobilePlatform { get; private set; }
         public static bool isPlaying => true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
@@ -117,6 +118,9 @@ namespace UnityEngine
             _persistentDataPath = Path.GetFullPath(path);
             PlayerPrefs.Reload();
         }
+
+        /// <summary>Stand-in hook: the player runs as a phone's from now on (set before boot).</summary>
+        public static void SetMobile() => isMobilePlatform = true;
 
         /// <summary>Stand-in hook: set once the game asked to quit; the host ends the run.</summary>
         public static bool QuitRequested { get; private set; }
