@@ -57,7 +57,7 @@ namespace TankTyrant.Presentation.Game
         public static Attack Of(string tankId, Sim.Tanks.ShotKind kind)
         {
             Load();
-            // The default ShotKind maps to Shot1, Two to Shot2, every other kind to Special.
+            // The default ShotKind maps to Shot1, Shot2 to Shot2, every other kind to Special.
             string slot = kind == default(Sim.Tanks.ShotKind) ? "Shot1"
                 : kind == Sim.Tanks.ShotKind.Shot2 ? "Shot2" : "Special";
             Attack a;

@@ -145,7 +145,7 @@ namespace TankTyrant.Presentation.Game {
             if (m == null) return;
             TutorialStep st = BattleSteps[tut.Step];
             bool mineNow = m.ActiveTank == c.LocalTankIndex && m.Phase == MatchPhase.Aiming;
-            // Steps that need the player's turn wait until the local tank is active in MyTurn.
+            // Steps that need the player's turn wait until the local tank is active in Aiming.
             if (st.MyTurn && !mineNow) return;
             bool done = st.Wait switch {
                 Wait.Aim   => tut.AimAtStart >= 0 && Mathf.Abs(c.LocalAim - tut.AimAtStart) >= 5,

@@ -285,7 +285,7 @@ namespace TankTyrant.Presentation.Game
             var battleLoadout = LoadoutCalculator.Compute(_profile, battleTank);
             {
                 string lvl = "<color=" + (battleTank.Level <= 1 ? "#C8C8C8" : StatFormat.LevelColor(battleTank.Level)) + ">" + GameText.Get("garage.level", battleTank.Level) + "</color>";
-                // GearPowerPercent is divided by 10 for display, so a stored 125 shows as +12.5%.
+                // GearPower is divided by 10 for display, so a stored 125 shows as +12.5%.
                 TextFit.Label(new R(pop.x + 200, y, 540, 22), lvl + " · " + $"HP {TankCatalog.Get(battleTank.TankId).Hp + battleLoadout.Stats[StatId.Stamina]:N0} · {GameText.Get("stat.GearPower")} +{battleLoadout.Stats[StatId.GearPower] / 10f:0.#}%", NeonGui.Small);
             }
             UiMarks.Mark("battle.start", start);

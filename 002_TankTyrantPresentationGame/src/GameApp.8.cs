@@ -524,7 +524,7 @@ public sealed partial class GameApp : MonoBehaviour
             ProfileStore.Save(_profile);
             return;
         }
-        // Mode 1 is ranked as Team, and any other non-negative mode as Solo. The toast negates
+        // Mode 1 is ranked as PvP, and any other non-negative mode as PvE. The toast negates
         // change so the loss shows as a positive number.
         int change = RankedRanks.Desert(_profile, mode == 1 ? RankMode.PvP : RankMode.PvE);
         if (_profile.MatchesPlayed < 3)

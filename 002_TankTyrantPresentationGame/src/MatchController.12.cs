@@ -161,8 +161,8 @@ namespace TankTyrant.Presentation.Game
                 // On stage: a tiny clock row above each shot slot shows how long that pick holds the turn.
                 if (GameApp.Arcade && slot <= 2)
                 {
-                    // Example: base delay 2 and extra delays of 1 for both Large and Special give
-                    // delays 2, 3, 3. Small then shows one clock, and Large and Special show two
+                    // Example: base delay 2 and extra delays of 1 for both Shot2 and Special give
+                    // delays 2, 3, 3. Shot1 then shows one clock, and Shot2 and Special show two
                     // each.
                     int clocks = Clocks(tank, (ShotKind)slot);
                     for (int i = 0; i < clocks; i++) DrawClock(new Rect(r.center.x - clocks * 7f + i * LabelBarH, r.y - LabelClanH, 13, 13));
@@ -181,7 +181,7 @@ namespace TankTyrant.Presentation.Game
 
         }
 
-        /// <summary>What using this shot actually costs: its own delay plus the non-Small penalty.</summary>
+        /// <summary>What using this shot actually costs: its own delay plus the non-Shot1 penalty.</summary>
         private static int ShotDelay(TankState tank, ShotKind kind)
             => tank.Definition.BaseDelay + (kind == ShotKind.Shot1 ? 0 : tank.Definition.GetShot(kind).ExtraDelay);
 
@@ -269,7 +269,7 @@ namespace TankTyrant.Presentation.Game
             if (shot.Zone is { } zone) head += "\n" + GameText.Get("tip.shot_zone", zone.Amount, zone.Turns);
             if (kind == ShotKind.Shot1) head += "\n" + GameText.Get("tip.shot1_fast");
             }
-            // Small never pays ExtraDelay, matching ShotDelay, so both the tooltip and the clock
+            // Shot1 never pays ExtraDelay, matching ShotDelay, so both the tooltip and the clock
             // row state the same cost.
             int delay = kind == ShotKind.Shot1 ? 0 : shot.ExtraDelay;
             // With an extra delay the text shows the total turn delay and the extra part. Without

@@ -352,7 +352,7 @@ namespace TankTyrant.Presentation.Game
             }
 
             float since = _time - _ceilingNoticeAt;
-            // The start notice replaces the normal text for 4 s after CeilingStarted.
+            // The start notice replaces the normal text for 4 s after CeilingMoving.
             // _ceilingNoticeAt is only set when effects aren't quiet.
             bool notice = since >= 0f && since < 4f;
             if (notice)

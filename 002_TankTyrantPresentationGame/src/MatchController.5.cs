@@ -18,7 +18,7 @@ namespace TankTyrant.Presentation.Game
         /// <summary>
         /// Turns this tick's match events into effects, stamps, banners, sounds, rumble and
         /// haptics, in the order the match logged them. A Damaged event reads _blast, the point of
-        /// the latest Exploded event in the same tick, so a hit that follows a blast knows where it
+        /// the latest Explosion event in the same tick, so a hit that follows a blast knows where it
         /// came from.
         /// </summary>
         private void HandleEvents()

@@ -182,7 +182,7 @@ namespace TankTyrant.Presentation.Game
                 guideTicks = 30 * (1000 + me.Stats.Aiming) / 1000;
                 // Hawk's guide runs on to the first impact.
                 if (me.Definition.Id == "hawk") guideTicks = UnityEngine.Mathf.Max(guideTicks, HawkGuideTicks(me));
-                // A Seeker special gets the full-length guide, drawn sparser and in gold.
+                // A KeenEye special gets the full-length guide, drawn sparser and in gold.
                 bool settle = _shot == ShotKind.Special && me.Definition.Special.Effect == SpecialKind.KeenEye;
                 // 720 matches the full trace length, so the seeker guide runs until it hits.
                 if (settle) guideTicks = 720;

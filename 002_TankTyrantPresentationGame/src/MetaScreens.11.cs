@@ -528,7 +528,7 @@ namespace TankTyrant.Presentation.Game
                 _gridScroll = UnityEngine.Vector2.zero;
                 TankTyrant.Meta.Stream style = ((_shopStyle >= 0) ? ItemCatalog.Streams[_shopStyle] : default(TankTyrant.Meta.Stream));
                 // Set pieces are hidden while sets are locked. Items matching the tank's primary
-                // stat or Utility sort first, and all items do when the role has no primary; then
+                // stat or Universal sort first, and all items do when the role has no primary; then
                 // by biggest upgrade gain, then by cheapest.
                 var query = from i in ItemCatalog.Items
                             where (_shopSlot < 0 || (int)i.Slot == _shopSlot) && (_shopTier == 0 || i.Level == _shopTier) && (_shopStyle < 0 || i.Stream == style) && (!setsLocked || i.Kind != ItemKind.SetPiece)
@@ -597,7 +597,7 @@ namespace TankTyrant.Presentation.Game
         internal static string SpecialtyText(ItemDefinition item, ItemInstance instance)
         {
             PrimaryStat p = item.PrimaryWith(instance);
-            // Utility has no specialty and yields an empty string, so callers can append it
+            // Universal has no specialty and yields an empty string, so callers can append it
             // unconditionally.
             return (p == PrimaryStat.Universal) ? "" : ("<color=#FFB347>" + GameText.Get("tip.specialty", new object[]
             {

@@ -130,7 +130,7 @@ public sealed partial class MetaScreens
         GainPill(gainChip, gain);
         HoverText.Request(gainChip, T("shop.gain_tip"));
 
-        // Module cards give up 48px of name width so the name does not run under the set ribbon at
+        // Set-piece cards give up 48px of name width so the name does not run under the set ribbon at
         // the top right.
         var tx = r.width - 72f - (item.Kind == ItemKind.SetPiece ? 48 : 0);
         TextFit.Label(new Rect(r.x + 68f, r.y + 4f, tx, 20f),

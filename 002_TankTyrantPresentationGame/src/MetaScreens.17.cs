@@ -133,7 +133,7 @@ namespace TankTyrant.Presentation.Game
             var content = UiKit.Panel(area, T("planner.stats"));
             var dreamStats = Planner.Stats(_dream);
             var now = _profile.Current != null ? LoadoutCalculator.Compute(_profile.Current, _profile.Find) : null;
-            // HP shown is the tank's base HP plus the Barrier stat from the loadout, for both the
+            // HP shown is the tank's base HP plus the Stamina stat from the loadout, for both the
             // dream tank and the current one.
             int hp = TankCatalog.Get(_dream.TankId).Hp + dreamStats.Stats[StatId.Stamina];
             // With no current loadout the comparison is against zero, so every delta shows the

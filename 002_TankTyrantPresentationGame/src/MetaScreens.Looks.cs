@@ -215,7 +215,7 @@ public sealed partial class MetaScreens
             new GUIStyle(NeonGui.Small) { fontSize = 11, wordWrap = true, alignment = TextAnchor.UpperLeft });
 
         // Saved every frame so the chosen mode and rank survive to the next frame; the first
-        // default is mode 0 and the player's Grandmaster rank, at least 1.
+        // default is mode 0 and the player's Ranked rank, at least 1.
         _rankPreview["__set"] = preview;
 
         // De avatarstukken, dan vlag, sticker en trofee, elk voor de gekozen modus en rang.

@@ -25,7 +25,7 @@ namespace TankTyrant.Presentation.Game
         /// <summary>
         /// Each sprite is one quad sharing one material: mesh strips of 1024, one draw call per strip, and
         /// a strip is rebuilt only when the ground under one of its props goes. The animated parts and
-        /// grass sway stay as their own little game objects on Standard and up; Low can't afford the draw
+        /// grass sway stay as their own little game objects on Medium and up; Low can't afford the draw
         /// calls and gets the art still.
         /// </summary>
         readonly List<Placed> _props = new List<Placed>();
@@ -683,7 +683,7 @@ namespace TankTyrant.Presentation.Game
                         part.Renderer.enabled = false;
                     }
                 }
-                //: the floor is gone. High falls it; Standard removes it
+                //: the floor is gone. High falls it; Medium removes it
                 if (_fall)
                 {
                     var r = SpriteFactory.Create(p.Sprite.name, _root, SpriteOf(p.Sprite.name), Color.white, -1);

@@ -36,7 +36,7 @@ namespace TankTyrant.Meta
         public static long GemPrice(GemDefinition gem)
         {
             if (!gem.Special) return KitPrice;
-            // Non-special gems always cost KitPrice. Only PrismSpecial is priced above
+            // Non-special gems always cost KitPrice. Only ReflectDome is priced above
             // SpecialtyPrice.
             return gem.Stat == StatId.ReflectDome ? 250_000 : SpecialtyPrice;
         }
