@@ -296,12 +296,13 @@ namespace TankTyrant.Presentation.Game
             var socket = hub._socket;
             if (socket == null) return;
             var bytes = System.Text.Encoding.UTF8.GetBytes(json);
+            // ClientWebSocket allows only one SendAsync in flight at a time. Each send runs on its own
+            // task, so this lock keeps them from overlapping; the turn is taken here, in the order of
+            // the Send calls, so the lockstep inputs leave in the order they were made.
+            var turn = hub._sendLock.WaitAsync();
             _ = Task.Run(async () =>
             {
-                // ClientWebSocket allows only one SendAsync in flight at a time. Each send runs on
-                // its own task, so this lock keeps them from overlapping. Their order is still not
-                // guaranteed to match the order of the Send calls.
-                await hub._sendLock.WaitAsync();
+                await turn;
                 try
                 {
                     if (socket.State == WebSocketState.Open)

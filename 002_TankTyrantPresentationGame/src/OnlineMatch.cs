@@ -417,7 +417,8 @@ namespace TankTyrant.Presentation.Game
         }
 
         /// <summary>called at the top of a tick, before any input is read: the host ends pending hand-backs now,
-        /// folding them into the control records and the outgoing stream</summary>
+        /// folding them into the control records and the outgoing stream. The seat is the human's from the
+        /// next tick: this tick's clock was settled before the hand-back.</summary>
         public void BeforeStep(int tick)
         {
             if (_handBack.Count == 0 || !IsHost(tick) || !Live(tick)) return;
@@ -425,8 +426,8 @@ namespace TankTyrant.Presentation.Game
             {
                 int tank = TankOf(player);
                 if (tank < 0 || !BotPlays(tank, tick)) continue;
-                _control.Add((tick, tank, false));
-                _outgoing.AddRange(new[] { tick, tank, HandBackKind, 0, 0, 0, 0 });
+                _control.Add((tick + 1, tank, false));
+                _outgoing.AddRange(new[] { tick + 1, tank, HandBackKind, 0, 0, 0, 0 });
             }
             _handBack.Clear();
         }

@@ -99,6 +99,8 @@ sealed class Relay
     int ResumeSeconds => _s.Setting("ResumeSeconds", 90);
     int MayhemEvery => _s.Setting("MayhemEvery", 60);
     int MayhemMin => _s.Setting("MayhemMin", TankTyrant.Sim.Match.MayhemRules.MinPublicPlayers);
+    /// <summary>Seconds of a Mayhem round the clock releases per real second (1, as the real server; more for short tests).</summary>
+    int MayhemClock => _s.Setting("MayhemClock", 1);
 
     // --- the socket -----------------------------------------------------------------------------
 
@@ -247,7 +249,6 @@ sealed class Relay
     void Handle(Conn conn, JsonObject o)
     {
         var p = conn.Player;
-        if (o.S("t") != "ping") System.Console.Error.WriteLine("RELAYDBG " + DateTime.UtcNow.ToString("HH:mm:ss.fff") + " " + p.Name + " " + o.ToJsonString());
         switch (o.S("t"))
         {
             case "ping": Push(p, new { t = "pong" }); break;
@@ -672,6 +673,8 @@ sealed class Relay
             lobby.Status = "playing";
             lobby.Match = m;
             lobby.Seats = null;
+            // A streamer who runs the match without a seat watches it, behind the lobby's delay.
+            if (!m.Owners.Contains(starter)) Watch(starter, new JsonObject { ["code"] = lobby.Code });
         }
     }
 
@@ -794,13 +797,12 @@ sealed class Relay
     /// before a drop, so a leaver's last inputs land before their tank is the bots'.</summary>
     void Release(Match m, DateTime now, bool force)
     {
-        int target = (int)((now - m.Started).TotalMilliseconds * TicksPerSecond / 1000);
+        int target = (int)((now - m.Started).TotalMilliseconds * TicksPerSecond * MayhemClock / 1000);
         if (force) target = Math.Max(target, m.Released + 1);
         else if (target <= m.Released || (target - m.Released < FlushTicks && m.Pending.Count == 0)) return;
         var inputs = m.Pending.ToArray();
         for (int k = 0; k + Fields <= inputs.Length; k += Fields) inputs[k] = Math.Max(inputs[k], m.Released + 1);
         m.Pending.Clear();
-        System.Console.Error.WriteLine("RELAYDBG release " + m.Released + "->" + target + " inputs " + inputs.Length);
         m.Released = target;
         Relayed(m, new JsonObject { ["t"] = "match.input", ["from"] = LockstepServer, ["upTo"] = target, ["inputs"] = new JsonArray(inputs.Select(i => (JsonNode)i).ToArray()) }, null, true);
     }

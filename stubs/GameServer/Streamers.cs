@@ -8,8 +8,8 @@ using TankTyrant.Meta;
 
 namespace TankTyrant.Server;
 
-/// <summary>A linked streaming channel. The stand-in has no sign-in page to send the streamer to,
-/// so a link is made, and approved, at once.</summary>
+/// <summary>A linked streaming channel. The stand-in has no platform sign-in behind the page it
+/// names, so a link is made, and approved, at once.</summary>
 sealed class StreamChannel
 {
     public long Id;
@@ -64,7 +64,9 @@ sealed class Streamers
                     Id = ++_nextChannel, Platform = name, Owner = c.Me, DisplayName = c.Me.Name,
                     Login = new string(c.Me.Name.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray()),
                 });
-            return Api.Ok(new { url = "" });
+            // The page the streamer would sign in on; the stand-in has approved the link already, so
+            // the game's poll finds the channel at once.
+            return Api.Ok(new { url = "https://" + c.Http.Request.Host + "/signin/" + c.Route("platform") });
         });
         app.On(s, "POST", "/api/streamers/unlink/{platform}", c => Own(c, k =>
         {

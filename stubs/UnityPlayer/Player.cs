@@ -70,14 +70,16 @@ namespace UnityPlayer
         }
 
         /// <summary>
-        /// Runs frames until one of the texts ("A|B") is on the screen, and fails after that many seconds
-        /// of real time: what comes from another player or the server arrives in real time.
+        /// Runs frames until one of the texts ("A|B") is on the screen ("!A": until it is gone), and fails
+        /// after that many seconds of real time: what comes from another player or the server arrives in
+        /// real time.
         /// </summary>
         public void Until(string texts, float seconds)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            var any = texts.Split('|');
-            while (!Ended && !Array.Exists(any, t => Find(t) != null))
+            bool gone = texts.StartsWith("!");
+            var any = texts.TrimStart('!').Split('|');
+            while (!Ended && Array.Exists(any, t => Find(t) != null) == gone)
             {
                 if (clock.Elapsed.TotalSeconds > seconds) throw new ScriptException("until: no text \"" + texts + "\" on the screen after " + seconds + " s");
                 Frame();

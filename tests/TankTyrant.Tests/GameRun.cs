@@ -34,6 +34,16 @@ namespace TankTyrant.Tests
         /// <summary>Plays the script (one command a line) in the game with that data folder.</summary>
         public static Result Play(string data, string script, string server = null, params string[] gameArgs)
         {
+            using var p = Start(data, script, server, gameArgs);
+            var err = p.StandardError.ReadToEndAsync();
+            string output = p.StandardOutput.ReadToEnd();
+            if (!p.WaitForExit(300_000)) p.Kill(true);
+            return new Result { Exit = p.ExitCode, Output = output, Errors = err.Result };
+        }
+
+        /// <summary>Starts the game on the script and leaves it running; the caller reads its output.</summary>
+        public static Process Start(string data, string script, string server = null, params string[] gameArgs)
+        {
             string scriptFile = Path.Combine(data, "script.txt");
             File.WriteAllText(scriptFile, script);
             var psi = new ProcessStartInfo("dotnet")
@@ -58,12 +68,9 @@ namespace TankTyrant.Tests
             psi.Environment["HOME"] = Path.Combine(data, "home");
             psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(data, "config");
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(data, "share");
-            using var p = Process.Start(psi);
+            var p = Process.Start(psi);
             p.StandardInput.Close();
-            var err = p.StandardError.ReadToEndAsync();
-            string output = p.StandardOutput.ReadToEnd();
-            if (!p.WaitForExit(300_000)) p.Kill(true);
-            return new Result { Exit = p.ExitCode, Output = output, Errors = err.Result };
+            return p;
         }
 
         /// <summary>The game's saved profile in that data folder.</summary>
