@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
@@ -116,7 +117,7 @@ namespace UnityPlayer
                     Until(rest.Substring(0, cut), Number(new[] { rest.Substring(cut + 1) }, 0));
                     break;
                 case "click":
-                    var target = Find(rest) ?? throw new ScriptException("click: no text \"" + rest + "\" on the screen");
+                    var target = rest.Split('|').Select(Find).FirstOrDefault(t => t != null) ?? throw new ScriptException("click: no text \"" + rest + "\" on the screen");
                     ClickAt(target.Rect.center.x, target.Rect.center.y);
                     break;
                 case "clickat": ClickAt(Number(a, 0), Number(a, 1)); break;

@@ -79,13 +79,20 @@ namespace TankTyrant.Tests
         private static string Outcome(GameRun.Result run)
             => run.Exit != 0 ? "exit " + run.Exit : run.Output.Contains("result.victory") ? "won" : run.Output.Contains("result.defeat") ? "lost" : "none";
 
-        /// <summary>The runs ended with these outcomes (in any order), on the same scoreboard.</summary>
+        /// <summary>
+        /// The runs ended with these outcomes (in any order), on the same scoreboard. "A|B": A when a
+        /// side won, B when every tank was knocked out (a draw counts as a win for the rewards).
+        /// </summary>
         private static void Agree(string outcomes, params GameRun.Result[] runs)
         {
             string all = string.Join("\n=====\n", runs.Select(r => r.ToString()));
-            Assert.True(outcomes == string.Join(",", runs.Select(Outcome).OrderBy(o => o)), all);
+            string expected = outcomes.Split('|')[Drawn(runs[0]) ? outcomes.Split('|').Length - 1 : 0];
+            Assert.True(expected == string.Join(",", runs.Select(Outcome).OrderBy(o => o)), all);
             Assert.True(runs.All(r => Knocked(r) == Knocked(runs[0])), all);
         }
+
+        /// <summary>No tank stands on the result's scoreboard.</summary>
+        private static bool Drawn(GameRun.Result run) => !Regex.IsMatch(run.Output, @"(?<! KO)  tank\.");
 
         /// <summary>The pilots the result's scoreboard shows knocked out.</summary>
         private static string Knocked(GameRun.Result run)
@@ -106,7 +113,7 @@ namespace TankTyrant.Tests
             var back = GameRun.Play(data[1], "until HUD.EMOTES 60\n" + Fight, _url);
             var first = quill.End();
 
-            Agree("lost,won", first, back);
+            Agree("lost,won|won,won", first, back);
         }
 
         [Fact]
@@ -114,16 +121,22 @@ namespace TankTyrant.Tests
         {
             var data = Veterans("Sable", "Tansy");
             // The ranked switch, then a class: the viper for one, the hammer for the other.
-            var runs = Together((data[0], Queue("clickat 590 360\nwait 1\nclickat 560 402\nwait 1\n") + Fight),
-                (data[1], Queue("clickat 590 360\nwait 1\nclickat 480 402\nwait 1\n") + Fight));
+            // After the match, each closes what it brought (a promotion, finds) and reports the other
+            // from the scoreboard's flag.
+            const string report = "click RESULT.PROMOTED_OK|RESULT.FOUND_OK|result.scoreboard\nwait 1\nclick RESULT.FOUND_OK|result.scoreboard\nwait 1\n"
+                + "click ⚑\nwait 1\nclick report.reason.afk\nclick REPORT.SEND\nuntil report.sent 30\n";
+            var runs = Together((data[0], Queue("clickat 590 360\nwait 1\nclickat 560 402\nwait 1\n") + Fight + report),
+                (data[1], Queue("clickat 590 360\nwait 1\nclickat 480 402\nwait 1\n") + Fight + report));
 
-            Agree("lost,won", runs);
+            Agree("lost,won|won,won", runs);
             Assert.All(runs, r => Assert.Matches(@"Sable( KO)?  tank\.name\.vi", r.Output));
             Assert.All(runs, r => Assert.Matches(@"Tansy( KO)?  tank\.name\.ha", r.Output));
             var points = data.Select(d => JsonNode.Parse(GameRun.Profile(d))).ToArray();
             Assert.All(points, p => Assert.Equal(1, (int)p["RankedMatches"]));
             int winner = Outcome(runs[0]) == "won" ? 0 : 1;
-            Assert.True((int)points[winner]["RankPoints"] > (int)points[1 - winner]["RankPoints"], runs[winner].Output);
+            if (!Drawn(runs[0])) Assert.True((int)points[winner]["RankPoints"] > (int)points[1 - winner]["RankPoints"], runs[winner].Output);
+            var reports = ServerTests.Ask(_url, "/admin/reports").AsArray();
+            Assert.All(points, p => Assert.Contains(reports, r => (string)r["from"] == (string)p["ServerPlayerId"] && (string)r["reason"] == "afk"));
         }
 
         [Fact]
@@ -228,7 +241,7 @@ namespace TankTyrant.Tests
                 Task.Run(() => GameRun.Play(data[4], string.Format(byCode, lobby), _url)));
             var watched = host.End();
 
-            Agree("lost,lost,won,won", viewers);
+            Agree("lost,lost,won,won|won,won,won,won", viewers);
             Assert.True(watched.Exit == 0, watched.ToString());
             Assert.Contains("spectate.delay", watched.Output);
         }
