@@ -6,7 +6,7 @@ using UnityEngine;
 namespace UnityPlayer
 {
     /// <summary>
-    /// dotnet run --project stubs/UnityPlayer -- [--data DIR] [--server URL] [--mobile] [SCRIPT] [GAME ARGS…]
+    /// dotnet run --project stubs/UnityPlayer -- [--data DIR] [--server URL] [--mobile] [--screen WxH] [SCRIPT] [GAME ARGS…]
     /// The script is a file of commands (Player.Run), or standard input when the first other argument
     /// is no file. The game reads its own arguments from the process's command line.
     /// </summary>
@@ -22,6 +22,12 @@ namespace UnityPlayer
                 if (args[i] == "--mobile") Application.SetMobile();
                 else if (i + 1 < args.Length && args[i] == "--data") data = args[++i];
                 else if (i + 1 < args.Length && args[i] == "--server") server = args[++i];
+                // --screen WxH: a display of another size than 1280x800.
+                else if (i + 1 < args.Length && args[i] == "--screen")
+                {
+                    string[] size = args[++i].Split('x');
+                    Screen.SetDisplay(int.Parse(size[0]), int.Parse(size[1]));
+                }
                 else break;
             }
             var script = i < args.Length && File.Exists(args[i]) ? File.OpenText(args[i]) : Console.In;

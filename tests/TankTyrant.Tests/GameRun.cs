@@ -61,10 +61,11 @@ namespace TankTyrant.Tests
                 psi.ArgumentList.Add("--server");
                 psi.ArgumentList.Add(server);
             }
-            // The player's own switches (--mobile) go before the script, the game's arguments after it.
-            foreach (string a in gameArgs) if (a.StartsWith("--")) psi.ArgumentList.Add(a);
+            // The player's own switches (--mobile, --screen WxH) go before the script, the game's arguments after it.
+            bool[] own = gameArgs.Select((a, k) => a.StartsWith("--") || (k > 0 && gameArgs[k - 1] == "--screen")).ToArray();
+            for (int k = 0; k < gameArgs.Length; k++) if (own[k]) psi.ArgumentList.Add(gameArgs[k]);
             psi.ArgumentList.Add(scriptFile);
-            foreach (string a in gameArgs) if (!a.StartsWith("--")) psi.ArgumentList.Add(a);
+            for (int k = 0; k < gameArgs.Length; k++) if (!own[k]) psi.ArgumentList.Add(gameArgs[k]);
             psi.Environment["HOME"] = Path.Combine(data, "home");
             psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(data, "config");
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(data, "share");

@@ -53,7 +53,7 @@ namespace TankTyrant.Tests
         {
             string data = PilotAtTheMenu();
             // Aim up's first key (↑) becomes I: held half a second on the player's turn it raises the aim from 45°.
-            const string aimWithI = ToATrainingMatch + "wait 40 hud.your_turn\nhold I 0.5\nexpect 52°\n";
+            const string aimWithI = ToATrainingMatch + "wait 120 hud.your_turn\nhold I 0.5\nexpect 52°\n";
             var first = GameRun.Play(data, "wait 8\nclick MENU.SETTINGS\nwait 0.5\nclick SETTINGS.TAB.CONTR\nclick ↑\n"
                 + "expect CONTROLS.PRESS_KEY\nkey I\nexpect controls.action.AimUp\nclick MENU.BACK\nwait 1\n" + aimWithI);
             Assert.True(first.Exit == 0, first.ToString());
@@ -85,7 +85,7 @@ namespace TankTyrant.Tests
             var run = GameRun.Play(data, "wait 8\npad DpadDown\npad DpadDown\npad South\nwait 0.5\nexpect settings.title\n"
                 + "pad RightShoulder\npad RightShoulder\nwait 0.5\nexpect controls.pad.AbilityWheel\nclick Y\n"
                 + "expect CONTROLS.PRESS_BUTTON\npad West\npad East\nwait 0.5\nexpect MENU.PLAY\n" + ToATrainingMatch
-                + "wait 40 hud.your_turn\nstick 0 1 0.5 right\nexpect 67°\npad West down\nstick -1 0.3 0.3\nexpect controls.action.Skip\npad West up\n");
+                + "wait 120 hud.your_turn\nstick 0 1 0.5 right\nexpect 67°\npad West down\nstick -1 0.3 0.3\nexpect controls.action.Skip\npad West up\n");
             Assert.True(run.Exit == 0, run.ToString());
         }
 

@@ -29,9 +29,9 @@ namespace TankTyrant.Tests
             return data;
         }
 
-        private GameRun.Result Play(string data, string script)
+        private GameRun.Result Play(string data, string script, params string[] switches)
         {
-            var run = GameRun.Play(data, script, _server.Url);
+            var run = GameRun.Play(data, script, _server.Url, switches);
             Assert.True(run.Exit == 0, run.ToString());
             return run;
         }
@@ -132,7 +132,7 @@ namespace TankTyrant.Tests
         }
 
         [Fact]
-        public void AClanIsFoundedFlaggedJoinedByRequestAndByInvitationAndItsRenameWantsTyrium()
+        public void AClanIsFoundedFlaggedJoinedByRequestAndByInvitationItsFounderPromotesAndKicksAndItsRenameWantsTyrium()
         {
             string lark = ClanFounder("Lark", 0, "Owl Riders", "OWL");
             string mink = Pilot("Mink"), newt = Pilot("Newt");
@@ -153,6 +153,13 @@ namespace TankTyrant.Tests
             Play(mink, ToTheClan + "expect clan.role.0\n");
             Assert.Equal("OWL", (string)Profile(mink)["ClanTag"]);
             Assert.Equal("Owl Riders", (string)Profile(newt)["Clan"]);
+
+            // The member rows' role and kick buttons need a wide display (an ultrawide screen's): there the
+            // founder makes Newt (the first row) an officer, and kicks Mink after the confirmation.
+            Play(lark, ToTheClan + "click CLAN.TAB.MEMBERS\nwait 1\nclickat 620 392\nwait 2\nclickat 756 422\nwait 1\nclickat 679 422\nwait 2\nexpect Newt\n", "--screen", "1920x800");
+            Play(newt, ToTheClan + "expect clan.role.1\n");
+            Play(mink, ToTheClan);
+            Assert.True(string.IsNullOrEmpty((string)Profile(mink)["ClanTag"]));
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine: one fixed 1280x800 display, the game filling it.
+// Stand-in for the engine: one display (1280x800 unless the player sets another), the game filling it.
 namespace UnityEngine
 {
     public enum FullScreenMode
@@ -17,13 +17,16 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width => 1280;
-        public static int height => 800;
+        public static int width { get; private set; } = 1280;
+        public static int height { get; private set; } = 800;
         public static float dpi => 96f;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
         public static FullScreenMode fullScreenMode { get; private set; } = FullScreenMode.FullScreenWindow;
         public static Resolution currentResolution => new Resolution { width = width, height = height };
         public static Resolution[] resolutions => new[] { currentResolution };
+
+        /// <summary>Stand-in hook: the display's size (set before boot).</summary>
+        public static void SetDisplay(int displayWidth, int displayHeight) => (width, height) = (displayWidth, displayHeight);
 
         /// <summary>The display has one size: only the mode changes.</summary>
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) => fullScreenMode = fullscreenMode;
