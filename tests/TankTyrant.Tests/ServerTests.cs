@@ -146,10 +146,10 @@ namespace TankTyrant.Tests
                 + "expect CLAN.REQUESTED\n");
             Play(newt, ToTheClan + "expect clan.invites_title\nclick CLAN.INVITE_ACCEPT\nwait 2\nexpect Owl Riders  [OWL]\n");
             // Accepting the request fills the member list; the rename costs Tyrium this pilot lacks, so the
-            // Tyrium window opens instead.
+            // Tyrium window opens instead; without Steam it says that packs are sold through the platform.
             Play(lark, ToTheClan + "click CLAN.TAB.REQUESTS\nwait 2\nclick CLAN.REQUEST_ACCEPT\nwait 2\nclick CLAN.TAB.MEMBERS\nwait 1\n"
                 + "expect Mink\nexpect Newt\nclickat 700 198\ntype Owl Raiders\nclick CLAN.RENAME\nhold Return 1\nwait 1\n"
-                + "expect TYRIUM.COMING_SOON\n");
+                + "expect TYRIUM.COMING_SOON\nexpect tyrium.platform_only\n");
             Play(mink, ToTheClan + "expect clan.role.0\n");
             Assert.Equal("OWL", (string)Profile(mink)["ClanTag"]);
             Assert.Equal("Owl Riders", (string)Profile(newt)["Clan"]);
