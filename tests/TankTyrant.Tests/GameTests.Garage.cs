@@ -76,10 +76,11 @@ namespace TankTyrant.Tests
         public void ThePlannerPricesADreamBuildAndChargesNothing()
         {
             string data = PilotAtTheMenu("create.gamer");
-            // Clear the copied loadout, take another class, then the picker: level I, its first barrel; Back closes it.
+            // Clear the copied loadout, take another class, then the picker at its level VI (above what the day's
+            // chests give a new pilot, so never owned), its first barrel; Back closes it.
             var run = GameRun.Play(data, ToHub + "click NAV.PLANNER\nwait 1\nexpect planner.owned\nscreen\nclick PLANNER.CLEAR\n"
-                + "click TANK.NAME.HAMMER\nclickat 400 150\nexpect planner.pick\nclickat 267 125\nclickat 500 206\nwait 1\n"
-                + "expect slot.Barrel  2,500\nclickat 400 196\nexpect planner.pick\nclick MENU.BACK\nwait 1\nexpect planner.total\nscreen\n");
+                + "click TANK.NAME.HAMMER\nclickat 400 150\nexpect planner.pick\nclickat 500 206\nwait 1\n"
+                + "expect slot.Barrel  200k\nclickat 400 196\nexpect planner.pick\nclick MENU.BACK\nwait 1\nexpect planner.total\nscreen\n");
             Assert.True(run.Exit == 0, run.ToString());
             var credits = CreditsShown(run.Output);
             Assert.Equal(credits[0], credits[1]);

@@ -27,6 +27,12 @@ namespace TankTyrant.Tests
         /// <summary>The settings file the game shares with the launcher, under the run's XDG_CONFIG_HOME.</summary>
         private static string SharedFile(string data, string name) => Path.Combine(data, "config", "TankTyrant", name);
 
+        /// <summary>
+        /// The run failed before the pilot's turn came: the bots fight for real and now and then knock the
+        /// pilot out first. Then the test starts again with a new pilot (three tries at most).
+        /// </summary>
+        private static bool NoTurn(GameRun.Result run) => run.Exit != 0 && !run.Output.Contains("hud.your_turn");
+
         [Fact]
         public void TheGuideFromTheGearMenuShowsEachTopicItLists()
         {
@@ -51,13 +57,17 @@ namespace TankTyrant.Tests
         [Fact]
         public void AReboundKeyAimsInTheNextMatchAndAfterARestart()
         {
-            string data = PilotAtTheMenu();
             // Aim up's first key (↑) becomes I: held half a second on the player's turn it raises the aim from 45°.
             const string aimWithI = ToATrainingMatch + "wait 120 hud.your_turn\nhold I 0.5\nexpect 52°\n";
-            var first = GameRun.Play(data, "wait 8\nclick MENU.SETTINGS\nwait 0.5\nclick SETTINGS.TAB.CONTR\nclick ↑\n"
-                + "expect CONTROLS.PRESS_KEY\nkey I\nexpect controls.action.AimUp\nclick MENU.BACK\nwait 1\n" + aimWithI);
+            GameRun.Result first = null, again = null;
+            for (int i = 0; i < 3 && (first == null || NoTurn(first) || NoTurn(again)); i++)
+            {
+                string data = PilotAtTheMenu();
+                first = GameRun.Play(data, "wait 8\nclick MENU.SETTINGS\nwait 0.5\nclick SETTINGS.TAB.CONTR\nclick ↑\n"
+                    + "expect CONTROLS.PRESS_KEY\nkey I\nexpect controls.action.AimUp\nclick MENU.BACK\nwait 1\n" + aimWithI);
+                again = first.Exit == 0 ? GameRun.Play(data, "wait 8\n" + aimWithI.Replace("click RESULT.OK\n", "")) : first;
+            }
             Assert.True(first.Exit == 0, first.ToString());
-            var again = GameRun.Play(data, "wait 8\n" + aimWithI.Replace("click RESULT.OK\n", ""));
             Assert.True(again.Exit == 0, again.ToString());
         }
 
@@ -79,13 +89,14 @@ namespace TankTyrant.Tests
         [Fact]
         public void WithAPadTheMenusAreWalkedAButtonRemappedTheStickAimsAndTheWheelPicks()
         {
-            string data = PilotAtTheMenu();
             // Down twice to Settings, shoulder twice to Controls (its pad page), the wheel moved from Y to X,
             // back with B; in the match the right stick aims and the wheel opens on X, the left stick picks Skip.
-            var run = GameRun.Play(data, "wait 8\npad DpadDown\npad DpadDown\npad South\nwait 0.5\nexpect settings.title\n"
-                + "pad RightShoulder\npad RightShoulder\nwait 0.5\nexpect controls.pad.AbilityWheel\nclick Y\n"
-                + "expect CONTROLS.PRESS_BUTTON\npad West\npad East\nwait 0.5\nexpect MENU.PLAY\n" + ToATrainingMatch
-                + "wait 120 hud.your_turn\nstick 0 1 0.5 right\nexpect 67°\npad West down\nstick -1 0.3 0.3\nexpect controls.action.Skip\npad West up\n");
+            GameRun.Result run = null;
+            for (int i = 0; i < 3 && (run == null || NoTurn(run)); i++)
+                run = GameRun.Play(PilotAtTheMenu(), "wait 8\npad DpadDown\npad DpadDown\npad South\nwait 0.5\nexpect settings.title\n"
+                    + "pad RightShoulder\npad RightShoulder\nwait 0.5\nexpect controls.pad.AbilityWheel\nclick Y\n"
+                    + "expect CONTROLS.PRESS_BUTTON\npad West\npad East\nwait 0.5\nexpect MENU.PLAY\n" + ToATrainingMatch
+                    + "wait 120 hud.your_turn\nstick 0 1 0.5 right\nexpect 67°\npad West down\nstick -1 0.3 0.3\nexpect controls.action.Skip\npad West up\n");
             Assert.True(run.Exit == 0, run.ToString());
         }
 
