@@ -170,8 +170,11 @@ namespace TankTyrant.Tests
                 + "click SOCIAL.TAB_FR\nuntil " + names[l + 1] + " 30\nuntil " + names[l + 2] + " 30\nuntil PARTY.I 30\nclick HUB.TO_BATTLE\nwait 1\n"
                 + "click battle.pvp\nwait 1\nclickat 1163 333\nuntil " + names[l + 2] + "  party|" + names[l + 2] + "  ✓ 60\nwait 1\nclick PARTY.I\nuntil " + names[l + 1] + "  ✓ 60\nuntil " + names[l + 2] + "  ✓ 60\n"
                 + "until " + names[l + 2] + "  hello 30\nclickat 590 375\nwait 1\nclick QUEUE.FIND\nuntil HUD.EMOTES 120\nscreen\n" + Fight;
+            // A member is ready once the leader's setup shows (it moves the button down); a click that
+            // missed is made again while the button still says not ready.
             string member = ToTheHub + "click SOCIAL.TAB_RE\nuntil SOCIAL.ACCE 60\nclick SOCIAL.ACCE\nuntil PARTY.J 60\nclick PARTY.J\nwait 2\n"
-                + "clickat 630 746\ntype hello\nclick CHAT.SEND\nclick PARTY.R\nuntil HUD.EMOTES 180\nscreen\n" + Fight;
+                + "clickat 630 746\ntype hello\nclick CHAT.SEND\nuntil party.mode 30\nwait 1\nclick PARTY.R\n"
+                + "wait 1\nclick PARTY.READY_B|party.title\nuntil HUD.EMOTES 180\nscreen\n" + Fight;
             var runs = Together(Enumerable.Range(0, 6).Select(i => (data[i], i % 3 == 0 ? Leader(i) : member)).ToArray());
 
             Agree("lost,lost,lost,won,won,won", runs);
