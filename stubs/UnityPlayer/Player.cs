@@ -79,8 +79,7 @@ namespace UnityPlayer
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
             bool gone = texts.StartsWith("!");
-            var any = texts.TrimStart('!').Split('|');
-            while (!Ended && Array.Exists(any, t => Find(t) != null) == gone)
+            while (!Ended && (FindAny(texts.TrimStart('!')) != null) == gone)
             {
                 if (clock.Elapsed.TotalSeconds > seconds) throw new ScriptException("until: no text \"" + texts + "\" on the screen after " + seconds + " s");
                 Frame();
@@ -117,7 +116,7 @@ namespace UnityPlayer
                     Until(rest.Substring(0, cut), Number(new[] { rest.Substring(cut + 1) }, 0));
                     break;
                 case "click":
-                    var target = rest.Split('|').Select(Find).FirstOrDefault(t => t != null) ?? throw new ScriptException("click: no text \"" + rest + "\" on the screen");
+                    var target = FindAny(rest) ?? throw new ScriptException("click: no text \"" + rest + "\" on the screen");
                     ClickAt(target.Rect.center.x, target.Rect.center.y);
                     break;
                 case "clickat": ClickAt(Number(a, 0), Number(a, 1)); break;
@@ -176,6 +175,9 @@ namespace UnityPlayer
             foreach (var t in Screen) if (t.Text.Contains(text)) return t;
             return null;
         }
+
+        /// <summary>The first of the texts ("A|B") that is on the screen.</summary>
+        public DrawnText? FindAny(string texts) => texts.Split('|').Select(Find).FirstOrDefault(t => t != null);
 
         public void PrintScreen()
         {

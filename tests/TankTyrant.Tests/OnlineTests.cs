@@ -86,7 +86,8 @@ namespace TankTyrant.Tests
         private static void Agree(string outcomes, params GameRun.Result[] runs)
         {
             string all = string.Join("\n=====\n", runs.Select(r => r.ToString()));
-            string expected = outcomes.Split('|')[Drawn(runs[0]) ? outcomes.Split('|').Length - 1 : 0];
+            string[] options = outcomes.Split('|');
+            string expected = options[Drawn(runs[0]) ? options.Length - 1 : 0];
             Assert.True(expected == string.Join(",", runs.Select(Outcome).OrderBy(o => o)), all);
             Assert.True(runs.All(r => Knocked(r) == Knocked(runs[0])), all);
         }
