@@ -188,11 +188,12 @@ namespace TankTyrant.Tests
         {
             var data = Veterans("Wisp", "Xeno", "Yarrow");
             // Each wave its pilot aims straight up and drops a short shot on itself, which ends a round of
-            // three within a minute.
+            // three within two minutes (the wind can carry the shots off for thirty waves and more). A pilot
+            // that is behind the clock, or watching, waits longer for the result.
             string wave = "until mayhem.aiming|RESULT 60\nhold UpArrow 2\nhold Space 0.4\nuntil mayhem.in_air|mayhem.landing|mayhem.next_wave|RESULT 60\n";
             string script = ToTheHub + "click HUB.TO_BATTLE\nwait 1\nclick battle.pvp\nwait 1\nclick BATTLE.MAYHEM\nuntil MAYHEM.SIGN_UP 30\n"
-                + "click MAYHEM.SIGN_UP\nuntil HUD.EMOTES 60\n" + string.Concat(Enumerable.Repeat(wave, 40))
-                + "until RESULT 60\nclick MAYHEM.FULL_RANKING\nwait 1\nscreen\n";
+                + "click MAYHEM.SIGN_UP\nuntil HUD.EMOTES 60\n" + string.Concat(Enumerable.Repeat(wave, 80))
+                + "until RESULT 180\nclick MAYHEM.FULL_RANKING\nwait 1\nscreen\n";
             var runs = Together(data.Select(d => (d, script)).ToArray());
 
             var rankings = runs.Select(r => string.Join(",", Regex.Matches(Ok(r).Output, @"  #(\d)\n.*  (\S+)\n")
