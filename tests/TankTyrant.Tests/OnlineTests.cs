@@ -143,9 +143,9 @@ namespace TankTyrant.Tests
         [Fact]
         public void TwoClansLeadersGatherTheirPartiesWhichChatAndMeetInAClanBattle()
         {
-            var data = Veterans("Umber", "Vetch", "Wren", "Xylem", "Yew", "Zephyr");
             string[] names = { "Umber", "Vetch", "Wren", "Xylem", "Yew", "Zephyr" };
-            const string toTheClan = "wait 12\nclick MENU.PLAY\nwait 2\nclick NAV.CLAN\nwait 2\n";
+            var data = Veterans(names);
+            const string toTheClan = ToTheHub + "click NAV.CLAN\nwait 2\n";
             // Each leader (after earning a clan's price) founds a clan and invites two pilots by their codes.
             Task.WaitAll(new[] { 0, 3 }.Select(l => Task.Run(() =>
             {
