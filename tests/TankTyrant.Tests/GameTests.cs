@@ -20,6 +20,10 @@ namespace TankTyrant.Tests
 
         private static JsonElement Profile(string data) => JsonDocument.Parse(GameRun.Profile(data)).RootElement;
 
+        /// <summary>The run's last match carried the friendly fire penalty.</summary>
+        private static bool Penalised(GameRun.Result run, string data) => run.Exit == 0
+            && Profile(data).GetProperty("RecentMatches")[0].GetProperty("Rewards").GetProperty("FriendlyFirePenalty").GetBoolean();
+
         /// <summary>A screen after a charge showed a power on the aim readout's row (the aim stepped to 48°).</summary>
         private static bool FiredAfterAiming(string output)
         {
@@ -92,10 +96,17 @@ namespace TankTyrant.Tests
         [Fact]
         public void TheFirstMatchPaysOnItsResultAndTheProfileKeepsItAfterARestart()
         {
-            string data = GameRun.NewData();
-            var run = GameRun.Play(data, PilotCard + PlayWithKeys + "wait 15 RESULT.FOUND_OK\n"
-                + "expect result.cosmetic_found\nclick RESULT.FOUND_OK\nclick RESULT.TO_OVERVIEW\nwait 1\n"
-                + "expect rewards.title\nclick RESULT.OK\nexpect hub.last_matches\n");
+            // Now and then a shot hurts the teammate enough for the friendly fire penalty, which forfeits
+            // the match's credits; then a new pilot plays it again (three tries at most).
+            string data = null;
+            GameRun.Result run = null;
+            for (int i = 0; i < 3 && (run == null || Penalised(run, data)); i++)
+            {
+                data = GameRun.NewData();
+                run = GameRun.Play(data, PilotCard + PlayWithKeys + "wait 15 RESULT.FOUND_OK\n"
+                    + "expect result.cosmetic_found\nclick RESULT.FOUND_OK\nclick RESULT.TO_OVERVIEW\nwait 1\n"
+                    + "expect rewards.title\nclick RESULT.OK\nexpect hub.last_matches\n");
+            }
             Assert.True(run.Exit == 0, run.ToString());
             var p = Profile(data);
             var match = p.GetProperty("RecentMatches")[0];
