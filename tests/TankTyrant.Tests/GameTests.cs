@@ -124,5 +124,17 @@ namespace TankTyrant.Tests
             Assert.Equal(match.GetProperty("PlayedAt").GetInt64(), kept.GetProperty("RecentMatches")[0].GetProperty("PlayedAt").GetInt64());
             Assert.Equal(p.GetProperty("Credits").GetInt64(), kept.GetProperty("Credits").GetInt64());
         }
+
+        [Fact]
+        public void TheResultScreenShowsTheCreditsTheFirstMatchPaid()
+        {
+            // A new pilot has no credits, so the profile's credits are what the match paid (none after the
+            // friendly fire penalty); the result's count-up has ended two seconds in.
+            string data = GameRun.NewData();
+            var run = GameRun.Play(data, PilotCard + PlayWithKeys + "wait 3\nscreen\n");
+            Assert.True(run.Exit == 0, run.ToString());
+            string shown = run.Output.Split('\n').Last(l => l.Contains("result.credits_earned ")).Split("result.credits_earned ")[1];
+            Assert.Equal(Profile(data).GetProperty("Credits").GetInt64(), long.Parse(shown.Trim().Replace(",", "")));
+        }
     }
 }

@@ -11,7 +11,8 @@ using UnityEngine.Networking;
 namespace TankTyrant.Presentation.Updates {
     /// <summary>
     /// Desktop builds poll an update feed: on Windows the feed the launcher updates from (launcher.json next to the exe),
-    /// on Mac and Linux a fixed feed the build updates itself from.
+    /// on Mac and Linux the feed the build updates itself from (SelfUpdateFeed: launcher.json's feedUrl beside the
+    /// build when it names one, else the fixed feed).
     /// </summary>
     public sealed class UpdateNotifier : MonoBehaviour
     {
