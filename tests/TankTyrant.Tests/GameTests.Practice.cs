@@ -67,14 +67,16 @@ namespace TankTyrant.Tests
         public void AHotSeatMatchPassesTheTurnBetweenItsPlayersAndIsQuitFromItsSettings()
         {
             string data = PilotAtTheMenu();
-            // Abe on team A, a second player named on team B, no bots; each human turn opens with the hand-over.
+            // Abe on team A, a second player named on team B (its default name, 16 characters at most, cleared
+            // first), no bots; each human turn opens with the hand-over, which names the player.
             var run = GameRun.Play(data, ToTheBattleWindow + "click battle.local\nexpect LOCAL.TEAMS\n"
-                + "clickat 394 401\ntype Bob\nclick MENU.START\nwait 30 LOCAL.TURN\nscreen\nkey Tab\n"
-                + "wait 2\nwait 60 LOCAL.TURN\nexpect hud.your_turn\nkey Escape\nwait 1\nclick LOCAL.QUIT\nwait 1\n"
+                + "clickat 394 401\n" + string.Concat(Enumerable.Repeat("key Backspace\n", 16))
+                + "type Bob\nclick MENU.START\nwait 30 LOCAL.TURN\nscreen\nkey Tab\n"
+                + "wait 2\nwait 60 LOCAL.TURN\nscreen\nexpect hud.your_turn\nkey Escape\nwait 1\nclick LOCAL.QUIT\nwait 1\n"
                 + "expect HUB.TO_BATTLE\n");
             Assert.True(run.Exit == 0, run.ToString());
             Assert.Contains("Abe", run.Output);
-            Assert.Contains("local.playerBob", run.Output);
+            Assert.Contains("LOCAL.TURN BOB", run.Output);
             Assert.Contains("hud.your_turn", run.Output);
         }
 
