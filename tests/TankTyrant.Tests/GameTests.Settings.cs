@@ -75,7 +75,7 @@ namespace TankTyrant.Tests
         public void TheLanguageOptionHoldsForOneRunAndTheChosenOneIsSavedForTheNext()
         {
             string data = PilotAtTheMenu();
-            // The website link is the game's own language-dependent address (strings.csv ships only its header).
+            // The website link is the game's own language-dependent address (strings.csv holds no text for it).
             var first = GameRun.Play(data, "wait 8\nclick MENU.WEBSITE\nclick MENU.SETTINGS\nwait 0.5\nclick SETTINGS.TAB.GENER\n"
                 + "click ESPAÑOL\n", null, "-language", "ja");
             Assert.True(first.Exit == 0, first.ToString());
