@@ -315,21 +315,22 @@ namespace TankTyrant.Presentation.Game
             // Category indexes map through the visible kind ids. Kind 6 lists nothing. Any kind
             // not handled in the switch falls through to paint.
             int kind = MiscKindIds.ElementAtOrDefault(category);   // the 'Eigen look' strip
+            // Rank and clan rewards are listed only once won: they are never sold here.
             if (kind == 6) return new System.Collections.Generic.List<LookEntry>();
             switch (kind)
             {
                 case 0:
-                    return BrulArt.Flags.Where(f => !owned || NoobOwns(new LookEntry { Slot = "vlag", Id = f.id }))
+                    return BrulArt.Flags.Where(f => !owned && !TankTyrant.Meta.Cosmetics.RankRewards.Contains("vlag/" + f.id) || NoobOwns(new LookEntry { Slot = "vlag", Id = f.id }))
                         .Select(f => new LookEntry { Slot = "vlag", Id = f.id, Name = BrulArt.FlagName(f.id),
                             Rarity = f.rarity, Price = f.price, Picture = BrulArt.Texture(f.icon) })
                         .ToList();
                 case 1:
-                    return BrulArt.Stickers.Where(s => !owned || NoobOwns(new LookEntry { Slot = "sticker", Id = s.id }))
+                    return BrulArt.Stickers.Where(s => !owned && !TankTyrant.Meta.Cosmetics.RankRewards.Contains("sticker/" + s.id) || NoobOwns(new LookEntry { Slot = "sticker", Id = s.id }))
                         .Select(s => new LookEntry { Slot = "sticker", Id = s.id, Name = BrulArt.StickerName(s),
                             Rarity = s.rarity, Price = s.price, Picture = BrulArt.Texture(s.file) })
                         .ToList();
                 case 2: case 3:
-                    return BrulArt.Diversen.Where(d => !owned || NoobOwns(new LookEntry { Slot = "div", Id = d.id }))
+                    return BrulArt.Diversen.Where(d => !owned && !TankTyrant.Meta.Cosmetics.RankRewards.Contains("div/" + d.id) || NoobOwns(new LookEntry { Slot = "div", Id = d.id }))
                         .Select(d => new LookEntry { Slot = "div", Id = d.id, Name = BrulArt.DivName(d),
                             Rarity = d.rarity, Price = d.price, Picture = BrulArt.Texture(d.icon), Pet = d.IsPet })
                         .ToList();

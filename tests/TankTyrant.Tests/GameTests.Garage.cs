@@ -189,6 +189,24 @@ namespace TankTyrant.Tests
         }
 
         [Fact]
+        public void APetBoughtForCreditsIsWornAndADeckThePilotCannotPayIsRefused()
+        {
+            string data = PilotAtTheMenu();
+            // The pets tab lists the deck pieces too: the pet at 10,000, a deck at 100,000.
+            var run = GameRun.Play(data, ToHub + "click NAV.SHOP\nwait 1\nclick SHOP.TANKLOOK\nclick LOOK.PETS\nwait 1\nscreen\n"
+                + "click 10,000 CR\nhold Enter 1\nwait 1\nexpect NOOB.WORN\nclick 100,000 CR\nhold Enter 1\nwait 1\n"
+                + "expect noob.set_short_credits\nscreen\n");
+            Assert.True(run.Exit == 0, run.ToString());
+            var credits = CreditsShown(run.Output);
+            Assert.Equal(credits[0] - 10_000, credits[1]);
+            var p = Profile(data);
+            Assert.Equal("div_hond", p.GetProperty("Tanks")[0].GetProperty("Pet").GetString());
+            var owned = p.GetProperty("OwnedCosmetics").EnumerateArray().Select(k => k.GetString()).ToList();
+            Assert.Contains("div/div_hond", owned);
+            Assert.DoesNotContain("div/div_krat", owned);
+        }
+
+        [Fact]
         public void TheArcadeShopRefusesASetThePilotCannotPay()
         {
             string data = PilotAtTheMenu("create.noob");

@@ -120,10 +120,7 @@ namespace TankTyrant.Tests
         public void AnEffectsPreviewOpensAndEscapeClosesOnlyThePreview()
         {
             string data = PilotAtTheMenu();
-            // The install's preview clip (the stand-in plays nothing); the player's working folder is the install.
-            string previews = Path.Combine(data, "TankTyrant_Data", "StreamingAssets", "Previews");
-            Directory.CreateDirectory(previews);
-            File.WriteAllBytes(Path.Combine(previews, "spoor_vonk.webm"), Array.Empty<byte>());
+            // The trail's preview clip ships in the presentation's StreamingAssets (the stand-in plays nothing).
             var run = GameRun.Play(data, "wait 8\nclick MENU.PLAY\nwait 1\nclick RESULT.OK\nclick NAV.SHOP\nwait 1\n"
                 + "click SHOP.TANKLOOK\nclick LOOK.EFFECTS\nclick shotfx.trail.vonk\nclick LOOK.WATCH\nwait 1\n"
                 + "expect look.video_close\nkey Escape\nwait 0.5\nscreen\n");

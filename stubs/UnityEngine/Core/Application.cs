@@ -89,7 +89,14 @@ namespace UnityEngine
 
         /// <summary>The player's data folder: "_Data" beside the working folder's files.</summary>
         public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), productName + "_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        /// <summary>
+        /// The presentation's own StreamingAssets folder, beside the Resources folder that Resources.Load reads
+        /// (found the same way), so its preview clips are there when the player runs from the repository;
+        /// without that folder, the one in dataPath as a built player has it.
+        /// </summary>
+        public static string streamingAssetsPath => Resources.Root != null
+            ? Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Resources.Root)), "StreamingAssets")
+            : Path.Combine(dataPath, "StreamingAssets");
 
         public static string temporaryCachePath
         {
