@@ -193,7 +193,7 @@ namespace TankTyrant.Tests
         {
             string data = PilotAtTheMenu("create.noob");
             var run = GameRun.Play(data, "wait 8\nclick MENU.PLAY\nwait 1\nclick NAV.SHOP\nwait 1\nclick NOOB.SETS\nwait 1\n"
-                + "expect noob.set_basic\nclick NOOB.BUY_SET_CREDITS\nhold Enter 1\nwait 1\nexpect noob.set_short_credits\n");
+                + "expect noob.set_basic\nclickat 383 430\nhold Enter 1\nwait 1\nexpect noob.set_short_credits\n");   // the rank set's, beside the Founder pack
             Assert.True(run.Exit == 0, run.ToString());
             var p = Profile(data);
             Assert.Equal(0, p.GetProperty("Credits").GetInt64());

@@ -13,11 +13,17 @@ namespace TankTyrant.Tests
     /// <summary>The guide, settings, languages, the gamepad, previews, the update check and the launcher's hand-over.</summary>
     public partial class GameTests
     {
-        /// <summary>A new data folder whose pilot deserted its first match: later runs start at the title's menu.</summary>
+        /// <summary>
+        /// A new data folder whose pilot deserted its first match: later runs start at the title's menu. The
+        /// welcome card of the alpha's event set, which would take the hub's first visit from the chests, counts as seen.
+        /// </summary>
         private static string PilotAtTheMenu(string style = "create.casual")
         {
             string data = GameRun.NewData();
             GameRun.Play(data, PilotCard.Replace("create.casual", style));
+            var profile = System.Text.Json.Nodes.JsonNode.Parse(GameRun.Profile(data));
+            profile["WelcomeSeen"] = "alpha";
+            File.WriteAllText(Path.Combine(data, "player", "profile.json"), profile.ToJsonString());
             return data;
         }
 

@@ -64,8 +64,7 @@ namespace TankTyrant.Tests
         [Fact]
         public void TheHubShowsTheRecordDailiesQuestsAndTheChestsOfTheDay()
         {
-            string data = GameRun.NewData();
-            GameRun.Play(data, PilotCard);    // quitting in the first match deserts it
+            string data = PilotAtTheMenu();    // quitting in the first match deserts it
             var run = GameRun.Play(data, "wait 8\nclick MENU.PLAY\nwait 1\nexpect menu.daily_chest\nexpect menu.weekly_chest\n"
                 + "click RESULT.OK\nexpect hub.record_title\nexpect missions.daily\nexpect missions.weekly\n"
                 + "expect tasks.title\nexpect result.deserted\nexpect HUB.TO_BATTLE\n");
@@ -78,8 +77,7 @@ namespace TankTyrant.Tests
         [Fact]
         public void AMatchVsBotsFromTheBattleWindowIsPlayedWithTheKeysToItsResult()
         {
-            string data = GameRun.NewData();
-            GameRun.Play(data, PilotCard);
+            string data = PilotAtTheMenu();
             var run = GameRun.Play(data, "wait 8\nclick MENU.PLAY\nwait 1\nclick RESULT.OK\nclick HUB.TO_BATTLE\nwait 1\n"
                 + "expect menu.team_size\nclick 2V2\nclick MENU.EASY\nclick ▶\nexpect map.hills.name\nclick MENU.START\n"
                 + PlayWithKeys + "expect result.credits_earned\nexpect result.scoreboard\n");
@@ -105,7 +103,7 @@ namespace TankTyrant.Tests
                 data = GameRun.NewData();
                 run = GameRun.Play(data, PilotCard + PlayWithKeys + "wait 15 RESULT.FOUND_OK\n"
                     + "expect result.cosmetic_found\nclick RESULT.FOUND_OK\nclick RESULT.TO_OVERVIEW\nwait 1\n"
-                    + "expect rewards.title\nclick RESULT.OK\nexpect hub.last_matches\n");
+                    + "expect welcome.your_set.alpha\nclick WELCOME.GO\nexpect hub.last_matches\n");
             }
             Assert.True(run.Exit == 0, run.ToString());
             var p = Profile(data);
