@@ -308,6 +308,10 @@ namespace TankTyrant.Presentation.Game
                     .Where(it => !slot.StartsWith("body")
                                  && it.blobEye == TankTyrant.Meta.LookPacks.AvatarId(_profile.Avatar.Body, false)
                                  && (!owned || NoobOwns(new LookEntry { Slot = slot, Id = it.id, Color = it.defaultColor })))
+                    // Rank, clan, event, training, founder and supporter pieces are earned, never sold
+                    // one by one: they are listed only once owned.
+                    .Where(it => !TankTyrant.Meta.Cosmetics.RankRewards.Contains(slot + "/" + it.id)
+                                 || TankTyrant.Meta.Cosmetics.Owns(_profile, slot, it.id))
                     .Select(it => new LookEntry { Slot = slot, Id = it.id, Name = ChibiName(it),
                         Rarity = it.rarity, Price = it.price, Item = it, Color = it.defaultColor })
                     .OrderBy(e => e.Price).ToList();

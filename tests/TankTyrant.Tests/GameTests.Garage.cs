@@ -189,6 +189,19 @@ namespace TankTyrant.Tests
         }
 
         [Fact]
+        public void ARankSetBoughtAtCadetPutsItsPiecesInTheWardrobe()
+        {
+            string data = PilotAtTheMenu();
+            Further(data, "Credits", 335_000);     // the rank set's pieces sold for credits (the helm and tunic want Tyrium)
+            var run = GameRun.Play(data, ToHub + "click NAV.SHOP\nwait 1\nclick NOOB.SETS\nwait 1\nclickat 383 430\nhold Enter 1\nwait 1\n"
+                + "click SHOP.AVATAR\nwait 1\nclickat 1129 89\nwait 1\nclickat 150 172\ntype cadet\nwait 0.5\nexpect chibi.item.onder.pve_cadet_broek\n");
+            Assert.True(run.Exit == 0, run.ToString());
+            var owned = Profile(data).GetProperty("OwnedCosmetics").EnumerateArray().Select(k => k.GetString()).ToList();
+            Assert.Contains("onder/pve_cadet_broek", owned);
+            Assert.DoesNotContain("hoofddeksel/pve_cadet_helm", owned);
+        }
+
+        [Fact]
         public void TheArcadeShopRefusesASetThePilotCannotPay()
         {
             string data = PilotAtTheMenu("create.noob");

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using Xunit;
 
 namespace TankTyrant.Tests
@@ -14,7 +16,7 @@ namespace TankTyrant.Tests
         private const string ToTheBattleWindow = ToHub + "click HUB.TO_BATTLE\nwait 1\nclick ONBOARDING.NEXT\n";
 
         [Fact]
-        public void TheBattleTutorialFromTheGuideTeachesItsTwelveStepsAndIsDone()
+        public void TheBattleTutorialFromTheGuideTeachesItsTwelveStepsAndItsFirstFinishGivesARarePiece()
         {
             const string lessons = ToTheBasics + "click TUTORIAL.TITLE\nwait 60 hud.your_turn\n"
                 + "hold UpArrow 0.5\nexpect tutorial.title  2/12\nclick TUTORIAL.NEXT\nhold Space 1\n"
@@ -22,7 +24,7 @@ namespace TankTyrant.Tests
                 + "expect tutorial.title  8/12\nhold RightArrow 0.6\nhold LeftArrow 0.6\nexpect tutorial.title  9/12\n"
                 + "key Digit2\nhold Space 1\nwait 90 tutorial.title  10/12\nclick TUTORIAL.NEXT\nclick TUTORIAL.NEXT\n"
                 + "click TUTORIAL.FINISH\nwait 600 RESULT.TO_OVERVIEW\nclick RESULT.TO_OVERVIEW\nwait 1\n"
-                + "expect tutorial.done_title\nclick TOUR.CLOSE\nexpect HUB.TO_BATTLE\n";
+                + "expect tutorial.done_title\nexpect result.cosmetic_found\nclick TOUR.CLOSE\nexpect HUB.TO_BATTLE\n";
             // The tutorial's bot fights for real and now and then beats a pilot before the last lesson:
             // then a new pilot starts it again (three tries at most).
             string data = null;
@@ -30,7 +32,21 @@ namespace TankTyrant.Tests
             for (int i = 0; i < 3 && (run == null || run.Exit != 0 && run.Output.Contains("result.defeat")); i++)
                 run = GameRun.Play(data = PilotAtTheMenu(), lessons);
             Assert.True(run.Exit == 0, run.ToString());
-            Assert.True(Profile(data).GetProperty("TutorialDone").GetBoolean());
+            var p = Profile(data);
+            Assert.True(p.GetProperty("TutorialDone").GetBoolean());
+            // The find comes before the match the tutorial turns into is played out; the event set was a gift.
+            var gifts = p.GetProperty("GiftedCosmetics").EnumerateArray().Select(k => k.GetString()).ToList();
+            string found = p.GetProperty("OwnedCosmetics").EnumerateArray().Select(k => k.GetString()).First(k => !gifts.Contains(k));
+            Assert.Equal("zeldzaam", CatalogItem(found).GetProperty("rarity").GetString());
+        }
+
+        /// <summary>The piece a cosmetic key names (without its colour) in the shipped Chibi/catalog.json.</summary>
+        private static JsonElement CatalogItem(string key)
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "002_TankTyrantPresentationGame"))) dir = dir.Parent;
+            var catalog = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir.FullName, "002_TankTyrantPresentationGame", "Resources", "Chibi", "catalog.json")));
+            return catalog.RootElement.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("key").GetString() == key.Split('@')[0]);
         }
 
         [Fact]

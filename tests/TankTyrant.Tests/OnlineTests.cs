@@ -31,10 +31,10 @@ namespace TankTyrant.Tests
             public void Dispose() => Run.Dispose();
         }
 
-        /// <summary>A new pilot of that name, registered by its pilot card, who deserts the first match.</summary>
+        /// <summary>A new pilot of that name, registered by its pilot card, who deserts the first match and puts the alpha welcome card away.</summary>
         private const string NewPilot = "wait 10\nclickat 920 146\ntype {0}\nclick create.gamer\nclick CREATE.START\nwait 3\n"
             + "key Escape\nwait 1\nclick DESERT.BUTTON\nwait 1\nclick DESERT.YES\nwait 3\nclick ONBOARDING.NEXT\nwait 1\n"
-            + "click RESULT.TO_OVERVIEW\nwait 3\nclick RESULT.OK\nwait 1\n";
+            + "click RESULT.TO_OVERVIEW\nwait 3\nclick WELCOME.GO\nwait 1\n";
 
         private const string ToTheHub = "wait 12\nclick MENU.PLAY\nwait 2\n";
 

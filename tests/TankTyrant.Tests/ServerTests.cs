@@ -10,10 +10,10 @@ namespace TankTyrant.Tests
     {
         /// <summary>
         /// A new pilot of that name, registered by its pilot card; its first match is deserted and the
-        /// hub's chests of the day are taken, so later runs start at the title's menu.
+        /// hub's alpha welcome card put away (the day's chests open behind it), so later runs start at the title's menu.
         /// </summary>
         private const string NewPilot = "wait 10\nclickat 920 146\ntype {0}\nclick create.gamer\nwait 1\nclick CREATE.START\nwait 3\n"
-            + "key Escape\nwait 1\nclick DESERT.BUTTON\nclick DESERT.YES\nwait 3\nclick RESULT.TO_OVERVIEW\nwait 2\nclick RESULT.OK\nwait 1\n";
+            + "key Escape\nwait 1\nclick DESERT.BUTTON\nclick DESERT.YES\nwait 3\nclick RESULT.TO_OVERVIEW\nwait 2\nclick WELCOME.GO\nwait 1\n";
 
         /// <summary>From the title's menu to the clan page.</summary>
         private const string ToTheClan = "wait 10\nclick MENU.PLAY\nwait 2\nclick NAV.CLAN\nwait 2\n";
