@@ -13,12 +13,24 @@ namespace TankTyrant.Tests
     /// <summary>The guide, settings, languages, the gamepad, previews, the update check and the launcher's hand-over.</summary>
     public partial class GameTests
     {
-        /// <summary>A new data folder whose pilot deserted its first match: later runs start at the title's menu.</summary>
+        /// <summary>
+        /// A new data folder whose pilot deserted its first match: later runs start at the title's menu. The
+        /// welcome card of the alpha's event set, which would take the hub's first visit from the chests, counts as seen.
+        /// </summary>
         private static string PilotAtTheMenu(string style = "create.casual")
         {
             string data = GameRun.NewData();
             GameRun.Play(data, PilotCard.Replace("create.casual", style));
+            Further(data, "WelcomeSeen", "alpha");
             return data;
+        }
+
+        /// <summary>Sets a saved field of the pilot as a pilot further along has it.</summary>
+        private static void Further(string data, string field, System.Text.Json.Nodes.JsonNode value)
+        {
+            var profile = System.Text.Json.Nodes.JsonNode.Parse(GameRun.Profile(data));
+            profile[field] = value;
+            File.WriteAllText(Path.Combine(data, "player", "profile.json"), profile.ToJsonString());
         }
 
         /// <summary>From the title's menu to a match vs bots; the hub's first visit of the day shows the chests first.</summary>
