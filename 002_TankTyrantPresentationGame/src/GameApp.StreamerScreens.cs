@@ -602,8 +602,12 @@ namespace TankTyrant.Presentation.Game
                 CheckClipboard();
         }
 
+        /// <summary>Offers a join code or link found on the clipboard; a text looked at once is not offered again,
+        /// so a "no" holds until something else is copied.</summary>
         private void CheckClipboard()
         {
+            string text = GUIUtility.systemCopyBuffer ?? "";
+            if (_clipboardSeen.Add(text)) _clipboardAsk = JoinLink.FromClipboard(text);
         }
     }
 }

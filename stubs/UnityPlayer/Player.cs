@@ -97,7 +97,7 @@ namespace UnityPlayer
 
         /// <summary>
         /// One script line: wait S [TEXT] | until TEXT S | click TEXT | clickat X Y | wheel X Y LINES | type TEXT | key NAME | hold NAME S |
-        /// pad NAME [down|up] | stick X Y S [right] | pause [up] | screen | expect TEXT | quit. Blank lines and lines starting with # are skipped.
+        /// pad NAME [down|up] | stick X Y S [right] | pause [up] | copy TEXT | screen | expect TEXT | quit. Blank lines and lines starting with # are skipped.
         /// </summary>
         public void Run(string line)
         {
@@ -156,9 +156,14 @@ namespace UnityPlayer
                     break;
                 case "pause":
                     // "pause" sends the app to the background (a phone's home button); "pause up" brings it back.
-                    EngineHost.Pause(a.Length < 1 || a[0] != "up");
+                    // As the engine does, the window loses its focus before the pause and gets it back after.
+                    bool away = a.Length < 1 || a[0] != "up";
+                    if (away) EngineHost.Focus(false);
+                    EngineHost.Pause(away);
+                    if (!away) EngineHost.Focus(true);
                     Frame();
                     break;
+                case "copy": GUIUtility.systemCopyBuffer = rest; break;
                 case "screen": PrintScreen(); break;
                 case "expect":
                     if (Find(rest) == null) throw new ScriptException("expect: no text \"" + rest + "\" on the screen");
