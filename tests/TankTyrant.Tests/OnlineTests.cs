@@ -252,6 +252,20 @@ namespace TankTyrant.Tests
         }
 
         [Fact]
+        public void AStreamersCodeCopiedWhileAwayIsOfferedOnTheHubAndAYesJoinsTheLobby()
+        {
+            var data = Veterans("Elm", "Fern");
+            using var host = new Live(GameRun.Start(data[0], "wait 12\nclick MENU.SETTINGS\nwait 1\nclick SETTINGS.TAB.ST\nwait 2\n"
+                + "click STREAMER.SET.LINK\nuntil streamer.set.approved 30\nclick MENU.BACK\nwait 2\nclick MENU.PLAY\nwait 2\n"
+                + "click HUB.TO_BATTLE\nwait 1\nclick battle.stream\nwait 1\nclick STREAMER.SET.OPEN\nwait 2\nclickat 624 282\nscreen\nuntil Fern 120\n", _url));
+            string lobby = host.WaitFor(new Regex(@"streamer\.set\.code\n.*  (\w{6})\n"));
+
+            Ok(GameRun.Play(data[1], ToTheHub + "copy " + lobby + "\npause\nwait 1\npause up\nwait 1\nclick GARAGE.YES_PLAIN\nwait 3\n"
+                + "expect streamer.joined\n", _url));
+            Ok(host.End());
+        }
+
+        [Fact]
         public void ASeatHandedBackIsTheBotsForTheTickTheHostRunsAndThePilotsFromTheNext()
         {
             var settings = new OnlineMatch.Settings { host = "host", mode = OnlineMatch.Pvp };
