@@ -13,10 +13,13 @@ static class Play
     /// <summary>Feedback needs at least this many characters, as the client's send button does.</summary>
     const int FeedbackMin = 5;
 
+    /// <summary>The Tyrium the tour's gift row shows (GameApp's RewardRows).</summary>
+    const long TourGift = 100;
+
     public static void Map(WebApplication app, State s)
     {
-        // --- the wallet: it holds what the device brought, and never reports purchases, so no
-        // paid pack is ever offered or credited.
+        // --- the wallet: it holds what the device brought, won Tyrium and the tour gift, and never
+        // reports purchases, so no paid pack is ever offered or credited.
         app.On(s, "GET", "/api/wallet", c => !HasWallet(c) ? Api.No("wallet_none", 404)
             : Api.Ok(new { exists = c.Me.Wallet != null, units = c.Me.Wallet ?? 0, purchases = false }));
         app.On(s, "POST", "/api/wallet/import", c =>
@@ -38,12 +41,29 @@ static class Play
             s.Spend(c.Me, units, c.Body.S("reason") ?? "spend");
             return Api.Ok(new { units = c.Me.Wallet });
         });
-        // Won Tyrium and the tour gift are not credited: the wallet never rises above what the
-        // device imported, so an earn is refused with the balance the client then adopts, and the
-        // gift is answered as not granted.
-        app.On(s, "POST", "/api/wallet/earn", c => c.Me.Wallet == null ? Api.No("wallet_none", 404)
-            : Results.Json(new { error = "earn_refused", units = c.Me.Wallet }, Api.Json, statusCode: 403));
-        app.On(s, "POST", "/api/wallet/welcome", c => Api.No(c.Me.Wallet == null ? "wallet_none" : "gift_off", 503));
+        // Won Tyrium is credited once for a ticket this server handed the pilot (the proof is not
+        // checked: re-running the match is the real server's work); any other earn is refused with
+        // the balance, which the client then adopts.
+        app.On(s, "POST", "/api/wallet/earn", c =>
+        {
+            long units = c.Body.L("units");
+            var t = s.TicketOf(c.Me, c.Body.S("ticket"));
+            if (c.Me.Wallet == null) return Api.No("wallet_none", 404);
+            if (units <= 0 || t == null || t.Earned)
+                return Results.Json(new { error = "earn_refused", units = c.Me.Wallet }, Api.Json, statusCode: 403);
+            t.Earned = true;
+            s.Earn(c.Me, units, c.Body.S("reason") ?? "won");
+            return Api.Ok(new { units = c.Me.Wallet });
+        });
+        // The tour gift, once per account: its history row is what says it was given.
+        app.On(s, "POST", "/api/wallet/welcome", c =>
+        {
+            if (c.Me.Wallet == null) return Api.No("wallet_none", 404);
+            if (c.Me.History.Exists(h => h.Reason == "welcome"))
+                return Results.Json(new { error = "already", units = c.Me.Wallet }, Api.Json, statusCode: 409);
+            s.Earn(c.Me, TourGift * Tyrium.UnitsPerTyrium, "welcome");
+            return Api.Ok(new { units = c.Me.Wallet });
+        });
         // An undo gives back only what a recorded shop spend took.
         app.On(s, "POST", "/api/wallet/undo", c =>
         {
@@ -170,7 +190,6 @@ static class Play
     static IResult Ask(State s, Call c)
     {
         var topics = s.Guide();
-        if (topics.Count == 0) return Api.No("ask_offline", 503);
         var allowed = c.Me.Asks.Take(DateTime.UtcNow);
         if (allowed.Error != null)
         {

@@ -90,6 +90,8 @@ sealed class Relay
     DateTime _mayhemAt;
     readonly Dictionary<string, Match> _matches = new();
     readonly Dictionary<Player, Match> _matchOf = new();
+    /// <summary>Ended matches whose watchers are still behind the delay: fed until each one's feed is through.</summary>
+    readonly List<Match> _ended = new();
     /// <summary>Pilots whose match ended while they were away: they hear match.none when back.</summary>
     readonly HashSet<Player> _gone = new();
 
@@ -238,7 +240,7 @@ sealed class Relay
         if (!p.Hidden) Presence(p, false);
         foreach (var q in _queue.Where(q => q.Group.Any(g => g.Player == p)).ToList()) Unqueue(q, "");
         if (_mayhem.Remove(p)) MayhemState();
-        foreach (var m in _matches.Values) m.Watchers.RemoveAll(w => w.Player == p);
+        foreach (var m in _matches.Values.Concat(_ended)) m.Watchers.RemoveAll(w => w.Player == p);
         if (_matchOf.TryGetValue(p, out var match) && match.Present(p))
         {
             match.Away[p] = DateTime.UtcNow;
@@ -721,7 +723,7 @@ sealed class Relay
 
     void Leave(Player p)
     {
-        foreach (var w in _matches.Values) w.Watchers.RemoveAll(x => x.Player == p);
+        foreach (var w in _matches.Values.Concat(_ended)) w.Watchers.RemoveAll(x => x.Player == p);
         if (_matchOf.TryGetValue(p, out var m)) Leave(p, m);
     }
 
@@ -743,7 +745,7 @@ sealed class Relay
             _matchOf.Remove(p);
             if (m.Away.ContainsKey(p)) _gone.Add(p);
         }
-        foreach (var (w, _) in m.Watchers) Push(w, new { t = "watch.end" });
+        _ended.Add(m);
         if (m.Party != null && _parties.ContainsKey(m.Party.Id)) { m.Party.InMatch = false; PartyChanged(m.Party, false); }
         if (m.Lobby != null && m.Lobby.Match == m)
         {
@@ -776,19 +778,31 @@ sealed class Relay
         foreach (var m in _matches.Values.ToList())
         {
             if (m.ServerClock) Release(m, now, false);
-            if (m.Watchers.Count > 0)
-            {
-                int due = m.Feed.DueCount(Environment.TickCount64, m.Delay);
-                for (int i = 0; i < m.Watchers.Count; i++)
-                {
-                    var (w, sent) = m.Watchers[i];
-                    if (due <= sent) continue;
-                    Push(w, new { t = "watch.batch", log = Enumerable.Range(sent, due - sent).Select(k => m.Feed[k]) });
-                    m.Watchers[i] = (w, due);
-                }
-            }
+            Feed(m);
             if (m.Owners.All(o => m.Left.Contains(o) || (m.Away.TryGetValue(o, out var since) && (now - since).TotalSeconds > ResumeSeconds)))
                 End(m);
+        }
+        // A watcher of an ended match hears watch.end once the delay has let its whole feed through.
+        foreach (var m in _ended.ToList())
+        {
+            Feed(m);
+            foreach (var (w, _) in m.Watchers.Where(w => w.Sent >= m.Feed.Count)) Push(w, new { t = "watch.end" });
+            m.Watchers.RemoveAll(w => w.Sent >= m.Feed.Count);
+            if (m.Watchers.Count == 0) _ended.Remove(m);
+        }
+    }
+
+    /// <summary>Sends each watcher the part of the feed that the delay has let through since its last batch.</summary>
+    void Feed(Match m)
+    {
+        if (m.Watchers.Count == 0) return;
+        int due = m.Feed.DueCount(Environment.TickCount64, m.Delay);
+        for (int i = 0; i < m.Watchers.Count; i++)
+        {
+            var (w, sent) = m.Watchers[i];
+            if (due <= sent) continue;
+            Push(w, new { t = "watch.batch", log = Enumerable.Range(sent, due - sent).Select(k => m.Feed[k]) });
+            m.Watchers[i] = (w, due);
         }
     }
 

@@ -71,7 +71,7 @@ sealed class Ticket
     public bool Online;
     public DateTime Opened;
     public DateTime? Ended;
-    public bool Xp, Contributed, Donated;
+    public bool Xp, Contributed, Donated, Earned;
 }
 
 sealed class ChatLine
@@ -287,7 +287,7 @@ sealed class State
         catch (JsonException) { return new List<string>(); }
     }
 
-    /// <summary>The guide's topics (guide.&lt;name&gt;.title/.body) from the client's strings.csv.</summary>
+    /// <summary>The guide's topics (guide.&lt;name&gt;.title/.body) from the client's strings.csv, or its topic names.</summary>
     public List<(string Name, string Title, string Body)> Guide()
     {
         _guide ??= new GuideTopics(Resources);
@@ -296,19 +296,32 @@ sealed class State
 
     sealed class GuideTopics
     {
+        /// <summary>A copy of the topic names the game's guide lists (GuideScreen.Topics), used only
+        /// where strings.csv holds no guide rows: their keys then stand as title and text, as the
+        /// game shows them.</summary>
+        static readonly string[] Names =
+        {
+            "basics", "aim", "specials", "abilities", "heals", "terrain", "tanks", "modules",
+            "kits", "stats", "damage", "economy", "ranked", "medals", "looks", "clans", "pve"
+        };
+
         public readonly List<(string, string, string)> Topics = new();
 
         public GuideTopics(string resources)
         {
             string file = resources == null ? null : Path.Combine(resources, "Localization", "strings.csv");
-            if (file == null || !File.Exists(file)) return;
-            var table = TankTyrant.Localization.LocalizationTable.Parse(File.ReadAllText(file));
-            string lang = TankTyrant.Localization.LocalizationTable.FallbackLanguage;
-            foreach (string key in table.Keys.Where(k => k.StartsWith("guide.") && k.EndsWith(".title")))
+            if (file != null && File.Exists(file))
             {
-                string name = key.Substring(6, key.Length - 12);
-                Topics.Add((name, table.Get(lang, key), table.Get(lang, "guide." + name + ".body")));
+                var table = TankTyrant.Localization.LocalizationTable.Parse(File.ReadAllText(file));
+                string lang = TankTyrant.Localization.LocalizationTable.FallbackLanguage;
+                foreach (string key in table.Keys.Where(k => k.StartsWith("guide.") && k.EndsWith(".title")))
+                {
+                    string name = key.Substring(6, key.Length - 12);
+                    Topics.Add((name, table.Get(lang, key), table.Get(lang, "guide." + name + ".body")));
+                }
             }
+            if (Topics.Count == 0)
+                foreach (string name in Names) Topics.Add((name, "guide." + name + ".title", "guide." + name + ".body"));
         }
     }
 }
