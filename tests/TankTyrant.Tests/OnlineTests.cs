@@ -274,7 +274,7 @@ namespace TankTyrant.Tests
         }
 
         /// <summary>A player run whose output is read while it runs.</summary>
-        private sealed class Live : IDisposable
+        internal sealed class Live : IDisposable
         {
             private readonly StringBuilder _output = new();
             public readonly Process Process;

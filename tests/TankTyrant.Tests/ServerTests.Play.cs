@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using TankTyrant.Meta;
 using TankTyrant.Presentation.Game;
 using UnityEngine;
@@ -120,12 +121,89 @@ namespace TankTyrant.Tests
         }
 
         [Fact]
-        public void TheAskChatWithoutTheGuidesTextsHoldsTheQuestionThenSaysTheHelperIsBusy()
+        public void TheAskChatAnswersAQuestionWithItsTopicAndOneNamingNoTopicWithTheTopicList()
         {
             using var server = new ServerRun();
-            // strings.csv ships no guide texts for the helper to answer from, so it is offline.
-            Play(server, Pilot(server, "Gale"), ToTheHub + "clickat 1246 30\nwait 1\nclick MENU.HELP\nwait 2\nclickat 800 743\n"
-                + "type how do I aim\nclick ASK.SEND\nwait 5\nexpect how do I aim\nexpect ask.moment\nwait 160\nexpect ask.busy_later\n");
+            // The helper paces each pilot's questions five seconds apart, so each question is another pilot's.
+            const string ask = ToTheHub + "clickat 1246 30\nwait 1\nclick MENU.HELP\nwait 2\nclickat 800 743\ntype {0}\nclick ASK.SEND\n"
+                + "until {1} 30\n";
+            Play(server, Pilot(server, "Gale"), string.Format(ask, "how do I aim", "guide.aim.body"));
+            Play(server, Pilot(server, "Gill"), string.Format(ask, "what now", "guide.pve.title"));
+        }
+
+        [Fact]
+        public void APilotAtTheTourEndIsGivenItsTyriumGiftOnce()
+        {
+            using var server = new ServerRun();
+            string data = Pilot(server, "Jade");
+            // The stamp that the tour's end leaves, whatever its path was.
+            Further(data, ("GiftsReceived", new JsonArray("onboarding_done")));
+            Play(server, data, ToTheHub + "expect rewards.tour_tyrium\nexpect 100.00\nclick RESULT.OK\nwait 1\n");
+            var run = Play(server, data, ToTheHub + "wait 2\nexpect 100.00\nscreen\n");
+            Assert.DoesNotContain("rewards.tour_tyrium", run.Output);
+            var history = Ask(server.Url, "/api/wallet/history", Profile(data))["rows"].AsArray();
+            Assert.Equal(100 * Tyrium.UnitsPerTyrium, (long)Assert.Single(history, r => (string)r["reason"] == "welcome")["units"]);
+        }
+
+        [Fact]
+        public void TyriumWonInATicketedMatchStaysWithItsPilotAndTheWalletListsIt()
+        {
+            using var server = new ServerRun("--BotsAfter=5");
+            // Two pilots queue for a 2v2 with bots and are seated on opposite sides, so one of them wins
+            // (a draw pays both); back in the lobby the win is passed on with the match's ticket.
+            string[] data = { Pilot(server, "Kite"), Pilot(server, "Lynx") };
+            foreach (string d in data) Further(d, ("OnboardingState", 2), ("HintsOff", true));
+            string script = ToTheHub + "click HUB.TO_BATTLE\nwait 1\nclick battle.pvp\nwait 1\nclick 2V2\nclick QUEUE.FIND\nuntil HUD.EMOTES 60\n"
+                + string.Concat(Enumerable.Repeat("until hud.your_turn|RESULT 120\nhold Space 1.3\n", 60))
+                + "until RESULT 60\nscreen\nclick RESULT.FOUND_OK|result.scoreboard\nwait 1\nclick RESULT.LOBBY\nwait 3\n";
+            var runs = Task.WhenAll(data.Select(d => Task.Run(() => Play(server, d, script)))).Result;
+
+            var winner = Profile(data[Array.FindIndex(runs, r => r.Output.Contains("result.victory"))]);
+            long units = (long)winner["Tyrium"] * Tyrium.UnitsPerTyrium + (long)winner["TyriumFraction"];
+            Assert.True(units > 0);
+            var history = Ask(server.Url, "/api/wallet/history", winner)["rows"].AsArray();
+            Assert.Equal(units, (long)Assert.Single(history, r => (string)r["reason"] == "won")["units"]);
+        }
+
+        [Fact]
+        public void AStreamerWatchingBehindADelaySeesItsLobbysMatchToTheEndThatItsPlayersSaw()
+        {
+            using var server = new ServerRun();
+            string[] names = { "Oriel", "Pavo", "Quoll", "Rhea", "Saker" };
+            var data = Task.WhenAll(names.Select(n => Task.Run(() => Pilot(server, n)))).Result;
+            foreach (string d in data) Further(d, ("MatchesPlayed", 50), ("OnboardingState", 2));
+            // The streamer links a channel, opens a lobby it runs without playing, draws two teams of two
+            // from the four who joined by its code and starts. It then watches, with a screen after each
+            // 1.4 s of play, so the last one before its view closes shows where its match ended.
+            string streamer = "wait 12\nclick MENU.SETTINGS\nwait 1\nclick SETTINGS.TAB.ST\nwait 2\nclick STREAMER.SET.LINK\n"
+                + "until streamer.set.approved 30\nclick MENU.BACK\nwait 2\nclick MENU.PLAY\nwait 2\nclick HUB.TO_BATTLE\nwait 1\n"
+                + "click battle.stream\nwait 1\nclick STREAMER.SET.HOST_ON\nclick STREAMER.SET.INVITE_MAKE\nwait 2\nclickat 864 365\n"
+                + "clickat 802 369\nwait 1\nclick STREAMER.SET.OPEN\nwait 2\nscreen\n"
+                + string.Concat(names.Skip(1).Select(n => "until " + n + " 120\n")) + "wait 4\nclick STREAMER.SET.LUCKY_D\n"
+                + "until streamer.set.drawn 30\nwait 4\nwheel 620 500 10\nwait 1\nclick STREAMER.SET.START_AB\nuntil spectate.watching 60\n"
+                + string.Concat(Enumerable.Repeat("until !hud.waiting_for 300\nwait 1.4 hud.waiting_for\nscreen\n", 400));
+            using var host = new OnlineTests.Live(GameRun.Start(data[0], streamer, server.Url));
+            string lobby = host.WaitFor(new Regex(@"streamer\.set\.code\n.*  (\w{6})\n"));
+            var me = Profile(data[0]);
+            var set = new HttpRequestMessage(HttpMethod.Post, server.Url + "/api/streamers/lobbies/" + lobby + "/settings")
+                { Content = new StringContent("{\"spectatorDelay\":15}", Encoding.UTF8, "application/json") };
+            set.Headers.Add("Authorization", $"Bearer {me["ServerPlayerId"]}:{me["ServerSecret"]}");
+            Assert.True(Http.Send(set).IsSuccessStatusCode);
+            string player = ToTheHub + "clickat 1246 30\nwait 1\nclick STREAMER.JOIN_BUTTON\nwait 1\nclickat 565 352\ntype " + lobby
+                + "\nclick STREAMER.JOIN\nuntil HUD.EMOTES 180\n" + string.Concat(Enumerable.Repeat("until hud.your_turn|RESULT 120\nhold Space 1.3\n", 60))
+                + "until RESULT 60\nscreen\n";
+            var runs = Task.WhenAll(data.Skip(1).Select(d => Task.Run(() => Play(server, d, player)))).Result;
+            var watched = host.End();
+
+            // The streamer's last screen of the match shows a side all knocked out, and none of the pilots
+            // whom the players' scoreboards show knocked out still in the turn order.
+            var knocked = runs.Select(r => Regex.Matches(r.Output, @"  (\S+) KO  ").Select(m => m.Groups[1].Value).ToHashSet()).ToList();
+            Assert.NotEmpty(knocked[0]);
+            Assert.All(knocked, k => Assert.True(k.SetEquals(knocked[0])));
+            int last = watched.Output.LastIndexOf("spectate.watching");
+            string end = watched.Output[watched.Output.LastIndexOf("spectate.watching", last - 1)..last];
+            Assert.Matches(@"  0 / [\d,]+\n", end);
+            Assert.Empty(Regex.Matches(end, @"  (\S+)\n.*  hud\.delay").Select(m => m.Groups[1].Value).Where(knocked[0].Contains));
         }
 
         [Fact]
