@@ -603,7 +603,8 @@ sealed class Relay
         };
         string refusal = SpectatorRules.Check(facts);
         if (refusal != null) { Error(p, refusal); return; }
-        m.Watchers.RemoveAll(w => w.Player == p);
+        // A feed still running out behind its delay gives way: its watch.end would close this one.
+        foreach (var x in _ended.Append(m)) x.Watchers.RemoveAll(w => w.Player == p);
         m.Watchers.Add((p, 0));
         Push(p, new { t = "watch.start", match = m.Id, settings = m.Settings, delay = m.Delay });
     }
