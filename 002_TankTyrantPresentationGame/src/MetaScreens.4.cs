@@ -308,10 +308,7 @@ namespace TankTyrant.Presentation.Game
                     .Where(it => !slot.StartsWith("body")
                                  && it.blobEye == TankTyrant.Meta.LookPacks.AvatarId(_profile.Avatar.Body, false)
                                  && (!owned || NoobOwns(new LookEntry { Slot = slot, Id = it.id, Color = it.defaultColor })))
-                    // Rank, clan, event, training, founder and supporter pieces are earned, never sold
-                    // one by one: they are listed only once owned.
-                    .Where(it => !TankTyrant.Meta.Cosmetics.RankRewards.Contains(slot + "/" + it.id)
-                                 || TankTyrant.Meta.Cosmetics.Owns(_profile, slot, it.id))
+                    .Where(it => Listed(slot, it.id))
                     .Select(it => new LookEntry { Slot = slot, Id = it.id, Name = ChibiName(it),
                         Rarity = it.rarity, Price = it.price, Item = it, Color = it.defaultColor })
                     .OrderBy(e => e.Price).ToList();
@@ -319,22 +316,21 @@ namespace TankTyrant.Presentation.Game
             // Category indexes map through the visible kind ids. Kind 6 lists nothing. Any kind
             // not handled in the switch falls through to paint.
             int kind = MiscKindIds.ElementAtOrDefault(category);   // the 'Eigen look' strip
-            // Rank and clan rewards are listed only once won: they are never sold here.
             if (kind == 6) return new System.Collections.Generic.List<LookEntry>();
             switch (kind)
             {
                 case 0:
-                    return BrulArt.Flags.Where(f => !owned && !TankTyrant.Meta.Cosmetics.RankRewards.Contains("vlag/" + f.id) || NoobOwns(new LookEntry { Slot = "vlag", Id = f.id }))
+                    return BrulArt.Flags.Where(f => (!owned || NoobOwns(new LookEntry { Slot = "vlag", Id = f.id })) && Listed("vlag", f.id))
                         .Select(f => new LookEntry { Slot = "vlag", Id = f.id, Name = BrulArt.FlagName(f.id),
                             Rarity = f.rarity, Price = f.price, Picture = BrulArt.Texture(f.icon) })
                         .ToList();
                 case 1:
-                    return BrulArt.Stickers.Where(s => !owned && !TankTyrant.Meta.Cosmetics.RankRewards.Contains("sticker/" + s.id) || NoobOwns(new LookEntry { Slot = "sticker", Id = s.id }))
+                    return BrulArt.Stickers.Where(s => (!owned || NoobOwns(new LookEntry { Slot = "sticker", Id = s.id })) && Listed("sticker", s.id))
                         .Select(s => new LookEntry { Slot = "sticker", Id = s.id, Name = BrulArt.StickerName(s),
                             Rarity = s.rarity, Price = s.price, Picture = BrulArt.Texture(s.file) })
                         .ToList();
                 case 2: case 3:
-                    return BrulArt.Diversen.Where(d => !owned && !TankTyrant.Meta.Cosmetics.RankRewards.Contains("div/" + d.id) || NoobOwns(new LookEntry { Slot = "div", Id = d.id }))
+                    return BrulArt.Diversen.Where(d => (!owned || NoobOwns(new LookEntry { Slot = "div", Id = d.id })) && Listed("div", d.id))
                         .Select(d => new LookEntry { Slot = "div", Id = d.id, Name = BrulArt.DivName(d),
                             Rarity = d.rarity, Price = d.price, Picture = BrulArt.Texture(d.icon), Pet = d.IsPet })
                         .ToList();
@@ -371,6 +367,12 @@ namespace TankTyrant.Presentation.Game
         }
         static string BonusHex(LookEntry e) => e != null && ChibiSets.IsCreditsPiece(KeyOf(e))
             ? "#FFD24A" : "#87CEEB";
+
+        /// <summary>Rank, clan, event, training, founder and supporter pieces are earned, never sold one by
+        /// one: the shop lists them only once owned.</summary>
+        bool Listed(string slot, string id)
+            => !TankTyrant.Meta.Cosmetics.RankRewards.Contains(TankTyrant.Meta.Cosmetics.Key(slot, id))
+               || TankTyrant.Meta.Cosmetics.Owns(_profile, slot, id);
 
         /// <summary>Whether the player owns this shop entry.</summary>
         bool NoobOwns(LookEntry e)
