@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using System.Threading;
 
 namespace TankTyrant.Tests
@@ -76,6 +77,14 @@ namespace TankTyrant.Tests
 
         /// <summary>The game's saved profile in that data folder.</summary>
         public static string Profile(string data) => File.ReadAllText(Path.Combine(data, "player", "profile.json"));
+
+        /// <summary>Sets saved fields of the pilot in that data folder, as a pilot further along has them.</summary>
+        public static void Further(string data, params (string Field, JsonNode Value)[] fields)
+        {
+            var profile = JsonNode.Parse(Profile(data));
+            foreach (var (field, value) in fields) profile[field] = value;
+            File.WriteAllText(Path.Combine(data, "player", "profile.json"), profile.ToJsonString());
+        }
     }
 
     /// <summary>The game server's stand-in (stubs/GameServer) on a free loopback port, for one test class.</summary>

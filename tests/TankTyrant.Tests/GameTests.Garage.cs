@@ -192,6 +192,7 @@ namespace TankTyrant.Tests
         public void APetBoughtForCreditsIsWornAndADeckThePilotCannotPayIsRefused()
         {
             string data = PilotAtTheMenu();
+            GameRun.Further(data, ("Credits", 50_000));     // enough for the pet, not the deck, whatever the hub's first visit pays
             // The pets tab lists the deck pieces too: the pet at 10,000, a deck at 100,000.
             var run = GameRun.Play(data, ToHub + "click NAV.SHOP\nwait 1\nclick SHOP.TANKLOOK\nclick LOOK.PETS\nwait 1\nscreen\n"
                 + "click 10,000 CR\nhold Enter 1\nwait 1\nexpect NOOB.WORN\nclick 100,000 CR\nhold Enter 1\nwait 1\n"
@@ -210,7 +211,7 @@ namespace TankTyrant.Tests
         public void ARankSetBoughtAtCadetPutsItsPiecesInTheWardrobe()
         {
             string data = PilotAtTheMenu();
-            Further(data, "Credits", 335_000);     // the rank set's pieces sold for credits (the helm and tunic want Tyrium)
+            GameRun.Further(data, ("Credits", 335_000));     // the rank set's pieces sold for credits (the helm and tunic want Tyrium)
             var run = GameRun.Play(data, ToHub + "click NAV.SHOP\nwait 1\nclick NOOB.SETS\nwait 1\nclickat 383 430\nhold Enter 1\nwait 1\n"
                 + "click SHOP.AVATAR\nwait 1\nclickat 1129 89\nwait 1\nclickat 150 172\ntype cadet\nwait 0.5\nexpect chibi.item.onder.pve_cadet_broek\n");
             Assert.True(run.Exit == 0, run.ToString());

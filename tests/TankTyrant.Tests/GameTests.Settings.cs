@@ -21,16 +21,8 @@ namespace TankTyrant.Tests
         {
             string data = GameRun.NewData();
             GameRun.Play(data, PilotCard.Replace("create.casual", style));
-            Further(data, "WelcomeSeen", "alpha");
+            GameRun.Further(data, ("WelcomeSeen", "alpha"));
             return data;
-        }
-
-        /// <summary>Sets a saved field of the pilot as a pilot further along has it.</summary>
-        private static void Further(string data, string field, System.Text.Json.Nodes.JsonNode value)
-        {
-            var profile = System.Text.Json.Nodes.JsonNode.Parse(GameRun.Profile(data));
-            profile[field] = value;
-            File.WriteAllText(Path.Combine(data, "player", "profile.json"), profile.ToJsonString());
         }
 
         /// <summary>From the title's menu to a match vs bots; the hub's first visit of the day shows the chests first.</summary>

@@ -59,11 +59,7 @@ namespace TankTyrant.Tests
         {
             string data = GameRun.NewData();
             Ok(GameRun.Play(data, string.Format(NewPilot, name), _url));
-            var profile = JsonNode.Parse(GameRun.Profile(data));
-            profile["MatchesPlayed"] = 50;
-            profile["OnboardingState"] = Onboarding.Done;
-            profile["CloudVersion"] = 1000;
-            File.WriteAllText(Path.Combine(data, "player", "profile.json"), profile.ToJsonString());
+            GameRun.Further(data, ("MatchesPlayed", 50), ("OnboardingState", Onboarding.Done), ("CloudVersion", 1000));
             return data;
         }))).Result;
 
@@ -149,9 +145,7 @@ namespace TankTyrant.Tests
             // Each leader (after earning a clan's price) founds a clan and invites two pilots by their codes.
             Task.WaitAll(new[] { 0, 3 }.Select(l => Task.Run(() =>
             {
-                var profile = JsonNode.Parse(GameRun.Profile(data[l]));
-                profile["Credits"] = 150000;
-                File.WriteAllText(Path.Combine(data[l], "player", "profile.json"), profile.ToJsonString());
+                GameRun.Further(data[l], ("Credits", 150000));
                 string script = toTheClan + "clickat 220 197\ntype Clan " + names[l] + "\nclickat 520 197\ntype C" + names[l].Substring(0, 2).ToUpperInvariant()
                     + "\nclick CLAN.CREATE_COST\nhold Return 1\nwait 2\n";
                 foreach (int m in new[] { l + 1, l + 2 })

@@ -43,12 +43,7 @@ namespace TankTyrant.Tests
         /// start send this copy up instead of taking the server's.
         /// </summary>
         private static void Further(string data, params (string Field, JsonNode Value)[] fields)
-        {
-            var profile = Profile(data);
-            foreach (var (field, value) in fields) profile[field] = value;
-            profile["CloudVersion"] = 1000;
-            File.WriteAllText(Path.Combine(data, "player", "profile.json"), profile.ToJsonString());
-        }
+            => GameRun.Further(data, [.. fields, ("CloudVersion", 1000)]);
 
         /// <summary>A pilot with that many PvE points who founded a clan (after earning its price).</summary>
         private string ClanFounder(string name, int points, string clan, string tag)
