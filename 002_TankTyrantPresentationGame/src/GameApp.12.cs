@@ -325,9 +325,12 @@ namespace TankTyrant.Presentation.Game {
             bool last = _tourStep == TourSteps.Length - 1;
             if (TourNext(box).Contains(e.mousePosition)) {
                 GameAudio.Play("klik", 0.5f);
-                // On the last step Next ends the tour; Close is not offered there.
-                if (last) _tourStep = -1;
-                else {
+                // On the last step Next finishes the tour for good (its gift is then due); Close is not offered there.
+                if (last) {
+                    _tourStep = -1;
+                    Onboarding.Finish(_profile);
+                    ProfileStore.Save(_profile);
+                } else {
                     _tourStep++;
                     Navigate(TourSteps[_tourStep].Item1);
                 }

@@ -136,9 +136,10 @@ namespace TankTyrant.Tests
         {
             using var server = new ServerRun();
             string data = Pilot(server, "Jade");
-            // The stamp that the tour's end leaves, whatever its path was.
-            Further(data, ("GiftsReceived", new JsonArray("onboarding_done")));
-            Play(server, data, ToTheHub + "expect rewards.tour_tyrium\nexpect 100.00\nclick RESULT.OK\nwait 1\n");
+            // The guided tour from the guide's basics, Next through its twelve steps to Finish, which ends on the hub.
+            Play(server, data, ToTheHub + "clickat 1246 30\nwait 1\nclick MENU.HELP\nwait 1\nclick GUIDE.BASICS.TITLE\nclick TOUR.TITLE\n"
+                + string.Concat(Enumerable.Repeat("wait 0.5\nclick TUTORIAL.NEXT\n", 11)) + "wait 0.5\nclick TOUR.FINISH\nwait 2\n"
+                + "expect rewards.tour_tyrium ◆ 100\nexpect 100.00\nclick RESULT.OK\nwait 1\n");
             var run = Play(server, data, ToTheHub + "wait 2\nexpect 100.00\nscreen\n");
             Assert.DoesNotContain("rewards.tour_tyrium", run.Output);
             var history = Ask(server.Url, "/api/wallet/history", Profile(data))["rows"].AsArray();
