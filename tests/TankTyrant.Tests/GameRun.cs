@@ -42,11 +42,14 @@ namespace TankTyrant.Tests
             return new Result { Exit = p.ExitCode, Output = output, Errors = err.Result };
         }
 
-        /// <summary>Starts the game on the script and leaves it running; the caller reads its output.</summary>
+        /// <summary>
+        /// Starts the game on the script (with none, on the commands the caller writes to its standard input) and
+        /// leaves it running; the caller reads its output.
+        /// </summary>
         public static Process Start(string data, string script, string server = null, params string[] gameArgs)
         {
             string scriptFile = Path.Combine(data, "script.txt");
-            File.WriteAllText(scriptFile, script);
+            if (script != null) File.WriteAllText(scriptFile, script);
             var psi = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardOutput = true,
@@ -65,13 +68,13 @@ namespace TankTyrant.Tests
             // The player's own switches (--mobile, --screen WxH) go before the script, the game's arguments after it.
             bool[] own = gameArgs.Select((a, k) => a.StartsWith("--") || (k > 0 && gameArgs[k - 1] == "--screen")).ToArray();
             for (int k = 0; k < gameArgs.Length; k++) if (own[k]) psi.ArgumentList.Add(gameArgs[k]);
-            psi.ArgumentList.Add(scriptFile);
+            if (script != null) psi.ArgumentList.Add(scriptFile);
             for (int k = 0; k < gameArgs.Length; k++) if (!own[k]) psi.ArgumentList.Add(gameArgs[k]);
             psi.Environment["HOME"] = Path.Combine(data, "home");
             psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(data, "config");
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(data, "share");
             var p = Process.Start(psi);
-            p.StandardInput.Close();
+            if (script != null) p.StandardInput.Close();
             return p;
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace TankTyrant.Tests
@@ -85,11 +86,23 @@ namespace TankTyrant.Tests
             string data = PilotAtTheMenu();
             // Abe on team A, a second player named on team B (its default name, 16 characters at most, cleared
             // first), no bots; each human turn opens with the hand-over, which names the player.
-            var run = GameRun.Play(data, ToTheBattleWindow + "click battle.local\nexpect LOCAL.TEAMS\n"
+            using var game = new OnlineTests.Live(GameRun.Start(data, null));
+            var input = game.Process.StandardInput;
+            input.Write(ToTheBattleWindow + "click battle.local\nexpect LOCAL.TEAMS\n"
                 + "clickat 394 401\n" + string.Concat(Enumerable.Repeat("key Backspace\n", 16))
-                + "type Bob\nclick MENU.START\nwait 30 LOCAL.TURN\nscreen\nkey Tab\n"
-                + "wait 2\nwait 60 LOCAL.TURN\nscreen\nexpect hud.your_turn\nkey Escape\nwait 1\nclick LOCAL.QUIT\nwait 1\n"
+                + "type Bob\nclick MENU.START\nwait 30 LOCAL.TURN\nscreen\n");
+            // The turn goes to the lowest delay, which a skip may leave with the same player: Tab at each
+            // hand-over (a few at most) until Bob's.
+            for (int handovers = 1; handovers < 6; handovers++)
+            {
+                input.Write("key Tab\nwait 2\nwait 60 LOCAL.TURN\nscreen\n");
+                input.Flush();
+                if (game.WaitFor(new Regex(@"^(?:[\s\S]*?LOCAL\.TURN (\w+)){" + (handovers + 1) + "}")) == "BOB") break;
+            }
+            input.Write("expect LOCAL.TURN BOB\nexpect hud.your_turn\nkey Escape\nwait 1\nclick LOCAL.QUIT\nwait 1\n"
                 + "expect HUB.TO_BATTLE\n");
+            input.Close();
+            var run = game.End();
             Assert.True(run.Exit == 0, run.ToString());
             Assert.Contains("Abe", run.Output);
             Assert.Contains("LOCAL.TURN BOB", run.Output);
