@@ -192,7 +192,7 @@ namespace TankTyrant.Tests
         public void APetBoughtForCreditsIsWornAndADeckThePilotCannotPayIsRefused()
         {
             string data = PilotAtTheMenu();
-            GameRun.Further(data, ("Credits", 50_000));     // enough for the pet, not the deck, whatever the hub's first visit pays
+            GameRun.Further(data, ("Credits", 30_000));     // enough for the pet, not the deck, with the most the first chests pay (64,000)
             // The pets tab lists the deck pieces too: the pet at 10,000, a deck at 100,000.
             var run = GameRun.Play(data, ToHub + "click NAV.SHOP\nwait 1\nclick SHOP.TANKLOOK\nclick LOOK.PETS\nwait 1\nscreen\n"
                 + "click 10,000 CR\nhold Enter 1\nwait 1\nexpect NOOB.WORN\nclick 100,000 CR\nhold Enter 1\nwait 1\n"
