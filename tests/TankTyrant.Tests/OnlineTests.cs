@@ -181,12 +181,13 @@ namespace TankTyrant.Tests
         public void ThreePilotsSignUpForMayhemPlayItsWavesAndAgreeOnTheRanking()
         {
             var data = Veterans("Wisp", "Xeno", "Yarrow");
-            // Each wave its pilot aims straight up and drops a short shot on itself, which ends a round of
-            // three within two minutes (the wind can carry the shots off for thirty waves and more). A pilot
-            // that is behind the clock, or watching, waits longer for the result.
+            // Each wave its pilot aims straight up and drops a short shot on itself, which mostly ends a round of
+            // three within two minutes (the wind can carry the shots off for eighty waves and more, and a pilot
+            // whose waves ran out would be kicked as idle). A pilot that is behind the clock, or watching, waits
+            // longer for the result.
             string wave = "until mayhem.aiming|RESULT 60\nhold UpArrow 2\nhold Space 0.4\nuntil mayhem.in_air|mayhem.landing|mayhem.next_wave|RESULT 60\n";
             string script = ToTheHub + "click HUB.TO_BATTLE\nwait 1\nclick battle.pvp\nwait 1\nclick BATTLE.MAYHEM\nuntil MAYHEM.SIGN_UP 30\n"
-                + "click MAYHEM.SIGN_UP\nuntil HUD.EMOTES 60\n" + string.Concat(Enumerable.Repeat(wave, 80))
+                + "click MAYHEM.SIGN_UP\nuntil HUD.EMOTES 60\n" + string.Concat(Enumerable.Repeat(wave, 160))
                 + "until RESULT 180\nclick MAYHEM.FULL_RANKING\nwait 1\nscreen\n";
             var runs = Together(data.Select(d => (d, script)).ToArray());
 
