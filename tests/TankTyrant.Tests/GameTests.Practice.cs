@@ -96,7 +96,6 @@ namespace TankTyrant.Tests
             for (int handovers = 1; handovers < 6; handovers++)
             {
                 input.Write("key Tab\nwait 2\nwait 60 LOCAL.TURN\nscreen\n");
-                input.Flush();
                 if (game.WaitFor(new Regex(@"^(?:[\s\S]*?LOCAL\.TURN (\w+)){" + (handovers + 1) + "}")) == "BOB") break;
             }
             input.Write("expect LOCAL.TURN BOB\nexpect hud.your_turn\nkey Escape\nwait 1\nclick LOCAL.QUIT\nwait 1\n"
