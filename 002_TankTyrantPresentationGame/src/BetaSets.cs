@@ -32,6 +32,7 @@ namespace TankTyrant.Presentation.Game
             if (set == null) return false; // catalogue out of date — nothing sells yet anyway
             // The phase is recorded only after the set is known to exist, so a profile never lists
             // a phase without the set having been found.
+            p.GiftedCosmetics ??= new System.Collections.Generic.List<string>();
             p.EventSets.Add(Phase);
             foreach (var item in set.items)
             {
