@@ -287,11 +287,11 @@ namespace TankTyrant.Presentation.Game
             // contents.
             if (footprint == 0)
                 return;
-            _mesh.SetVertices(_verts, 0, footprint * 4,
+            _mesh.SetVertices(_verts, 0, MaxQuads * 4,
                 UnityEngine.Rendering.MeshUpdateFlags.DontRecalculateBounds);
-            _mesh.SetColors(_colors, 0, footprint * 4,
+            _mesh.SetColors(_colors, 0, MaxQuads * 4,
                 UnityEngine.Rendering.MeshUpdateFlags.DontRecalculateBounds);
-            _mesh.SetUVs(0, _uvs, 0, footprint * 4,
+            _mesh.SetUVs(0, _uvs, 0, MaxQuads * 4,
                 UnityEngine.Rendering.MeshUpdateFlags.DontRecalculateBounds);
         }
 
