@@ -21,8 +21,8 @@ namespace TankTyrant.Presentation.Game
                 UiKit.Text(new Rect(r.x + inset, r.y, r.width - inset, inset), name, 24, TextAnchor.MiddleLeft, Color.white);
                 if (!showId) return;
                 // In the stacked layout the name takes its own line above, so the id box is
-                // redrawn as a 34 px strip from the same top edge.
-                r = new Rect(r.x, r.y, r.width, 34f);
+                // redrawn as a 34 px strip below that line.
+                r = new Rect(r.x, r.y + inset, r.width, 34f);
             }
             else if (string.IsNullOrEmpty(_profile.ClanTag))
                 UiKit.Text(new Rect(r.x + inset, r.y, nameW - inset, r.height), name, 24, TextAnchor.MiddleLeft, Color.white);
