@@ -361,6 +361,9 @@ namespace TankTyrant.Presentation.Game
                      p.PilotNumber = 0;
                      p.CloudVersion = 0;
                      p.CloudDirty = false;
+                     p.PendingOps?.Clear();
+                     p.PendingBatch = "";
+                     p.PendingBatchCount = 0;
                      p.PendingTicket = p.PendingProof = null;
                      p.PendingTyrium = 0;
                      Tyrium.SetUnits(p, 0);
