@@ -97,7 +97,7 @@ namespace TankTyrant.Presentation.Game
 
             DrawBreakdown(new Rect(area.x, area.y, area.width, breakdownH), record, breakLines, profile, time);
             DrawScoreboard(new Rect(area.x, area.y + breakdownH + 10f, area.width,
-                area.height - breakdownH - 10f), record.Players, time);
+                area.height - breakdownH - 10f), players, time);
         }
 
         /// When the whole report has finished appearing.
