@@ -89,16 +89,18 @@ namespace TankTyrant.Presentation.Game
             {
                 0 => BrulArt.Flags.Where(f => f.category != "clan").Select(f => (f.id, BrulArt.FlagName(f.id), f.icon, f.rarity, f.price, 0)),
                 1 => BrulArt.Stickers.Where(s => s.category != "clan").Select(st => (st.id, BrulArt.StickerName(st), st.file, st.rarity, st.price, BrulArt.StickerLuck(st.id))),
-                _ => BrulArt.Diversen.Where(d => clan ? !d.IsPet : !d.IsDeck).Select(d => (d.id, BrulArt.DivName(d), d.icon, d.rarity, d.price, ChibiSets.DivLuck(d))),
+                _ => BrulArt.Diversen.Where(d => kind == 3 ? d.IsPet : !d.IsPet).Select(d => (d.id, BrulArt.DivName(d), d.icon, d.rarity, d.price, ChibiSets.DivLuck(d))),
             };
             string setSlot = kind == 0 ? "vlag"
                      : kind == 1 ? "sticker" : "div";
-            // Filters run in order: set pieces only, then country vs fun (deck vs pet for kinds
-            // 2/3), then a case-insensitive name search. The result is sorted by price, then by
+            // Filters run in order: set pieces only, then the chosen category on the deck tab,
+            // then country vs fun for flags and stickers (the content already splits deck from
+            // pet), then a case-insensitive name search. The result is sorted by price, then by
             // name in the current culture.
             var entries = content
                 .Where(c => !_onlySets || ChibiSets.SetOf(setSlot + "/" + c.id) != null)   // alleen setstukken
-                .Where(c => (clan ? BrulArt.DivKind(c.id) : BrulArt.DivisionKind(setSlot + "/" + c.id)) == _lookCountries)   // clan: deck/pet; lokaal: land vs. fun
+                .Where(c => kind != 2 || _divCategory == null || BrulArt.Diversen.Any(d => d.id == c.id && d.category == _divCategory))
+                .Where(c => clan || BrulArt.DivisionKind(setSlot + "/" + c.id) == _lookCountries)   // lokaal: land vs. fun
                 .Where(c => filter.Length == 0 || c.name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
                 .OrderBy(c => c.price).ThenBy(c => c.name, StringComparer.CurrentCulture).ToList();
             // Eigen clanvlag als eerste stuk op het vlaggen- en stickertabblad.
