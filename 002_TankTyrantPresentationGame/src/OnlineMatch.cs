@@ -76,6 +76,7 @@ namespace TankTyrant.Presentation.Game
                     flags = p.Flags.Select(f => f ?? "").ToArray(),
                     stickers = p.Stickers.Select(f => f ?? "").ToArray(),
                     deck = p.Deck, pet = p.Pet, hullPaint = p.HullPaint, barrelPaint = p.BarrelPaint,
+                    incognito = p.Incognito,
                     trail = p.Trail, impact = p.Impact, kill = p.Kill, projectile = p.Projectile, sign = p.Sign,
                     human = p.Human, legend = p.Legend, honour = p.Honour ?? ""
                 };
