@@ -213,14 +213,14 @@ namespace TankTyrant.Presentation.Game
         {
             var full = Texture(file, id);
             if (full == null || original == null) return original;
-            // The pivot is part of the key because one file may be cut into sprites with different
-            // anchors.
-            var key = file + "|" + id + "|" + original.pivot;
+            // The rect and the pivot are part of the key because one file may be cut into several
+            // sprites with different anchors.
+            var key = file + "|" + id + "|" + original.rect + "|" + original.pivot;
             if (PaintedSprites.TryGetValue(key, out var hit) && hit) return hit;
             // Sprite.Create takes a normalised pivot. A pivot of (32, 16) in a 64×32 rect becomes
             // (0.5, 0.5).
             var pivot = new Vector2(original.pivot.x / original.rect.width, original.pivot.y / original.rect.height);
-            return PaintedSprites[key] = UnityEngine.Sprite.Create(full, new Rect(0, 0, full.width, full.height), pivot, original.pixelsPerUnit);
+            return PaintedSprites[key] = UnityEngine.Sprite.Create(full, original.rect, pivot, original.pixelsPerUnit);
         }
 
         /// <summary>
