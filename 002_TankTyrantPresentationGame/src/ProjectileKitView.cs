@@ -214,6 +214,7 @@ public sealed class ProjectileKitView
             s.Flame.transform.position = at - back;
             s.Flame.transform.rotation = rot;
         }
+        else s.Flame.enabled = false;
         // 207.2: the flare is ONE sprite: a soft bright core whose size wavers, in the fragment's
         // colour at the kit's alpha.
         if (!string.IsNullOrEmpty(kit.flare))
@@ -226,6 +227,7 @@ public sealed class ProjectileKitView
             s.Flare.transform.rotation = rot;
             s.Flare.color = new Color(s.Tint.r, s.Tint.g, s.Tint.b, kit.flareAlpha);
         }
+        else s.Flare.enabled = false;
 
         // Record the path it has flown, kept by time for as long as the streak may need it.
         s.Path.Add((at, _time));
