@@ -168,7 +168,7 @@ namespace TankTyrant.Presentation.Game
 
             // The rider, dressed from the pilot's avatar on an 800x1120 poster standing on the
             // rider slot.
-            if (look != null)
+            if (look != null && side.rider != null)
             {
                 // The rider is placed by the rider slot. Px adds the bob, so the rider moves up
                 // and down with the tank.
