@@ -159,7 +159,7 @@ namespace TankTyrant.Presentation.Platform
             // The look is only taken after the tiers are accepted, so a refused code changes
             // nothing.
             if (p2.look != null) p.Avatar = p2.look;
-            if (!string.IsNullOrWhiteSpace(p2.name)) p.PlayerName = null;
+            if (!string.IsNullOrWhiteSpace(p2.name)) p.PlayerName = p2.name;
             return null;
         }
     }
