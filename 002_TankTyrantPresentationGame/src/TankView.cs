@@ -247,6 +247,12 @@ namespace TankTyrant.Presentation.Game
             foreach (var p in _wreckPuffs) if (p != null) UnityEngine.Object.Destroy(p.gameObject);
             if (_root != null) UnityEngine.Object.Destroy(_root.gameObject);
             if (_impostor != null) UnityEngine.Object.Destroy(_impostor.gameObject);
+            foreach (var sr in new[] { _shadow, _petSprite, _boom, _burstRing })
+                if (sr != null) UnityEngine.Object.Destroy(sr.gameObject);
+            foreach (var group in new IEnumerable<SpriteRenderer>[] { _remains, _fires, _smoke, _stars, _sparks })
+                foreach (var sr in group) if (sr != null) UnityEngine.Object.Destroy(sr.gameObject);
+            if (_ghost != null) UnityEngine.Object.Destroy(_ghost.Root.gameObject);
+            if (_angel != null) UnityEngine.Object.Destroy(_angel.Root.gameObject);
         }
 
         /// <summary>The training dummy wears frozen art that cracks in stages as it's hit.
@@ -442,7 +448,7 @@ namespace TankTyrant.Presentation.Game
             foreach (var d in new[] { _dmgRight, _dmgLeft })
                 if (d != null)
                     foreach (var sr in new[] { d.Hull, d.Barrel, d.Flash, d.Wire, d.Flame })
-                        if (sr != null) sr.enabled = false;
+                        if (sr != null) { sr.enabled = false; HideGlow(sr); }
         }
 
         private Vector2 DamageShake(float time)
@@ -523,6 +529,7 @@ namespace TankTyrant.Presentation.Game
                 float t = time - _flameAt;
                 bool on = t < _flameFor;
                 d.Flame.enabled = on;
+                HideGlow(d.Flame);
                 if (on)
                 {
                     // The flame ramps in over 0.1 s and out over 0.15 s. Its size runs between 55%
@@ -535,11 +542,11 @@ namespace TankTyrant.Presentation.Game
                     if (lit)
                     {
                         FxLight.Emit("tank_flame_small", t, d.Flame.transform.position, size, _root.eulerAngles.z, false, null, 1f, LightPriority.Tank);
-                        DamageGlow(d.Flame, FlameGlow[frame]);
+                        DamageGlow(d.Flame, frame < FlameGlow.Length ? FlameGlow[frame] : null);
                     }
                 }
             }
-            else d.Flame.enabled = false;
+            else { d.Flame.enabled = false; HideGlow(d.Flame); }
         }
 
         private static readonly Vector2 VentPoint = new Vector2(-68f, 52f);
@@ -561,6 +568,14 @@ namespace TankTyrant.Presentation.Game
                 child.sortingOrder = flame.sortingOrder + 1;
             }
             child.sprite = glow;
+            child.enabled = true;
+        }
+
+        private static void HideGlow(SpriteRenderer flame)
+        {
+            if (flame.transform.childCount == 0) return;
+            var child = flame.transform.GetChild(0).GetComponent<SpriteRenderer>();
+            if (child != null) child.enabled = false;
         }
 
         private static Material DamageAdditive
