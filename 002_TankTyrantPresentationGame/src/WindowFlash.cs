@@ -19,7 +19,7 @@ namespace TankTyrant.Presentation.Game
             {
                 var info = new FlashInfo
                 {
-                    hwnd = GetActiveWindow(),
+                    hwnd = FindGameWindow(),
                     dwFlags = 0x0000000F,
                     uCount = 0,
                     dwTimeout = 0
@@ -40,6 +40,35 @@ namespace TankTyrant.Presentation.Game
 
         [DllImport("user32.dll")]
         private static extern IntPtr GetActiveWindow();
+
+        private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        private static extern bool EnumThreadWindows(uint dwThreadId, EnumWindowsProc lpfn, IntPtr lParam);
+
+        [DllImport("kernel32.dll")]
+        private static extern uint GetCurrentThreadId();
+
+        [DllImport("user32.dll")]
+        private static extern bool IsWindowVisible(IntPtr hWnd);
+
+        private static IntPtr _foundWindow;
+
+        // Finds the visible top-level window of the calling (main) thread, whether focused or not.
+        private static IntPtr FindGameWindow()
+        {
+            _foundWindow = IntPtr.Zero;
+            EnumThreadWindows(GetCurrentThreadId(), OnThreadWindow, IntPtr.Zero);
+            return _foundWindow;
+        }
+
+        [AOT.MonoPInvokeCallback(typeof(EnumWindowsProc))]
+        private static bool OnThreadWindow(IntPtr hWnd, IntPtr lParam)
+        {
+            if (!IsWindowVisible(hWnd)) return true;
+            _foundWindow = hWnd;
+            return false;
+        }
 
         /// <summary>
         /// Sequential layout keeps the field order Win32 expects for FLASHWINFO.

@@ -1,4 +1,5 @@
-// Stand-in for the engine: the start-up hook the game marks its boot methods with, and namespaces it names but does not use.
+// Stand-in for the engine: the start-up hook the game marks its boot methods with, the mark a native callback
+// carries, and namespaces it names but does not use.
 using System;
 
 namespace UnityEngine
@@ -16,6 +17,16 @@ namespace UnityEngine
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) => this.loadType = loadType;
 
         public RuntimeInitializeLoadType loadType { get; }
+    }
+}
+
+namespace AOT
+{
+    /// <summary>Marks a static method that native code calls back; the JIT host needs nothing from it.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class MonoPInvokeCallbackAttribute : Attribute
+    {
+        public MonoPInvokeCallbackAttribute(Type type) { }
     }
 }
 
