@@ -141,7 +141,7 @@ namespace TankTyrant.Bots
                 if (!tank.Grounded) return;   // let "fell in a hole" settle first
                 _driving = false;
                 // Replans from the new position, and the turn clock restarts from this tick.
-                Replan(match, tank, t, true);
+                Replan(match, tank, t, false);
                 return;
             }
 
