@@ -274,9 +274,9 @@ namespace TankTyrant.Meta
         {
             int next = EasyNextTier(p, slot);
             if (next < 0) return false;
-            // A missing or short tier array is replaced by 18 zeros before writing. EasyNextTier
-            // reads a short array's missing slots as tier 0.
-            if (p.EasyTiers == null || p.EasyTiers.Length < 18) p.EasyTiers = new int[18];
+            // A missing or short tier array is padded with zeros to 18 entries before writing.
+            // EasyNextTier reads a short array's missing slots as tier 0.
+            if (p.EasyTiers == null || p.EasyTiers.Length < 18) System.Array.Resize(ref p.EasyTiers, 18);
             if (withTokens)
             {
                 // Going to tier n costs n tokens of tier n. Tier 3 takes three tier-3 tokens.
@@ -421,7 +421,7 @@ namespace TankTyrant.Meta
             int rank = NoobRankSteps(p); // computed before the tier chain moves
             foreach (var (slot, tier) in NoobNextSteps(p))
                 p.EasyTiers[slot] = System.Math.Max(p.EasyTiers[slot], tier);
-            p.Current.Level += rank;
+            if (p.Current != null) p.Current.Level += rank;
             p.Credits -= cost;
             return true;
         }
