@@ -98,7 +98,7 @@ public static class Chests {
   // slot's own is not an upgrade and must not overwrite what is there.
   private static void CasualUpgrade(PlayerProfile p, ChestReward reward, int slot, int tier) {
     if (p.EasyTiers == null || p.EasyTiers.Length < 18) {
-      p.EasyTiers = new int[18];
+      Array.Resize(ref p.EasyTiers, 18);
     }
     // A chest tier at or below the slot's current tier is not an upgrade.
     if (p.EasyTiers[slot] >= tier) {

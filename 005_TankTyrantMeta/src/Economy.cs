@@ -414,7 +414,7 @@ namespace TankTyrant.Meta
             // -1.
             if (cost >= 0 && p.NoobFreeUps > 0) { p.NoobFreeUps--; p.Credits += cost; } // sandbox: free upgrades
             if (cost < 0 || p.Credits < cost) return false;
-            if (p.EasyTiers == null || p.EasyTiers.Length < 18) p.EasyTiers = new int[18];
+            if (p.EasyTiers == null || p.EasyTiers.Length < 18) System.Array.Resize(ref p.EasyTiers, 18);
             // NoobRankSteps reads NoobLevel(p) + 1, which the EasyTiers writes below would raise.
             // Reading it afterwards would aim one level too far and grant the wrong number of
             // ranks.
@@ -438,7 +438,7 @@ namespace TankTyrant.Meta
         /// <summary>Raises each casual tier to the best level equipped in that slot on any tank.</summary>
         public static void SyncCasualFromGear(PlayerProfile p)
         {
-            if (p.EasyTiers == null || p.EasyTiers.Length < 18) p.EasyTiers = new int[18];
+            if (p.EasyTiers == null || p.EasyTiers.Length < 18) System.Array.Resize(ref p.EasyTiers, 18);
             foreach (OwnedTank tank in p.Tanks)
                 for (int i = 0; i < 18; i++)
                     p.EasyTiers[i] = System.Math.Max(p.EasyTiers[i], EquippedTier(p, tank, (ItemSlot)i));
@@ -448,7 +448,7 @@ namespace TankTyrant.Meta
         /// current tank's equipped level. <paramref name="noob"/> selects the beginner rules.</summary>
         public static void SwitchToEasy(PlayerProfile p, bool noob)
         {
-            if (p.EasyTiers == null || p.EasyTiers.Length < 18) p.EasyTiers = new int[18];
+            if (p.EasyTiers == null || p.EasyTiers.Length < 18) System.Array.Resize(ref p.EasyTiers, 18);
             // Only raised when coming from gear mode. A player already on the casual track keeps
             // their tiers as they are.
             if (!p.EasyMode && p.Current != null)

@@ -283,9 +283,9 @@ public static class ProgressValues {
     Economy.SyncCasualFromGear(p);
     Economy.TradeInUselessTokens(p);
     MatchSettle.SeedRecent(p);
-    // A short tier array is replaced whole rather than padded, so any tiers it held are lost.
+    // A short tier array is padded with zeros, keeping the tiers it held.
     if (p.EasyTiers == null || p.EasyTiers.Length < 18) {
-      p.EasyTiers = new int[18];
+      Array.Resize(ref p.EasyTiers, 18);
     }
     p.SelectedTank = Math.Max(0,
       Math.Min(p.SelectedTank, Math.Max(0, p.Tanks.Count - 1)));
