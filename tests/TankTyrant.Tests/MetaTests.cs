@@ -67,6 +67,22 @@ namespace TankTyrant.Tests
         }
 
         [Fact]
+        public void A_casual_pilots_short_tier_list_keeps_its_tiers_through_the_gear_sync_and_an_upgrade()
+        {
+            PlayerProfile p = PlayerProfile.CreateNew(7);
+            p.EasyMode = true;
+            p.EasyTiers = new[] { 3, 2, 4 };
+            Economy.SyncCasualFromGear(p);
+            Assert.Equal(18, p.EasyTiers.Length);
+            Assert.Equal(new[] { 3, 2, 4 }, p.EasyTiers.Take(3));
+
+            p.EasyTiers = new[] { 3, 2, 4 };
+            p.Credits = 1_000_000;
+            Assert.True(Economy.EasyUpgrade(p, ItemSlot.Ammo, false));
+            Assert.Equal(new[] { 3, 3, 4 }, p.EasyTiers.Take(3));
+        }
+
+        [Fact]
         public void Sessions_proxies_and_sharing_signals_follow_the_servers_rules()
         {
             var sessions = new OneSession();

@@ -1,12 +1,14 @@
 using System.IO;
+using TankTyrant.Meta;
 using TankTyrant.Presentation.Game;
+using TankTyrant.Presentation.Platform;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
 namespace TankTyrant.Tests
 {
-    /// <summary>The presentation's own helpers: text that fits its rectangle, and the keyboard map.</summary>
+    /// <summary>The presentation's own helpers: text that fits its rectangle, the keyboard map, and the transfer code.</summary>
     public partial class PresentationTests
     {
         [Fact]
@@ -31,6 +33,18 @@ namespace TankTyrant.Tests
             Assert.True(TextFit.Ellipsis(ref rich, new Rect(0, 0, 100f, 20f), style));
             Assert.StartsWith("<color=#FFD24A>A rather", rich);
             Assert.EndsWith("…</color>", rich);
+        }
+
+        [Fact]
+        public void ATransferCodeBringsTheNameAndTheTiersToAnotherBrowsersProfile()
+        {
+            var home = PlayerProfile.CreateNew(3);
+            home.PlayerName = "Abe";
+            home.EasyTiers[0] = 2;
+            var away = PlayerProfile.CreateNew(4);
+            Assert.Null(BrowserTransfer.Apply(away, BrowserTransfer.Make(home)));
+            Assert.Equal("Abe", away.PlayerName);
+            Assert.Equal(home.EasyTiers, away.EasyTiers);
         }
 
         [Fact]
