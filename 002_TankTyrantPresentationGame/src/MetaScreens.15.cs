@@ -86,7 +86,7 @@ public sealed partial class MetaScreens
         return list;
     }
 
-    /// The item-level (gain, PR56) as a trend chip: ▲ +N green / ▼ N red / — in
+    /// The item-level (gain) as a trend chip: ▲ +N green / ▼ N red / — in
     /// neutral ink.
     private static void GainPill(Rect r, int gain)
     {
@@ -376,12 +376,12 @@ public sealed partial class MetaScreens
     /// Emblem tint — more than red vs blue: supporters recolour the emblem black,
     /// rank-set buyers red, credit-store chibis gold; base chibis sky blue.
     private static Color SetColor(ChibiSets.Set set) =>
-        // Event-exclusives keep their own hue (PR62): yellow-orange ALPHA, cyan
+        // Event-exclusives keep their own hue: yellow-orange ALPHA, cyan
         // closed beta, bright orange-red epic.
         set.IsEvent ? set.id == "event_alpha" ? new Color32(255, 210, 74, 255) // yellow-orange
             : set.id == "event_closed_beta" ? new Color32(0, 229, 255, 255)     // cyan
             : new Color32(255, 122, 26, 255) // bright orange-red — no colliding with Credits gold
-        : set.IsFounder ? new Color32(30, 42, 74, 255) // navy founder tint (PR46 redesign)
+        : set.IsFounder ? new Color32(30, 42, 74, 255) // navy founder tint
         : set.IsSupporter ? Color.black
         : set.IsRankSet ? RankSetRed
         : set.IsCredits ? new Color(1f, 0.824f, 0.29f) // Credits gold (mockup ffd24a)

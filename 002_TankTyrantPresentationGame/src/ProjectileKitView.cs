@@ -31,7 +31,7 @@ public sealed class ProjectileKitView
         public readonly List<(Vector2 At, float Time)> Path = new();
         // Which projectile last wore this slot: the trail restarts when it changes underfoot.
         public int Id = -1;
-        // 205: this fragment's colour slot and its recolour (−1 and white when it isn't one of the
+        // This fragment's colour slot and its recolour (−1 and white when it isn't one of the
         // kit's fragments) — so sparks, flame, streak and trail all take its colour.
         public int Slot = -1;
         public Color Tint = Color.white;
@@ -52,7 +52,7 @@ public sealed class ProjectileKitView
     /// <summary>Note which projectiles this frame are fragments of a burst — their order along its line
     /// and the burst's length — so each can wear its own colour and the explosion it leaves can too
     /// (205). A shard that is gone is forgotten.</summary>
-    // 207.2: a dictionary rebuild every frame churned the garbage collector for no reason — a shell is
+    // A dictionary rebuild every frame churned the garbage collector for no reason — a shell is
     // nothing if not short-lived, so ~50 of them in flight, to maybe a handful each frame, is a haze of
     // dictionaries to collect. So the bookkeeping is grow-only and reused: dictionaries that Clear()
     // between frames, the one scratch list made a field.
@@ -72,7 +72,7 @@ public sealed class ProjectileKitView
             if (!_bursts.ContainsKey(id)) _fresh.Add(id);
         }
         FindBursts(_bursts, _fresh, _gone, _present);
-        // 207.2: iterating a dictionary and Remove()-ing inside one the same pass throws, so — as
+        // Iterating a dictionary and Remove()-ing inside one the same pass throws, so — as
         // everywhere this codebase does it — the passing is collected first and then dropped.
         _gone.Clear();
         foreach (var id in _lastFragment.Keys) if (!_present.Contains(id)) _gone.Add(id);
@@ -177,7 +177,7 @@ public sealed class ProjectileKitView
         });
         var s = _shells[index];
         if (kit == null) { Hide(s); return; }
-        // 205: a shrapnel fragment wears its own slot's colour — the flame, the spark, the streak, the
+        // A shrapnel fragment wears its own slot's colour — the flame, the spark, the streak, the
         // trail and a bang all spell the kit out. A fragment is one of a burst's several projectiles,
         // so which one this is has to be worked out from the line it left the sim on.
         var slot = id >= 0 && _bursts.TryGetValue(id, out var frag) ? ProjectileKitArt.FragmentSlot(kit, frag.Slot, frag.Burst) : -1;
@@ -215,7 +215,7 @@ public sealed class ProjectileKitView
             s.Flame.transform.rotation = rot;
         }
         else s.Flame.enabled = false;
-        // 207.2: the flare is ONE sprite: a soft bright core whose size wavers, in the fragment's
+        // The flare is ONE sprite: a soft bright core whose size wavers, in the fragment's
         // colour at the kit's alpha.
         if (!string.IsNullOrEmpty(kit.flare))
         {
@@ -311,7 +311,7 @@ public sealed class ProjectileKitView
         while (s.Smoke >= 1f) { Add(kit.smoke, null, 0f, at + back * 0.715f, Vector2.up * ShellLength * 0.3f, 1.25f, 4.75f, 0.8f, 0f, false, 17, kit.smokeAlpha, 0f, white); s.Smoke--; }
         while (s.Spark >= 1f) { Add(kit.spark, null, 0f, at + back * 0.55f, Rotate(-dir, Random.Range(-35f, 35f)) * ShellLength * Random.Range(1.2f, 2.6f), ShellLength * kit.sparkLength, ShellLength * kit.sparkLength * 0.5f, Random.Range(0.18f, 0.32f), 4f, true, 22, 1f, 0f, s.Tint); s.Spark--; }
         while (s.Glitter >= 1f && !string.IsNullOrEmpty(kit.glitter)) { Add(kit.glitter, null, 0f, at + back * Random.Range(0.5f, 1.6f) + Random.insideUnitCircle * ShellLength * 0.25f, Rotate(-dir, Random.Range(-60f, 60f)) * ShellLength * Random.Range(0.3f, 0.9f), ShellLength * kit.glitterSize, ShellLength * kit.glitterSize * 0.3f, Random.Range(0.35f, 0.6f), 2f, false, 23, 1f, Random.Range(-90f, 90f), s.Tint); s.Glitter--; }
-        // 205: a shrapnel fragment shows its own slot's theme mark when the kit has one per colour.
+        // A shrapnel fragment shows its own slot's theme mark when the kit has one per colour.
         var slotted = s.Slot >= 0 && kit.theme.Count == kit.fragmentColors.Count;
         while (s.Theme >= 1f)
         {
@@ -434,7 +434,7 @@ public sealed class ProjectileKitView
         _shells.Clear();
         foreach (var p in _particles) UnityEngine.Object.Destroy(p.Sprite.gameObject);
         _particles.Clear();
-        // 205: a scene's leftovers must not be claimed as the next round's splits.
+        // A scene's leftovers must not be claimed as the next round's splits.
         _bursts.Clear(); _lastFragment.Clear();
         while (_pool.Count > 0) UnityEngine.Object.Destroy(_pool.Pop().gameObject);
     }

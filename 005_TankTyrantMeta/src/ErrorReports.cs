@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace TankTyrant.Meta
 {
-    // The client half of issue #15: a crash in someone's game should
+    // The client half of crash reporting: a crash in someone's game should
     // arrive as a report that can be acted on. There is no reporting
     // pipeline behind this class and it does not pretend to be one — it
     // collects, dedupes, scrubs, and hands out batches of finished reports.

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace TankTyrant.Meta
 {
-    // Issue #7's "first 100 finished matches". Decided here rather than
+    // The founders' "first 100 finished matches". Decided here rather than
     // read off the roster, because it is a ranking rule: it has to work
     // from any data source and be testable with one.
     //

@@ -8,7 +8,7 @@ namespace TankTyrant.Meta
     //
     // GearScore is NOT in this list and stays public. It is a balance
     // signal (a match won at one tank's strength means that strength is
-    // viable at play time — issue #14), and what the player owns is never
+    // viable at play time), and what the player owns is never
     // a secret: loadouts are already copyable to another account.
     public static class Incognito
     {

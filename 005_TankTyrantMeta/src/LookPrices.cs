@@ -6,11 +6,11 @@ namespace TankTyrant.Meta
 {
     /// <summary>
     /// What every look costs, per the shop, so the server can check what a ghost puts over a player
-    /// (security audit 0.5.0, L2) instead of trusting the body. Keyed as the shop names its looks:
+    /// instead of trusting the body. Keyed as the shop names its looks:
     /// "boven/tshirt", "vlag/nl", and so on, one row a look.
     ///
     /// It is generated, not kept current by hand: <c>Tests/EditMode/LookPricesTests.cs</c> walks the shop's
-    /// own inventory and fails the day this drifts, printing the file to paste.
+    /// own inventory and fails the day this drifts, printing the declaration to paste.
     /// </summary>
     public static class LookPrices
     {

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace TankTyrant.Meta
 {
-    /// <summary>Whitelisted profile-mutation operations (#703) — the ONE code path that changes
+    /// <summary>Whitelisted profile-mutation operations — the ONE code path that changes
     /// progression for signed-in players, whether the sim runs in the browser (predicted, then
     /// reconciled) or on the server (authoritative, then acknowledged). Identical code on both
     /// sides means prediction and settlement are the same transaction, never a second copy that
@@ -36,7 +36,7 @@ namespace TankTyrant.Meta
         /// The string values of these kinds are the wire format; renaming one breaks operations
         /// that are already queued or in flight.
         /// </summary>
-        public const string SwitchClass = "switch_class"; // #1421
+        public const string SwitchClass = "switch_class";
         public const string Select = "select";
         public const string EasyUpgrade = "easy_upgrade";
 
@@ -61,11 +61,11 @@ namespace TankTyrant.Meta
 
         public const string Mayhem = "mayhem"; // changelog event claim (hardened: capped + clock-checked)
         public const string Feats = "feats";   // a sealed Desert result: award once on confirmation
-        public const string Desert = "desert"; // #1199: sign a signed-out Desert result once a login exists
+        public const string Desert = "desert"; // sign a signed-out Desert result once a login exists
 
         public const string DevMoney = "dev_money"; // dev accounts never run short: top the wallet up on arrival
 
-        /// <summary>#1852 batch guardrails: a stuffed journal (client bypasses the per-flush cap
+        /// <summary>Batch guardrails: a stuffed journal (client bypasses the per-flush cap
         /// by looping Apply(reconcile:false)) is rejected wholesale at validation time.</summary>
         public const int MaxMatchesPerBatch = 3;
         /// <summary>
@@ -253,7 +253,7 @@ namespace TankTyrant.Meta
             return new ProgressOp { Kind = ChooseClass, I = tank, A = classId };
         }
 
-        /// <summary>#1421 class swap: the client only reports the choice.</summary>
+        /// <summary>Class swap: the client only reports the choice.</summary>
         public static ProgressOp SwitchClassOp(int tank, string classId)
         {
             return new ProgressOp { Kind = SwitchClass, I = tank, A = classId };
