@@ -16,7 +16,7 @@ namespace TankTyrant.Presentation.Game
         private string _cardError;
         private GameServer.PlayerCard _card;
 
-        private void ss(string error)
+        private void OnLinkRedeemed(string error)
         {
             _linkAsking = false;
             // Only a call with a null error closes the link panel; any error keeps it open and
@@ -27,9 +27,9 @@ namespace TankTyrant.Presentation.Game
         }
 
         /// <summary>
-        /// Reads the token count at index l; the index must be within the profile's token array.
+        /// Reads the token count at index level; the index must be within the profile's token array.
         /// </summary>
-        private bool tl(int l) { return _profile.Tokens[l] > 0; }
+        private bool HasTokens(int level) { return _profile.Tokens[level] > 0; }
 
 
         // -------------------------------------------------------------------------------------
@@ -213,7 +213,7 @@ namespace TankTyrant.Presentation.Game
         /// Draws a recessed tile with a small label above a large value, with the delta text
         /// following the value on the same line.
         /// </summary>
-        internal static void tq(Rect t, string label, string value, string delta)
+        internal static void StatTile(Rect t, string label, string value, string delta)
         {
             UiKit.Inset(t);
             UiKit.Text(new Rect(t.x + 10, t.y + 4, t.width - 20, 16), label, 12, TextAnchor.MiddleLeft, UiKit.Soft, 0f, UiKit.Body);

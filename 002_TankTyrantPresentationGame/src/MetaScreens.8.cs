@@ -583,7 +583,7 @@ namespace TankTyrant.Presentation.Game
             {
                 _linkAsking = true;
                 _linkMessage = null;
-                GameServer.LinkRedeem(_profile, code, ss);
+                GameServer.LinkRedeem(_profile, code, OnLinkRedeemed);
             }
             GUI.enabled = true;
             if (_linkMessage != null)
