@@ -266,7 +266,7 @@ sealed class State
             foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
                 for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    string path = Path.Combine(dir.FullName, "002_TankTyrantPresentationGame", "Resources");
+                    string path = Path.Combine(dir.FullName, "TankTyrant.Presentation", "Resources");
                     if (Directory.Exists(path)) return path;
                 }
             return null;

@@ -45,8 +45,8 @@ namespace TankTyrant.Tests
         private static JsonElement CatalogItem(string key)
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "002_TankTyrantPresentationGame"))) dir = dir.Parent;
-            var catalog = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir.FullName, "002_TankTyrantPresentationGame", "Resources", "Chibi", "catalog.json")));
+            while (!Directory.Exists(Path.Combine(dir.FullName, "TankTyrant.Presentation"))) dir = dir.Parent;
+            var catalog = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir.FullName, "TankTyrant.Presentation", "Resources", "Chibi", "catalog.json")));
             return catalog.RootElement.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("key").GetString() == key.Split('@')[0]);
         }
 

@@ -14,7 +14,7 @@ namespace UnityEngine
         private static bool _rootSought;
 
         /// <summary>
-        /// Stand-in hook: the Resources folder. Unless set, the first 002_TankTyrantPresentationGame/Resources
+        /// Stand-in hook: the Resources folder. Unless set, the first TankTyrant.Presentation/Resources
         /// found going up from the working folder, then from the program's folder.
         /// </summary>
         public static string Root
@@ -35,7 +35,7 @@ namespace UnityEngine
         {
             for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
             {
-                string candidate = Path.Combine(dir.FullName, "002_TankTyrantPresentationGame", "Resources");
+                string candidate = Path.Combine(dir.FullName, "TankTyrant.Presentation", "Resources");
                 if (Directory.Exists(candidate)) return candidate;
             }
             return null;
