@@ -50,8 +50,8 @@ public sealed class ProjectileKitView
     private float _time;
 
     /// <summary>Note which projectiles this frame are fragments of a burst — their order along its line
-    /// and the burst's length — so each can wear its own colour and the explosion it leaves can too
-    /// (205). A shard that is gone is forgotten.</summary>
+    /// and the burst's length — so each can wear its own colour and the explosion it leaves can too.
+    /// A shard that is gone is forgotten.</summary>
     // A dictionary rebuild every frame churned the garbage collector for no reason — a shell is
     // nothing if not short-lived, so ~50 of them in flight, to maybe a handful each frame, is a haze of
     // dictionaries to collect. So the bookkeeping is grow-only and reused: dictionaries that Clear()
