@@ -334,7 +334,13 @@ public static class Cosmetics
     /// <summary>Resolves a renamed cosmetic to its current id (hook_rename); the safety net migrates owned
     /// content and history in place, so ownership checks can simply read it through.</summary>
     public static string Current(string key)
-        => key != null && Renamed.TryGetValue(key.Split('@')[0], out var now) ? now + key.Substring(key.Split('@')[0].Length) : key;
+    {
+        if (key == null) return null;
+        // A colour key ("slot/id@3") is renamed by its plain part and keeps its colour.
+        int at = key.IndexOf('@');
+        string plain = at < 0 ? key : key.Substring(0, at);
+        return Renamed.TryGetValue(plain, out var now) ? now + key.Substring(plain.Length) : key;
+    }
 
     /// <summary>The safety net's rename step (hook_rename): owned ids, history and loadouts that carry a
     /// renamed cosmetic's previous name move to its new id. A new name the player already holds simply
