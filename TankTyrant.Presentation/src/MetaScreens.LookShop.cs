@@ -99,7 +99,7 @@ namespace TankTyrant.Presentation.Game
             // name in the current culture.
             var entries = content
                 .Where(c => !_onlySets || ChibiSets.SetOf(setSlot + "/" + c.id) != null)   // alleen setstukken
-                .Where(c => kind != 2 || _divCategory == null || BrulArt.Diversen.Any(d => d.id == c.id && d.category == _divCategory))
+                .Where(c => kind != 2 || _divCategory == null || BrulArt.FindDiv(c.id)?.category == _divCategory)
                 .Where(c => clan || BrulArt.DivisionKind(setSlot + "/" + c.id) == _lookCountries)   // lokaal: land vs. fun
                 .Where(c => filter.Length == 0 || c.name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
                 .OrderBy(c => c.price).ThenBy(c => c.name, StringComparer.CurrentCulture).ToList();

@@ -337,10 +337,10 @@ namespace TankTyrant.Presentation.Game
                 case 5:
                     // Fx are grouped in FxKindOrder and sorted by price inside each kind.
                     return FxKindOrder.SelectMany(k => ShotFxArt.OfKind(k)
-                        .Where(f => !owned || NoobOwns(new LookEntry { Slot = ShotFxArt.Slot(k), Id = f.id, Price = f.price, Fx = f, FxKind = k }))
                         .OrderBy(f => f.price)
                         .Select(f => new LookEntry { Slot = ShotFxArt.Slot(k), Id = f.id, Name = ShotFxArt.Name(f),
                             Rarity = f.rarity, Price = f.price, Fx = f, FxKind = k }))
+                        .Where(e => !owned || NoobOwns(e))
                         .ToList();
             }
             // Paint shades.
