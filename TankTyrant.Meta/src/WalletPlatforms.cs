@@ -77,16 +77,15 @@ public static class WalletPlatforms
         var asked = Header(header);
         if (!perPlatform)
             return new Choice(Pc, false, false);
-        // Web with the flag on resolves to no wallet at all, so the caller has to find the profile
-        // some other way.
-        if (asked == Web)
-            return new Choice(null, false, false);
-
         // A Steam key is pc whatever platform it carries; any other key counts only when its
         // platform is one of the three wallets.
         var fromKey = keyKind == "steam" ? Pc : IsWallet(keyPlatform) ? keyPlatform : null;
         if (fromKey != null)
             return new Choice(fromKey, false, asked != null && asked != fromKey);
+        // Web with the flag on and no wallet from the key resolves to no wallet at all, so the
+        // caller has to find the profile some other way.
+        if (asked == Web)
+            return new Choice(null, false, false);
 
         // The creation floor is not consulted here: it belongs where no key is bound, and
         // decides nothing at all when it arrived with no wallet

@@ -123,6 +123,7 @@ namespace TankTyrant.Tests
             Assert.Equal("apple", anonymous.Wallet);
             Assert.True(anonymous.Bind);
             Assert.Null(WalletPlatforms.Choose(true, "anonymous", null, "web").Wallet);
+            Assert.Equal("pc", WalletPlatforms.Choose(true, "steam", null, "web").Wallet);
             Assert.Equal("pc", WalletPlatforms.Choose(false, "anonymous", null, "google").Wallet);
             Assert.Null(WalletPlatforms.AtCreation("web"));
             Assert.Equal("google", WalletPlatforms.ForStore("google"));
