@@ -175,7 +175,7 @@ namespace TankTyrant.Tests
                 + "click GARAGE.YES_PLAIN\nhold Enter 1\nclick NAV.SHOP\nwait 1\nclick SHOP.ITEMS\nwait 1\nscreen\n"
                 + "click SHOP.BUY_CRED\nexpect shop.buy_confirm\nclick SHOP.BUY\nhold Enter 1\nwait 1\nscreen\n"
                 + string.Concat(Enumerable.Repeat("clickat 826 131\n", 4)) + "expect lvl.heroic\nclick SHOP.BUY_CRED\nhold Enter 1\n"
-                + "click SHOP.TANKLOOK\nclick LOOK.BOOSTERS\nclick 300 ◆\nexpect shop.buy_confirm\nclick SHOP.BUY\nhold Enter 1\n"
+                + "click SHOP.TANKLOOK\nclick LOOK.BOOSTERS\nclick 990 ◆\nexpect shop.buy_confirm\nclick SHOP.BUY\nhold Enter 1\n"
                 + "wait 1\nexpect booster.none\n");
             Assert.True(run.Exit == 0, run.ToString());
             var credits = CreditsShown(run.Output);
